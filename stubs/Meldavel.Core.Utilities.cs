@@ -267,7 +267,7 @@ namespace Meldavel.Core.Utilities
         }
     }
 
-    /// <summary>The business day that holds a moment: it starts at the hour of BUSINESS_DAY_START_TIME.</summary>
+    /// <summary>The business day of a date: from the hour of BUSINESS_DAY_START_TIME to the same hour next day.</summary>
     public class BusinessDate
     {
         public BusinessDate(ExecutionContext executionContext) : this(executionContext.SiteId, ServerDateTime.Now) { }
@@ -275,17 +275,13 @@ namespace Meldavel.Core.Utilities
         {
             int startHour = FennetixDefaultContainerList.GetFennetixDefault<int>(new ExecutionContext("", siteId, siteId, -1, -1, false, -1), "BUSINESS_DAY_START_TIME", 6);
             Start = dateTime.Date.AddHours(startHour);
-            if (dateTime < Start)
-            {
-                Start = Start.AddDays(-1);
-            }
             End = Start.AddDays(1);
         }
         public DateTime Start { get; private set; }
         public DateTime End { get; private set; }
     }
 
-    /// <summary>The business month that holds a date.</summary>
+    /// <summary>The business month of a date.</summary>
     public class MonthDate
     {
         public MonthDate(int siteId, DateTime dateTime)
@@ -297,6 +293,7 @@ namespace Meldavel.Core.Utilities
         public DateTime Start { get; private set; }
         public DateTime End { get; private set; }
     }
+
     public static class LogManager
     {
         public static Meldavel.Fennetix.logging.Logger GetLogger(ExecutionContext executionContext, Type type) { return new Meldavel.Fennetix.logging.Logger(type); }
