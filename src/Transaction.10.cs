@@ -6,7 +6,6 @@ using System.Data;
 using System.Threading;
 using System.Linq.Expressions;
 using System.Drawing.Printing;
-using System.Windows.Controls;
 using System.Linq;
 using System.Data.SqlClient;
 using Meldavel.Core.GenericUtilities;

@@ -26,8 +26,6 @@ using Meldavel.Fennetix.ReceiptPayment;
 using Meldavel.Fennetix.logging;
 using Meldavel.Cards;
 using System.Threading;
-using QRCoder;
-using GenCode128;
 using Meldavel.Fennetix.TransactionalCore;
 using Meldavel.Fennetix.Inventory;
 using Meldavel.Fennetix.TransactionPayment;

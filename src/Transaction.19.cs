@@ -10,7 +10,6 @@ namespace Meldavel.Fennetix.Transaction
     using System.Windows.Forms;
     using System.Drawing.Imaging;
     using Meldavel.Core.GenericUtilities;
-    using Meldavel.Fennetix.device;
     using Meldavel.Fennetix.Device.PaymentGateway;
     using Meldavel.Fennetix.POS;
     using Meldavel.Fennetix.Product;

@@ -9,7 +9,6 @@ using Meldavel.Fennetix.Device.Printer;
 using Meldavel.Fennetix.Languages;
 using Meldavel.Fennetix.OrderManagement;
 using Meldavel.Fennetix.Communication;
-using BarcodeLib;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Site;
 using Meldavel.Fennetix.DBSynchLog;
@@ -28,7 +27,7 @@ using Meldavel.Fennetix.OrderManagement.OrderRouter;
 
 namespace Meldavel.Fennetix.Transaction
 {
-    public class Transaction
+    public partial class Transaction
     {
         /// <summary>
         /// this method creates a transaction line

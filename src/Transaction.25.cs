@@ -19,13 +19,11 @@ using Meldavel.Fennetix.User;
 using Meldavel.Fennetix.Tags;
 using Meldavel.Fennetix.Promotions;
 using Meldavel.Fennetix.TransactionPayments;
-using Meldavel.Fennetix.Utilities.Extensions;
 using Meldavel.Fennetix.DeliveryIntegration;
 using Meldavel.Fennetix.Lockers;
 using Meldavel.Fennetix.Waiver;
 using Meldavel.Fennetix.Waiver.Utilities;
 using System.Data;
-using BarcodeLib;
 using Meldavel.Fennetix.Communication;
 
 namespace Meldavel.Fennetix.Transaction

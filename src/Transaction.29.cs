@@ -43,7 +43,6 @@ namespace Meldavel.Fennetix.Transaction
     /// </summary>
     public partial class Transaction
     {
-        private static readonly Meldavel.Fennetix.logging.Logger log = new Meldavel.Fennetix.logging.Logger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
         /// Discards all source-to-replacement card mappings, so later lookups issue fresh card

@@ -28,7 +28,6 @@ namespace Meldavel.Fennetix.Transaction
     {
 
         private TransactionDTO transactionDTO = new TransactionDTO();
-        public TransactionDTO TransactionDTO { get { return transactionDTO; } }
 
         /// <summary>
         /// Returns TransactionId

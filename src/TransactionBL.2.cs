@@ -5,7 +5,6 @@ using System.Threading;
 using Meldavel.Core.GenericUtilities;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.TransactionPayment;
-using Meldavel.Fennetix.Products;
 using Meldavel.Fennetix.Languages;
 using System.Data.SqlClient;
 using Meldavel.Fennetix.Site;

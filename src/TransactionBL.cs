@@ -8,10 +8,6 @@ using System.Net.Mail;
 using Meldavel.Core.GenericUtilities;
 using System.Security.Cryptography;
 
-using com.google.zxing;
-using com.google.zxing.common;
-using com.google.zxing.qrcode;
-using BarcodeLib;
 
 using Meldavel.Fennetix.Device;
 using Meldavel.Fennetix.Device.Printer;

@@ -12,7 +12,6 @@ namespace Meldavel.Fennetix.Transaction
 {
     public partial class TransactionUtils 
     {
-        private Utilities Utilities;
 
         /// <summary>
         /// Posts the reversal invoice (revTrxId) for fiscalization, using the print-override rules

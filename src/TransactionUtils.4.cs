@@ -8,9 +8,6 @@ namespace Meldavel.Fennetix.Transaction
 {
     public partial class TransactionUtils
     {
-        private Meldavel.Core.Utilities.Utilities Utilities;
-        private Meldavel.Core.Utilities.FennetixEnv FennetixEnv;
-        private int transactionId;
 
         /// <summary>
         /// Get the status of Price Override from transaction line

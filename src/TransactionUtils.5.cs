@@ -16,7 +16,6 @@ namespace Meldavel.Fennetix.Transaction
 {
     public partial class TransactionUtils
     {
-        private Meldavel.Core.Utilities.Utilities Utilities;
 
         /// <summary>
         /// Attaches the sale's order dispensing details to both the sale and its DTO, reading
@@ -113,7 +112,5 @@ namespace Meldavel.Fennetix.Transaction
             }
             log.LogMethodExit();
         }
-
-        private static readonly Meldavel.Fennetix.logging.Logger log = new Meldavel.Fennetix.logging.Logger(MethodBase.GetCurrentMethod().DeclaringType);
     }
 }

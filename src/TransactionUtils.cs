@@ -15,7 +15,7 @@ namespace Meldavel.Fennetix.Transaction
     /// and reader device are captured at construction, so later changes to Utilities are not seen
     /// here.
     /// </summary>
-    public class TransactionUtils
+    public partial class TransactionUtils
     {
         Utilities Utilities;
         FennetixEnv FennetixEnv;
