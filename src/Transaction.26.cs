@@ -18,7 +18,6 @@ using Meldavel.Fennetix.Device.PaymentGateway;
 using Meldavel.Fennetix.logging;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Languages;
-using Meldavel.Fennetix.FennetixDBTransaction;
 using Meldavel.Fennetix.Site;
 using Meldavel.Fennetix.User;
 using Meldavel.Fennetix.Waiver;
