@@ -22,7 +22,6 @@ using System.Web.Script.Serialization;
 using Meldavel.Fennetix.Game;
 using Meldavel.Fennetix.Device.Printer;
 using Meldavel.Fennetix.Transaction.Language;
-using Meldavel.Fennetix.Transaction.Waiver;
 using Meldavel.Fennetix.Authentication;
 using Meldavel.Fennetix.Tags;
 using Meldavel.Fennetix.Product;

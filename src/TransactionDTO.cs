@@ -44,7 +44,7 @@ namespace Meldavel.Fennetix.Transaction
         private decimal transactionAmount;
         private decimal transactionDiscountAmount;
         private decimal taxAmount;
-        private decimal transactionNetAmount;
+        private decimal? transactionNetAmount;
         private string posMachine;
         private int posMachineId;
         private int posTypeId;
@@ -168,9 +168,9 @@ namespace Meldavel.Fennetix.Transaction
         /// </summary>
         public decimal TaxAmount { get { return taxAmount; } set { taxAmount = value; IsChanged = true; } }
         /// <summary>
-        /// Net amount
+        /// Net amount; null when not known
         /// </summary>
-        public decimal TransactionNetAmount { get { return transactionNetAmount; } set { transactionNetAmount = value; IsChanged = true; } }
+        public decimal? TransactionNetAmount { get { return transactionNetAmount; } set { transactionNetAmount = value; IsChanged = true; } }
         /// <summary>
         /// Name of the POS machine
         /// </summary>

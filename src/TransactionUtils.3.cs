@@ -922,7 +922,7 @@ namespace Meldavel.Fennetix.Transaction
                     }
                 }
             }
-            else if (dtWaiver.Rows.Count > 0 && (dtWaiver.Rows[0]["WaiverSetId"] != DBNull.Value || dtWaiver.Rows[0]["WaiversRequired"] == "Y"))
+            else if (dtWaiver.Rows.Count > 0 && (dtWaiver.Rows[0]["WaiverSetId"] != DBNull.Value || dtWaiver.Rows[0]["WaiversRequired"].ToString() == "Y"))
             {
                 log.Debug("Getting details from product and waivers");
                 foreach (Transaction.TransactionLine trxLine in newTrx.TrxLines)

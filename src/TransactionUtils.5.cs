@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using Meldavel.Fennetix.User;
-using Meldavel.Fennetix.Transaction.Waiver;
 using System.Dynamic;
 using Meldavel.Fennetix.Site;
 using Meldavel.Core.Utilities;
@@ -51,9 +50,9 @@ namespace Meldavel.Fennetix.Transaction
         {
             log.LogMethodEntry(sqlTrx);
             Meldavel.Fennetix.Transaction.KDS.KDSOrderLineListBL kdsOrderLineListBL = new Meldavel.Fennetix.Transaction.KDS.KDSOrderLineListBL(Utilities.ExecutionContext);
-            List<KeyValuePair<Transaction.KDS.KDSOrderLineDTO.SearchByParameters, string>> searchKDSOrderLineParameters = new List<KeyValuePair<Transaction.KDS.KDSOrderLineDTO.SearchByParameters, string>>();
-            searchKDSOrderLineParameters.Add(new KeyValuePair<Transaction.KDS.KDSOrderLineDTO.SearchByParameters, string>(Transaction.KDS.KDSOrderLineDTO.SearchByParameters.TRX_ID, trx.Trx_id.ToString()));
-            List<Transaction.KDS.KDSOrderLineDTO> kOTChildList = kdsOrderLineListBL.GetKDSOrderLineDTOList(searchKDSOrderLineParameters, sqlTrx);
+            List<KeyValuePair<KDS.KDSOrderLineDTO.SearchByParameters, string>> searchKDSOrderLineParameters = new List<KeyValuePair<KDS.KDSOrderLineDTO.SearchByParameters, string>>();
+            searchKDSOrderLineParameters.Add(new KeyValuePair<KDS.KDSOrderLineDTO.SearchByParameters, string>(KDS.KDSOrderLineDTO.SearchByParameters.TRX_ID, trx.Trx_id.ToString()));
+            List<KDS.KDSOrderLineDTO> kOTChildList = kdsOrderLineListBL.GetKDSOrderLineDTOList(searchKDSOrderLineParameters, sqlTrx);
 
 
             if (kOTChildList != null && kOTChildList.Any())
@@ -63,7 +62,7 @@ namespace Meldavel.Fennetix.Transaction
                     // Lines are matched on their stored database line id, not their position in
                     // the list, so only lines already saved pick up their kitchen display order
                     // lines. The sale id check repeats the search filter.
-                    List<Transaction.KDS.KDSOrderLineDTO> kOTChildListFiltered = kOTChildList.Where(kot => kot.TrxId == trx.Trx_id && kot.LineId == trx.TrxLines[i].DBLineId).ToList();
+                    List<KDS.KDSOrderLineDTO> kOTChildListFiltered = kOTChildList.Where(kot => kot.TrxId == trx.Trx_id && kot.LineId == trx.TrxLines[i].DBLineId).ToList();
                     // Lines with no matching kitchen display order lines keep whatever list they
                     // had; it is not cleared.
                     if (kOTChildListFiltered != null && kOTChildListFiltered.Any())

@@ -247,11 +247,6 @@ namespace Meldavel.Core.Utilities
             return Defaults().TryGetValue(name, out value) && value != null ? value : defaultValue;
         }
 
-        public static string GetFennetixDefault(ExecutionContext executionContext, string name, bool unused)
-        {
-            return GetFennetixDefault(executionContext, name);
-        }
-
         public static T GetFennetixDefault<T>(ExecutionContext executionContext, string name, T defaultValue = default(T))
         {
             string value = GetFennetixDefault(executionContext, name, null);
@@ -297,5 +292,397 @@ namespace Meldavel.Core.Utilities
     public static class LogManager
     {
         public static Meldavel.Fennetix.logging.Logger GetLogger(ExecutionContext executionContext, Type type) { return new Meldavel.Fennetix.logging.Logger(type); }
+    }
+}
+
+// The POS environment and the Utilities object that the transaction files carry (SQL through
+// DataAccessHandler, server time from this machine's clock), and the smaller core helpers they
+// call: transaction numbers and rounding (CommonFuncs), AES encryption with the key of the setting
+// FENNETIX_ENCRYPTION_KEY, dates and images (GenericUtils), lookup values (LookupValuesDTO.json),
+// site time zone offsets, and the event log (entries kept in memory).
+namespace Meldavel.Core.Utilities
+{
+    /// <summary>Card reader device of the POS: a plain stand-in (no reader on this machine).</summary>
+    public class DeviceClass { }
+
+    /// <summary>The POS environment: user, site and machine from the execution context; every other member is the
+    /// default of the same name (defaults.json) when there is one.</summary>
+    public class FennetixEnv
+    {
+        public FennetixEnv(ExecutionContext executionContext)
+        {
+            foreach (System.Reflection.PropertyInfo property in GetType().GetProperties())
+            {
+                string value = FennetixDefaultContainerList.GetFennetixDefault(executionContext, property.Name, null);
+                if (!string.IsNullOrEmpty(value))
+                {
+                    property.SetValue(this, property.PropertyType == typeof(bool) ? (value == "Y" || value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase))
+                        : Convert.ChangeType(value, property.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
+                }
+            }
+            LoginID = executionContext.GetUserId(); Username = executionContext.GetUserId(); User_Id = executionContext.GetUserPKId();
+            SiteId = executionContext.GetSiteId(); IsCorporate = executionContext.GetIsCorporate();
+            POSMachineId = executionContext.GetMachineId(); POSMachine = executionContext.POSMachineName;
+        }
+        public string LoginID { get; set; }
+        public string Username { get; set; }
+        public int User_Id { get; set; } = -1;
+        public int ManagerId { get; set; } = -1;
+        public string ApproverId { get; set; } = "-1";
+        public DateTime ApprovalTime { get; set; }
+        public int SiteId { get; set; } = -1;
+        public bool IsCorporate { get; set; }
+        public bool IsClientServer { get; set; }
+        public int POSMachineId { get; set; } = -1;
+        public string POSMachine { get; set; }
+        public int POSTypeId { get; set; } = -1;
+        public bool POSTTransactionProcessingExists { get; set; }
+        public int specialPricingId { get; set; } = -1;
+        public string specialPricingRemarks { get; set; }
+        public string SalesReturnType { get; set; }
+        public string MifareCustomerKey { get; set; }
+        public float CardFaceValue { get; set; }
+        public int CardDepositProductId { get; set; } = -1;
+        public int LockerDepositProductId { get; set; } = -1;
+        public int rentalDepositProductId { get; set; } = -1;
+        public int CreditCardSurchargeProductId { get; set; } = -1;
+        public int ExcessVoucherValueProductId { get; set; } = -1;
+        public int RoundOffPaymentModeId { get; set; } = -1;
+        public double RoundOffAmountTo { get; set; }
+        public int RoundingPrecision { get; set; } = 2;
+        public string RoundingType { get; set; }
+        public int MaxTokenNumber { get; set; }
+        public string MaxTransactionNumber { get; set; }
+        public double TRANSACTION_AMOUNT_LIMIT { get; set; }
+        public string AMOUNT_FORMAT { get; set; }
+        public string AMOUNT_WITH_CURRENCY_SYMBOL { get; set; }
+        public string DATETIME_FORMAT { get; set; }
+        public string ALLOW_TRANSACTION_ON_ZERO_STOCK { get; set; }
+        public string CARD_MANDATORY_FOR_TRANSACTION { get; set; }
+        public string CHECKIN_DETAILS_RFID_TAG { get; set; }
+        public string WRIST_BAND_FACE_VALUE { get; set; }
+        public bool MIFARE_CARD { get; set; }
+    }
+
+    /// <summary>Message texts of the languages module for the Utilities' context.</summary>
+    public class MessageUtils
+    {
+        private readonly ExecutionContext executionContext;
+        public MessageUtils(ExecutionContext executionContext) { this.executionContext = executionContext; }
+        public string getMessage(int messageNumber, params object[] parameters) { return Meldavel.Fennetix.Languages.MessageContainerList.GetMessage(executionContext, messageNumber, parameters); }
+        public string getMessage(string literal, params object[] parameters) { return Meldavel.Fennetix.Languages.MessageContainerList.GetMessage(executionContext, literal, parameters); }
+    }
+
+    /// <summary>The platform's utilities object: context, environment, messages, server time and SQL through System.Data.SqlClient.</summary>
+    public class Utilities
+    {
+        public enum RandomNumberType { Numeric }
+        private static readonly Random random = new Random();
+
+        public Utilities(ExecutionContext executionContext)
+        {
+            ExecutionContext = executionContext; FennetixEnv = new FennetixEnv(executionContext); MessageUtils = new MessageUtils(executionContext); ReaderDevice = new DeviceClass();
+        }
+        public ExecutionContext ExecutionContext { get; set; }
+        public FennetixEnv FennetixEnv { get; set; }
+        public MessageUtils MessageUtils { get; set; }
+        public DeviceClass ReaderDevice { get; set; }
+
+        public DateTime getServerTime() { return ServerDateTime.Now; }
+        public string getFennetixDefaults(string name) { return FennetixDefaultContainerList.GetFennetixDefault(ExecutionContext, name); }
+
+        public SqlConnection createConnection()
+        {
+            SqlConnection connection = new SqlConnection(DataAccessHandler.ConnectionString);
+            connection.Open();
+            return connection;
+        }
+
+        public SqlCommand getCommand(SqlTransaction sqlTransaction = null)
+        {
+            SqlCommand command = sqlTransaction != null ? sqlTransaction.Connection.CreateCommand() : createConnection().CreateCommand();
+            command.Transaction = sqlTransaction;
+            return command;
+        }
+
+        public object executeScalar(string query, params SqlParameter[] parameters) { return executeScalar(query, (SqlTransaction)null, parameters); }
+        public object executeScalar(string query, SqlTransaction sqlTransaction, params SqlParameter[] parameters) { return new DataAccessHandler().executeScalar(query, parameters, sqlTransaction); }
+        public int executeNonQuery(string query, params SqlParameter[] parameters) { return executeNonQuery(query, (SqlTransaction)null, parameters); }
+        public int executeNonQuery(string query, SqlTransaction sqlTransaction, params SqlParameter[] parameters) { return new DataAccessHandler().executeUpdateQuery(query, parameters, sqlTransaction); }
+        public DataTable executeDataTable(string query, params SqlParameter[] parameters) { return executeDataTable(query, (SqlTransaction)null, parameters); }
+        public DataTable executeDataTable(string query, SqlTransaction sqlTransaction, params SqlParameter[] parameters) { return new DataAccessHandler().executeSelectQuery(query, parameters, sqlTransaction); }
+
+        /// <summary>A random string of digits of the given length.</summary>
+        public string GenerateRandomNumber(int length, RandomNumberType randomNumberType)
+        {
+            lock (random)
+            {
+                return new string(Enumerable.Range(0, length).Select(i => (char)('0' + random.Next(10))).ToArray());
+            }
+        }
+    }
+
+    public class EntityNotFoundException : Exception
+    {
+        public EntityNotFoundException(string message) : base(message) { }
+    }
+
+    /// <summary>Transaction numbers from trx_header and amount rounding.</summary>
+    public class CommonFuncs
+    {
+        private readonly Utilities utilities;
+        public CommonFuncs(Utilities utilities) { this.utilities = utilities; }
+
+        public int getTodaysFirstTrxId(SqlTransaction sqlTransaction)
+        {
+            object value = utilities.executeScalar("select min(TrxId) from trx_header where TrxDate >= @businessDayStart", sqlTransaction,
+                new SqlParameter("@businessDayStart", new BusinessDate(utilities.ExecutionContext).Start));
+            return value == null || value == DBNull.Value ? 0 : Convert.ToInt32(value);
+        }
+
+        public string getNextTrxNo(int posMachineId, int orderTypeGroupId, SqlTransaction sqlTransaction) { return NextNumber(sqlTransaction); }
+        public string getNextBillNo(int posMachineId, int orderTypeGroupId, SqlTransaction sqlTransaction) { return NextNumber(sqlTransaction); }
+
+        private string NextNumber(SqlTransaction sqlTransaction)
+        {
+            return Convert.ToString(utilities.executeScalar("select isnull(max(try_convert(bigint, trx_no)), 0) + 1 from trx_header", sqlTransaction));
+        }
+
+        /// <summary>Rounds to a multiple of roundOffAmountTo (when above 0) by the rounding type (FLOOR/DOWN, CEILING/UP, else nearest), then to the precision.</summary>
+        public double RoundOff(double amount, double roundOffAmountTo, int roundingPrecision, string roundingType)
+        {
+            double rounded = amount;
+            if (roundOffAmountTo > 0)
+            {
+                double units = amount / roundOffAmountTo;
+                string type = (roundingType ?? "").ToUpperInvariant();
+                units = type == "FLOOR" || type == "DOWN" ? Math.Floor(units) : type == "CEILING" || type == "UP" ? Math.Ceiling(units) : Math.Round(units, MidpointRounding.AwayFromZero);
+                rounded = units * roundOffAmountTo;
+            }
+            return Math.Round(rounded, roundingPrecision, MidpointRounding.AwayFromZero);
+        }
+    }
+
+    /// <summary>AES encryption of customer identifiers with a key from the setting FENNETIX_ENCRYPTION_KEY.</summary>
+    public static class Encryption
+    {
+        private static byte[] Key()
+        {
+            using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+            {
+                return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Environment.GetEnvironmentVariable("FENNETIX_ENCRYPTION_KEY") ?? ""));
+            }
+        }
+
+        public static string Encrypt(string plainText)
+        {
+            using (System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create())
+            {
+                aes.Key = Key(); aes.GenerateIV();
+                byte[] data = System.Text.Encoding.UTF8.GetBytes(plainText ?? "");
+                byte[] cipher = aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length);
+                return Convert.ToBase64String(aes.IV.Concat(cipher).ToArray());
+            }
+        }
+
+        public static string Decrypt(string encryptedText)
+        {
+            byte[] data = Convert.FromBase64String(encryptedText);
+            using (System.Security.Cryptography.Aes aes = System.Security.Cryptography.Aes.Create())
+            {
+                aes.Key = Key(); aes.IV = data.Take(16).ToArray();
+                return System.Text.Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(data, 16, data.Length - 16));
+            }
+        }
+    }
+
+    public static class GenericUtils
+    {
+        /// <summary>The dates between from and to (inclusive) that fall on the day and month of date.</summary>
+        public static List<DateTime> GetBetweenDates(DateTime fromDate, DateTime toDate, DateTime date)
+        {
+            List<DateTime> dates = new List<DateTime>();
+            for (int year = fromDate.Year; year <= toDate.Year; year++)
+            {
+                if (date.Month == 2 && date.Day == 29 && !DateTime.IsLeapYear(year))
+                {
+                    continue;
+                }
+                DateTime day = new DateTime(year, date.Month, date.Day);
+                if (day >= fromDate.Date && day <= toDate)
+                {
+                    dates.Add(day);
+                }
+            }
+            return dates;
+        }
+
+        public static System.Drawing.Image ConvertBase64StringToImage(string base64String)
+        {
+            return System.Drawing.Image.FromStream(new MemoryStream(Convert.FromBase64String(base64String)));
+        }
+    }
+
+    public class LookupValuesDTO
+    {
+        public enum SearchByLookupValuesParameters { LOOKUP, LOOKUP_NAME, LOOKUP_VALUE, SITE_ID }
+        public int LookupValueId { get; set; } = -1;
+        public string LookupName { get; set; }
+        public string LookupValue { get; set; }
+        public string Description { get; set; }
+        public int SiteId { get; set; } = -1;
+    }
+
+    /// <summary>Lookup values from the data folder (LookupValuesDTO.json).</summary>
+    public class LookupValuesList
+    {
+        private readonly ExecutionContext executionContext;
+        public LookupValuesList(ExecutionContext executionContext) { this.executionContext = executionContext; }
+
+        public List<LookupValuesDTO> GetAllLookupValues(List<KeyValuePair<LookupValuesDTO.SearchByLookupValuesParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<LookupValuesDTO> result = StandInRecords.Get<LookupValuesDTO>();
+            foreach (KeyValuePair<LookupValuesDTO.SearchByLookupValuesParameters, string> parameter in searchParameters ?? new List<KeyValuePair<LookupValuesDTO.SearchByLookupValuesParameters, string>>())
+            {
+                string value = parameter.Value;
+                switch (parameter.Key)
+                {
+                    case LookupValuesDTO.SearchByLookupValuesParameters.LOOKUP:
+                    case LookupValuesDTO.SearchByLookupValuesParameters.LOOKUP_NAME: result = result.Where(x => x.LookupName == value); break;
+                    case LookupValuesDTO.SearchByLookupValuesParameters.LOOKUP_VALUE: result = result.Where(x => x.LookupValue == value); break;
+                    case LookupValuesDTO.SearchByLookupValuesParameters.SITE_ID: result = result.Where(x => value == "-1" || x.SiteId == -1 || x.SiteId.ToString() == value); break;
+                }
+            }
+            return result.ToList();
+        }
+
+        public DateTime GetServerDateTime() { return ServerDateTime.Now; }
+    }
+
+    /// <summary>The time zone offset of a site from the server, in seconds: sites keep this machine's time.</summary>
+    public class TimeZoneUtil
+    {
+        public int GetOffSetDuration(int siteId, DateTime dateTime)
+        {
+            ExecutionContext executionContext = new ExecutionContext("", siteId, siteId, -1, -1, false, -1);
+            return (int)(Meldavel.Fennetix.Site.SiteContainerList.ToSiteDateTime(executionContext, dateTime) - dateTime).TotalSeconds;
+        }
+    }
+
+    /// <summary>The platform's event log: each entry is kept in memory (EventLog.json).</summary>
+    public class EventLog
+    {
+        private readonly ExecutionContext executionContext;
+        public EventLog() { }
+        public EventLog(ExecutionContext executionContext) { this.executionContext = executionContext; }
+        public string Source { get; set; }
+        public char Type { get; set; }
+        public string UserName { get; set; }
+        public string Data { get; set; }
+        public string Description { get; set; }
+        public int Category { get; set; }
+        public string Module { get; set; }
+        public string Guid { get; set; }
+        public DateTime Timestamp { get; set; }
+
+        public void logEvent(string source, char type, string userName, string data, string description, int category, string module, string guid, SqlTransaction sqlTransaction = null)
+        {
+            StandInRecords.Save(new EventLog(executionContext) { Source = source, Type = type, UserName = userName, Data = data, Description = description, Category = category, Module = module, Guid = guid, Timestamp = ServerDateTime.Now });
+        }
+    }
+}
+
+// Unit of work over one SQL Server transaction, the client of the platform's web server
+// (base URL from the setting FENNETIX_SERVER_URL), lookups and task types from the data folder.
+namespace Meldavel.Core.Utilities
+{
+    /// <summary>One SqlTransaction on its own connection to DataAccessHandler.ConnectionString.</summary>
+    public class FennetixDBTransaction : IDisposable
+    {
+        private SqlConnection connection;
+        public SqlTransaction SQLTrx { get; private set; }
+        public void BeginTransaction()
+        {
+            connection = new SqlConnection(DataAccessHandler.ConnectionString);
+            connection.Open();
+            SQLTrx = connection.BeginTransaction();
+        }
+        public void EndTransaction() { SQLTrx.Commit(); Dispose(); }
+        public void RollBack()
+        {
+            if (SQLTrx != null && SQLTrx.Connection != null) { SQLTrx.Rollback(); }
+            Dispose();
+        }
+        public void Dispose()
+        {
+            if (SQLTrx != null) { SQLTrx.Dispose(); SQLTrx = null; }
+            if (connection != null) { connection.Dispose(); connection = null; }
+        }
+    }
+
+    /// <summary>Posts a request as JSON to the web server and returns the named property of the JSON answer.</summary>
+    public class RemoteUseCases
+    {
+        private static readonly System.Net.Http.HttpClient httpClient = new System.Net.Http.HttpClient();
+        protected readonly ExecutionContext executionContext;
+        public RemoteUseCases(ExecutionContext executionContext) { this.executionContext = executionContext; }
+        public static string ServerUrl
+        {
+            get { string url = Environment.GetEnvironmentVariable("FENNETIX_SERVER_URL") ?? "http://localhost:5000/"; return url.EndsWith("/") ? url : url + "/"; }
+        }
+        protected async System.Threading.Tasks.Task<T> Post<T>(string relativeUrl, object body, string responseDataName = "data")
+        {
+            System.Net.Http.StringContent content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(body), System.Text.Encoding.UTF8, "application/json");
+            using (System.Net.Http.HttpResponseMessage response = await httpClient.PostAsync(ServerUrl + relativeUrl, content))
+            {
+                string answer = await response.Content.ReadAsStringAsync();
+                if (!response.IsSuccessStatusCode) { throw new Exception((int)response.StatusCode + " " + response.ReasonPhrase + ": " + answer); }
+                Newtonsoft.Json.Linq.JToken data = Newtonsoft.Json.Linq.JObject.Parse(answer)[responseDataName];
+                return data == null ? default(T) : data.ToObject<T>();
+            }
+        }
+    }
+
+    public class LookupValuesContainerDTO
+    {
+        public int LookupValueId { get; set; } = -1;
+        public string LookupValue { get; set; }
+        public string Description { get; set; }
+    }
+
+    public class LookupsContainerDTO
+    {
+        public int LookupId { get; set; } = -1;
+        public string LookupName { get; set; }
+        public int SiteId { get; set; } = -1;
+        public List<LookupValuesContainerDTO> LookupValuesContainerDTOList { get; set; } = new List<LookupValuesContainerDTO>();
+    }
+
+    /// <summary>Lookups of a site (or of every site: SiteId -1) from LookupsContainerDTO.json; an unknown name has no values.</summary>
+    public static class LookupsContainerList
+    {
+        public static LookupsContainerDTO GetLookupsContainerDTO(int siteId, string lookupName, ExecutionContext executionContext = null)
+        {
+            return StandInRecords.Get<LookupsContainerDTO>().FirstOrDefault(l => l.LookupName == lookupName && (l.SiteId == siteId || l.SiteId == -1))
+                ?? new LookupsContainerDTO { LookupName = lookupName, SiteId = siteId };
+        }
+    }
+
+    public class TaskTypesContainerDTO
+    {
+        public int TaskTypeId { get; set; } = -1;
+        public string TaskType { get; set; }
+        public string Category { get; set; }
+        public string RequiresManagerApproval { get; set; }
+        public int SiteId { get; set; } = -1;
+    }
+
+    /// <summary>Task types of a site (or of every site: SiteId -1) from TaskTypesContainerDTO.json.</summary>
+    public static class TaskTypesContainerList
+    {
+        public static List<TaskTypesContainerDTO> GetTaskTypesContainerDTOList(int siteId)
+        {
+            return StandInRecords.Get<TaskTypesContainerDTO>().Where(t => t.SiteId == siteId || t.SiteId == -1).ToList();
+        }
     }
 }

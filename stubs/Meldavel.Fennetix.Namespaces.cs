@@ -19,7 +19,6 @@ namespace Meldavel.Fennetix.Authentication { }
 namespace Meldavel.Fennetix.CardType { }
 namespace Meldavel.Fennetix.Communication.EMail { }
 namespace Meldavel.Fennetix.CreditPlusDatabase { }
-namespace Meldavel.Fennetix.Customer { }
 namespace Meldavel.Fennetix.Customer.Attraction { }
 namespace Meldavel.Fennetix.Customer.FootfallTracking { }
 namespace Meldavel.Fennetix.Customer.Membership { }
@@ -37,7 +36,6 @@ namespace Meldavel.Fennetix.Device.Booking { }
 namespace Meldavel.Fennetix.Device.Communications { }
 namespace Meldavel.Fennetix.Device.NFCSDK { }
 namespace Meldavel.Fennetix.Device.Payment { }
-namespace Meldavel.Fennetix.Device.PaymentGateway { }
 namespace Meldavel.Fennetix.Device.PrintTemplateLayout { }
 namespace Meldavel.Fennetix.Device.Printer { }
 namespace Meldavel.Fennetix.DeviceUtils { }
@@ -50,7 +48,6 @@ namespace Meldavel.Fennetix.Game.GameSetup { }
 namespace Meldavel.Fennetix.GenericUtilities { }
 namespace Meldavel.Fennetix.Halls { }
 namespace Meldavel.Fennetix.IntegrationWing { }
-namespace Meldavel.Fennetix.Invoice { }
 namespace Meldavel.Fennetix.JobUtils.ScheduledJob { }
 namespace Meldavel.Fennetix.KioskCore { }
 namespace Meldavel.Fennetix.Lockers { }
@@ -66,6 +63,7 @@ namespace Meldavel.Fennetix.PaymentGateway { }
 namespace Meldavel.Fennetix.PriceStrategy { }
 namespace Meldavel.Fennetix.Printer.BarcodePrinter { }
 namespace Meldavel.Fennetix.Product.ProductModifier { }
+namespace Meldavel.Fennetix.Promotions { }
 namespace Meldavel.Fennetix.ReceiptPayment { }
 namespace Meldavel.Fennetix.Redemption { }
 namespace Meldavel.Fennetix.Reports { }
@@ -100,6 +98,9 @@ namespace Meldavel.Fennetix.User.User { }
 namespace Meldavel.Fennetix.ViewContainer { }
 namespace Meldavel.Fennetix.Vouchers { }
 namespace Meldavel.Fennetix.Waiver.Utilities { }
+namespace Meldavel.Fennetix.Waivers { }
 namespace Meldavel.Fennetix.languages { }
 namespace Meldavel.Fennetix.ticketing { }
 namespace Voucher { }
+namespace Fennetix_POS { }
+namespace Meldavel.Fennetix.Transaction.Utils { }

@@ -10,6 +10,7 @@ namespace Meldavel.Fennetix.Site
     {
         public int SiteId { get; set; } = -1;
         public string SiteName { get; set; }
+        public bool IsMasterSite { get; set; }
     }
 
     public static class SiteContainerList

@@ -1,0 +1,253 @@
+// Stand-in for the platform's customer module (Meldavel.Fennetix.Customer): customers with profile,
+// addresses and contacts (CustomerDTO.json), their stored credit cards (CustomerCreditCardsDTO.json),
+// loyalty rules (LoyaltyRuleDTO.json) and loyalty credit plus lines on an account, kept in memory.
+// A customer id that is not in the records loads as no customer (CustomerDTO null).
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using Meldavel.Core.Utilities;
+using Meldavel.Fennetix.Customer.Accounts;
+using Meldavel.Fennetix.Customer.Waivers;
+
+namespace Meldavel.Fennetix.Customer
+{
+    public enum ContactType { PHONE, EMAIL }
+
+    public enum CustomerSearchByParameters { FISCAL_NAME }
+
+    public class AddressDTO
+    {
+        public string PostalCode { get; set; }
+    }
+
+    public class ProfileDTO
+    {
+        public List<AddressDTO> AddressDTOList { get; set; } = new List<AddressDTO>();
+    }
+
+    public class ContactDTO
+    {
+        public int Id { get; set; } = -1;
+        public ContactType ContactType { get; set; }
+        public string Attribute1 { get; set; }
+        public bool IsActive { get; set; } = true;
+    }
+
+    public class CustomerDTO
+    {
+        public int Id { get; set; } = -1;
+        public string Guid { get; set; } = System.Guid.NewGuid().ToString();
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string FiscalName { get; set; }
+        public string Email { get; set; }
+        public string PhoneNumber { get; set; }
+        public string Gender { get; set; }
+        public DateTime? DateOfBirth { get; set; }
+        public DateTime? Anniversary { get; set; }
+        public int MembershipId { get; set; } = -1;
+        public DateTime LastUpdateDate { get; set; }
+        public bool IsChanged { get; set; }
+        public bool IsChangedRecursive { get { return IsChanged; } }
+        public ProfileDTO ProfileDTO { get; set; }
+        public List<ContactDTO> ContactDTOList { get; set; } = new List<ContactDTO>();
+        public List<CustomerSignedWaiverDTO> CustomerSignedWaiverDTOList { get; set; } = new List<CustomerSignedWaiverDTO>();
+    }
+
+    public class CustomerBL
+    {
+        public CustomerBL(ExecutionContext executionContext, CustomerDTO customerDTO) { CustomerDTO = customerDTO; }
+        public CustomerBL(ExecutionContext executionContext, CustomerDTO customerDTO, AccountDTO accountDTO, bool loadChildRecords, SqlTransaction sqlTransaction) { CustomerDTO = customerDTO; }
+        public CustomerBL(ExecutionContext executionContext, int id, bool loadChildRecords = true, bool activeChildRecords = true, SqlTransaction sqlTransaction = null)
+        {
+            CustomerDTO = CustomerListBL.Load(StandInRecords.Get<CustomerDTO>().Where(c => c.Id == id), loadChildRecords).FirstOrDefault();
+        }
+        public CustomerDTO CustomerDTO { get; private set; }
+
+        public void Save(SqlTransaction sqlTransaction = null)
+        {
+            if (CustomerDTO.Id < 0)
+            {
+                CustomerDTO.Id = StandInRecords.NextId<CustomerDTO>(c => c.Id);
+            }
+            StandInRecords.Get<CustomerDTO>().RemoveAll(c => c.Id == CustomerDTO.Id && c != CustomerDTO);
+            CustomerDTO.LastUpdateDate = ServerDateTime.Now;
+            CustomerDTO.IsChanged = false;
+            StandInRecords.Save(CustomerDTO);
+        }
+
+        /// <summary>The customer module's own field rules are not part of this stand-in: no errors.</summary>
+        public List<ValidationError> Validate(SqlTransaction sqlTransaction = null) { return new List<ValidationError>(); }
+
+        public void SetPurchasedMembership(int membershipId, SqlTransaction sqlTransaction)
+        {
+            CustomerDTO.MembershipId = membershipId;
+            Save(sqlTransaction);
+        }
+
+        public bool HasSigned(int waiverSetDetailId, DateTime signedFor) { return GetCustomerSignedWaiverId(waiverSetDetailId, signedFor) > -1; }
+
+        /// <summary>The customer's active signed waiver of that waiver set detail valid on the date, else -1.</summary>
+        public int GetCustomerSignedWaiverId(int waiverSetDetailId, DateTime signedFor)
+        {
+            CustomerSignedWaiverDTO signedWaiver = StandInRecords.Get<CustomerSignedWaiverDTO>().FirstOrDefault(w => CustomerDTO != null && w.SignedFor == CustomerDTO.Id
+                && w.WaiverSetDetailId == waiverSetDetailId && w.IsActive && (w.ExpiryDate == null || w.ExpiryDate >= signedFor));
+            return signedWaiver == null ? -1 : signedWaiver.CustomerSignedWaiverId;
+        }
+    }
+
+    public class CustomerListBL
+    {
+        public CustomerListBL(ExecutionContext executionContext) { }
+
+        /// <summary>The customers; with child records each gets its signed waivers.</summary>
+        internal static List<CustomerDTO> Load(IEnumerable<CustomerDTO> customers, bool loadChildRecords)
+        {
+            List<CustomerDTO> result = customers.ToList();
+            if (loadChildRecords)
+            {
+                result.ForEach(c => c.CustomerSignedWaiverDTOList = StandInRecords.Get<CustomerSignedWaiverDTO>().Where(w => w.SignedFor == c.Id).ToList());
+            }
+            return result;
+        }
+
+        public List<CustomerDTO> GetCustomerDTOList(List<int> customerIdList, bool loadChildRecords = false, bool loadProfile = false, bool loadCompleteCustomerAddresses = false)
+        {
+            return Load(StandInRecords.Get<CustomerDTO>().Where(c => customerIdList.Contains(c.Id)), loadChildRecords);
+        }
+
+        public List<CustomerDTO> GetCustomerDTOList(List<KeyValuePair<CustomerSearchByParameters, string>> searchParameters, bool loadChildRecords = false, bool activeChildRecords = false, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<CustomerDTO> result = StandInRecords.Get<CustomerDTO>();
+            foreach (KeyValuePair<CustomerSearchByParameters, string> p in searchParameters)
+            {
+                string v = p.Value;
+                if (p.Key == CustomerSearchByParameters.FISCAL_NAME)
+                {
+                    result = result.Where(c => c.FiscalName == v);
+                }
+            }
+            return Load(result, loadChildRecords);
+        }
+    }
+
+    /// <summary>Customer verification sends a code to the customer (a messaging host): nothing is sent here.</summary>
+    public class CustomerVerificationBL
+    {
+        public CustomerVerificationBL(ExecutionContext executionContext, int customerId, bool loadChildRecords, bool activeChildRecords) { }
+        public void GenerateVerificationRecord(int customerId, string loginId, string macAddress, bool sendMessage, SqlTransaction sqlTransaction) { }
+    }
+
+    public class CustomerCreditCardsDTO
+    {
+        public enum SearchByParameters { CUSTOMER_ID, TOKEN_ID }
+        public CustomerCreditCardsDTO() { }
+        public CustomerCreditCardsDTO(int customerCreditCardsId, int customerId, string cardProfileId, int paymentModeId, string tokenId,
+                                      string customerNameOnCard, string creditCardNumber, string cardExpiry)
+        {
+            CustomerCreditCardsId = customerCreditCardsId; CustomerId = customerId; CardProfileId = cardProfileId;
+            TokenId = tokenId; CustomerNameOnCard = customerNameOnCard; CreditCardNumber = creditCardNumber; CardExpiry = cardExpiry;
+        }
+        public int CustomerCreditCardsId { get; set; } = -1;
+        public int CustomerId { get; set; } = -1;
+        public string CardProfileId { get; set; }
+        public string TokenId { get; set; }
+        public string CustomerNameOnCard { get; set; }
+        public string CreditCardNumber { get; set; }
+        public string CardExpiry { get; set; }
+        public bool IsActive { get; set; } = true;
+    }
+
+    public class CustomerCreditCardsBL
+    {
+        public CustomerCreditCardsBL(ExecutionContext executionContext, CustomerCreditCardsDTO customerCreditCardsDTO) { CustomerCreditCardsDTO = customerCreditCardsDTO; }
+        public CustomerCreditCardsDTO CustomerCreditCardsDTO { get; private set; }
+
+        public void Save(SqlTransaction sqlTransaction = null)
+        {
+            if (CustomerCreditCardsDTO.CustomerCreditCardsId < 0)
+            {
+                CustomerCreditCardsDTO.CustomerCreditCardsId = StandInRecords.NextId<CustomerCreditCardsDTO>(c => c.CustomerCreditCardsId);
+            }
+            StandInRecords.Save(CustomerCreditCardsDTO);
+        }
+    }
+
+    public class CustomerCreditCardsListBL
+    {
+        public CustomerCreditCardsListBL(ExecutionContext executionContext) { }
+
+        public List<CustomerCreditCardsDTO> GetCustomerCreditCardsDTOList(List<KeyValuePair<CustomerCreditCardsDTO.SearchByParameters, string>> searchParameters,
+                                                                          Meldavel.Core.Utilities.Utilities utilities = null, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<CustomerCreditCardsDTO> result = StandInRecords.Get<CustomerCreditCardsDTO>();
+            foreach (KeyValuePair<CustomerCreditCardsDTO.SearchByParameters, string> p in searchParameters)
+            {
+                string v = p.Value;
+                switch (p.Key)
+                {
+                    case CustomerCreditCardsDTO.SearchByParameters.CUSTOMER_ID: result = result.Where(c => c.CustomerId.ToString() == v); break;
+                    case CustomerCreditCardsDTO.SearchByParameters.TOKEN_ID: result = result.Where(c => c.TokenId == v); break;
+                }
+            }
+            return result.ToList();
+        }
+    }
+
+    public class LoyaltyRuleDTO
+    {
+        public enum SearchByParameters { SHOW_ONLY_ACTIVE_RULE, IS_TRANSACTIONAL_RULE }
+        public bool ActiveFlag { get; set; } = true;
+        public bool IsTransactionalRule { get; set; }
+    }
+
+    public class LoyaltyRuleListBL
+    {
+        public LoyaltyRuleListBL(ExecutionContext executionContext) { }
+
+        public List<LoyaltyRuleDTO> GetLoyaltyRuleDTOList(List<KeyValuePair<LoyaltyRuleDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<LoyaltyRuleDTO> result = StandInRecords.Get<LoyaltyRuleDTO>();
+            foreach (KeyValuePair<LoyaltyRuleDTO.SearchByParameters, string> p in searchParameters)
+            {
+                bool yes = p.Value == "Y" || p.Value == "1";
+                switch (p.Key)
+                {
+                    case LoyaltyRuleDTO.SearchByParameters.SHOW_ONLY_ACTIVE_RULE: if (yes) { result = result.Where(r => r.ActiveFlag); } break;
+                    case LoyaltyRuleDTO.SearchByParameters.IS_TRANSACTIONAL_RULE: result = result.Where(r => r.IsTransactionalRule == yes); break;
+                }
+            }
+            return result.ToList();
+        }
+    }
+
+    /// <summary>
+    /// Loyalty: a generic credit plus line goes onto the card's account; the loyalty rules engine that
+    /// awards points on purchase and consumption is not part of this stand-in, so those award nothing.
+    /// </summary>
+    public class Loyalty
+    {
+        public Loyalty(Meldavel.Core.Utilities.Utilities utilities) { }
+
+        public void CreateGenericCreditPlusLine(int cardId, string creditPlusType, double creditPlus, bool refundable, int periodDays, string ticketAllowed,
+                                                string loginId, string remarks, SqlTransaction sqlTransaction, DateTime entitlementDate,
+                                                int transactionId, int lineId, bool fromTransaction)
+        {
+            AccountBL accountBL = new AccountBL(null, cardId, true, true, sqlTransaction);
+            if (accountBL.AccountDTO == null)
+            {
+                throw new EntityNotFoundException("Account " + cardId + " not found");
+            }
+            accountBL.AccountDTO.AccountCreditPlusDTOList.Add(new AccountCreditPlusDTO
+            {
+                CreditPlusType = CreditPlusTypeConverter.FromString(creditPlusType), CreditPlus = Convert.ToDecimal(creditPlus),
+                PeriodFrom = entitlementDate == DateTime.MinValue ? ServerDateTime.Now : entitlementDate, TransactionId = transactionId, TransactionLineId = lineId
+            });
+            accountBL.Save(sqlTransaction);
+        }
+
+        public void LoyaltyOnPurchase(int transactionId, string runForTransaction, SqlTransaction sqlTransaction) { }
+        public void LoyaltyOnProductConsumption(int transactionId, SqlTransaction sqlTransaction, string posMachine, string runForTransaction) { }
+    }
+}

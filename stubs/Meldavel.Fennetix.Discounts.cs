@@ -1,0 +1,420 @@
+// Stand-in for the platform's discounts module (Meldavel.Fennetix.Discounts): discount definitions
+// (DiscountContainerDTO), coupons, used coupons, product discounts and transaction discounts, kept in
+// memory and started from the data folder (StandInRecords: <data folder>/<DTO type name>.json). A
+// discount's purchase criteria and discounted products are the product ids of its
+// PurchaseCriteriaProductIdList and DiscountedProductIdList (an empty or missing DiscountedProductIdList
+// discounts every product). DiscountedLineCollection is in Meldavel.Fennetix.Discounts.TransactionLines.cs.
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using Meldavel.Core.Utilities;
+using Newtonsoft.Json;
+
+namespace Meldavel.Fennetix.Discounts
+{
+    /// <summary>Search helpers shared by the lists of this stand-in.</summary>
+    internal static class StandInSearch
+    {
+        public static T Copy<T>(T record) { return record == null ? record : JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(record)); }
+
+        /// <summary>True when the value names no id (empty or -1) or names this one.</summary>
+        public static bool Id(string value, int id)
+        {
+            int wanted;
+            return !int.TryParse(value, out wanted) || wanted == -1 || wanted == id;
+        }
+
+        public static bool Flag(string value, bool flag)
+        {
+            return string.IsNullOrWhiteSpace(value) || (value == "Y" || value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase)) == flag;
+        }
+
+        public static bool InList(string commaSeparatedIds, int id)
+        {
+            return (commaSeparatedIds ?? "").Split(',').Select(v => v.Trim()).Contains(id.ToString());
+        }
+    }
+
+    /// <summary>Whether a discount was applied to the whole order or to one line.</summary>
+    public enum DiscountApplicability
+    {
+        TRANSACTION,
+        LINE,
+        Order = TRANSACTION,
+        TransactionLine = LINE,
+        found,
+        notfound
+    }
+
+    public class CouponMandatoryException : Exception
+    {
+        public CouponMandatoryException(string message) : base(message) { }
+    }
+
+    public class DiscountContainerDTO
+    {
+        public int DiscountId { get; set; } = -1;
+        public string DiscountName { get; set; }
+        /// <summary>"T": transaction discount.</summary>
+        public string DiscountType { get; set; }
+        public decimal? DiscountPercentage { get; set; }
+        public decimal? DiscountAmount { get; set; }
+        public string AutomaticApply { get; set; } = "N";
+        public string CouponMandatory { get; set; } = "N";
+        public string VariableDiscounts { get; set; } = "N";
+        public bool AllowMultipleApplication { get; set; }
+        public int? ApplicationLimit { get; set; }
+        public bool IsActive { get; set; } = true;
+        public int TransactionProfileId { get; set; } = -1;
+        public decimal? MinimumSaleAmount { get; set; }
+        public decimal? MinimumCredits { get; set; }
+        public List<int> PurchaseCriteriaProductIdList { get; set; } = new List<int>();
+        public List<int> DiscountedProductIdList { get; set; } = new List<int>();
+        [JsonIgnore]
+        public int DiscountPurchaseCriteriaCount { get { return PurchaseCriteriaProductIdList == null ? 0 : PurchaseCriteriaProductIdList.Count; } }
+    }
+
+    /// <summary>The discount definitions of <data folder>/DiscountContainerDTO.json.</summary>
+    public static class DiscountContainerList
+    {
+        public static DiscountContainerDTO GetDiscountContainerDTOOrDefault(ExecutionContext executionContext, int discountId)
+        {
+            return StandInRecords.Get<DiscountContainerDTO>().FirstOrDefault(x => x.DiscountId == discountId);
+        }
+
+        public static DiscountContainerDTO GetDiscountContainerDTO(ExecutionContext executionContext, int discountId)
+        {
+            DiscountContainerDTO discountContainerDTO = GetDiscountContainerDTOOrDefault(executionContext, discountId);
+            if (discountContainerDTO == null)
+            {
+                throw new EntityNotFoundException("Discount " + discountId + " not found");
+            }
+            return discountContainerDTO;
+        }
+
+        public static List<DiscountContainerDTO> GetAutomaticDiscountsBLList(ExecutionContext executionContext)
+        {
+            return StandInRecords.Get<DiscountContainerDTO>().Where(x => x.IsActive && x.AutomaticApply == "Y").ToList();
+        }
+
+        public static bool IsDiscountAvailable(ExecutionContext executionContext, int discountId, DateTime dateTime)
+        {
+            DiscountContainerDTO discountContainerDTO = GetDiscountContainerDTOOrDefault(executionContext, discountId);
+            return discountContainerDTO != null && discountContainerDTO.IsActive;
+        }
+
+        public static bool CheckMinimumSaleAmount(ExecutionContext executionContext, int discountId, decimal saleAmount)
+        {
+            DiscountContainerDTO discountContainerDTO = GetDiscountContainerDTO(executionContext, discountId);
+            return discountContainerDTO.MinimumSaleAmount == null || saleAmount >= discountContainerDTO.MinimumSaleAmount;
+        }
+
+        public static bool CheckMinimumCreditsPlayed(ExecutionContext executionContext, int discountId, decimal creditsPlayed)
+        {
+            DiscountContainerDTO discountContainerDTO = GetDiscountContainerDTO(executionContext, discountId);
+            return discountContainerDTO.MinimumCredits == null || creditsPlayed >= discountContainerDTO.MinimumCredits;
+        }
+
+        public static bool IsCriteria(ExecutionContext executionContext, int discountId, int productId)
+        {
+            DiscountContainerDTO discountContainerDTO = GetDiscountContainerDTOOrDefault(executionContext, discountId);
+            return discountContainerDTO != null && discountContainerDTO.PurchaseCriteriaProductIdList != null && discountContainerDTO.PurchaseCriteriaProductIdList.Contains(productId);
+        }
+
+        public static bool IsDiscounted(ExecutionContext executionContext, int discountId, int productId)
+        {
+            DiscountContainerDTO discountContainerDTO = GetDiscountContainerDTOOrDefault(executionContext, discountId);
+            return discountContainerDTO != null
+                && (discountContainerDTO.DiscountedProductIdList == null || !discountContainerDTO.DiscountedProductIdList.Any() || discountContainerDTO.DiscountedProductIdList.Contains(productId));
+        }
+    }
+
+    /// <summary>Orders discounts by id, the order in which they are applied.</summary>
+    public class DiscountsComparer : IComparer<DiscountContainerDTO>
+    {
+        public int Compare(DiscountContainerDTO x, DiscountContainerDTO y) { return x.DiscountId.CompareTo(y.DiscountId); }
+    }
+
+    public class DiscountsSummaryDTO
+    {
+        public int DiscountId { get; set; } = -1;
+        public string DiscountName { get; set; }
+        public decimal DiscountAmount { get; set; }
+        public decimal DiscountPercentage { get; set; }
+        public decimal TotalLineAmount { get; set; }
+        public int TotalNoOfLines { get; set; }
+        public int Count { get; set; }
+        public string DisplayChar { get; set; }
+        public string Remarks { get; set; }
+        public int ApprovedBy { get; set; } = -1;
+        public List<string> CouponNumbers { get; set; } = new List<string>();
+    }
+
+    public class DiscountCouponsDTO
+    {
+        public enum SearchByParameters { TRANSACTION_ID, TRX_ID, TRX_LINE_ID, SITE_ID }
+
+        public int CouponSetId { get; set; } = -1;
+        public int DiscountCouponHeaderId { get; set; } = -1;
+        public int DiscountId { get; set; } = -1;
+        public string FromNumber { get; set; }
+        public int TransactionId { get; set; } = -1;
+        public int LineId { get; set; } = -1;
+        public DateTime? StartDate { get; set; }
+        public DateTime? ExpiryDate { get; set; }
+        public int? Count { get; set; }
+        public int UsedCount { get; set; }
+        public bool IsActive { get; set; } = true;
+        public int SiteId { get; set; } = -1;
+    }
+
+    public class DiscountCouponsBL
+    {
+        public DiscountCouponsBL(ExecutionContext executionContext, DiscountCouponsDTO discountCouponsDTO) { DiscountCouponsDTO = discountCouponsDTO; }
+
+        public DiscountCouponsBL(ExecutionContext executionContext, string couponNumber, SqlTransaction sqlTransaction = null)
+        {
+            DiscountCouponsDTO = StandInSearch.Copy(StandInRecords.Get<DiscountCouponsDTO>().FirstOrDefault(x => string.Equals(x.FromNumber, couponNumber, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        public DiscountCouponsBL(ExecutionContext executionContext, int couponSetId, SqlTransaction sqlTransaction)
+        {
+            DiscountCouponsDTO = StandInSearch.Copy(StandInRecords.Get<DiscountCouponsDTO>().FirstOrDefault(x => x.CouponSetId == couponSetId));
+        }
+
+        public DiscountCouponsDTO DiscountCouponsDTO { get; private set; }
+
+        public void ValidateCouponApplication(int transactionId, SqlTransaction sqlTransaction = null)
+        {
+            ValidateCouponApplication(ServerDateTime.Now, transactionId, sqlTransaction);
+        }
+
+        /// <summary>Throws ValidationException unless the coupon exists, is active, valid on the date and not used up.</summary>
+        public void ValidateCouponApplication(DateTime applicationDate, int transactionId, SqlTransaction sqlTransaction)
+        {
+            if (DiscountCouponsDTO == null || !DiscountCouponsDTO.IsActive)
+            {
+                throw new ValidationException("Invalid coupon");
+            }
+            if ((DiscountCouponsDTO.StartDate != null && applicationDate < DiscountCouponsDTO.StartDate)
+                || (DiscountCouponsDTO.ExpiryDate != null && applicationDate > DiscountCouponsDTO.ExpiryDate))
+            {
+                throw new ValidationException("Coupon is not valid on " + applicationDate.ToString("yyyy-MM-dd"));
+            }
+            if (DiscountCouponsDTO.Count != null && DiscountCouponsDTO.UsedCount >= DiscountCouponsDTO.Count)
+            {
+                throw new ValidationException("Coupon already used");
+            }
+        }
+
+        /// <summary>Counts one more use of the coupon set.</summary>
+        public void Use(SqlTransaction sqlTransaction = null)
+        {
+            if (DiscountCouponsDTO != null)
+            {
+                DiscountCouponsDTO.UsedCount++;
+                Save(sqlTransaction);
+            }
+        }
+
+        public void Save(SqlTransaction sqlTransaction = null)
+        {
+            if (DiscountCouponsDTO.CouponSetId < 0)
+            {
+                DiscountCouponsDTO.CouponSetId = StandInRecords.NextId<DiscountCouponsDTO>(x => x.CouponSetId);
+            }
+            StandInRecords.Get<DiscountCouponsDTO>().RemoveAll(x => x.CouponSetId == DiscountCouponsDTO.CouponSetId);
+            StandInRecords.Save(StandInSearch.Copy(DiscountCouponsDTO));
+        }
+    }
+
+    public class DiscountCouponsListBL
+    {
+        private readonly List<DiscountCouponsDTO> discountCouponsDTOList;
+
+        public DiscountCouponsListBL(ExecutionContext executionContext) { }
+        public DiscountCouponsListBL(ExecutionContext executionContext, List<DiscountCouponsDTO> discountCouponsDTOList) { this.discountCouponsDTOList = discountCouponsDTOList; }
+
+        public List<DiscountCouponsDTO> GetDiscountCouponsDTOList(List<KeyValuePair<DiscountCouponsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<DiscountCouponsDTO> result = StandInRecords.Get<DiscountCouponsDTO>();
+            foreach (KeyValuePair<DiscountCouponsDTO.SearchByParameters, string> p in searchParameters)
+            {
+                switch (p.Key)
+                {
+                    case DiscountCouponsDTO.SearchByParameters.TRANSACTION_ID:
+                    case DiscountCouponsDTO.SearchByParameters.TRX_ID: result = result.Where(x => x.TransactionId.ToString() == p.Value); break;
+                    case DiscountCouponsDTO.SearchByParameters.TRX_LINE_ID: result = result.Where(x => x.LineId.ToString() == p.Value); break;
+                    case DiscountCouponsDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
+                }
+            }
+            return result.Select(StandInSearch.Copy).ToList();
+        }
+
+        public void Save(SqlTransaction sqlTransaction = null)
+        {
+            foreach (DiscountCouponsDTO discountCouponsDTO in discountCouponsDTOList)
+            {
+                new DiscountCouponsBL(null, discountCouponsDTO).Save(sqlTransaction);
+            }
+        }
+    }
+
+    public class DiscountCouponsUsedDTO
+    {
+        public enum SearchByParameters { TRANSACTION_ID_LIST, SITE_ID }
+
+        public int Id { get; set; } = -1;
+        public string CouponNumber { get; set; }
+        public int CouponSetId { get; set; } = -1;
+        public int DiscountCouponHeaderId { get; set; } = -1;
+        public int TransactionId { get; set; } = -1;
+        public int LineId { get; set; } = -1;
+        public bool IsActive { get; set; } = true;
+        public int SiteId { get; set; } = -1;
+    }
+
+    public class DiscountCouponsUsedBL
+    {
+        private readonly DiscountCouponsUsedDTO discountCouponsUsedDTO;
+
+        public DiscountCouponsUsedBL(ExecutionContext executionContext, DiscountCouponsUsedDTO discountCouponsUsedDTO) { this.discountCouponsUsedDTO = discountCouponsUsedDTO; }
+
+        public void Save(SqlTransaction sqlTransaction = null)
+        {
+            if (discountCouponsUsedDTO.Id < 0)
+            {
+                discountCouponsUsedDTO.Id = StandInRecords.NextId<DiscountCouponsUsedDTO>(x => x.Id);
+            }
+            StandInRecords.Get<DiscountCouponsUsedDTO>().RemoveAll(x => x.Id == discountCouponsUsedDTO.Id);
+            StandInRecords.Save(StandInSearch.Copy(discountCouponsUsedDTO));
+        }
+    }
+
+    public class DiscountCouponsUsedListBL
+    {
+        public DiscountCouponsUsedListBL(ExecutionContext executionContext) { }
+
+        public List<DiscountCouponsUsedDTO> GetDiscountCouponsUsedDTOList(List<KeyValuePair<DiscountCouponsUsedDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<DiscountCouponsUsedDTO> result = StandInRecords.Get<DiscountCouponsUsedDTO>();
+            foreach (KeyValuePair<DiscountCouponsUsedDTO.SearchByParameters, string> p in searchParameters)
+            {
+                switch (p.Key)
+                {
+                    case DiscountCouponsUsedDTO.SearchByParameters.TRANSACTION_ID_LIST: result = result.Where(x => StandInSearch.InList(p.Value, x.TransactionId)); break;
+                    case DiscountCouponsUsedDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
+                }
+            }
+            return result.Select(StandInSearch.Copy).ToList();
+        }
+    }
+
+    public class ProductDiscountsDTO
+    {
+        public enum SearchByParameters { PRODUCT_ID, ACTIVE_FLAG, SITE_ID, VALID_FROM }
+
+        public int ProductId { get; set; } = -1;
+        public int DiscountId { get; set; } = -1;
+        public decimal? ValidFor { get; set; }
+        /// <summary>"D": ValidFor counts days, else months.</summary>
+        public string ValidForDaysMonths { get; set; }
+        public DateTime? ExpiryDate { get; set; }
+        public bool IsActive { get; set; } = true;
+        public int SiteId { get; set; } = -1;
+    }
+
+    public class ProductDiscountsListBL
+    {
+        public ProductDiscountsListBL(ExecutionContext executionContext) { }
+
+        /// <summary>VALID_FROM keeps the product discounts that have not expired at that time.</summary>
+        public List<ProductDiscountsDTO> GetProductDiscountsDTOList(List<KeyValuePair<ProductDiscountsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<ProductDiscountsDTO> result = StandInRecords.Get<ProductDiscountsDTO>();
+            foreach (KeyValuePair<ProductDiscountsDTO.SearchByParameters, string> p in searchParameters)
+            {
+                switch (p.Key)
+                {
+                    case ProductDiscountsDTO.SearchByParameters.PRODUCT_ID: result = result.Where(x => x.ProductId.ToString() == p.Value); break;
+                    case ProductDiscountsDTO.SearchByParameters.ACTIVE_FLAG: result = result.Where(x => StandInSearch.Flag(p.Value, x.IsActive)); break;
+                    case ProductDiscountsDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
+                    case ProductDiscountsDTO.SearchByParameters.VALID_FROM:
+                        DateTime validFrom = DateTime.Parse(p.Value, System.Globalization.CultureInfo.InvariantCulture);
+                        result = result.Where(x => x.ExpiryDate == null || x.ExpiryDate >= validFrom);
+                        break;
+                }
+            }
+            return result.Select(StandInSearch.Copy).ToList();
+        }
+    }
+
+    public class TransactionDiscountsDTO
+    {
+        public enum SearchByParameters { TRANSACTION_ID, SITE_ID }
+
+        public int TransactionDiscountId { get; set; } = -1;
+        public int TransactionId { get; set; } = -1;
+        public int LineId { get; set; } = -1;
+        public int DiscountId { get; set; } = -1;
+        public decimal? DiscountPercentage { get; set; }
+        public decimal? DiscountAmount { get; set; }
+        public string Remarks { get; set; }
+        public int ApprovedBy { get; set; } = -1;
+        public DiscountApplicability Applicability { get; set; }
+        public DiscountCouponsUsedDTO DiscountCouponsUsedDTO { get; set; }
+        public int SiteId { get; set; } = -1;
+    }
+
+    public class TransactionDiscountsBL
+    {
+        private readonly TransactionDiscountsDTO transactionDiscountsDTO;
+
+        public TransactionDiscountsBL(ExecutionContext executionContext, TransactionDiscountsDTO transactionDiscountsDTO) { this.transactionDiscountsDTO = transactionDiscountsDTO; }
+
+        /// <summary>Saves the discount row and its used coupon.</summary>
+        public void Save(SqlTransaction sqlTransaction = null)
+        {
+            if (transactionDiscountsDTO.DiscountCouponsUsedDTO != null)
+            {
+                new DiscountCouponsUsedBL(null, transactionDiscountsDTO.DiscountCouponsUsedDTO).Save(sqlTransaction);
+            }
+            if (transactionDiscountsDTO.TransactionDiscountId < 0)
+            {
+                transactionDiscountsDTO.TransactionDiscountId = StandInRecords.NextId<TransactionDiscountsDTO>(x => x.TransactionDiscountId);
+            }
+            StandInRecords.Get<TransactionDiscountsDTO>().RemoveAll(x => x.TransactionDiscountId == transactionDiscountsDTO.TransactionDiscountId);
+            StandInRecords.Save(StandInSearch.Copy(transactionDiscountsDTO));
+        }
+
+        public void Delete(SqlTransaction sqlTransaction = null)
+        {
+            StandInRecords.Get<TransactionDiscountsDTO>().RemoveAll(x => x.TransactionDiscountId == transactionDiscountsDTO.TransactionDiscountId);
+        }
+    }
+
+    public class TransactionDiscountsListBL
+    {
+        public TransactionDiscountsListBL(ExecutionContext executionContext) { }
+
+        public List<TransactionDiscountsDTO> GetTransactionDiscountsDTOList(List<KeyValuePair<TransactionDiscountsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null, bool loadChildRecords = false)
+        {
+            IEnumerable<TransactionDiscountsDTO> result = StandInRecords.Get<TransactionDiscountsDTO>();
+            foreach (KeyValuePair<TransactionDiscountsDTO.SearchByParameters, string> p in searchParameters)
+            {
+                switch (p.Key)
+                {
+                    case TransactionDiscountsDTO.SearchByParameters.TRANSACTION_ID: result = result.Where(x => x.TransactionId.ToString() == p.Value); break;
+                    case TransactionDiscountsDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
+                }
+            }
+            List<TransactionDiscountsDTO> list = result.Select(StandInSearch.Copy).ToList();
+            if (!loadChildRecords)
+            {
+                list.ForEach(x => x.DiscountCouponsUsedDTO = null);
+            }
+            return list;
+        }
+    }
+}

@@ -1,0 +1,505 @@
+// Stand-ins of other platform modules that the Transaction files use in this library's namespace
+// (Meldavel.Fennetix.Transaction). Cards: Card and MifareCard read and write their account through the
+// accounts stand-in (AccountDTO.json) and their customer through the customer stand-in; the card
+// reader is a device, so nothing is read from or written to a physical card. Notification tags issued
+// with a line (NotificationTagIssuedDTO.json); random tag numbers of the lengths in the default
+// TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
+// Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
+// reference (ReservationDTO.json), moving the attraction bookings of a day schedule, and promotion prices
+// (ProductPromotionPrice.json).
+namespace Meldavel.Fennetix.Transaction
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Data.SqlClient;
+    using System.Globalization;
+    using System.Linq;
+    using Meldavel.Core.Utilities;
+    using Meldavel.Fennetix.Customer;
+    using Meldavel.Fennetix.Customer.Accounts;
+    using Meldavel.Fennetix.Device.Lockers;
+
+    public class Card
+    {
+        public int card_id = -1;
+        public string CardNumber;
+        public string CardStatus = "NEW";
+        public int customer_id = -1;
+        public CustomerDTO customerDTO;
+        public DateTime issue_date;
+        public DateTime ExpiryDate;
+        public DateTime last_update_time;
+        public DateTime refund_date;
+        public DateTime start_time;
+        public DateTime last_played_time;
+        public float face_value;
+        public char refund_flag = 'N';
+        public double refund_amount;
+        public char valid_flag = 'Y';
+        public int ticket_count;
+        public string notes;
+        public double credits;
+        public double courtesy;
+        public double bonus;
+        public double time;
+        public double credits_played;
+        public double loyalty_points;
+        public double CreditPlusCredits;
+        public double CreditPlusCardBalance;
+        public char ticket_allowed = 'Y';
+        public char real_ticket_mode = 'N';
+        public char vip_customer = 'N';
+        public char technician_card = 'N';
+        public int tech_games;
+        public int siteId = -1;
+        public string primaryCard = "N";
+        public bool isMifare;
+        public double addCredits;
+        public double addCourtesy;
+        public double addBonus;
+        public double addTime;
+        public double addCreditPlusCardBalance;
+        public int addTicketCount;
+        public double TotalRechargeAmount;
+        public Meldavel.Core.Utilities.Utilities Utilities;
+        public DeviceClass ReaderDevice;
+
+        public Card(Meldavel.Core.Utilities.Utilities utilities)
+        {
+            Utilities = utilities;
+            ReaderDevice = utilities == null ? null : utilities.ReaderDevice;
+        }
+        public Card(string cardNumber, string loginId, Meldavel.Core.Utilities.Utilities utilities, SqlTransaction sqlTransaction = null) : this(utilities)
+        {
+            CardNumber = cardNumber;
+            Load(StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.TagNumber == cardNumber && a.ValidFlag));
+        }
+        public Card(int cardId, string loginId, Meldavel.Core.Utilities.Utilities utilities, SqlTransaction sqlTransaction = null) : this(utilities)
+        {
+            getCardDetails(cardId, sqlTransaction);
+        }
+        public Card(DeviceClass readerDevice, string cardNumber, string loginId, Meldavel.Core.Utilities.Utilities utilities) : this(cardNumber, loginId, utilities)
+        {
+            ReaderDevice = readerDevice;
+        }
+        public Card(DeviceClass readerDevice, int cardId, string loginId, Meldavel.Core.Utilities.Utilities utilities) : this(cardId, loginId, utilities)
+        {
+            ReaderDevice = readerDevice;
+        }
+
+        private AccountDTO Account()
+        {
+            AccountDTO accountDTO = StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == card_id);
+            if (accountDTO == null)
+            {
+                throw new EntityNotFoundException("Card " + CardNumber + " has no account");
+            }
+            return accountDTO;
+        }
+
+        /// <summary>Takes the card's fields from its account; no account leaves a NEW card.</summary>
+        private void Load(AccountDTO accountDTO)
+        {
+            if (accountDTO == null)
+            {
+                return;
+            }
+            card_id = accountDTO.AccountId;
+            CardNumber = accountDTO.TagNumber;
+            CardStatus = "ISSUED";
+            customer_id = accountDTO.CustomerId;
+            customerDTO = customer_id < 0 ? null : new CustomerBL(Utilities == null ? null : Utilities.ExecutionContext, customer_id, true, true, null).CustomerDTO;
+            credits = Convert.ToDouble(accountDTO.Credits ?? 0);
+            bonus = Convert.ToDouble(accountDTO.Bonus ?? 0);
+            courtesy = Convert.ToDouble(accountDTO.Courtesy ?? 0);
+            time = Convert.ToDouble(accountDTO.Time ?? 0);
+            ticket_count = accountDTO.TicketCount ?? 0;
+            face_value = Convert.ToSingle(accountDTO.FaceValue ?? 0);
+            issue_date = accountDTO.IssueDate;
+            ExpiryDate = accountDTO.ExpiryDate ?? DateTime.MinValue;
+            valid_flag = accountDTO.ValidFlag ? 'Y' : 'N';
+            primaryCard = accountDTO.PrimaryAccount ? "Y" : "N";
+            last_update_time = accountDTO.LastUpdateDate;
+        }
+
+        private void SaveAccount(AccountDTO accountDTO, SqlTransaction sqlTransaction)
+        {
+            new AccountBL(Utilities == null ? null : Utilities.ExecutionContext, accountDTO).Save(sqlTransaction);
+            Load(accountDTO);
+        }
+
+        public void getCardDetails(int cardId, SqlTransaction sqlTransaction)
+        {
+            Load(StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == cardId));
+        }
+
+        /// <summary>Creates the card's account with what this sale adds to it.</summary>
+        public void createCard(SqlTransaction sqlTransaction)
+        {
+            AccountDTO accountDTO = new AccountDTO
+            {
+                TagNumber = CardNumber, CustomerId = customer_id, FaceValue = Convert.ToDecimal(face_value), IssueDate = ServerDateTime.Now,
+                ExpiryDate = ExpiryDate == DateTime.MinValue ? (DateTime?)null : ExpiryDate, PrimaryAccount = primaryCard == "Y",
+                Credits = Convert.ToDecimal(addCredits), Bonus = Convert.ToDecimal(addBonus), Courtesy = Convert.ToDecimal(addCourtesy),
+                Time = Convert.ToDecimal(addTime), TicketCount = addTicketCount
+            };
+            SaveAccount(accountDTO, sqlTransaction);
+        }
+
+        /// <summary>Adds what this sale adds to the card's account.</summary>
+        public void rechargeCard(SqlTransaction sqlTransaction)
+        {
+            AccountDTO accountDTO = Account();
+            accountDTO.Credits = (accountDTO.Credits ?? 0) + Convert.ToDecimal(addCredits);
+            accountDTO.Bonus = (accountDTO.Bonus ?? 0) + Convert.ToDecimal(addBonus);
+            accountDTO.Courtesy = (accountDTO.Courtesy ?? 0) + Convert.ToDecimal(addCourtesy);
+            accountDTO.Time = (accountDTO.Time ?? 0) + Convert.ToDecimal(addTime);
+            accountDTO.TicketCount = (accountDTO.TicketCount ?? 0) + addTicketCount;
+            SaveAccount(accountDTO, sqlTransaction);
+        }
+
+        /// <summary>Adds credits (negative: deducts) to the card's account; false with a message when the card has no account.</summary>
+        public bool AddCreditsToCard(double creditsToAdd, SqlTransaction sqlTransaction, ref string message, double creditsPlayed, double creditPlusToAdd)
+        {
+            AccountDTO accountDTO = StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == card_id);
+            if (accountDTO == null)
+            {
+                message = "Card " + CardNumber + " has no account";
+                return false;
+            }
+            accountDTO.Credits = (accountDTO.Credits ?? 0) + Convert.ToDecimal(creditsToAdd);
+            SaveAccount(accountDTO, sqlTransaction);
+            return true;
+        }
+
+        public void invalidateCard(SqlTransaction sqlTransaction)
+        {
+            AccountDTO accountDTO = Account();
+            accountDTO.ValidFlag = false;
+            SaveAccount(accountDTO, sqlTransaction);
+        }
+
+        public void updateCustomer(SqlTransaction sqlTransaction)
+        {
+            AccountDTO accountDTO = Account();
+            accountDTO.CustomerId = customer_id;
+            SaveAccount(accountDTO, sqlTransaction);
+        }
+
+        /// <summary>Saves the card's customer and links it to the card.</summary>
+        public void SaveCustomer(SqlTransaction sqlTransaction)
+        {
+            if (customerDTO == null)
+            {
+                return;
+            }
+            new CustomerBL(Utilities == null ? null : Utilities.ExecutionContext, customerDTO).Save(sqlTransaction);
+            customer_id = customerDTO.Id;
+            if (card_id > -1)
+            {
+                updateCustomer(sqlTransaction);
+            }
+        }
+
+        public void updateCardTime(SqlTransaction sqlTransaction)
+        {
+            SaveAccount(Account(), sqlTransaction);
+        }
+
+        /// <summary>Deposits are transaction lines in the database, which this stand-in does not hold: none.</summary>
+        public double getOtherDeposits(LockerAllocationDTO lockerAllocationDTO) { return 0; }
+
+        /// <summary>Entitlements that a Mifare card carries on the card itself (a device): nothing is written or read.</summary>
+        public void AddEntitlements(int productId) { }
+        public void GetCardEntitlements(int fromCardId) { }
+    }
+
+    public class MifareCard : Card
+    {
+        public MifareCard(DeviceClass readerDevice, string cardNumber, string loginId, Meldavel.Core.Utilities.Utilities utilities) : base(readerDevice, cardNumber, loginId, utilities)
+        {
+            isMifare = true;
+        }
+    }
+
+    public class NotificationTagIssuedDTO
+    {
+        public enum SearchByParameters { SITE_ID, CARDID, ISRETURNED, IS_RETURNED, CHECK_IN_TRANSACTION_ID, CHECK_IN_TRANSACTION_LINE_ID, EXPIRY_DATE_NULL_AFTER }
+        public NotificationTagIssuedDTO() { }
+        public NotificationTagIssuedDTO(int notificationTagIssuedId, int cardId, DateTime issueDate, DateTime startDate, DateTime expiryDate, int transactionId,
+                                        int lineId, bool isReturned, DateTime returnDate, int notificationTagProfileId, DateTime lastSessionAlertTime,
+                                        DateTime lastAlertTimeBeforeExpiry, DateTime lastAlertTimeOnExpiry, bool isActive)
+        {
+            NotificationTagIssuedId = notificationTagIssuedId; CardId = cardId; IssueDate = issueDate; StartDate = startDate; ExpiryDate = expiryDate;
+            TransactionId = transactionId; LineId = lineId; IsReturned = isReturned; ReturnDate = returnDate; NotificationTagProfileId = notificationTagProfileId;
+            LastSessionAlertTime = lastSessionAlertTime; LastAlertTimeBeforeExpiry = lastAlertTimeBeforeExpiry; LastAlertTimeOnExpiry = lastAlertTimeOnExpiry;
+        }
+        public int NotificationTagIssuedId { get; set; } = -1;
+        public int CardId { get; set; } = -1;
+        public DateTime IssueDate { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime ExpiryDate { get; set; }
+        public int TransactionId { get; set; } = -1;
+        public int LineId { get; set; } = -1;
+        public bool IsReturned { get; set; }
+        public DateTime ReturnDate { get; set; }
+        public int NotificationTagProfileId { get; set; } = -1;
+        public DateTime LastSessionAlertTime { get; set; }
+        public DateTime LastAlertTimeBeforeExpiry { get; set; }
+        public DateTime LastAlertTimeOnExpiry { get; set; }
+    }
+
+    public class NotificationTagIssuedBL
+    {
+        public NotificationTagIssuedBL(ExecutionContext executionContext, NotificationTagIssuedDTO notificationTagIssuedDTO) { GetNotificationTagIssuedDTO = notificationTagIssuedDTO; }
+        public NotificationTagIssuedBL(ExecutionContext executionContext, int notificationTagIssuedId, SqlTransaction sqlTransaction = null)
+        {
+            GetNotificationTagIssuedDTO = StandInRecords.Get<NotificationTagIssuedDTO>().FirstOrDefault(t => t.NotificationTagIssuedId == notificationTagIssuedId);
+        }
+        public NotificationTagIssuedDTO GetNotificationTagIssuedDTO { get; private set; }
+
+        public void Save(SqlTransaction sqlTransaction = null)
+        {
+            NotificationTagIssuedDTO dto = GetNotificationTagIssuedDTO;
+            if (dto.NotificationTagIssuedId < 0)
+            {
+                dto.NotificationTagIssuedId = StandInRecords.NextId<NotificationTagIssuedDTO>(t => t.NotificationTagIssuedId);
+            }
+            StandInRecords.Get<NotificationTagIssuedDTO>().RemoveAll(t => t.NotificationTagIssuedId == dto.NotificationTagIssuedId && t != dto);
+            StandInRecords.Save(dto);
+        }
+    }
+
+    public class NotificationTagIssuedListBL
+    {
+        public NotificationTagIssuedListBL(ExecutionContext executionContext) { }
+
+        public List<NotificationTagIssuedDTO> GetAllNotificationTagIssuedDTOList(List<KeyValuePair<NotificationTagIssuedDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<NotificationTagIssuedDTO> result = StandInRecords.Get<NotificationTagIssuedDTO>();
+            foreach (KeyValuePair<NotificationTagIssuedDTO.SearchByParameters, string> p in searchParameters)
+            {
+                string v = p.Value;
+                switch (p.Key)
+                {
+                    case NotificationTagIssuedDTO.SearchByParameters.CARDID: result = result.Where(t => t.CardId.ToString() == v); break;
+                    case NotificationTagIssuedDTO.SearchByParameters.ISRETURNED:
+                    case NotificationTagIssuedDTO.SearchByParameters.IS_RETURNED: result = result.Where(t => t.IsReturned == (v == "1" || v == "Y")); break;
+                    case NotificationTagIssuedDTO.SearchByParameters.CHECK_IN_TRANSACTION_ID: result = result.Where(t => t.TransactionId.ToString() == v); break;
+                    case NotificationTagIssuedDTO.SearchByParameters.CHECK_IN_TRANSACTION_LINE_ID: result = result.Where(t => t.LineId.ToString() == v); break;
+                    case NotificationTagIssuedDTO.SearchByParameters.EXPIRY_DATE_NULL_AFTER:
+                        DateTime after = DateTime.Parse(v, CultureInfo.InvariantCulture);
+                        result = result.Where(t => t.ExpiryDate == DateTime.MinValue || t.ExpiryDate > after);
+                        break;
+                }
+            }
+            return result.ToList();
+        }
+    }
+
+    /// <summary>The tag number lengths of the default TAG_NUMBER_LENGTH (comma-separated).</summary>
+    public class TagNumberLengthList
+    {
+        public TagNumberLengthList(ExecutionContext executionContext)
+        {
+            Lengths = FennetixDefaultContainerList.GetFennetixDefault(executionContext, "TAG_NUMBER_LENGTH").Split(',')
+                .Select(s => s.Trim()).Where(s => s != "").Select(s => Convert.ToInt32(s, CultureInfo.InvariantCulture)).ToList();
+        }
+        public List<int> Lengths { get; private set; }
+    }
+
+    /// <summary>A random tag number of the first configured length that no account uses yet.</summary>
+    public class RandomTagNumber
+    {
+        public RandomTagNumber(ExecutionContext executionContext) : this(executionContext, new TagNumberLengthList(executionContext)) { }
+        public RandomTagNumber(ExecutionContext executionContext, TagNumberLengthList tagNumberLengthList)
+        {
+            if (!tagNumberLengthList.Lengths.Any())
+            {
+                throw new ValidationException("No tag number length is set up (TAG_NUMBER_LENGTH)");
+            }
+            Meldavel.Core.Utilities.Utilities utilities = new Meldavel.Core.Utilities.Utilities(executionContext);
+            do
+            {
+                Value = utilities.GenerateRandomNumber(tagNumberLengthList.Lengths[0], Meldavel.Core.Utilities.Utilities.RandomNumberType.Numeric);
+            }
+            while (StandInRecords.Get<AccountDTO>().Exists(a => a.TagNumber == Value));
+        }
+        public string Value { get; private set; }
+    }
+}
+
+namespace Meldavel.Fennetix.Transaction
+{
+    // Stand-ins of the product module that the Transaction files use without importing Meldavel.Fennetix.Product:
+    // subscriptions, reservations by booking reference (ReservationBL.BookingTransaction is in
+    // Meldavel.Fennetix.Product.Transactions.cs), moving attraction bookings, and promotion prices.
+    using System;
+    using System.Collections.Generic;
+    using System.Data.SqlClient;
+    using System.Linq;
+    using Meldavel.Core.Utilities;
+    using Meldavel.Fennetix.Product;
+
+    public class SubscriptionHeaderDTO
+    {
+        public enum SearchByParameters { SITE_ID, TRANSACTION_ID, TRANSACTION_LINE_ID }
+        public int SubscriptionHeaderId { get; set; } = -1;
+        public int SourceSubscriptionHeaderId { get; set; } = -1;
+        public int TransactionId { get; set; } = -1;
+        public int TransactionLineId { get; set; } = -1;
+        public int ProductsId { get; set; } = -1;
+        public int CustomerId { get; set; } = -1;
+        public int CustomerContactId { get; set; } = -1;
+        public int CustomerCreditCardsId { get; set; } = -1;
+        public string SelectedPaymentCollectionMode { get; set; }
+        public DateTime SubscriptionStartDate { get; set; }
+        public DateTime SubscriptionEndDate { get; set; }
+        public List<SubscriptionBillingScheduleDTO> SubscriptionBillingScheduleDTOList { get; set; } = new List<SubscriptionBillingScheduleDTO>();
+    }
+
+    public class SubscriptionHeaderBL
+    {
+        private readonly SubscriptionHeaderDTO subscriptionHeaderDTO;
+        public SubscriptionHeaderBL(ExecutionContext executionContext, SubscriptionHeaderDTO subscriptionHeaderDTO) { this.subscriptionHeaderDTO = subscriptionHeaderDTO; }
+
+        /// <summary>Saves the header and its billing schedule, each schedule tied to the header.</summary>
+        public void Save(SqlTransaction sqlTransaction)
+        {
+            if (subscriptionHeaderDTO.SubscriptionHeaderId < 0)
+            {
+                subscriptionHeaderDTO.SubscriptionHeaderId = StandInRecords.NextId<SubscriptionHeaderDTO>(s => s.SubscriptionHeaderId);
+            }
+            foreach (SubscriptionBillingScheduleDTO schedule in subscriptionHeaderDTO.SubscriptionBillingScheduleDTOList ?? new List<SubscriptionBillingScheduleDTO>())
+            {
+                schedule.SubscriptionHeaderId = subscriptionHeaderDTO.SubscriptionHeaderId;
+                if (schedule.SubscriptionBillingScheduleId < 0)
+                {
+                    schedule.SubscriptionBillingScheduleId = StandInRecords.NextId<SubscriptionBillingScheduleDTO>(s => s.SubscriptionBillingScheduleId);
+                }
+                StandInRecords.Save(schedule);
+            }
+            StandInRecords.Save(subscriptionHeaderDTO);
+        }
+
+        /// <summary>Ends the subscription's entitlements: its billing schedules not yet billed (no transaction) turn inactive.</summary>
+        public void ClearSubscriptionEntity(string reference, SqlTransaction sqlTransaction)
+        {
+            foreach (SubscriptionBillingScheduleDTO schedule in (subscriptionHeaderDTO.SubscriptionBillingScheduleDTOList ?? new List<SubscriptionBillingScheduleDTO>())
+                                                                 .Where(s => s.IsActive && s.TransactionId == -1))
+            {
+                schedule.IsActive = false;
+            }
+            Save(sqlTransaction);
+        }
+    }
+
+    public class SubscriptionHeaderListBL
+    {
+        public SubscriptionHeaderListBL(ExecutionContext executionContext) { }
+        public List<SubscriptionHeaderDTO> GetSubscriptionHeaderDTOList(List<KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string>> searchParameters,
+                                                                        Meldavel.Core.Utilities.Utilities utilities, bool loadChildRecords = false, SqlTransaction sqlTransaction = null)
+        {
+            IEnumerable<SubscriptionHeaderDTO> result = StandInRecords.Get<SubscriptionHeaderDTO>();
+            foreach (KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string> p in searchParameters ?? new List<KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string>>())
+            {
+                switch (p.Key)
+                {
+                    case SubscriptionHeaderDTO.SearchByParameters.TRANSACTION_ID: result = result.Where(x => x.TransactionId.ToString() == p.Value); break;
+                    case SubscriptionHeaderDTO.SearchByParameters.TRANSACTION_LINE_ID: result = result.Where(x => x.TransactionLineId.ToString() == p.Value); break;
+                }
+            }
+            return result.ToList();
+        }
+    }
+
+    public class ReservationListBL
+    {
+        public ReservationListBL(ExecutionContext executionContext) { }
+        /// <summary>True when a reservation has this booking reference.</summary>
+        public bool ValidEventCode(string eventCode)
+        {
+            return !string.IsNullOrWhiteSpace(eventCode) && StandInRecords.Get<ReservationDTO>().Exists(r => r.ReservationCode == eventCode);
+        }
+    }
+
+    public partial class ReservationBL
+    {
+        private readonly Meldavel.Core.Utilities.Utilities utilities;
+        private readonly ReservationDTO reservationDTO;
+        public ReservationBL(ExecutionContext executionContext, Meldavel.Core.Utilities.Utilities utilities, string reservationCode)
+        {
+            this.utilities = utilities;
+            reservationDTO = StandInRecords.Get<ReservationDTO>().Find(r => r.ReservationCode == reservationCode);
+        }
+    }
+
+    /// <summary>Moves the attraction bookings of one day schedule to another.</summary>
+    public class RescheduleAttractionBookingsBL
+    {
+        private readonly ExecutionContext executionContext;
+        private readonly DayAttractionScheduleDTO sourceDayAttractionScheduleDTO;
+        private readonly DayAttractionScheduleDTO targetDayAttractionScheduleDTO;
+
+        public RescheduleAttractionBookingsBL(ExecutionContext executionContext, DayAttractionScheduleDTO sourceDayAttractionScheduleDTO, DayAttractionScheduleDTO targetDayAttractionScheduleDTO)
+        {
+            this.executionContext = executionContext;
+            this.sourceDayAttractionScheduleDTO = sourceDayAttractionScheduleDTO;
+            this.targetDayAttractionScheduleDTO = targetDayAttractionScheduleDTO;
+        }
+
+        /// <summary>Saves the target day schedule and moves the source's bookings to it.</summary>
+        public void MoveAttractionSchedules(SqlTransaction sqlTrx)
+        {
+            new DayAttractionScheduleBL(executionContext, targetDayAttractionScheduleDTO).Save(sqlTrx);
+            MoveAttractionBookings(sqlTrx);
+        }
+
+        /// <summary>The live bookings of the source slot take the target's schedule, facility map and times.</summary>
+        public void MoveAttractionBookings(SqlTransaction sqlTrx)
+        {
+            foreach (AttractionBookingDTO booking in StandInRecords.Get<AttractionBookingDTO>().Where(b => b.AttractionScheduleId == sourceDayAttractionScheduleDTO.AttractionScheduleId
+                         && b.FacilityMapId == sourceDayAttractionScheduleDTO.FacilityMapId && b.ScheduleFromDate == sourceDayAttractionScheduleDTO.ScheduleDateTime
+                         && (b.ExpiryDate == DateTime.MinValue || b.ExpiryDate > ServerDateTime.Now)))
+            {
+                booking.AttractionScheduleId = targetDayAttractionScheduleDTO.AttractionScheduleId;
+                booking.FacilityMapId = targetDayAttractionScheduleDTO.FacilityMapId;
+                booking.ScheduleName = targetDayAttractionScheduleDTO.AttractionScheduleName;
+                booking.ScheduleFromDate = targetDayAttractionScheduleDTO.ScheduleDateTime;
+                booking.ScheduleToDate = targetDayAttractionScheduleDTO.ScheduleToDateTime;
+                booking.ScheduleFromTime = targetDayAttractionScheduleDTO.ScheduleFromTime;
+                booking.ScheduleToTime = targetDayAttractionScheduleDTO.ScheduleToTime;
+            }
+        }
+    }
+
+    /// <summary>Promotion prices of products, from ProductPromotionPrice.json.</summary>
+    public static class Promotions
+    {
+        public class ProductPromotionPrice
+        {
+            public int PromotionId { get; set; } = -1;
+            public int ProductId { get; set; } = -1;
+            public int CategoryId { get; set; } = -1;
+            public double Price { get; set; }
+            public DateTime FromDate { get; set; } = DateTime.MinValue;
+            public DateTime ToDate { get; set; } = DateTime.MaxValue;
+        }
+
+        /// <summary>The promotion in force at the date (now when not given) for the product or its category: sets its price and returns its id, -1 when none.</summary>
+        public static int getProductPromotionPrice(Meldavel.Fennetix.Customer.CustomerDTO customerDTO, int productId, object categoryId, string taxInclusivePrice,
+                                                   double taxPercentage, ref double price, Meldavel.Core.Utilities.Utilities utilities, DateTime? promotionDate = null)
+        {
+            DateTime date = promotionDate ?? ServerDateTime.Now;
+            string category = categoryId == null || categoryId == DBNull.Value ? "-1" : categoryId.ToString();
+            ProductPromotionPrice promotion = StandInRecords.Get<ProductPromotionPrice>().Find(p => (p.ProductId == productId || (p.ProductId == -1 && p.CategoryId.ToString() == category))
+                                                                                             && p.FromDate <= date && date < p.ToDate);
+            if (promotion == null)
+            {
+                return -1;
+            }
+            price = promotion.Price;
+            return promotion.PromotionId;
+        }
+    }
+}
