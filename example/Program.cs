@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Meldavel.Core.GenericUtilities;
 using Meldavel.Core.Utilities;
 using Newtonsoft.Json;
@@ -14,7 +15,7 @@ namespace Meldavel.Fennetix.Transaction.Example
     /// </summary>
     public static class Program
     {
-        private static readonly Dictionary<string, Func<ExecutionContext, DateTime, object>> jobs = new Dictionary<string, Func<ExecutionContext, DateTime, object>>
+        private static readonly Dictionary<string, Func<ExecutionContext, DateTime, object>> viewJobs = new Dictionary<string, Func<ExecutionContext, DateTime, object>>
         {
             { "attraction-month", (c, d) => new AttractionCalendarMonthViewBL(c).GetAttractionCalendarMonthViewDTOList(d) },
             { "attraction-week", (c, d) => new AttractionCalendarWeekViewBL(c).GetAttractionCalendarWeekViewDTOList(d) },
@@ -35,22 +36,31 @@ namespace Meldavel.Fennetix.Transaction.Example
 
         public static int Main(string[] args)
         {
+            Dictionary<string, Func<ExecutionContext, string[], object>> jobs = new Dictionary<string, Func<ExecutionContext, string[], object>>();
+            foreach (KeyValuePair<string, Func<ExecutionContext, DateTime, object>> viewJob in viewJobs)
+            {
+                jobs.Add(viewJob.Key, (c, a) => viewJob.Value(c, a.Length > 0 ? DateTime.ParseExact(a[0], "yyyy-MM-dd", CultureInfo.InvariantCulture) : DateTime.Today));
+            }
+            foreach (KeyValuePair<string, Func<ExecutionContext, string[], object>> job in ScheduleJobs.Jobs.Concat(TransactionJobs.Jobs))
+            {
+                jobs.Add(job.Key, job.Value);
+            }
             if (args.Length < 1 || !jobs.ContainsKey(args[0]))
             {
-                Console.WriteLine("Usage: Meldavel.Fennetix.Transaction.Example.exe <job> [yyyy-MM-dd] [siteId]");
+                Console.WriteLine("Usage: Meldavel.Fennetix.Transaction.Example.exe <job> [arguments]");
                 Console.WriteLine("Jobs: " + string.Join(", ", jobs.Keys));
                 return 2;
             }
-            DateTime date = args.Length > 1 ? DateTime.ParseExact(args[1], "yyyy-MM-dd", CultureInfo.InvariantCulture) : DateTime.Today;
-            int siteId = args.Length > 2 ? int.Parse(args[2]) : 1;
+            int siteId = int.Parse(Environment.GetEnvironmentVariable("FENNETIX_SITE_ID") ?? "1");
             ExecutionContext executionContext = new ExecutionContext("example", siteId, siteId, -1, -1, false, -1);
+            ExecutionContext.SetExecutionContext(executionContext);
             try
             {
-                object result = jobs[args[0]](executionContext, date);
+                object result = jobs[args[0]](executionContext, args.Skip(1).ToArray());
                 IEnumerable rows = result as IEnumerable;
-                if (rows == null)
+                if (rows == null || result is string)
                 {
-                    Console.WriteLine(result);
+                    Console.WriteLine(result is string ? result : JsonConvert.SerializeObject(result));
                     return 0;
                 }
                 int count = 0;
@@ -61,6 +71,10 @@ namespace Meldavel.Fennetix.Transaction.Example
                 }
                 Console.WriteLine(count + " row(s)");
                 return 0;
+            }
+            catch (AggregateException ex)
+            {
+                Console.WriteLine("Error: " + ex.InnerException.GetType().Name + ": " + ex.InnerException.Message);
             }
             catch (ValidationException ex)
             {

@@ -1096,8 +1096,12 @@ namespace Meldavel.Fennetix.Product
         public int TransactionOrderTypeId { get; set; } = -1;
     }
 
-    public partial class OrderHeaderBL
+    public class OrderHeaderBL
     {
+        public OrderHeaderBL(ExecutionContext executionContext, int orderId, Meldavel.Fennetix.Transaction.Transaction transaction, bool loadChildRecords, System.Data.SqlClient.SqlTransaction sqlTransaction)
+        {
+            OrderHeaderDTO = StandInRecords.Get<OrderHeaderDTO>().Find(o => o.OrderId == orderId);
+        }
         public OrderHeaderBL(ExecutionContext executionContext, OrderHeaderDTO orderHeaderDTO) { OrderHeaderDTO = orderHeaderDTO; }
         public OrderHeaderDTO OrderHeaderDTO { get; private set; }
         public void Save(SqlTransaction sqlTransaction)

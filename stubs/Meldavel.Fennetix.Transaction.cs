@@ -6,7 +6,9 @@
 // TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
 // Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
 // reference (ReservationDTO.json), moving the attraction bookings of a day schedule, and promotion prices
-// (ProductPromotionPrice.json).
+// (ProductPromotionPrice.json); a reservation's booking transaction is loaded through TransactionUtils.
+// Credit plus consumption (CreditPlus): no credit plus balances or rules are held, so no product gets a
+// credit plus price. DiscountApplicationHistoryDTO: one discount or coupon applied to a transaction.
 namespace Meldavel.Fennetix.Transaction
 {
     using System;
@@ -423,8 +425,16 @@ namespace Meldavel.Fennetix.Transaction
         }
     }
 
-    public partial class ReservationBL
+    public class ReservationBL
     {
+        /// <summary>The reservation's transaction, loaded from the database; null when the reservation has none.</summary>
+        public Transaction BookingTransaction
+        {
+            get
+            {
+                return reservationDTO == null || reservationDTO.TrxId < 0 ? null : new TransactionUtils(utilities).CreateTransactionFromDB(reservationDTO.TrxId, utilities);
+            }
+        }
         private readonly Meldavel.Core.Utilities.Utilities utilities;
         private readonly ReservationDTO reservationDTO;
         public ReservationBL(ExecutionContext executionContext, Meldavel.Core.Utilities.Utilities utilities, string reservationCode)
@@ -501,5 +511,54 @@ namespace Meldavel.Fennetix.Transaction
             price = promotion.Price;
             return promotion.PromotionId;
         }
+    }
+}
+
+namespace Meldavel.Fennetix.Transaction
+{
+    using System.Data.SqlClient;
+    using Meldavel.Core.Utilities;
+
+    public class CreditPlus
+    {
+        public CreditPlus(Meldavel.Core.Utilities.Utilities utilities) { }
+
+        /// <summary>-1: no credit plus consumption applies to the product.</summary>
+        public double getPromotionPriceForProduct(int cardId, int productId, int posTypeId, Transaction transaction,
+                                                  ref int creditPlusConsumptionId, ref bool fullConsumption, ref int orderTypeId)
+        {
+            return -1;
+        }
+
+        /// <summary>True when no line of the transaction uses a credit plus consumption, so there is nothing to deduct.</summary>
+        public bool deductCreditPlusConsumptionBalance(Transaction transaction, SqlTransaction sqlTransaction)
+        {
+            return transaction.TrxLines.TrueForAll(line => line.CreditPlusConsumptionId == -1);
+        }
+
+        public void deductCreditPlus(int transactionId, int cardId, double creditPlusToDeduct, Transaction transaction, SqlTransaction sqlTransaction,
+                                     int posTypeId, string loginId, int splitId, string paymentModeOTP)
+        {
+            if (creditPlusToDeduct != 0)
+            {
+                throw new ValidationException("Card has no credit plus balance");
+            }
+        }
+    }
+}
+
+namespace Meldavel.Fennetix.Transaction
+{
+    /// <summary>One discount or coupon applied to the transaction; to one line when TransactionLineBL is set.</summary>
+    public class DiscountApplicationHistoryDTO
+    {
+        public int DiscountId { get; set; } = -1;
+        public string CouponNumber { get; set; }
+        public decimal? VariableDiscountAmount { get; set; }
+        public string Remarks { get; set; }
+        public int ApprovedBy { get; set; } = -1;
+        public bool IsCancelled { get; set; }
+        public Transaction.TransactionLine TransactionLineBL { get; set; }
+        public string TransactionLineGuid { get; set; }
     }
 }
