@@ -1,7 +1,11 @@
 // Stand-in for the platform's core utilities (Meldavel.Core.Utilities): the execution context,
 // SQL Server access through System.Data.SqlClient on the connection string of the setting
-// FENNETIX_CONNECTION_STRING, validation errors, business day and month ranges that start at the
-// default BUSINESS_DAY_START_TIME (hour), and StandInRecords, which keeps the in-memory
+// FENNETIX_CONNECTION_STRING (DataAccessHandler, Utilities, FennetixDBTransaction: one unit of work),
+// validation errors, the platform's defaults (<data folder>/defaults.json), business day and month
+// ranges that start at the default BUSINESS_DAY_START_TIME (hour), server time from this machine's
+// clock, AES encryption keyed by the setting FENNETIX_ENCRYPTION_KEY, lookups and task types from the
+// data folder, RemoteUseCases (the client of the platform's web server at the setting
+// FENNETIX_SERVER_URL, default http://localhost:5000/), and StandInRecords, which keeps the in-memory
 // record lists of the other stand-ins, each started from <FENNETIX_DATA_FOLDER>/<type name>.json.
 using System;
 using System.Collections;
