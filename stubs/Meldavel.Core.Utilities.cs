@@ -60,6 +60,29 @@ namespace Meldavel.Core.Utilities
         }
     }
 
+    /// <summary>Search helpers shared by the record lists of the stand-ins.</summary>
+    public static class StandInSearch
+    {
+        public static T Copy<T>(T record) { return record == null ? record : JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(record)); }
+
+        /// <summary>True when the value names no id (empty or -1) or names this one.</summary>
+        public static bool Id(string value, int id)
+        {
+            int wanted;
+            return !int.TryParse(value, out wanted) || wanted == -1 || wanted == id;
+        }
+
+        public static bool Flag(string value, bool flag)
+        {
+            return string.IsNullOrWhiteSpace(value) || (value == "Y" || value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase)) == flag;
+        }
+
+        public static bool InList(string commaSeparatedIds, int id)
+        {
+            return (commaSeparatedIds ?? "").Split(',').Select(v => v.Trim()).Contains(id.ToString());
+        }
+    }
+
     public class ExecutionContext
     {
         private static ExecutionContext current = new ExecutionContext("", -1, -1, -1, -1, false, -1);

@@ -10,33 +10,9 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using Meldavel.Core.Utilities;
-using Newtonsoft.Json;
 
 namespace Meldavel.Fennetix.Discounts
 {
-    /// <summary>Search helpers shared by the lists of this stand-in.</summary>
-    internal static class StandInSearch
-    {
-        public static T Copy<T>(T record) { return record == null ? record : JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(record)); }
-
-        /// <summary>True when the value names no id (empty or -1) or names this one.</summary>
-        public static bool Id(string value, int id)
-        {
-            int wanted;
-            return !int.TryParse(value, out wanted) || wanted == -1 || wanted == id;
-        }
-
-        public static bool Flag(string value, bool flag)
-        {
-            return string.IsNullOrWhiteSpace(value) || (value == "Y" || value == "1" || value.Equals("true", StringComparison.OrdinalIgnoreCase)) == flag;
-        }
-
-        public static bool InList(string commaSeparatedIds, int id)
-        {
-            return (commaSeparatedIds ?? "").Split(',').Select(v => v.Trim()).Contains(id.ToString());
-        }
-    }
-
     /// <summary>Whether a discount was applied to the whole order or to one line.</summary>
     public enum DiscountApplicability
     {
