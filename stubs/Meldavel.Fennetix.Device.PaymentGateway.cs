@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using Meldavel.Core.Utilities;
+using Newtonsoft.Json;
 
 namespace Meldavel.Fennetix.Device.PaymentGateway
 {
