@@ -60,13 +60,13 @@ namespace Meldavel.Fennetix.Transaction.Example
                 IEnumerable rows = result as IEnumerable;
                 if (rows == null || result is string)
                 {
-                    Console.WriteLine(result is string ? result : JsonConvert.SerializeObject(result));
+                    Console.WriteLine(result is string ? result : JsonConvert.SerializeObject(result, new Newtonsoft.Json.Converters.StringEnumConverter()));
                     return 0;
                 }
                 int count = 0;
                 foreach (object row in rows)
                 {
-                    Console.WriteLine(JsonConvert.SerializeObject(row));
+                    Console.WriteLine(JsonConvert.SerializeObject(row, new Newtonsoft.Json.Converters.StringEnumConverter()));
                     count++;
                 }
                 Console.WriteLine(count + " row(s)");

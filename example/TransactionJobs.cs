@@ -1,14 +1,207 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Meldavel.Core.GenericUtilities;
 using Meldavel.Core.Utilities;
+using Meldavel.Fennetix.Customer;
+using Meldavel.Fennetix.Device.Lockers;
+using Meldavel.Fennetix.Device.PaymentGateway;
+using Meldavel.Fennetix.Discounts;
+using Meldavel.Fennetix.Product;
 
 namespace Meldavel.Fennetix.Transaction.Example
 {
-    /// <summary>Jobs of transactions and subscription payments.</summary>
+    /// <summary>
+    /// Jobs of transactions and subscription payments. A transaction starts as the POS starts it,
+    /// new Transaction(utilities), which loads the site's order types from SQL Server, so every
+    /// trx-* job ends there on a machine without the database. The subscription payments and the
+    /// line discounts run on the records of the data folder.
+    /// </summary>
     internal static class TransactionJobs
     {
+        private delegate int LineMaker(Transaction trx, ref string message);
+
         internal static readonly Dictionary<string, Func<ExecutionContext, string[], object>> Jobs = new Dictionary<string, Func<ExecutionContext, string[], object>>
         {
+            { "trx-product", (c, a) => Sale(new Utilities(c), (Transaction t, ref string m) => t.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref m)) },
+            { "trx-card", (c, a) =>
+                {
+                    Utilities u = new Utilities(c);
+                    Card card = new Card(a[0], c.GetUserId(), u);
+                    return Sale(u, (Transaction t, ref string m) => t.createTransactionLine(card, Int(a, 1), Dec(a, 2), ref m));
+                } },
+            { "trx-attraction", (c, a) =>
+                {
+                    AttractionBooking booking = new AttractionBooking(c, new AttractionBookingDTO { AttractionProductId = Int(a, 0), BookedUnits = Int(a, 1), FacilityMapId = Int(a, 2),
+                        AttractionScheduleId = Int(a, 3), ScheduleFromDate = DateTime.ParseExact(a[4], "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture) });
+                    return Sale(new Utilities(c), (Transaction t, ref string m) => t.CreateAttractionProduct(Int(a, 0), -1, Int(a, 1), -1, booking, null, ref m));
+                } },
+            { "trx-checkin", (c, a) =>
+                {
+                    CheckInDetailDTO detail = new CheckInDetailDTO { Detail = a[1], CheckInTime = ServerDateTime.Now };
+                    return Sale(new Utilities(c), (Transaction t, ref string m) => t.createTransactionLine(null, Int(a, 0), new CheckInDTO(), detail, -1, 1, ref m));
+                } },
+            { "trx-locker", (c, a) =>
+                {
+                    Utilities u = new Utilities(c);
+                    Card card = new Card(a[1], c.GetUserId(), u);
+                    LockerAllocationDTO allocation = new LockerAllocationDTO { LockerId = Int(a, 2), CardId = card.card_id, CardNumber = card.CardNumber,
+                        ValidFromTime = ServerDateTime.Now, ValidToTime = ServerDateTime.Now.AddHours(Int(a, 3)) };
+                    return Sale(u, (Transaction t, ref string m) => t.createLockerProduct(card, Int(a, 0), -1, 1, allocation, FennetixLockCardHandlerDTO.LockerMake.NONE.ToString(), null, ref m, null));
+                } },
+            { "trx-combo", (c, a) => Sale(new Utilities(c), (Transaction t, ref string m) => t.CreateComboProduct(Int(a, 0), -1, Dec(a, 1), ref m, null, null, null)) },
+            { "trx-modifiers", (c, a) =>
+                {
+                    PurchasedProducts choice = new PurchasedProducts { ProductId = Int(a, 0) };
+                    choice.PurchasedModifierSetDTOList.Add(new PurchasedModifierSet { ModifierSetId = Int(a, 1), PurchasedProductsList = new List<PurchasedProducts> { new PurchasedProducts { ProductId = Int(a, 2) } } });
+                    return Sale(new Utilities(c), (Transaction t, ref string m) =>
+                        t.createTransactionLine(null, Int(a, 0), 1, ref m) != 0 ? 1 : t.CreateProductModifiers(t.TrxLines.Last(), false, choice) ? 0 : 1);
+                } },
+            { "trx-amounts", (c, a) => Sale(new Utilities(c), (Transaction t, ref string m) =>
+                  t.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref m) != 0 ? 1 : t.ApplyDiscount(Int(a, 2), "example") ? 0 : 1) },
+            { "trx-payment", (c, a) =>
+                {
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 0), 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    trx.updateAmounts();
+                    PaymentModeDTO mode = new PaymentMode(c, Int(a, 1), null, false, false).GetPaymentModeDTO;
+                    trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = Int(a, 1), paymentModeDTO = mode, Amount = trx.Net_Transaction_Amount,
+                        TenderedAmount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now, PosMachine = u.FennetixEnv.POSMachine });
+                    return trx.SaveTransacation(ref message) == 0 ? Summary(trx, message) : message;
+                } },
+            { "trx-save", (c, a) =>
+                {
+                    Transaction trx = new Transaction(new Utilities(c));
+                    string message = string.Empty;
+                    return trx.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref message) == 0 && trx.SaveOrder(ref message) == 0 ? Summary(trx, message) : message;
+                } },
+            { "trx-order", (c, a) => new TransactionBL(c, new TransactionDTO { CommitTransaction = true, TransactionLinesDTOList = new List<TransactionLineDTO>
+                  { new TransactionLineDTO { ProductId = Int(a, 0), Quantity = Dec(a, 1), ClientGuid = Guid.NewGuid().ToString() } } }).ApplyDiscounts() },
+            { "trx-load", (c, a) => Summary(Load(new Utilities(c), Int(a, 0)), string.Empty) },
+            { "trx-reverse", (c, a) =>
+                {
+                    Utilities u = new Utilities(c);
+                    Transaction trx = Load(u, Int(a, 0));
+                    TransactionUtils transactionUtils = new TransactionUtils(u);
+                    string message = string.Empty;
+                    using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+                    {
+                        dbTransaction.BeginTransaction();
+                        if (!transactionUtils.ReverseCard(trx.Trx_id, -1, u.FennetixEnv.LoginID, true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection))
+                        {
+                            dbTransaction.RollBack();
+                            return message;
+                        }
+                        transactionUtils.reverseAttractionBookings(trx.Trx_id, -1, dbTransaction.SQLTrx);
+                        trx.CreateReversePayment(trx.Trx_id, Int(a, 1), dbTransaction.SQLTrx);
+                        dbTransaction.EndTransaction();
+                    }
+                    return "Transaction " + trx.Trx_id + " reversed by " + a[1];
+                } },
+            { "trx-receipt", (c, a) =>
+                {
+                    Transaction.clsTransactionInfo info = Load(new Utilities(c), Int(a, 0)).TransactionInfo;
+                    info.createTransactionInfo(Int(a, 0));
+                    return new { info.TrxCustomerName, info.TaxableAmount, info.NonTaxableAmount, info.DiscountAmountExclTax, info.TrxTax, info.TrxProductSummary,
+                                 info.PaymentCashAmount, info.PaymentCreditCardAmount, info.TotalPaymentAmount, info.ChangeAmount };
+                } },
+            { "line-discounts", (c, a) => LineDiscounts(c, a) },
+            { "subscription-initial", (c, a) => Subscription(c, a[0]).GetInitialSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)), Int(a, 1), double.Parse(a[2], CultureInfo.InvariantCulture), Int(a, 3)) },
+            { "subscription-recurring", (c, a) => Subscription(c, a[0]).GetSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)),
+                  new Transaction { Trx_id = Int(a, 2), Net_Transaction_Amount = double.Parse(a[3], CultureInfo.InvariantCulture), TrxDate = DateTime.ParseExact(a[4], "yyyy-MM-dd", CultureInfo.InvariantCulture) }, null) },
+            { "subscription-refund", (c, a) => Subscription(c, a[0]).GetRefundTransactionPaymentDTO(new TransactionPaymentsBL(c, Int(a, 1)).TransactionPaymentsDTO) },
         };
+
+        /// <summary>A new sale with one line made by addLine, priced; the refusal message when the line is refused.</summary>
+        private static object Sale(Utilities utilities, LineMaker addLine)
+        {
+            Transaction trx = new Transaction(utilities);
+            string message = string.Empty;
+            if (addLine(trx, ref message) != 0)
+            {
+                return message;
+            }
+            trx.updateAmounts();
+            return Summary(trx, message);
+        }
+
+        private static Transaction Load(Utilities utilities, int trxId)
+        {
+            Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(trxId, utilities);
+            if (trx == null)
+            {
+                throw new EntityNotFoundException("Transaction " + trxId + " not found");
+            }
+            return trx;
+        }
+
+        private static object Summary(Transaction trx, string message)
+        {
+            return new
+            {
+                trx.Trx_id, trx.Trx_No, Status = trx.Status.ToString(), trx.Transaction_Amount, trx.Tax_Amount, trx.Discount_Amount, trx.Net_Transaction_Amount, trx.TotalPaidAmount,
+                Lines = trx.TrxLines.Where(l => l.LineValid).Select(l => new { l.ProductID, l.ProductName, l.CardNumber, l.Price, l.quantity, l.tax_amount, l.LineAmount }),
+                Payments = trx.TransactionPaymentsDTOList.Select(p => new { p.PaymentModeId, p.Amount }),
+                Message = message
+            };
+        }
+
+        /// <summary>
+        /// line-discounts productId lineAmount discountId:amount ...: each discount of the data folder that the line can take
+        /// is applied for the amount given; the line keeps what it took and what is left to discount.
+        /// </summary>
+        private static object LineDiscounts(ExecutionContext c, string[] a)
+        {
+            Transaction.TransactionLine line = new Transaction.TransactionLine { ProductID = Int(a, 0), LineAmount = double.Parse(a[1], CultureInfo.InvariantCulture), LineValid = true };
+            List<string> refused = new List<string>();
+            foreach (string[] discount in a.Skip(2).Select(d => d.Split(':')))
+            {
+                DiscountContainerDTO discountContainerDTO = DiscountContainerList.GetDiscountContainerDTO(c, int.Parse(discount[0]));
+                if (line.CanBeDiscounted(c, discountContainerDTO))
+                {
+                    line.ApplyDiscountAmount(discountContainerDTO.DiscountId, decimal.Parse(discount[1], CultureInfo.InvariantCulture), "example", -1, DiscountApplicability.LINE);
+                }
+                else
+                {
+                    refused.Add(discountContainerDTO.DiscountName);
+                }
+            }
+            return new { line.LineAmount, Discounts = line.TransactionDiscountsDTOList, DiscountAmount = line.GetDiscountAmount(), Discountable = line.GetDiscountableAmount(), Refused = refused };
+        }
+
+        /// <summary>The subscription payment of the gateway named (Adyen or CardConnect) over the site's payment modes.</summary>
+        private static SubscriptionPayment Subscription(ExecutionContext c, string gateway)
+        {
+            PaymentGateways paymentGateway = (PaymentGateways)Enum.Parse(typeof(PaymentGateways), gateway, true);
+            List<PaymentModeDTO> modes = new PaymentModeList(c).GetPaymentModeList(new SearchParameterList<PaymentModeDTO.SearchByParameters>
+                { { PaymentModeDTO.SearchByParameters.SITE_ID, c.GetSiteId().ToString() } }) ?? new List<PaymentModeDTO>();
+            PaymentModeDTO mode = modes.Find(m => m.GatewayLookUp == paymentGateway);
+            if (paymentGateway == PaymentGateways.Adyen)
+            {
+                return new AdyenSubscriptionPayment(c, mode, modes);
+            }
+            if (paymentGateway == PaymentGateways.CardConnect)
+            {
+                return new CardConnectSubscriptionPayment(c, mode, modes);
+            }
+            throw new ArgumentException("No subscription payments through " + gateway);
+        }
+
+        /// <summary>The customer's stored credit card (the first one), or null when there is none.</summary>
+        private static CustomerCreditCardsDTO CreditCard(ExecutionContext c, int customerId)
+        {
+            return new CustomerCreditCardsListBL(c).GetCustomerCreditCardsDTOList(new SearchParameterList<CustomerCreditCardsDTO.SearchByParameters>
+                { { CustomerCreditCardsDTO.SearchByParameters.CUSTOMER_ID, customerId.ToString() } }).FirstOrDefault();
+        }
+
+        private static int Int(string[] args, int index) { return int.Parse(args[index]); }
+
+        private static decimal Dec(string[] args, int index) { return args.Length > index ? decimal.Parse(args[index], CultureInfo.InvariantCulture) : 1; }
     }
 }

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Meldavel.Core.Utilities;
+using Meldavel.Fennetix.Customer;
+using Meldavel.Fennetix.Device.PaymentGateway;
+using Xunit;
+
+namespace Meldavel.Fennetix.Transaction.Tests
+{
+    /// <summary>Adyen and CardConnect subscription payment records for customers of the data folder.</summary>
+    public class SubscriptionPaymentTests
+    {
+        private static readonly ExecutionContext site1 = new ExecutionContext("clerk", 1, 1, -1, -1, false, -1);
+        private static readonly List<PaymentModeDTO> modes = new List<PaymentModeDTO>
+        {
+            new PaymentModeDTO { PaymentModeId = 2, GatewayLookUp = PaymentGateways.Adyen },
+            new PaymentModeDTO { PaymentModeId = 3, GatewayLookUp = PaymentGateways.CardConnect }
+        };
+        private static readonly CustomerCreditCardsDTO card = new CustomerCreditCardsDTO(1, 1, "PRF-1", 2, "TKN-1", "ADA", "****4242", "1228");
+        private static readonly Transaction december = new Transaction { Trx_id = 601, Net_Transaction_Amount = 49.99, TrxDate = new DateTime(2026, 12, 1) };
+
+        public SubscriptionPaymentTests()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "fennetix-subscriptions-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "CustomerDTO.json"), @"[ { 'Id': 1, 'Guid': 'guid-1', 'ProfileDTO': { 'AddressDTOList': [ { 'PostalCode': '94105' }, { 'PostalCode': '10001' } ] } },
+                { 'Id': 2, 'Guid': 'guid-2' } ]");
+            Environment.SetEnvironmentVariable("FENNETIX_DATA_FOLDER", folder);
+        }
+
+        [Fact]
+        public void InitialChargeTakesTheCustomersGuidAsCardProfileAndNoCardDetails()
+        {
+            TransactionPaymentsDTO payment = new AdyenSubscriptionPayment(site1, null, modes).GetInitialSubscriptionPaymentDTO(card, 1, 49.99, 601);
+            Assert.Equal(new object[] { 2, 49.99, 601, SubscriptionAuthorizationMode.INITIAL, "guid-1", null },
+                         new object[] { payment.PaymentModeId, payment.Amount, payment.TransactionId, payment.SubscriptionAuthorizationMode, payment.CustomerCardProfileId, payment.CreditCardNumber });
+        }
+
+        [Fact]
+        public void InitialChargeForACustomerThatCannotBeLoadedAsksToSaveTheCustomerFirst()
+        {
+            Exception e = Assert.Throws<Exception>(() => new CardConnectSubscriptionPayment(site1, null, modes).GetInitialSubscriptionPaymentDTO(card, 9, 10, 603));
+            Assert.Equal("Save Customer details before Initiating Subscription Payment", e.Message);
+        }
+
+        [Fact]
+        public void AdyenRecurringChargeSendsTheTokenWithTheFirstPostalCodeAndTheTransactionDate()
+        {
+            TransactionPaymentsDTO payment = new AdyenSubscriptionPayment(site1, null, modes).GetSubscriptionPaymentDTO(card, december, null);
+            Assert.Equal(new object[] { 2, 601, 49.99, "TKN-1", "ADA", "1228", "PRF-1", SubscriptionAuthorizationMode.RECURRING, "94105", "2026-12-01" },
+                         new object[] { payment.PaymentModeId, payment.TransactionId, payment.Amount, payment.CreditCardNumber, payment.NameOnCreditCard, payment.CreditCardExpiry,
+                                        payment.CustomerCardProfileId, payment.SubscriptionAuthorizationMode, payment.Attribute1, payment.Attribute2 });
+            CustomerCreditCardsDTO noAddress = new CustomerCreditCardsDTO(4, 2, "PRF-4", 2, "TKN-4", "BEN", "****1111", "0130");
+            Assert.Equal(string.Empty, new AdyenSubscriptionPayment(site1, null, modes).GetSubscriptionPaymentDTO(noAddress, december, null).Attribute1);
+        }
+
+        [Fact]
+        public void CardConnectRecurringChargeSendsTheStoredCardNumberWithoutAttributes()
+        {
+            TransactionPaymentsDTO payment = new CardConnectSubscriptionPayment(site1, null, modes).GetSubscriptionPaymentDTO(card, december, null);
+            Assert.Equal(new object[] { 3, "****4242", 49.99, SubscriptionAuthorizationMode.RECURRING, "PRF-1", null, null },
+                         new object[] { payment.PaymentModeId, payment.CreditCardNumber, payment.Amount, payment.SubscriptionAuthorizationMode, payment.CustomerCardProfileId, payment.Attribute1, payment.Attribute2 });
+        }
+
+        [Fact]
+        public void RecurringChargeNeedsAnActiveCardWithAProfile()
+        {
+            CustomerCreditCardsDTO inactive = new CustomerCreditCardsDTO(2, 1, "PRF-2", 2, "TKN-2", "ADA", "****0005", "0327") { IsActive = false };
+            CustomerCreditCardsDTO noProfile = new CustomerCreditCardsDTO(3, 1, " ", 2, "TKN-3", "ADA", "****0009", "0327");
+            foreach (CustomerCreditCardsDTO refused in new[] { null, inactive, noProfile })
+            {
+                Assert.Equal("Message 5631", Assert.Throws<ValidationException>(() => new AdyenSubscriptionPayment(site1, null, modes).GetSubscriptionPaymentDTO(refused, december, null)).Message);
+                Assert.Throws<ValidationException>(() => new CardConnectSubscriptionPayment(site1, null, modes).GetSubscriptionPaymentDTO(refused, december, null));
+            }
+        }
+
+        [Fact]
+        public void RefundIsANewPaymentWithNegatedAmountsLinkedToTheOriginal()
+        {
+            TransactionPaymentsDTO original = new TransactionPaymentsDTO { PaymentId = 7, TransactionId = 501, PaymentModeId = 2, Amount = 49.99, TenderedAmount = 50, TipAmount = 5,
+                                                                           Reference = "PSP-1", CustomerCardProfileId = "PRF-1", paymentModeDTO = modes[0] };
+            TransactionPaymentsDTO adyen = new AdyenSubscriptionPayment(site1, null, modes).GetRefundTransactionPaymentDTO(original);
+            Assert.Equal(new object[] { -1, 7, 501, -49.99, -50.0, -5.0, "clerk", "PSP-1", "PRF-1", SubscriptionAuthorizationMode.RECURRING },
+                         new object[] { adyen.PaymentId, adyen.ParentPaymentId, adyen.TransactionId, adyen.Amount, adyen.TenderedAmount, adyen.TipAmount, adyen.ApprovedBy,
+                                        adyen.Reference, adyen.CustomerCardProfileId, adyen.SubscriptionAuthorizationMode });
+            original.TenderedAmount = null;
+            TransactionPaymentsDTO cardConnect = new CardConnectSubscriptionPayment(site1, null, modes).GetRefundTransactionPaymentDTO(original);
+            Assert.Equal(new object[] { 7, -49.99, null, SubscriptionAuthorizationMode.N_A },
+                         new object[] { cardConnect.ParentPaymentId, cardConnect.Amount, cardConnect.TenderedAmount, cardConnect.SubscriptionAuthorizationMode });
+            Assert.Equal("Invalid Input", Assert.Throws<Exception>(() => new AdyenSubscriptionPayment(site1, null, modes).GetRefundTransactionPaymentDTO(null)).Message);
+        }
+
+        [Fact]
+        public void AGatewayWithoutItsPaymentModeIsRefusedByAdyenAndFailsForCardConnect()
+        {
+            List<PaymentModeDTO> cashOnly = new List<PaymentModeDTO> { new PaymentModeDTO { PaymentModeId = 1, IsCash = true } };
+            Assert.Equal("Not supported", Assert.Throws<Exception>(() => new AdyenSubscriptionPayment(site1, null, cashOnly).GetInitialSubscriptionPaymentDTO(card, 1, 10, 1)).Message);
+            Assert.Null(new CardConnectSubscriptionPayment(site1, null, cashOnly).GetSupportedPaymentModeDTO());
+            Assert.Throws<NullReferenceException>(() => new CardConnectSubscriptionPayment(site1, null, cashOnly).GetInitialSubscriptionPaymentDTO(card, 1, 10, 1));
+        }
+    }
+}
