@@ -31,7 +31,7 @@ namespace Meldavel.Fennetix.Transaction.Example
             { "reservation-summary", (c, d) => new ReservationSummaryViewBL(c).GetReservationSummaryViewDTOList(ReservationSearch(d), null) },
             { "reservation-summary-count", (c, d) => new ReservationSummaryViewBL(c).GetReservationSummaryViewCount(ReservationSearch(d), null) },
             { "attraction-booking-summary", (c, d) => new AttractionBookingSummaryViewDataHandler(c).GetAttractionBookingSummaryViewDTOList(
-                  new SearchParameterList<AttractionBookingSummaryViewDTO.SearchByParameters> { { AttractionBookingSummaryViewDTO.SearchByParameters.SCHEDULE_DATE, d.ToString("yyyy-MM-dd") } }, null, 0, 50) },
+                  new SearchParameterList<AttractionBookingSummaryViewDTO.SearchByParameters> { { AttractionBookingSummaryViewDTO.SearchByParameters.SCHEDULE_DATE, d.ToString("yyyy-MM-dd") } }, null, 1, 50) },
         };
 
         public static int Main(string[] args)
