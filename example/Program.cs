@@ -52,7 +52,7 @@ namespace Meldavel.Fennetix.Transaction.Example
                 return 2;
             }
             int siteId = int.Parse(Environment.GetEnvironmentVariable("FENNETIX_SITE_ID") ?? "1");
-            ExecutionContext executionContext = new ExecutionContext("example", siteId, siteId, -1, -1, false, -1);
+            ExecutionContext executionContext = new ExecutionContext("example", siteId, siteId, 1, 1, false, -1, "", "", "POS-1");
             ExecutionContext.SetExecutionContext(executionContext);
             try
             {
@@ -82,7 +82,7 @@ namespace Meldavel.Fennetix.Transaction.Example
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Error: " + ex.GetType().Name + ": " + ex.Message);
+                Console.WriteLine("Error: " + ex.GetType().Name + ": " + ex.Message + (Environment.GetEnvironmentVariable("FENNETIX_TRACE") == "1" ? ex.ToString() : ""));
             }
             return 1;
         }

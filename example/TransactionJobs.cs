@@ -5,6 +5,7 @@ using System.Linq;
 using Meldavel.Core.GenericUtilities;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Customer;
+using Meldavel.Fennetix.Customer.Accounts;
 using Meldavel.Fennetix.Device.Lockers;
 using Meldavel.Fennetix.Device.PaymentGateway;
 using Meldavel.Fennetix.Discounts;
@@ -27,9 +28,24 @@ namespace Meldavel.Fennetix.Transaction.Example
             { "trx-product", (c, a) => Sale(new Utilities(c), (Transaction t, ref string m) => t.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref m)) },
             { "trx-card", (c, a) =>
                 {
+                    // the card sale paid in cash and saved: the card is issued with what its product gives
                     Utilities u = new Utilities(c);
                     Card card = new Card(a[0], c.GetUserId(), u);
-                    return Sale(u, (Transaction t, ref string m) => t.createTransactionLine(card, Int(a, 1), Dec(a, 2), ref m));
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(card, Int(a, 1), Dec(a, 2), ref message) != 0 || Pay(trx, 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    AccountDTO account = new AccountBL(c, new Card(a[0], c.GetUserId(), u).card_id).AccountDTO;
+                    System.Data.SqlClient.SqlParameter cardId = new System.Data.SqlClient.SqlParameter("@cardId", account.AccountId);
+                    return new
+                    {
+                        Sale = Summary(trx, message),
+                        Card = new { account.AccountId, account.TagNumber, account.Credits, account.Bonus, account.Courtesy, account.FaceValue },
+                        Games = u.executeDataTable("select game_id, quantity, BalanceGames, FromDate, ExpiryDate from cardGames where card_id = @cardId", cardId),
+                        CreditPlus = u.executeDataTable("select CreditPlusType, CreditPlus, CreditPlusBalance, PeriodFrom, PeriodTo from CardCreditPlus where Card_Id = @cardId", cardId)
+                    };
                 } },
             { "trx-attraction", (c, a) =>
                 {
@@ -69,11 +85,7 @@ namespace Meldavel.Fennetix.Transaction.Example
                     {
                         return message;
                     }
-                    trx.updateAmounts();
-                    PaymentModeDTO mode = new PaymentMode(c, Int(a, 1), null, false, false).GetPaymentModeDTO;
-                    trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = Int(a, 1), paymentModeDTO = mode, Amount = trx.Net_Transaction_Amount,
-                        TenderedAmount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now, PosMachine = u.FennetixEnv.POSMachine });
-                    return trx.SaveTransacation(ref message) == 0 ? Summary(trx, message) : message;
+                    return Pay(trx, Int(a, 1), ref message) == 0 ? Summary(trx, message) : message;
                 } },
             { "trx-save", (c, a) =>
                 {
@@ -82,27 +94,58 @@ namespace Meldavel.Fennetix.Transaction.Example
                     return trx.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref message) == 0 && trx.SaveOrder(ref message) == 0 ? Summary(trx, message) : message;
                 } },
             { "trx-order", (c, a) => new TransactionBL(c, new TransactionDTO { CommitTransaction = true, TransactionLinesDTOList = new List<TransactionLineDTO>
-                  { new TransactionLineDTO { ProductId = Int(a, 0), Quantity = Dec(a, 1), ClientGuid = Guid.NewGuid().ToString() } } }).ApplyDiscounts() },
+                  { new TransactionLineDTO { ProductId = Int(a, 0), Quantity = Dec(a, 1), ClientGuid = Guid.NewGuid().ToString() } },
+                  DiscountApplicationHistoryDTOList = a.Length > 2 ? new List<DiscountApplicationHistoryDTO> { new DiscountApplicationHistoryDTO { DiscountId = Int(a, 2), Remarks = "example" } } : null })
+                  .ApplyDebitCardPayment() },
             { "trx-load", (c, a) => Summary(Load(new Utilities(c), Int(a, 0)), string.Empty) },
             { "trx-reverse", (c, a) =>
                 {
+                    // The reversal is a new transaction with the original's lines at negative quantities; the original's cards and
+                    // bookings are reversed and its payments made again, negated, on the reversal.
                     Utilities u = new Utilities(c);
                     Transaction trx = Load(u, Int(a, 0));
+                    Transaction reversal = new Transaction(u) { OriginalTrxId = trx.Trx_id };
                     TransactionUtils transactionUtils = new TransactionUtils(u);
                     string message = string.Empty;
+                    foreach (Transaction.TransactionLine line in trx.TrxLines.Where(l => l.LineValid && l.ParentLine == null).ToList())
+                    {
+                        if (reversal.createTransactionLine(line.card, line.ProductID, line.Price, -line.quantity, ref message) != 0)
+                        {
+                            return message;
+                        }
+                    }
+                    reversal.updateAmounts();
                     using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
                     {
                         dbTransaction.BeginTransaction();
-                        if (!transactionUtils.ReverseCard(trx.Trx_id, -1, u.FennetixEnv.LoginID, true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection))
+                        if (reversal.SaveOrder(ref message, dbTransaction.SQLTrx) != 0
+                            || !transactionUtils.ReverseCard(trx.Trx_id, -1, u.FennetixEnv.LoginID, true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection))
                         {
                             dbTransaction.RollBack();
                             return message;
                         }
                         transactionUtils.reverseAttractionBookings(trx.Trx_id, -1, dbTransaction.SQLTrx);
-                        trx.CreateReversePayment(trx.Trx_id, Int(a, 1), dbTransaction.SQLTrx);
+                        reversal.CreateReversePayment(trx.Trx_id, reversal.Trx_id, dbTransaction.SQLTrx);
                         dbTransaction.EndTransaction();
                     }
-                    return "Transaction " + trx.Trx_id + " reversed by " + a[1];
+                    return Summary(Load(u, reversal.Trx_id), message);
+                } },
+            { "trx-cancel-line", (c, a) =>
+                {
+                    // cancels the line of the saved order at the position given (0 is the first line)
+                    Utilities u = new Utilities(c);
+                    Transaction trx = Load(u, Int(a, 0));
+                    string message = string.Empty;
+                    trx.cancelLine(Int(a, 1));
+                    trx.updateAmounts();
+                    return trx.SaveOrder(ref message) == 0 ? Saved(c, trx.Trx_id, message) : message;
+                } },
+            { "trx-cancel", (c, a) =>
+                {
+                    Utilities u = new Utilities(c);
+                    Transaction trx = Load(u, Int(a, 0));
+                    string message = string.Empty;
+                    return trx.cancelTransaction(ref message) ? Saved(c, trx.Trx_id, message) : message;
                 } },
             { "trx-receipt", (c, a) =>
                 {
@@ -131,6 +174,16 @@ namespace Meldavel.Fennetix.Transaction.Example
             return Summary(trx, message);
         }
 
+        /// <summary>Pays the net amount in the payment mode given and saves the transaction closed.</summary>
+        private static int Pay(Transaction trx, int paymentModeId, ref string message)
+        {
+            trx.updateAmounts();
+            PaymentModeDTO mode = new PaymentMode(trx.Utilities.ExecutionContext, paymentModeId, null, false, false).GetPaymentModeDTO;
+            trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = paymentModeId, paymentModeDTO = mode, Amount = trx.Net_Transaction_Amount,
+                TenderedAmount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now, PosMachine = trx.Utilities.FennetixEnv.POSMachine });
+            return trx.SaveTransacation(ref message);
+        }
+
         private static Transaction Load(Utilities utilities, int trxId)
         {
             Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(trxId, utilities);
@@ -139,6 +192,18 @@ namespace Meldavel.Fennetix.Transaction.Example
                 throw new EntityNotFoundException("Transaction " + trxId + " not found");
             }
             return trx;
+        }
+
+        /// <summary>The transaction as the database holds it: header, and each line with the time it was cancelled.</summary>
+        private static object Saved(ExecutionContext c, int trxId, string message)
+        {
+            TransactionDTO dto = new TransactionBL(c, trxId).TransactionDTO;
+            return new
+            {
+                dto.TransactionId, dto.TransactionNumber, dto.Status, dto.TransactionAmount, dto.TaxAmount, dto.TransactionNetAmount,
+                Lines = (dto.TransactionLinesDTOList ?? new List<TransactionLineDTO>()).Select(l => new { l.LineId, l.ProductName, l.Amount, l.CancelledTime }),
+                Message = message
+            };
         }
 
         private static object Summary(Transaction trx, string message)

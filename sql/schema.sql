@@ -108,9 +108,9 @@ CREATE TABLE trx_lines (
 GO
 
 -- Game cards; used by src/AttractionBookingSummaryViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, TransactionLineDataHandler.cs
--- Game cards; used by src/Transaction.10.cs, Transaction.8.cs, Transaction.11.cs, Transaction.17.cs, Transaction.22.cs, Transaction.23.cs, TransactionInfo.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
+-- Game cards, written by the accounts stand-in; also used by src/Transaction.10.cs, Transaction.8.cs, Transaction.11.cs, Transaction.17.cs, Transaction.22.cs, Transaction.23.cs, TransactionInfo.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
 CREATE TABLE cards (
-    card_id int NOT NULL PRIMARY KEY,
+    card_id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     card_number nvarchar(50) NULL,
     customer_id int NULL,
     guid uniqueidentifier NULL DEFAULT newid(),
@@ -123,7 +123,11 @@ CREATE TABLE cards (
     bonus decimal(18,4) NULL,
     time decimal(18,4) NULL,
     ticket_count int NULL,
-    vip_customer char(1) NULL
+    vip_customer char(1) NULL,
+    face_value decimal(18,4) NULL,
+    issue_date datetime NULL,
+    valid_flag char(1) NULL DEFAULT 'Y',
+    PrimaryCard char(1) NULL
 );
 GO
 
@@ -264,7 +268,8 @@ GO
 CREATE TABLE customers (
     customer_id int NOT NULL PRIMARY KEY,
     customer_name nvarchar(200) NULL,
-    ProfileId int NULL
+    ProfileId int NULL,
+    CustomDataSetId int NULL
 );
 GO
 
@@ -360,11 +365,11 @@ CREATE TABLE WaiversSigned (
 GO
 
 -- Payments of transactions; used by src/ReservationSummaryViewDataHandler.cs
--- Payments of transactions (payment_mode and amount split computed from them on closing); used by src/Transaction.10.cs, Transaction.13.cs, Transaction.16.cs, TransactionBL.cs, TransactionInfo.cs, TransactionUtils.6.cs, TransactionClass.2.cs
+-- Payments of transactions (payment_mode and amount split computed from them on closing), written by the payments stand-in; also used by src/Transaction.10.cs, Transaction.13.cs, Transaction.16.cs, TransactionBL.cs, TransactionInfo.cs, TransactionUtils.6.cs, TransactionClass.2.cs
 CREATE TABLE TrxPayments (
     TrxId int NULL,
     amount decimal(18,4) NULL,
-    PaymentId int NOT NULL PRIMARY KEY,
+    PaymentId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     PaymentModeId int NULL,
     ParentPaymentId int NULL,
     TipAmount decimal(18,4) NULL,
@@ -373,7 +378,34 @@ CREATE TABLE TrxPayments (
     CardId int NULL,
     CardCreditPlusId int NULL,
     PaymentDate datetime NULL,
-    CCResponseId int NULL
+    CCResponseId int NULL,
+    TenderedAmount decimal(18,4) NULL,
+    CreditCardNumber nvarchar(100) NULL,
+    NameOnCreditCard nvarchar(100) NULL,
+    CreditCardName nvarchar(50) NULL,
+    CreditCardExpiry nvarchar(20) NULL,
+    CreditCardAuthorization nvarchar(100) NULL,
+    CardEntitlementType nvarchar(10) NULL,
+    PaymentUsedCreditPlus decimal(18,4) NULL,
+    OrderId int NULL,
+    Reference nvarchar(100) NULL,
+    Guid uniqueidentifier NULL DEFAULT newid(),
+    site_id int NULL,
+    Memo nvarchar(500) NULL,
+    SplitId int NULL,
+    PosMachine nvarchar(50) NULL,
+    CurrencyCode nvarchar(10) NULL,
+    CurrencyRate decimal(18,6) NULL,
+    CustomerCardProfileId nvarchar(100) NULL,
+    ExternalSourceReference nvarchar(100) NULL,
+    PaymentModeOTP nvarchar(50) NULL,
+    SubscriptionAuthorizationMode nvarchar(30) NULL,
+    GatewayPaymentProcessed bit NULL,
+    ApprovedBy nvarchar(50) NULL,
+    CreatedBy nvarchar(50) NULL,
+    CreationDate datetime NULL DEFAULT getdate(),
+    LastUpdatedUser nvarchar(50) NULL,
+    LastUpdateDate datetime NULL DEFAULT getdate()
 );
 GO
 
@@ -1045,10 +1077,18 @@ CREATE TABLE users (
 );
 GO
 
--- Orders of transactions; used by src/TransactionBL.cs
+-- Orders of transactions, written by the product module stand-in; also used by src/TransactionBL.cs
 CREATE TABLE orderHeader (
-    OrderId int NOT NULL PRIMARY KEY,
-    OrderStatus nvarchar(50) NULL
+    OrderId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    OrderStatus nvarchar(50) NULL,
+    CardId int NULL,
+    CustomerName nvarchar(200) NULL,
+    POSMachineId int NULL,
+    UserId int NULL,
+    GuestCount int NULL,
+    TableNumber nvarchar(50) NULL,
+    WaiterName nvarchar(100) NULL,
+    TransactionOrderTypeId int NULL
 );
 GO
 
@@ -1331,4 +1371,52 @@ CREATE PROCEDURE SPPosttransactionprocessing @TrxId int AS
 BEGIN
     SET NOCOUNT ON;
 END
+GO
+
+-- Product categories and their parent categories; read through getCategoryParentList
+CREATE TABLE Category (
+    CategoryId int NOT NULL PRIMARY KEY,
+    Name nvarchar(100) NULL,
+    ParentCategoryId int NULL
+);
+GO
+
+-- A category and the categories above it, the top one with the highest Level; a table-valued function read by src/Transaction.16.cs
+CREATE FUNCTION dbo.getCategoryParentList (@CategoryId int) RETURNS TABLE AS RETURN
+WITH parents AS (
+    SELECT CategoryId, Name, ParentCategoryId, 1 AS Level FROM Category WHERE CategoryId = @CategoryId
+    UNION ALL
+    SELECT c.CategoryId, c.Name, c.ParentCategoryId, p.Level + 1 FROM Category c, parents p WHERE c.CategoryId = p.ParentCategoryId
+)
+SELECT CategoryId, Name, ParentCategoryId, Level FROM parents
+GO
+
+-- Customers with their names, phone, e-mail (decrypted with the passphrase given) and custom data; a table-valued function of the
+-- customer module, read by src/Transaction.33.cs
+CREATE FUNCTION dbo.CustomerView (@PassPhrase nvarchar(100)) RETURNS TABLE AS RETURN (
+    SELECT c.customer_id, c.customer_name, p.LastName AS last_name,
+           (SELECT TOP 1 CONVERT(NVARCHAR(MAX), DECRYPTBYPASSPHRASE(@PassPhrase, ct.Attribute1)) FROM contact ct, ContactType t
+             WHERE ct.ProfileId = p.Id AND ct.ContactTypeId = t.Id AND t.Name = 'PHONE' AND ct.IsActive = 1) AS contact_phone1,
+           (SELECT TOP 1 CONVERT(NVARCHAR(MAX), DECRYPTBYPASSPHRASE(@PassPhrase, ct.Attribute1)) FROM contact ct, ContactType t
+             WHERE ct.ProfileId = p.Id AND ct.ContactTypeId = t.Id AND t.Name = 'EMAIL' AND ct.IsActive = 1) AS email,
+           CONVERT(NVARCHAR(100), NULL) AS membershipName, c.CustomDataSetId
+      FROM customers c LEFT OUTER JOIN Profile p ON p.Id = c.ProfileId
+)
+GO
+
+-- The type of a table-valued parameter of ids (a column Id), sent by src/TransactionInfo.cs
+CREATE TYPE IntegerType AS TABLE (Id int)
+GO
+
+-- Sites and the offset of their time zone from the server's, in minutes; read through FromTimeZoneOffset
+CREATE TABLE site (
+    site_id int NOT NULL PRIMARY KEY,
+    site_name nvarchar(100) NULL,
+    TimeZoneOffset int NULL
+);
+GO
+
+-- A server date and time in the time zone of the site (unchanged for a site without an offset); called in src/Transaction.32.cs
+CREATE FUNCTION dbo.FromTimeZoneOffset (@DateTime datetime, @SiteId int) RETURNS datetime AS
+BEGIN RETURN (SELECT DATEADD(MINUTE, ISNULL((SELECT TimeZoneOffset FROM site WHERE site_id = @SiteId), 0), @DateTime)) END
 GO

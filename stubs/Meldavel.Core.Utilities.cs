@@ -60,6 +60,77 @@ namespace Meldavel.Core.Utilities
         }
     }
 
+    /// <summary>
+    /// Records of a stand-in that live in a table of the database, because the library's own SQL reads that table too: each
+    /// property is the column of the same name (or of the name given), a record whose key is below 0 is inserted with the table's
+    /// identity, else updated.
+    /// </summary>
+    public static class StandInTable
+    {
+        private static string Column(System.Reflection.PropertyInfo property, Dictionary<string, string> names)
+        {
+            string column;
+            return names != null && names.TryGetValue(property.Name, out column) ? column : property.Name;
+        }
+
+        private static List<System.Reflection.PropertyInfo> Properties<T>(string table, Dictionary<string, string> names, SqlTransaction sqlTransaction, out DataTable columns)
+        {
+            DataTable found = columns = new DataAccessHandler().executeSelectQuery("select top 0 * from " + table, null, sqlTransaction);
+            return typeof(T).GetProperties().Where(p => p.CanWrite && found.Columns.Contains(Column(p, names))).ToList();
+        }
+
+        /// <summary>A property's value as its column holds it: a flag in a text column is Y or N, a date SQL Server can't hold is NULL.</summary>
+        private static object Value(object value, DataColumn column)
+        {
+            if (value is bool && column.DataType == typeof(string)) { return (bool)value ? "Y" : "N"; }
+            if (value is Enum) { return value.ToString(); }
+            if (value is DateTime && (DateTime)value < new DateTime(1753, 1, 1)) { return DBNull.Value; }
+            return value ?? DBNull.Value;
+        }
+
+        public static List<T> Select<T>(string table, Dictionary<string, string> names, string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters) where T : new()
+        {
+            DataTable columns;
+            List<System.Reflection.PropertyInfo> properties = Properties<T>(table, names, sqlTransaction, out columns);
+            List<T> records = new List<T>();
+            foreach (DataRow row in new DataAccessHandler().executeSelectQuery("select * from " + table + " where " + where, parameters, sqlTransaction).Rows)
+            {
+                T record = new T();
+                foreach (System.Reflection.PropertyInfo property in properties.Where(p => row[Column(p, names)] != DBNull.Value))
+                {
+                    Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                    object value = row[Column(property, names)];
+                    property.SetValue(record, type.IsEnum ? Enum.Parse(type, value.ToString()) : type == typeof(bool) && value is string ? (string)value == "Y"
+                        : type == typeof(string) ? value.ToString()
+                        : Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture));
+                }
+                records.Add(record);
+            }
+            return records;
+        }
+
+        /// <summary>Inserts the record (its key property gets the new identity) or updates the row of its key.</summary>
+        public static void Save<T>(string table, string key, Dictionary<string, string> names, T record, SqlTransaction sqlTransaction)
+        {
+            DataTable columns;
+            List<System.Reflection.PropertyInfo> properties = Properties<T>(table, names, sqlTransaction, out columns);
+            System.Reflection.PropertyInfo keyProperty = properties.First(p => p.Name == key);
+            List<System.Reflection.PropertyInfo> values = properties.Where(p => p != keyProperty).ToList();
+            List<SqlParameter> parameters = values.Select(p => new SqlParameter("@" + p.Name, Value(p.GetValue(record), columns.Columns[Column(p, names)]))).ToList();
+            int id = (int)keyProperty.GetValue(record);
+            if (id < 0)
+            {
+                string insert = "insert into " + table + " (" + string.Join(", ", values.Select(p => Column(p, names))) + ") values ("
+                    + string.Join(", ", values.Select(p => "@" + p.Name)) + "); select cast(scope_identity() as int)";
+                keyProperty.SetValue(record, Convert.ToInt32(new DataAccessHandler().executeScalar(insert, parameters.ToArray(), sqlTransaction)));
+                return;
+            }
+            parameters.Add(new SqlParameter("@" + key, id));
+            new DataAccessHandler().executeUpdateQuery("update " + table + " set " + string.Join(", ", values.Select(p => Column(p, names) + " = @" + p.Name))
+                + " where " + Column(keyProperty, names) + " = @" + key, parameters.ToArray(), sqlTransaction);
+        }
+    }
+
     /// <summary>Search helpers shared by the record lists of the stand-ins.</summary>
     public static class StandInSearch
     {

@@ -1,6 +1,7 @@
-// Stand-in for the platform's accounts module (Meldavel.Fennetix.Customer.Accounts): card accounts
-// kept in memory from the data folder (AccountDTO.json, each account with its credit plus, game,
-// discount lists), account relationships (AccountRelationshipDTO.json) and credit plus types.
+// Stand-in for the platform's accounts module (Meldavel.Fennetix.Customer.Accounts): card accounts in the
+// table cards, which the library's SQL reads and updates too (their credit plus, game and discount lists are
+// kept in memory only), account relationships kept in memory from the data folder (AccountRelationshipDTO.json)
+// and credit plus types.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -80,25 +81,44 @@ namespace Meldavel.Fennetix.Customer.Accounts
         public List<AccountDiscountDTO> AccountDiscountDTOList { get; set; } = new List<AccountDiscountDTO>();
     }
 
+    /// <summary>The accounts as rows of the table cards.</summary>
+    public static class Accounts
+    {
+        private static readonly Dictionary<string, string> columns = new Dictionary<string, string>
+        {
+            { "AccountId", "card_id" }, { "TagNumber", "card_number" }, { "CustomerId", "customer_id" }, { "TicketCount", "ticket_count" }, { "FaceValue", "face_value" },
+            { "IssueDate", "issue_date" }, { "ValidFlag", "valid_flag" }, { "PrimaryAccount", "PrimaryCard" }, { "LastUpdateDate", "last_update_time" }
+        };
+
+        public static List<AccountDTO> All(SqlTransaction sqlTransaction = null)
+        {
+            return StandInTable.Select<AccountDTO>("cards", columns, "1 = 1 order by card_id", sqlTransaction);
+        }
+
+        public static AccountDTO Get(int accountId, SqlTransaction sqlTransaction = null)
+        {
+            return StandInTable.Select<AccountDTO>("cards", columns, "card_id = @cardId", sqlTransaction, new SqlParameter("@cardId", accountId)).FirstOrDefault();
+        }
+
+        public static void Save(AccountDTO accountDTO, SqlTransaction sqlTransaction)
+        {
+            StandInTable.Save("cards", "AccountId", columns, accountDTO, sqlTransaction);
+        }
+    }
+
     public class AccountBL
     {
         public AccountBL(ExecutionContext executionContext, AccountDTO accountDTO) { AccountDTO = accountDTO; }
         public AccountBL(ExecutionContext executionContext, int accountId, bool loadChildRecords = true, bool activeChildRecords = true, SqlTransaction sqlTransaction = null)
         {
-            AccountDTO = StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == accountId);
+            AccountDTO = Accounts.Get(accountId, sqlTransaction);
         }
         public AccountDTO AccountDTO { get; private set; }
 
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            List<AccountDTO> accounts = StandInRecords.Get<AccountDTO>();
-            if (AccountDTO.AccountId < 0)
-            {
-                AccountDTO.AccountId = StandInRecords.NextId<AccountDTO>(a => a.AccountId);
-            }
-            accounts.RemoveAll(a => a.AccountId == AccountDTO.AccountId && a != AccountDTO);
             AccountDTO.LastUpdateDate = ServerDateTime.Now;
-            StandInRecords.Save(AccountDTO);
+            Accounts.Save(AccountDTO, sqlTransaction);
         }
 
         /// <summary>Roaming data goes to the other sites (a host): nothing to do here.</summary>
@@ -106,7 +126,7 @@ namespace Meldavel.Fennetix.Customer.Accounts
         public decimal? GetCurrentPurchaseBalance() { return AccountDTO == null ? null : AccountDTO.Credits; }
         public DateTime GetLastAccountUpdateDateTime(int accountId, SqlTransaction sqlTransaction = null)
         {
-            AccountDTO accountDTO = StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == accountId);
+            AccountDTO accountDTO = Accounts.Get(accountId, sqlTransaction);
             return accountDTO == null ? DateTime.MinValue : accountDTO.LastUpdateDate;
         }
         public bool IsAccountUpdatedByOthers(DateTime readTime, SqlTransaction sqlTransaction = null) { return AccountDTO != null && AccountDTO.LastUpdateDate > readTime; }
@@ -119,12 +139,12 @@ namespace Meldavel.Fennetix.Customer.Accounts
 
         public List<AccountDTO> GetAccountDTOList(List<int> accountIdList, bool loadChildRecords, bool activeChildRecords, bool additionalRecords, SqlTransaction sqlTransaction = null)
         {
-            return StandInRecords.Get<AccountDTO>().Where(a => accountIdList.Contains(a.AccountId)).ToList();
+            return Accounts.All(sqlTransaction).Where(a => accountIdList.Contains(a.AccountId)).ToList();
         }
 
         public List<AccountDTO> GetAccountDTOList(List<KeyValuePair<AccountDTO.SearchByParameters, string>> searchParameters, bool loadChildRecords = false, bool activeChildRecords = false, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<AccountDTO> result = StandInRecords.Get<AccountDTO>();
+            IEnumerable<AccountDTO> result = Accounts.All(sqlTransaction);
             foreach (KeyValuePair<AccountDTO.SearchByParameters, string> p in searchParameters)
             {
                 string v = p.Value;
@@ -146,7 +166,7 @@ namespace Meldavel.Fennetix.Customer.Accounts
 
         public List<AccountDiscountDTO> GetAccountDiscountDTOList(List<KeyValuePair<AccountDiscountDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<AccountDTO> accounts = StandInRecords.Get<AccountDTO>();
+            IEnumerable<AccountDTO> accounts = Accounts.All(sqlTransaction);
             foreach (KeyValuePair<AccountDiscountDTO.SearchByParameters, string> p in searchParameters)
             {
                 if (p.Key == AccountDiscountDTO.SearchByParameters.ACCOUNT_ID_LIST)

@@ -1,6 +1,7 @@
 // Stand-in for the platform's payments module (Meldavel.Fennetix.Device.PaymentGateway): payment records
-// (TransactionPaymentsDTO) and payment modes (PaymentModeDTO) in memory, started from the data folder
-// (StandInRecords); credit card gateway records (CCTransactionsPGWDTO) likewise. The payment gateways are
+// (TransactionPaymentsDTO) in the table TrxPayments, which the library's SQL reads too (StandInTable); payment
+// modes (PaymentModeDTO) in memory, started from the data folder (StandInRecords); credit card gateway records
+// (CCTransactionsPGWDTO) likewise. The payment gateways are
 // billing services that are not here: every gateway answers declined (unpaid, settlement pending) until
 // a test sets PaymentGateway.Approves.
 using System;
@@ -175,22 +176,16 @@ namespace Meldavel.Fennetix.Device.PaymentGateway
 
         public TransactionPaymentsBL(ExecutionContext executionContext, int paymentId)
         {
-            TransactionPaymentsDTO = StandInSearch.Copy(StandInRecords.Get<TransactionPaymentsDTO>().FirstOrDefault(x => x.PaymentId == paymentId));
+            TransactionPaymentsDTO = TransactionPaymentsListBL.Select("PaymentId = @id", null, new SqlParameter("@id", paymentId)).FirstOrDefault();
         }
 
         public TransactionPaymentsDTO TransactionPaymentsDTO { get; private set; }
 
-        /// <summary>Adds a new payment (PaymentId -1 gets the next id) or replaces the record of its id.</summary>
+        /// <summary>Adds a new payment (PaymentId -1 gets the table's next id) or updates the row of its id.</summary>
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            List<TransactionPaymentsDTO> list = StandInRecords.Get<TransactionPaymentsDTO>();
-            if (TransactionPaymentsDTO.PaymentId < 0)
-            {
-                TransactionPaymentsDTO.PaymentId = StandInRecords.NextId<TransactionPaymentsDTO>(x => x.PaymentId);
-            }
-            list.RemoveAll(x => x.PaymentId == TransactionPaymentsDTO.PaymentId);
+            StandInTable.Save("TrxPayments", "PaymentId", TransactionPaymentsListBL.Columns, TransactionPaymentsDTO, sqlTransaction);
             TransactionPaymentsDTO.IsChanged = false;
-            StandInRecords.Save(StandInSearch.Copy(TransactionPaymentsDTO));
         }
 
         /// <summary>Settlement goes through the payment's gateway, which declines unless a test lets it approve.</summary>
@@ -215,26 +210,41 @@ namespace Meldavel.Fennetix.Device.PaymentGateway
         /// <summary>Leaves the payments as they are: the stand-in has nothing to clean.</summary>
         public void CleanupPaymentList(SqlTransaction sqlTransaction) { }
 
-        public List<TransactionPaymentsDTO> GetTransactionPaymentsDTOList(List<KeyValuePair<TransactionPaymentsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        /// <summary>The DTO's properties whose column in TrxPayments has another name.</summary>
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string> { { "TransactionId", "TrxId" }, { "SiteId", "site_id" } };
+
+        /// <summary>The payments of the rows that match, each with its payment mode.</summary>
+        internal static List<TransactionPaymentsDTO> Select(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
         {
-            IEnumerable<TransactionPaymentsDTO> result = StandInRecords.Get<TransactionPaymentsDTO>();
+            List<TransactionPaymentsDTO> payments = StandInTable.Select<TransactionPaymentsDTO>("TrxPayments", Columns, where + " order by PaymentId", sqlTransaction, parameters);
+            payments.ForEach(x => x.paymentModeDTO = StandInSearch.Copy(StandInRecords.Get<PaymentModeDTO>().FirstOrDefault(m => m.PaymentModeId == x.PaymentModeId)));
+            return payments;
+        }
+
+        private static string Where(List<KeyValuePair<TransactionPaymentsDTO.SearchByParameters, string>> searchParameters, List<SqlParameter> parameters)
+        {
+            string where = "1 = 1";
             foreach (KeyValuePair<TransactionPaymentsDTO.SearchByParameters, string> p in searchParameters)
             {
-                switch (p.Key)
-                {
-                    case TransactionPaymentsDTO.SearchByParameters.TRANSACTION_ID:
-                    case TransactionPaymentsDTO.SearchByParameters.TRX_ID: result = result.Where(x => x.TransactionId.ToString() == p.Value); break;
-                    case TransactionPaymentsDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
-                }
+                string column = p.Key == TransactionPaymentsDTO.SearchByParameters.SITE_ID ? "site_id" : "TrxId";
+                where += " and (" + column + " = @" + p.Key + " or @" + p.Key + " = -1)";
+                parameters.Add(new SqlParameter("@" + p.Key, Convert.ToInt32(p.Value)));
             }
-            return result.Select(StandInSearch.Copy).ToList();
+            return where;
+        }
+
+        public List<TransactionPaymentsDTO> GetTransactionPaymentsDTOList(List<KeyValuePair<TransactionPaymentsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
+        {
+            List<SqlParameter> parameters = new List<SqlParameter>();
+            return Select(Where(searchParameters, parameters), sqlTransaction, parameters.ToArray());
         }
 
         /// <summary>The matching payments that no other payment reverses (names them as its parent).</summary>
         public List<TransactionPaymentsDTO> GetNonReversedTransactionPaymentsDTOList(List<KeyValuePair<TransactionPaymentsDTO.SearchByParameters, string>> searchParameters, Utilities utilities, SqlTransaction sqlTransaction)
         {
-            HashSet<int> reversed = new HashSet<int>(StandInRecords.Get<TransactionPaymentsDTO>().Select(x => x.ParentPaymentId));
-            return GetTransactionPaymentsDTOList(searchParameters, sqlTransaction).Where(x => !reversed.Contains(x.PaymentId)).ToList();
+            List<SqlParameter> parameters = new List<SqlParameter>();
+            return Select(Where(searchParameters, parameters) + " and PaymentId not in (select ParentPaymentId from TrxPayments where ParentPaymentId is not null)",
+                sqlTransaction, parameters.ToArray());
         }
 
         public List<TransactionPaymentsDTO> GetNonReversedTransactionPaymentsDTOListForReversal(List<KeyValuePair<TransactionPaymentsDTO.SearchByParameters, string>> searchParameters, Utilities utilities, SqlTransaction sqlTransaction)

@@ -3,8 +3,8 @@
 // the business week (Monday to Sunday) of a date; products, their containers, combos, modifier sets
 // and availability; facilities, seats, facility waivers, master schedules and the schedules eligible
 // for a slot (from the facility map schedules); attraction bookings; check-ins; reservations;
-// subscription billing schedules; orders and order type groups. Each record type is read from
-// <data folder>/<type name>.json and added to by the Save methods. Two methods read this library's
+// subscription billing schedules; order type groups. Each record type is read from
+// <data folder>/<type name>.json and added to by the Save methods; orders live in the table orderHeader. Two methods read this library's
 // own tables through DataAccessHandler: the guests already booked on a facility map
 // (TrxReservationSchedule) and the quantities of a cancelled transaction (trx_lines). The booking
 // completion time comes from the default BOOKING_COMPLETION_TIME_LIMIT (minutes). A modifier dialog
@@ -12,6 +12,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Data.SqlClient;
 using Meldavel.Core.Utilities;
 
 namespace Meldavel.Fennetix.Product
@@ -1100,17 +1101,14 @@ namespace Meldavel.Fennetix.Product
     {
         public OrderHeaderBL(ExecutionContext executionContext, int orderId, Meldavel.Fennetix.Transaction.Transaction transaction, bool loadChildRecords, System.Data.SqlClient.SqlTransaction sqlTransaction)
         {
-            OrderHeaderDTO = StandInRecords.Get<OrderHeaderDTO>().Find(o => o.OrderId == orderId);
+            OrderHeaderDTO = StandInTable.Select<OrderHeaderDTO>("orderHeader", null, "OrderId = @orderId", sqlTransaction, new SqlParameter("@orderId", orderId)).FirstOrDefault();
         }
         public OrderHeaderBL(ExecutionContext executionContext, OrderHeaderDTO orderHeaderDTO) { OrderHeaderDTO = orderHeaderDTO; }
         public OrderHeaderDTO OrderHeaderDTO { get; private set; }
+        /// <summary>Orders live in the table orderHeader, which the library's SQL updates too.</summary>
         public void Save(SqlTransaction sqlTransaction)
         {
-            if (OrderHeaderDTO.OrderId < 0)
-            {
-                OrderHeaderDTO.OrderId = StandInRecords.NextId<OrderHeaderDTO>(o => o.OrderId);
-            }
-            StandInRecords.Save(OrderHeaderDTO);
+            StandInTable.Save("orderHeader", "OrderId", null, OrderHeaderDTO, sqlTransaction);
         }
     }
 

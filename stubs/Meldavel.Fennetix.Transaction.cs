@@ -1,6 +1,6 @@
 // Stand-ins of other platform modules that the Transaction files use in this library's namespace
 // (Meldavel.Fennetix.Transaction). Cards: Card and MifareCard read and write their account through the
-// accounts stand-in (AccountDTO.json) and their customer through the customer stand-in; the card
+// accounts stand-in (the table cards) and their customer through the customer stand-in; the card
 // reader is a device, so nothing is read from or written to a physical card. Notification tags issued
 // with a line (NotificationTagIssuedDTO.json); random tag numbers of the lengths in the default
 // TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
@@ -74,7 +74,7 @@ namespace Meldavel.Fennetix.Transaction
         public Card(string cardNumber, string loginId, Meldavel.Core.Utilities.Utilities utilities, SqlTransaction sqlTransaction = null) : this(utilities)
         {
             CardNumber = cardNumber;
-            Load(StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.TagNumber == cardNumber && a.ValidFlag));
+            Load(Accounts.All(sqlTransaction).FirstOrDefault(a => a.TagNumber == cardNumber && a.ValidFlag));
         }
         public Card(int cardId, string loginId, Meldavel.Core.Utilities.Utilities utilities, SqlTransaction sqlTransaction = null) : this(utilities)
         {
@@ -89,9 +89,9 @@ namespace Meldavel.Fennetix.Transaction
             ReaderDevice = readerDevice;
         }
 
-        private AccountDTO Account()
+        private AccountDTO Account(SqlTransaction sqlTransaction)
         {
-            AccountDTO accountDTO = StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == card_id);
+            AccountDTO accountDTO = Accounts.Get(card_id, sqlTransaction);
             if (accountDTO == null)
             {
                 throw new EntityNotFoundException("Card " + CardNumber + " has no account");
@@ -132,7 +132,7 @@ namespace Meldavel.Fennetix.Transaction
 
         public void getCardDetails(int cardId, SqlTransaction sqlTransaction)
         {
-            Load(StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == cardId));
+            Load(Accounts.Get(cardId, sqlTransaction));
         }
 
         /// <summary>Creates the card's account with what this sale adds to it.</summary>
@@ -151,7 +151,7 @@ namespace Meldavel.Fennetix.Transaction
         /// <summary>Adds what this sale adds to the card's account.</summary>
         public void rechargeCard(SqlTransaction sqlTransaction)
         {
-            AccountDTO accountDTO = Account();
+            AccountDTO accountDTO = Account(sqlTransaction);
             accountDTO.Credits = (accountDTO.Credits ?? 0) + Convert.ToDecimal(addCredits);
             accountDTO.Bonus = (accountDTO.Bonus ?? 0) + Convert.ToDecimal(addBonus);
             accountDTO.Courtesy = (accountDTO.Courtesy ?? 0) + Convert.ToDecimal(addCourtesy);
@@ -163,7 +163,7 @@ namespace Meldavel.Fennetix.Transaction
         /// <summary>Adds credits (negative: deducts) to the card's account; false with a message when the card has no account.</summary>
         public bool AddCreditsToCard(double creditsToAdd, SqlTransaction sqlTransaction, ref string message, double creditsPlayed, double creditPlusToAdd)
         {
-            AccountDTO accountDTO = StandInRecords.Get<AccountDTO>().FirstOrDefault(a => a.AccountId == card_id);
+            AccountDTO accountDTO = Accounts.Get(card_id, sqlTransaction);
             if (accountDTO == null)
             {
                 message = "Card " + CardNumber + " has no account";
@@ -176,14 +176,14 @@ namespace Meldavel.Fennetix.Transaction
 
         public void invalidateCard(SqlTransaction sqlTransaction)
         {
-            AccountDTO accountDTO = Account();
+            AccountDTO accountDTO = Account(sqlTransaction);
             accountDTO.ValidFlag = false;
             SaveAccount(accountDTO, sqlTransaction);
         }
 
         public void updateCustomer(SqlTransaction sqlTransaction)
         {
-            AccountDTO accountDTO = Account();
+            AccountDTO accountDTO = Account(sqlTransaction);
             accountDTO.CustomerId = customer_id;
             SaveAccount(accountDTO, sqlTransaction);
         }
@@ -205,7 +205,7 @@ namespace Meldavel.Fennetix.Transaction
 
         public void updateCardTime(SqlTransaction sqlTransaction)
         {
-            SaveAccount(Account(), sqlTransaction);
+            SaveAccount(Account(sqlTransaction), sqlTransaction);
         }
 
         /// <summary>Deposits are transaction lines in the database, which this stand-in does not hold: none.</summary>
@@ -325,7 +325,7 @@ namespace Meldavel.Fennetix.Transaction
             {
                 Value = utilities.GenerateRandomNumber(tagNumberLengthList.Lengths[0], Meldavel.Core.Utilities.Utilities.RandomNumberType.Numeric);
             }
-            while (StandInRecords.Get<AccountDTO>().Exists(a => a.TagNumber == Value));
+            while (Accounts.All().Exists(a => a.TagNumber == Value));
         }
         public string Value { get; private set; }
     }

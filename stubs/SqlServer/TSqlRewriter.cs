@@ -140,15 +140,25 @@ namespace Meldavel.StandIn.SqlServer
         public static string Text(IEnumerable<Tok> tokens, Func<Tok, string> variable)
         {
             StringBuilder sql = new StringBuilder();
-            foreach (Tok t in tokens)
+            List<Tok> list = tokens.ToList();
+            for (int k = 0; k < list.Count; k++)
             {
+                Tok t = list[k], next = k + 1 < list.Count ? list[k + 1] : null;
                 if (sql.Length > 0) { sql.Append(' '); }
                 switch (t.Kind)
                 {
                     case TokKind.String: sql.Append('\'').Append(t.Text.Replace("'", "''").Replace("\0", "")).Append('\''); break;
                     case TokKind.Quoted: sql.Append('"').Append(t.Text.ToLowerInvariant().Replace("\"", "\"\"")).Append('"'); break;
                     case TokKind.Temp: sql.Append("tmp_").Append(t.Text); break;
-                    case TokKind.Var: sql.Append(variable(t)); break;
+                    case TokKind.Var:
+                        string literal = variable(t);
+                        sql.Append(literal);
+                        // a table variable in FROM without an alias gets one, as PostgreSQL asks
+                        if (literal.StartsWith("(select") && (next == null || (next.Kind != TokKind.Word && next.Kind != TokKind.Quoted) || notAliases.Contains(next.Lower)) && !(next != null && next.Is("as")))
+                        {
+                            sql.Append(" as tsql_table");
+                        }
+                        break;
                     default: sql.Append(t.Text); break;
                 }
             }
@@ -193,6 +203,9 @@ namespace Meldavel.StandIn.SqlServer
 
         // ---- rewriting -----------------------------------------------------------------------------------------
 
+        private static readonly HashSet<string> hints = new HashSet<string> { "nolock", "index", "rowlock", "updlock", "holdlock", "readpast", "tablock", "readuncommitted", "forceseek" };
+        private static readonly HashSet<string> notAliases = new HashSet<string> { "join", "inner", "left", "right", "full", "cross", "outer", "on", "where", "group",
+            "order", "union", "with", "set", "from", "having", "option", "for", "except", "intersect", "using", "and", "or", "then", "when", "else", "end" };
         private static readonly HashSet<string> dateParts = new HashSet<string> { "dateadd", "datediff", "datepart", "datename" };
 
         /// <summary>Rewrites one scope (a statement or the inside of parentheses) into PostgreSQL.</summary>
@@ -203,13 +216,14 @@ namespace Meldavel.StandIn.SqlServer
             for (int i = 0; i < t.Count; i++)
             {
                 Tok tok = t[i];
+                if (tok.Is("with") && i + 2 < t.Count && t[i + 1].Is("(") && hints.Contains(t[i + 2].Lower)) { i = Close(t, i + 1); continue; }
                 if ((tok.Is("dbo") || (tok.Kind == TokKind.Quoted && tok.Lower == "dbo")) && i + 1 < t.Count && t[i + 1].Is(".")) { i++; continue; }
                 if (tok.Kind == TokKind.Word && i + 1 < t.Count && t[i + 1].Is("(") && !tok.Text.StartsWith("@@"))
                 {
                     int close = Close(t, i + 1);
                     List<Tok> call = Call(tok, t, i + 1, close);
                     i = close;
-                    if (tok.Is("count") && i + 1 < t.Count && t[i + 1].Is("over"))
+                    if ((tok.Is("count") || tok.Is("sum")) && i + 1 < t.Count && t[i + 1].Is("over"))
                     {
                         int overClose = Close(t, i + 2);
                         call.Add(Raw("over"));
@@ -218,7 +232,9 @@ namespace Meldavel.StandIn.SqlServer
                         call.Add(Raw(")"));
                         i = overClose;
                     }
+                    // SQL Server's count and its sum of int columns are int, where PostgreSQL's are bigint
                     if (tok.Is("count")) { call.Insert(0, Raw("cast")); call.Insert(1, Raw("(")); call.AddRange(Raws("as", "integer", ")")); }
+                    if (tok.Is("sum")) { call.Insert(0, Raw("tsql_sum")); call.Insert(1, Raw("(")); call.Add(Raw(")")); }
                     output.AddRange(call);
                     continue;
                 }
@@ -237,7 +253,6 @@ namespace Meldavel.StandIn.SqlServer
                     if (word == "@@identity") { output.AddRange(Raws("tsql_identity", "(", ")")); continue; }
                     if (word == "current_timestamp") { output.AddRange(Raws("tsql_getdate", "(", ")")); continue; }
                     if (word == "like") { output.Add(Raw("ilike")); continue; }
-                    if (word == "with" && i + 1 < t.Count && t[i + 1].Is("(") && i + 2 < t.Count && t[i + 2].Is("nolock")) { i = Close(t, i + 1); continue; }
                 }
                 output.Add(tok);
             }
@@ -253,7 +268,15 @@ namespace Meldavel.StandIn.SqlServer
             Func<int, List<Tok>> arg = k => Rewrite(args[k]);
             switch (word)
             {
-                case "isnull": return Function("coalesce", args.Select(a => Rewrite(a)));
+                case "isnull":
+                    // T-SQL converts the replacement to the first argument's type: a number given as text converts the same way in
+                    // PostgreSQL, and tsql_isnull turns a number into text when the first argument is text.
+                    List<Tok> replacement = args[1];
+                    if (replacement.Count == 1 && replacement[0].Kind == TokKind.String && replacement[0].Text == "") { return Function("tsql_isnull_empty", new[] { arg(0) }); }
+                    if (replacement.Count == 1 && replacement[0].Kind == TokKind.Number) { replacement = new List<Tok> { new Tok(TokKind.String, replacement[0].Text) }; }
+                    else if (replacement.Count == 2 && replacement[0].Is("-") && replacement[1].Kind == TokKind.Number) { replacement = new List<Tok> { new Tok(TokKind.String, "-" + replacement[1].Text) }; }
+                    return Function(replacement.Count == 1 && (replacement[0].Kind == TokKind.String || replacement[0].Is("null")) ? "coalesce" : "tsql_isnull", new[] { arg(0), Rewrite(replacement) });
+                case "char": case "nchar": return Function("chr", args.Select(a => Rewrite(a)));
                 case "getdate": case "sysdatetime": return Raws("tsql_getdate", "(", ")");
                 case "getutcdate": case "sysutcdatetime": return Raws("tsql_getutcdate", "(", ")");
                 case "newid": return Raws("gen_random_uuid", "(", ")");
@@ -278,7 +301,9 @@ namespace Meldavel.StandIn.SqlServer
             }
             if (dateParts.Contains(word) && args.Count > 1 && args[0].Count == 1)
             {
-                List<List<Tok>> rewritten = args.Skip(1).Select(a => Rewrite(a)).ToList();
+                // a number as a date counts days from 1900-01-01, as in SQL Server
+                List<List<Tok>> rewritten = args.Skip(1).Select((a, k) => word == "datediff" && a.Count == 1 && a[0].Kind == TokKind.Number
+                    ? Raws("(", "timestamp", "'1900-01-01'", "+", "interval", "'" + a[0].Text + " days'", ")") : Rewrite(a)).ToList();
                 rewritten.Insert(0, new List<Tok> { new Tok(TokKind.String, args[0][0].Text.ToLowerInvariant()) });
                 return Function(word, rewritten);
             }
@@ -324,7 +349,7 @@ namespace Meldavel.StandIn.SqlServer
             List<Tok> t = new List<Tok>(input);
             if (t.Count == 0) { return t; }
             if (t[0].Is("with") && t.Count > 1 && !t[1].Is("recursive")) { t.Insert(1, Raw("recursive")); }
-            if (t[0].Is("delete") && t.Count > 1 && !t[1].Is("from")) { t.Insert(1, Raw("from")); }
+            if (t[0].Is("update") || t[0].Is("delete")) { t = UpdateOrDeleteFrom(t); }
             int forXml = Find(t, 0, (x, i) => x.Is("for") && i + 1 < t.Count && t[i + 1].Is("xml"));
             if (forXml >= 0) { t = ForXmlPath(t, forXml); }
             int select = Find(t, 0, (x, _) => x.Is("select"));
@@ -358,6 +383,72 @@ namespace Meldavel.StandIn.SqlServer
             return t;
         }
 
+        /// <summary>
+        /// UPDATE x SET ... FROM ... and DELETE x FROM ...: PostgreSQL names the target once, so when x is a table or alias of the
+        /// FROM list the target becomes its own alias joined to that row by ctid; a qualified column on the left of SET loses its qualifier.
+        /// </summary>
+        private static List<Tok> UpdateOrDeleteFrom(List<Tok> t)
+        {
+            bool update = t[0].Is("update");
+            int targetAt = !update && t.Count > 1 && t[1].Is("from") ? 2 : 1;
+            if (!update && targetAt == 1) { t.Insert(1, Raw("from")); targetAt = 2; }
+            int targetEnd = targetAt + 1 < t.Count && t[targetAt + 1].Is(".") ? targetAt + 3 : targetAt + 1;
+            Tok target = t[targetEnd - 1];
+            int setAt = update ? Find(t, targetEnd, (x, _) => x.Is("set")) : -1;
+            int from = Find(t, update ? setAt + 1 : targetEnd, (x, _) => x.Is("from"));
+            int where = Find(t, from >= 0 ? from : targetEnd, (x, _) => x.Is("where"));
+            List<Tok> output = t.GetRange(0, targetAt);
+            if (update)
+            {
+                List<Tok> assignments = new List<Tok>();
+                foreach (List<Tok> assignment in Split(t, setAt + 1, from >= 0 ? from : where >= 0 ? where : t.Count))
+                {
+                    if (assignments.Count > 0) { assignments.Add(Raw(",")); }
+                    assignments.AddRange(assignment.Count > 2 && assignment[1].Is(".") ? assignment.Skip(2) : assignment);
+                }
+                t = t.GetRange(0, setAt + 1).Concat(assignments).Concat(t.Skip(from >= 0 ? from : where >= 0 ? where : t.Count)).ToList();
+                from = Find(t, setAt + 1, (x, _) => x.Is("from"));
+                where = Find(t, from >= 0 ? from : setAt + 1, (x, _) => x.Is("where"));
+            }
+            if (from < 0) { return t; }
+            int fromEnd = where >= 0 ? where : t.Count;
+            string table = null, reference = null;
+            for (int i = Find(t, from + 1, (x, _) => x.Kind == TokKind.Word || x.Kind == TokKind.Quoted); i >= 0 && i < fromEnd;
+                 i = Find(t, i + 1, (x, _) => x.Kind == TokKind.Word || x.Kind == TokKind.Quoted))
+            {
+                if (!string.Equals(t[i].Text, target.Text, StringComparison.OrdinalIgnoreCase) || (i + 1 < t.Count && t[i + 1].Is(".")) || t[i - 1].Is(".")) { continue; }
+                Tok before = t[i - 1].Is("as") ? t[i - 2] : t[i - 1];
+                bool isAlias = (before.Kind == TokKind.Word || before.Kind == TokKind.Quoted || before.Is(")")) && !notAliases.Contains(before.Lower) && !t[i - 1].Is(",");
+                if (isAlias) { table = before.Is(")") ? null : before.Text; reference = t[i].Text; }
+                else
+                {
+                    int aliasAt = i + 1 < fromEnd && t[i + 1].Is("as") ? i + 2 : i + 1;
+                    bool hasAlias = aliasAt < fromEnd && (t[aliasAt].Kind == TokKind.Word || t[aliasAt].Kind == TokKind.Quoted) && !notAliases.Contains(t[aliasAt].Lower);
+                    table = t[i].Text; reference = hasAlias ? t[aliasAt].Text : t[i].Text;
+                }
+                break;
+            }
+            if (table != null)
+            {
+                output.AddRange(Raws(table, "as", "tsql_target"));
+            }
+            else
+            {
+                output.AddRange(t.GetRange(targetAt, targetEnd - targetAt));
+            }
+            if (update) { output.AddRange(t.GetRange(targetEnd, from - targetEnd)); }
+            output.Add(Raw(update ? "from" : "using"));
+            output.AddRange(t.GetRange(from + 1, fromEnd - from - 1));
+            if (table != null)
+            {
+                output.Add(Raw("where"));
+                if (where >= 0) { output.Add(Raw("(")); output.AddRange(t.GetRange(where + 1, t.Count - where - 1)); output.AddRange(Raws(")", "and")); }
+                output.AddRange(Raws("tsql_target", ".", "ctid", "=", reference, ".", "ctid"));
+            }
+            else if (where >= 0) { output.AddRange(t.GetRange(where, t.Count - where)); }
+            return output;
+        }
+
         /// <summary>(select expr from ... [order by ...] for xml path('')) becomes (select string_agg(expr, '' order by ...) from ...).</summary>
         private static List<Tok> ForXmlPath(List<Tok> t, int forXml)
         {
@@ -389,6 +480,16 @@ namespace Meldavel.StandIn.SqlServer
         {
             object value = v.Value;
             if (value is RawSql) { return ((RawSql)value).Sql; }
+            if (value is TableValue)
+            {
+                TableValue table = (TableValue)value;
+                if (table.Rows.Count == 0)
+                {
+                    return "(select " + string.Join(", ", table.Names.Select((n, i) => "CAST(NULL AS " + table.PgTypes[i] + ") as " + n)) + " where false)";
+                }
+                return "(select * from (values " + string.Join(", ", table.Rows.Select(r => "(" + string.Join(", ", r.Select((c, i) => Literal(new SqlValue(c, table.PgTypes[i])))) + ")"))
+                    + ") as tsql_rows(" + string.Join(", ", table.Names) + "))";
+            }
             if (value == null || value == DBNull.Value) { return IsStringType(v.PgType) ? "NULL" : "CAST(NULL AS " + v.PgType + ")"; }
             CultureInfo inv = CultureInfo.InvariantCulture;
             if (value is bool) { return (bool)value ? "true" : "false"; }

@@ -76,6 +76,12 @@ namespace Meldavel.StandIn.SqlServer
             return BitConverter.GetBytes(transactionId);
         }
 
+        /// <summary>SAVE TRANSACTION name, or ROLLBACK TRANSACTION name back to it.</summary>
+        public void Savepoint(string name, bool rollback)
+        {
+            Sql((rollback ? "rollback to savepoint \"" : "savepoint \"") + name.Replace("\"", "") + "\"");
+        }
+
         public byte[] Rollback()
         {
             if (transaction != null) { transaction.Rollback(); transaction = null; }
@@ -92,6 +98,12 @@ namespace Meldavel.StandIn.SqlServer
         public void Run(string sql, Dictionary<string, SqlValue> variables, Action<TSqlResult> onResult)
         {
             this.onResult = onResult;
+            foreach (TableValue table in variables.Values.Select(v => v.Value).OfType<TableValue>().Where(v => v.Names == null))
+            {
+                string columns = Stored("type:" + table.TypeName.ToLowerInvariant(), "parameters");
+                if (columns == null) { throw new TSqlException(2715, "Cannot find data type " + table.TypeName + "."); }
+                table.Names = Parameters(TSqlRewriter.Tokenize(columns)).Select(c => c.Name).ToList();
+            }
             List<Tok> tokens = TSqlRewriter.Tokenize(sql);
             if (tokens.Count > 1 && tokens[0].Is("create") && (tokens[1].Is("procedure") || tokens[1].Is("proc") || tokens[1].Is("function")))
             {
@@ -216,7 +228,9 @@ namespace Meldavel.StandIn.SqlServer
                 case "declare": Declare(node.Tokens, variables); return null;
                 case "set": Set(node.Tokens, variables); return null;
                 case "exec": case "execute": Exec(node.Tokens, variables); return null;
-                case "create": CreateTable(node.Tokens); return null;
+                case "create":
+                    if (node.Tokens.Count > 1 && node.Tokens[1].Is("type")) { CreateType(node.Tokens); } else { CreateTable(node.Tokens); }
+                    return null;
                 case "select":
                     if (AssignSelect(node.Tokens, variables)) { return null; }
                     break;
@@ -395,16 +409,37 @@ namespace Meldavel.StandIn.SqlServer
         /// <summary>CREATE PROCEDURE name @p type, ... AS body: kept in tsql_procedures, run by EXEC.</summary>
         private void CreateProcedure(List<Tok> t)
         {
-            int asAt = TSqlRewriter.Find(t, 3, (x, _) => x.Is("as"));
-            int paramStart = t[3].Is("(") ? 4 : 3, paramEnd = t[asAt - 1].Is(")") && t[3].Is("(") ? asAt - 1 : asAt;
-            string name = ObjectName(t, 2);
+            int nameEnd = t[3].Is(".") ? 5 : 3;
+            int asAt = TSqlRewriter.Find(t, nameEnd, (x, _) => x.Is("as"));
+            int paramStart = t[nameEnd].Is("(") ? nameEnd + 1 : nameEnd, paramEnd = t[asAt - 1].Is(")") && t[nameEnd].Is("(") ? asAt - 1 : asAt;
+            Store(ObjectName(t, 2).ToLowerInvariant(), Join(t.GetRange(paramStart, paramEnd - paramStart)), Join(t.GetRange(asAt + 1, t.Count - asAt - 1)));
+        }
+
+        /// <summary>CREATE TYPE name AS TABLE (columns): the column names of a table-valued parameter of that type.</summary>
+        private void CreateType(List<Tok> t)
+        {
+            int open = TSqlRewriter.Find(t, 2, (x, _) => x.Is("(")), close = TSqlRewriter.Close(t, open);
+            Store("type:" + ObjectName(t, 2).ToLowerInvariant(), Join(t.GetRange(open + 1, close - open - 1)), "");
+        }
+
+        private void Store(string name, string parameters, string body)
+        {
             using (NpgsqlCommand command = new NpgsqlCommand("insert into tsql_procedures (name, parameters, body) values (@name, @parameters, @body) " +
                 "on conflict (name) do update set parameters = excluded.parameters, body = excluded.body", connection, transaction))
             {
-                command.Parameters.AddWithValue("name", name.ToLowerInvariant());
-                command.Parameters.AddWithValue("parameters", Join(t.GetRange(paramStart, paramEnd - paramStart)));
-                command.Parameters.AddWithValue("body", Join(t.GetRange(asAt + 1, t.Count - asAt - 1)));
+                command.Parameters.AddWithValue("name", name);
+                command.Parameters.AddWithValue("parameters", parameters);
+                command.Parameters.AddWithValue("body", body);
                 command.ExecuteNonQuery();
+            }
+        }
+
+        private string Stored(string name, string column)
+        {
+            using (NpgsqlCommand command = new NpgsqlCommand("select " + column + " from tsql_procedures where name = @name", connection, transaction))
+            {
+                command.Parameters.AddWithValue("name", name);
+                return command.ExecuteScalar() as string;
             }
         }
 
@@ -424,15 +459,7 @@ namespace Meldavel.StandIn.SqlServer
             int nameAt = t.Count > 3 && t[1].Kind == TokKind.Var && t[2].Is("=") ? 3 : 1;
             string name = ObjectName(t, nameAt);
             int argsAt = nameAt + (t.Count > nameAt + 1 && t[nameAt + 1].Is(".") ? 3 : 1);
-            string parameterText = null, bodyText = null;
-            using (NpgsqlCommand command = new NpgsqlCommand("select parameters, body from tsql_procedures where name = @name", connection, transaction))
-            {
-                command.Parameters.AddWithValue("name", name.ToLowerInvariant());
-                using (NpgsqlDataReader reader = command.ExecuteReader())
-                {
-                    if (reader.Read()) { parameterText = reader.GetString(0); bodyText = reader.GetString(1); }
-                }
-            }
+            string parameterText = Stored(name.ToLowerInvariant(), "parameters"), bodyText = Stored(name.ToLowerInvariant(), "body");
             if (bodyText == null) { throw new TSqlException(2812, "Could not find stored procedure '" + name + "'."); }
             List<Parameter> parameters = Parameters(TSqlRewriter.Tokenize(parameterText));
             List<List<Tok>> args = argsAt < t.Count ? TSqlRewriter.Split(t, argsAt, t.Count) : new List<List<Tok>>();
@@ -462,9 +489,26 @@ namespace Meldavel.StandIn.SqlServer
             List<Parameter> parameters = Parameters(t.GetRange(open + 1, close - open - 1));
             Dictionary<string, SqlValue> local = new Dictionary<string, SqlValue>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < parameters.Count; i++) { local[parameters[i].Name] = new SqlValue(new RawSql("$" + (i + 1)), parameters[i].PgType); }
+            List<Tok> returns = t.GetRange(returnsAt + 1, asAt - returnsAt - 1);
+            if (returns.Count == 1 && returns[0].Is("table"))
+            {
+                // an inline table-valued function: its columns are those of its query
+                List<Tok> query = t.GetRange(returnAt + 1, t.Count - returnAt - 1);
+                if (query[0].Is("(")) { query = query.GetRange(1, TSqlRewriter.Close(query, 0) - 1); }
+                Dictionary<string, SqlValue> nulls = parameters.ToDictionary(p => p.Name, p => new SqlValue(null, p.PgType), StringComparer.OrdinalIgnoreCase);
+                List<string> columns = new List<string>();
+                using (NpgsqlCommand command = new NpgsqlCommand("select * from (" + TSqlRewriter.Text(TSqlRewriter.Rewrite(query), v => Variable(v, nulls)) + ") tsql_query limit 0", connection, transaction))
+                using (NpgsqlDataReader reader = command.ExecuteReader())
+                {
+                    for (int i = 0; i < reader.FieldCount; i++) { columns.Add("\"" + reader.GetName(i) + "\" " + reader.GetDataTypeName(i)); }
+                }
+                Sql("create or replace function " + name + "(" + string.Join(", ", parameters.Select(p => p.PgType)) + ") returns table (" + string.Join(", ", columns)
+                    + ") language sql stable as $tsqlfunction$ " + TSqlRewriter.Text(TSqlRewriter.Rewrite(query), v => Variable(v, local)) + " $tsqlfunction$");
+                return;
+            }
             string body = TSqlRewriter.Text(TSqlRewriter.Rewrite(t.GetRange(returnAt + 1, endAt - returnAt - 1)), v => Variable(v, local));
             Sql("create or replace function " + name + "(" + string.Join(", ", parameters.Select(p => p.PgType)) + ") returns "
-                + TSqlRewriter.PgType(t.GetRange(returnsAt + 1, asAt - returnsAt - 1)) + " language sql stable as $tsqlfunction$ select " + body + " $tsqlfunction$");
+                + TSqlRewriter.PgType(returns) + " language sql stable as $tsqlfunction$ select " + body + " $tsqlfunction$");
         }
 
         /// <summary>CREATE TABLE with SQL Server's types, IDENTITY and defaults; the names' spelling is kept for the result columns.</summary>

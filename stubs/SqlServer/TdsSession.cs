@@ -20,9 +20,19 @@ namespace Meldavel.StandIn.SqlServer
     }
 
     /// <summary>A TDS TYPE_INFO: the type byte and its length, precision, scale and collation.</summary>
+    /// <summary>A table-valued parameter: its rows, and its columns' names from the table type (CREATE TYPE ... AS TABLE).</summary>
+    public class TableValue
+    {
+        public string TypeName;
+        public List<string> Names;
+        public List<string> PgTypes;
+        public List<object[]> Rows = new List<object[]>();
+    }
+
     public class TdsType
     {
         public byte Id; public int MaxLength; public byte Precision; public byte Scale; public byte[] Collation;
+        public string TypeName; public List<TdsType> Columns;
         public bool IsPlp { get { return (Id == 0xE7 || Id == 0xA7 || Id == 0xA5 || Id == 0xEF || Id == 0xAF || Id == 0xAD) && MaxLength == 0xFFFF; } }
         public bool IsText { get { return Id == 0xE7 || Id == 0xEF || Id == 0xA7 || Id == 0xAF || Id == 0x63 || Id == 0x23; } }
         public bool IsUnicode { get { return Id == 0xE7 || Id == 0xEF || Id == 0x63; } }
@@ -215,9 +225,13 @@ namespace Meldavel.StandIn.SqlServer
             int request = BitConverter.ToUInt16(message, pos);
             try
             {
+                int nameAt = pos + 2 + (request == 5 ? 1 : 0);
+                string name = nameAt < message.Length ? Encoding.Unicode.GetString(message, nameAt + 1, message[nameAt] * 2) : "";
                 if (request == 5) { byte[] id = runner.Begin(); EnvChange(8, id, new byte[0]); }
                 else if (request == 7) { byte[] id = runner.Commit(); EnvChange(9, new byte[0], id); }
+                else if (request == 8 && name.Length > 0) { runner.Savepoint(name, true); }
                 else if (request == 8) { byte[] id = runner.Rollback(); EnvChange(10, new byte[0], id); }
+                else if (request == 9) { runner.Savepoint(name, false); }
                 Done(0xFD, 0, 0, 0);
             }
             catch (Exception e)
@@ -455,6 +469,23 @@ namespace Meldavel.StandIn.SqlServer
                 case 0xA5: case 0xAD: type.MaxLength = BitConverter.ToUInt16(m, pos); pos += 2; break;
                 case 0x63: case 0x23: type.MaxLength = BitConverter.ToInt32(m, pos); pos += 4; type.Collation = m.Skip(pos).Take(5).ToArray(); pos += 5; break;
                 case 0x22: type.MaxLength = BitConverter.ToInt32(m, pos); pos += 4; break;
+                case 0xF3:
+                    for (int part = 0; part < 3; part++) { type.TypeName = Encoding.Unicode.GetString(m, pos + 1, m[pos] * 2); pos += 1 + m[pos] * 2; }
+                    int count = BitConverter.ToUInt16(m, pos); pos += 2;
+                    type.Columns = new List<TdsType>();
+                    for (int i = 0; count != 0xFFFF && i < count; i++)
+                    {
+                        pos += 6;
+                        type.Columns.Add(ReadType(m, ref pos));
+                        pos += 1 + m[pos] * 2;
+                    }
+                    while (m[pos] != 0)
+                    {
+                        int entries = BitConverter.ToUInt16(m, pos + 1);
+                        pos += 3 + entries * (m[pos] == 0x10 ? 3 : 2);
+                    }
+                    pos++;
+                    break;
                 case 0x30: type.MaxLength = 1; break;
                 case 0x32: type.MaxLength = 1; break;
                 case 0x34: type.MaxLength = 2; break;
@@ -475,6 +506,15 @@ namespace Meldavel.StandIn.SqlServer
                     byte[] bytes = type.IsPlp ? ReadPlp(m, ref pos) : ReadShortBytes(m, ref pos);
                     return bytes == null ? null : type.Id == 0xA5 || type.Id == 0xAD ? (object)bytes
                         : type.IsUnicode ? Encoding.Unicode.GetString(bytes) : Encoding.GetEncoding(1252).GetString(bytes);
+                case 0xF3:
+                    TableValue table = new TableValue { TypeName = type.TypeName, PgTypes = type.Columns.Select(PgTypeOf).ToList() };
+                    while (m[pos++] == 0x01)
+                    {
+                        object[] row = new object[type.Columns.Count];
+                        for (int i = 0; i < row.Length; i++) { row[i] = ReadValue(m, ref pos, type.Columns[i]); }
+                        table.Rows.Add(row);
+                    }
+                    return table;
                 case 0x63: case 0x23: case 0x22:
                     length = BitConverter.ToInt32(m, pos); pos += 4;
                     if (length < 0) { return null; }
@@ -548,6 +588,7 @@ namespace Meldavel.StandIn.SqlServer
                 case 0x29: return "time";
                 case 0x24: return "uuid";
                 case 0xA5: case 0xAD: case 0x22: return "bytea";
+                case 0xF3: return "table";
                 default: return "text";
             }
         }

@@ -29,6 +29,19 @@ CREATE OR REPLACE FUNCTION year(d timestamp) RETURNS integer LANGUAGE sql IMMUTA
 CREATE OR REPLACE FUNCTION month(d timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT extract(month FROM d)::integer $$;
 CREATE OR REPLACE FUNCTION day(d timestamp) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT extract(day FROM d)::integer $$;
 
+-- sum of int columns: PostgreSQL's bigint becomes SQL Server's int; other sums stay as they are.
+CREATE OR REPLACE FUNCTION tsql_sum(x bigint) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT x::integer $$;
+CREATE OR REPLACE FUNCTION tsql_sum(x anyelement) RETURNS anyelement LANGUAGE sql IMMUTABLE AS $$ SELECT x $$;
+-- isnull(x, y) is coalesce with y converted to x's type: a number to text when x is text.
+CREATE OR REPLACE FUNCTION tsql_isnull(x anycompatible, y anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(x, y) $$;
+CREATE OR REPLACE FUNCTION tsql_isnull(x text, y bigint) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(x, y::text) $$;
+-- isnull(x, ''): '' converted to x's type, as SQL Server does (a date becomes 1900-01-01, a number 0).
+CREATE OR REPLACE FUNCTION tsql_isnull_empty(x text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(x, '') $$;
+CREATE OR REPLACE FUNCTION tsql_isnull_empty(x timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(x, timestamp '1900-01-01') $$;
+CREATE OR REPLACE FUNCTION tsql_isnull_empty(x integer) RETURNS integer LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(x, 0) $$;
+CREATE OR REPLACE FUNCTION tsql_isnull_empty(x bigint) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(x, 0) $$;
+CREATE OR REPLACE FUNCTION tsql_isnull_empty(x boolean) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT coalesce(x, false) $$;
+
 -- dateadd, datediff, datepart, datename with SQL Server's date parts (the rewriter quotes the part).
 CREATE OR REPLACE FUNCTION dateadd(part text, n double precision, d timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS
 $$ SELECT CASE lower(part)
