@@ -82,7 +82,7 @@ namespace Meldavel.Fennetix.Transaction.Example
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Error: " + ex.GetType().Name + ": " + ex.Message + (Environment.GetEnvironmentVariable("FENNETIX_TRACE") == "1" ? ex.ToString() : ""));
+                Console.WriteLine("Error: " + ex.GetType().Name + ": " + ex.Message);
             }
             return 1;
         }

@@ -49,8 +49,17 @@ namespace Meldavel.Fennetix.Transaction.Example
                 } },
             { "trx-attraction", (c, a) =>
                 {
-                    AttractionBooking booking = new AttractionBooking(c, new AttractionBookingDTO { AttractionProductId = Int(a, 0), BookedUnits = Int(a, 1), FacilityMapId = Int(a, 2),
-                        AttractionScheduleId = Int(a, 3), ScheduleFromDate = DateTime.ParseExact(a[4], "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture) });
+                    // the booking of the slot as the POS takes it from the attraction schedule view: its times and the units still free
+                    DateTime from = DateTime.ParseExact(a[4], "yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture);
+                    FacilityMapAttractionScheduleViewDTO slot = new FacilityMapAttractionScheduleViewBL(c, null).GetFacilityMapAttractionScheduleViewDTOList(from.Date, null, -1, -1, true)
+                        .Find(s => s.FacilityMapId == Int(a, 2) && s.ScheduleId == Int(a, 3) && s.ScheduleDateFrom == from);
+                    if (slot == null)
+                    {
+                        return "No schedule " + a[3] + " of facility map " + a[2] + " at " + a[4];
+                    }
+                    AttractionBooking booking = new AttractionBooking(c, new AttractionBookingDTO { AttractionProductId = Int(a, 0), BookedUnits = Int(a, 1), FacilityMapId = slot.FacilityMapId,
+                        AttractionScheduleId = slot.ScheduleId, ScheduleName = slot.ScheduleName, ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo,
+                        ScheduleFromTime = slot.ScheduleTimeFrom, ScheduleToTime = slot.ScheduleTimeTo, AvailableUnits = (slot.ScheduleCapacity ?? 0) - (slot.BookedUnits ?? 0) });
                     return Sale(new Utilities(c), (Transaction t, ref string m) => t.CreateAttractionProduct(Int(a, 0), -1, Int(a, 1), -1, booking, null, ref m));
                 } },
             { "trx-checkin", (c, a) =>

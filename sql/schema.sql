@@ -455,15 +455,21 @@ CREATE TABLE BookingAttendees (
 );
 GO
 
--- Attraction bookings of transaction lines on day attraction schedules; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapAttractionScheduleViewDataHandler.cs
+-- Attraction bookings of transaction lines on day attraction schedules; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapAttractionScheduleViewDataHandler.cs; written by the product module stand-in
 -- Attraction bookings of transaction lines; used by src/Transaction.9.cs, Transaction.32.cs, Transaction.33.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
 CREATE TABLE AttractionBookings (
-    BookingId int NOT NULL PRIMARY KEY,
+    BookingId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     DayAttractionScheduleId int NULL,
     TrxId int NULL,
     LineId int NULL,
     BookedUnits int NULL,
-    ExpiryDate datetime NULL
+    ExpiryDate datetime NULL,
+    Price float NULL,
+    PromotionId int NULL,
+    AttractionProductId int NULL,
+    Source nvarchar(50) NULL,
+    ExternalSystemReference nvarchar(100) NULL,
+    site_id int NULL
 );
 GO
 

@@ -2,7 +2,7 @@
 // schedules from the data folder (FacilityMapDTO.json, FacilityMapScheduleContainerDTO.json), and
 // the business week (Monday to Sunday) of a date; products, their containers, combos, modifier sets
 // and availability; facilities, seats, facility waivers, master schedules and the schedules eligible
-// for a slot (from the facility map schedules); attraction bookings; check-ins; reservations;
+// for a slot (from the facility map schedules); attraction bookings (in the table AttractionBookings); check-ins; reservations;
 // subscription billing schedules; order type groups. Each record type is read from
 // <data folder>/<type name>.json and added to by the Save methods; orders live in the table orderHeader. Two methods read this library's
 // own tables through DataAccessHandler: the guests already booked on a facility map
@@ -585,8 +585,8 @@ namespace Meldavel.Fennetix.Product
         /// <summary>The facility's seats; BookedSeat holds the booking of the seat on that schedule and time, -1 when free.</summary>
         public List<FacilitySeatsDTO> GetFacilitySeats(int facilityId, int scheduleId, DateTime scheduleFromDate)
         {
-            List<AttractionBookingDTO> bookings = StandInRecords.Get<AttractionBookingDTO>()
-                .Where(b => b.AttractionScheduleId == scheduleId && b.ScheduleFromDate == scheduleFromDate && !AttractionBooking.IsExpired(b)).ToList();
+            List<AttractionBookingDTO> bookings = AttractionBookings.Live("AttractionScheduleId = @scheduleId and ScheduleFromDate = @from", null,
+                new SqlParameter("@scheduleId", scheduleId), new SqlParameter("@from", scheduleFromDate));
             List<FacilitySeatsDTO> seats = StandInRecords.Get<FacilitySeatsDTO>().Where(s => s.FacilityId == facilityId).Select(StandInCopy.Of).ToList();
             foreach (FacilitySeatsDTO seat in seats)
             {
@@ -663,10 +663,9 @@ namespace Meldavel.Fennetix.Product
         /// <summary>Units of the live attraction bookings of the map that overlap [fromDate, toDate), but for the booking given.</summary>
         public int GetTotalBookedUnitsForAttraction(DateTime fromDate, DateTime toDate, int excludeBookingId = -1)
         {
-            return StandInRecords.Get<AttractionBookingDTO>()
-                .Where(b => b.FacilityMapId == FacilityMapDTO.FacilityMapId && b.BookingId != excludeBookingId && !AttractionBooking.IsExpired(b)
-                            && b.ScheduleFromDate < toDate && b.ScheduleToDate > fromDate)
-                .Sum(b => b.BookedUnits);
+            return AttractionBookings.Live("FacilityMapId = @facilityMapId and BookingId != @bookingId and ScheduleFromDate < @to and ScheduleToDate > @from", null,
+                new SqlParameter("@facilityMapId", FacilityMapDTO.FacilityMapId), new SqlParameter("@bookingId", excludeBookingId),
+                new SqlParameter("@from", fromDate), new SqlParameter("@to", toDate)).Sum(b => b.BookedUnits);
         }
 
         /// <summary>Guests of the live reservation schedules of the map that overlap [fromDate, toDate), other than those of the transaction and schedule given.</summary>
@@ -828,7 +827,7 @@ namespace Meldavel.Fennetix.Product
         public AttractionBooking(ExecutionContext executionContext, int bookingId, bool loadChildRecords)
         {
             this.executionContext = executionContext;
-            AttractionBookingDTO = StandInRecords.Get<AttractionBookingDTO>().Find(b => b.BookingId == bookingId);
+            AttractionBookingDTO = AttractionBookings.Where("BookingId = @bookingId", null, new SqlParameter("@bookingId", bookingId)).FirstOrDefault();
         }
         public AttractionBookingDTO AttractionBookingDTO { get; private set; }
 
@@ -869,10 +868,7 @@ namespace Meldavel.Fennetix.Product
 
         public void Save(int cardId = -1, SqlTransaction sqlTransaction = null)
         {
-            if (AttractionBookingDTO.BookingId < 0)
-            {
-                AttractionBookingDTO.BookingId = StandInRecords.NextId<AttractionBookingDTO>(b => b.BookingId);
-            }
+            AttractionBookings.Save(executionContext, AttractionBookingDTO, sqlTransaction);
             foreach (AttractionBookingSeatsDTO seat in AttractionBookingDTO.AttractionBookingSeatsDTOList ?? new List<AttractionBookingSeatsDTO>())
             {
                 seat.BookingId = AttractionBookingDTO.BookingId;
@@ -881,7 +877,6 @@ namespace Meldavel.Fennetix.Product
                     seat.CardId = cardId;
                 }
             }
-            StandInRecords.Save(AttractionBookingDTO);
         }
 
         /// <summary>The schedule must run on that day for the facility map, and the units must fit its capacity.</summary>
@@ -906,13 +901,86 @@ namespace Meldavel.Fennetix.Product
         }
     }
 
+    /// <summary>
+    /// The attraction bookings as rows of the table AttractionBookings, which the library's SQL reads too, each with the schedule,
+    /// facility map and times of its day schedule (DayAttractionSchedule); a booking for a slot without an active day schedule
+    /// gets one. Seats are not kept.
+    /// </summary>
+    public static class AttractionBookings
+    {
+        private const string BOOKINGS = @"(SELECT atb.BookingId, atb.TrxId, atb.LineId, atb.BookedUnits, atb.ExpiryDate, atb.Price, atb.PromotionId, atb.AttractionProductId,
+                                                 atb.Source, atb.ExternalSystemReference, atb.site_id AS SiteId, ds.DayAttractionScheduleId, ds.AttractionScheduleId, ds.FacilityMapId,
+                                                 ds.ScheduleDateTime AS ScheduleFromDate, ds.ScheduleToDateTime AS ScheduleToDate, ds.AttractionPlayId, asch.ScheduleName,
+                                                 asch.ScheduleTime AS ScheduleFromTime, asch.ScheduleToTime, ap.PlayName AS AttractionPlayName
+                                            FROM AttractionBookings atb
+                                                 INNER JOIN DayAttractionSchedule ds ON ds.DayAttractionScheduleId = atb.DayAttractionScheduleId
+                                                 LEFT OUTER JOIN AttractionSchedules asch ON asch.AttractionScheduleId = ds.AttractionScheduleId
+                                                 LEFT OUTER JOIN AttractionPlays ap ON ap.AttractionPlayId = ds.AttractionPlayId) bookings";
+
+        public static List<AttractionBookingDTO> Where(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
+        {
+            return StandInTable.Select<AttractionBookingDTO>(BOOKINGS, null, where + " order by BookingId", sqlTransaction, parameters);
+        }
+
+        /// <summary>The bookings that match and have not expired.</summary>
+        public static List<AttractionBookingDTO> Live(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
+        {
+            return Where("(" + where + ") and (ExpiryDate is null or ExpiryDate > getdate())", sqlTransaction, parameters);
+        }
+
+        /// <summary>The active day schedule of the slot; a new one when there is none.</summary>
+        public static int DayAttractionScheduleId(ExecutionContext executionContext, int attractionScheduleId, int facilityMapId, DateTime from, DateTime to, int attractionPlayId, SqlTransaction sqlTransaction)
+        {
+            object id = new DataAccessHandler().executeScalar(@"SELECT TOP 1 DayAttractionScheduleId FROM DayAttractionSchedule
+                                                                WHERE AttractionScheduleId = @scheduleId AND FacilityMapId = @facilityMapId AND ScheduleDateTime = @from AND IsActive = 1
+                                                                ORDER BY DayAttractionScheduleId DESC",
+                new[] { new SqlParameter("@scheduleId", attractionScheduleId), new SqlParameter("@facilityMapId", facilityMapId), new SqlParameter("@from", from) }, sqlTransaction);
+            if (id != null && id != DBNull.Value)
+            {
+                return Convert.ToInt32(id);
+            }
+            Meldavel.Fennetix.Transaction.DayAttractionScheduleDTO dayAttractionScheduleDTO = new Meldavel.Fennetix.Transaction.DayAttractionScheduleDTO(-1, attractionScheduleId,
+                facilityMapId, from.Date, from, "OPEN", null, true, "POS", true, DateTime.MinValue, null, null, to, attractionPlayId, null, 0, 0, null, null, null);
+            new Meldavel.Fennetix.Transaction.DayAttractionScheduleBL(executionContext, dayAttractionScheduleDTO).Save(sqlTransaction);
+            return dayAttractionScheduleDTO.DayAttractionScheduleId;
+        }
+
+        public static void Save(ExecutionContext executionContext, AttractionBookingDTO booking, SqlTransaction sqlTransaction)
+        {
+            int dayAttractionScheduleId = DayAttractionScheduleId(executionContext, booking.AttractionScheduleId, booking.FacilityMapId, booking.ScheduleFromDate, booking.ScheduleToDate,
+                booking.AttractionPlayId, sqlTransaction);
+            SqlParameter[] parameters =
+            {
+                new SqlParameter("@BookingId", booking.BookingId), new SqlParameter("@DayAttractionScheduleId", dayAttractionScheduleId), new SqlParameter("@TrxId", booking.TrxId),
+                new SqlParameter("@LineId", booking.LineId), new SqlParameter("@BookedUnits", booking.BookedUnits),
+                new SqlParameter("@ExpiryDate", booking.ExpiryDate == DateTime.MinValue ? (object)DBNull.Value : booking.ExpiryDate), new SqlParameter("@Price", booking.Price),
+                new SqlParameter("@PromotionId", booking.PromotionId), new SqlParameter("@AttractionProductId", booking.AttractionProductId),
+                new SqlParameter("@Source", (object)booking.Source ?? DBNull.Value), new SqlParameter("@ExternalSystemReference", (object)booking.ExternalSystemReference ?? DBNull.Value),
+                new SqlParameter("@SiteId", executionContext == null ? booking.SiteId : executionContext.GetSiteId())
+            };
+            if (booking.BookingId < 0)
+            {
+                booking.BookingId = Convert.ToInt32(new DataAccessHandler().executeScalar(@"INSERT INTO AttractionBookings (DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, Price,
+                                                                                                    PromotionId, AttractionProductId, Source, ExternalSystemReference, site_id)
+                                                                                            VALUES (@DayAttractionScheduleId, @TrxId, @LineId, @BookedUnits, @ExpiryDate, @Price,
+                                                                                                    @PromotionId, @AttractionProductId, @Source, @ExternalSystemReference, @SiteId);
+                                                                                            SELECT CAST(SCOPE_IDENTITY() AS int)", parameters, sqlTransaction));
+                return;
+            }
+            new DataAccessHandler().executeUpdateQuery(@"UPDATE AttractionBookings SET DayAttractionScheduleId = @DayAttractionScheduleId, TrxId = @TrxId, LineId = @LineId,
+                                                                BookedUnits = @BookedUnits, ExpiryDate = @ExpiryDate, Price = @Price, PromotionId = @PromotionId,
+                                                                AttractionProductId = @AttractionProductId, Source = @Source, ExternalSystemReference = @ExternalSystemReference
+                                                          WHERE BookingId = @BookingId", parameters, sqlTransaction);
+        }
+    }
+
     public class AttractionBookingList
     {
         public AttractionBookingList(ExecutionContext executionContext) { }
         /// <summary>Bookings matching the parameters; IS_EXPIRY_DATE_EXPIRED keeps the bookings that have not expired.</summary>
         public List<AttractionBookingDTO> GetAttractionBookingDTOList(List<KeyValuePair<AttractionBookingDTO.SearchByParameters, string>> searchParameters, bool loadChildRecords = false, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<AttractionBookingDTO> result = StandInRecords.Get<AttractionBookingDTO>();
+            IEnumerable<AttractionBookingDTO> result = AttractionBookings.Where("1 = 1", sqlTransaction);
             foreach (KeyValuePair<AttractionBookingDTO.SearchByParameters, string> p in searchParameters ?? new List<KeyValuePair<AttractionBookingDTO.SearchByParameters, string>>())
             {
                 switch (p.Key)
@@ -922,7 +990,7 @@ namespace Meldavel.Fennetix.Product
                     case AttractionBookingDTO.SearchByParameters.IS_EXPIRY_DATE_EXPIRED: result = result.Where(x => !AttractionBooking.IsExpired(x)); break;
                 }
             }
-            return result.Select(b => { AttractionBookingDTO copy = StandInCopy.Of(b); if (!loadChildRecords) { copy.AttractionBookingSeatsDTOList = new List<AttractionBookingSeatsDTO>(); } return copy; }).ToList();
+            return result.ToList();
         }
     }
 

@@ -465,21 +465,14 @@ namespace Meldavel.Fennetix.Transaction
             MoveAttractionBookings(sqlTrx);
         }
 
-        /// <summary>The live bookings of the source slot take the target's schedule, facility map and times.</summary>
+        /// <summary>The live bookings of the source day schedule move to the target's (an active one of its slot, made when there is none).</summary>
         public void MoveAttractionBookings(SqlTransaction sqlTrx)
         {
-            foreach (AttractionBookingDTO booking in StandInRecords.Get<AttractionBookingDTO>().Where(b => b.AttractionScheduleId == sourceDayAttractionScheduleDTO.AttractionScheduleId
-                         && b.FacilityMapId == sourceDayAttractionScheduleDTO.FacilityMapId && b.ScheduleFromDate == sourceDayAttractionScheduleDTO.ScheduleDateTime
-                         && (b.ExpiryDate == DateTime.MinValue || b.ExpiryDate > ServerDateTime.Now)))
-            {
-                booking.AttractionScheduleId = targetDayAttractionScheduleDTO.AttractionScheduleId;
-                booking.FacilityMapId = targetDayAttractionScheduleDTO.FacilityMapId;
-                booking.ScheduleName = targetDayAttractionScheduleDTO.AttractionScheduleName;
-                booking.ScheduleFromDate = targetDayAttractionScheduleDTO.ScheduleDateTime;
-                booking.ScheduleToDate = targetDayAttractionScheduleDTO.ScheduleToDateTime;
-                booking.ScheduleFromTime = targetDayAttractionScheduleDTO.ScheduleFromTime;
-                booking.ScheduleToTime = targetDayAttractionScheduleDTO.ScheduleToTime;
-            }
+            int target = AttractionBookings.DayAttractionScheduleId(executionContext, targetDayAttractionScheduleDTO.AttractionScheduleId, targetDayAttractionScheduleDTO.FacilityMapId,
+                targetDayAttractionScheduleDTO.ScheduleDateTime, targetDayAttractionScheduleDTO.ScheduleToDateTime, targetDayAttractionScheduleDTO.AttractionPlayId, sqlTrx);
+            new DataAccessHandler().executeUpdateQuery(@"UPDATE AttractionBookings SET DayAttractionScheduleId = @target
+                                                          WHERE DayAttractionScheduleId = @source AND (ExpiryDate IS NULL OR ExpiryDate > getdate())",
+                new[] { new SqlParameter("@target", target), new SqlParameter("@source", sourceDayAttractionScheduleDTO.DayAttractionScheduleId) }, sqlTrx);
         }
     }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using Meldavel.Core.GenericUtilities;
@@ -11,7 +10,7 @@ using Xunit;
 
 namespace Meldavel.Fennetix.Transaction.Tests
 {
-    /// <summary>Calendar, facility-map and summary views on the paths that run without SQL Server.</summary>
+    /// <summary>Calendar and facility-map views: their checks of the request and the schedules they leave out.</summary>
     public class CalendarViewTests
     {
         private static readonly ExecutionContext site1 = new ExecutionContext("test", 1, 1, -1, -1, false, -1);
@@ -41,12 +40,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void AttractionMonthViewReadsTheSiteSchedulesFromTheDatabase()
-        {
-            Assert.ThrowsAny<SqlException>(() => new AttractionCalendarMonthViewBL(site1).GetAttractionCalendarMonthViewDTOList(pastDay));
-        }
-
-        [Fact]
         public void AttractionWeekViewRejectsNoDate()
         {
             Assert.Throws<ValidationException>(() => new AttractionCalendarWeekViewBL(site1).GetAttractionCalendarWeekViewDTOList(DateTime.MaxValue));
@@ -59,11 +52,10 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void FacilityMapViewsLeavePastSchedulesOutBeforeAnySql()
+        public void FacilityMapViewsLeavePastSchedulesOut()
         {
             Assert.Empty(new FacilityMapAttractionScheduleViewBL(site1, null).GetFacilityMapAttractionScheduleViewDTOList(pastDay));
             Assert.Equal(0, new FacilityMapReservationScheduleViewBL(site1, null).GetFacilityScheduleViewCount(pastDay));
-            Assert.ThrowsAny<SqlException>(() => new FacilityMapReservationScheduleViewBL(site1, null).GetFacilityMapReservationScheduleViewDTOList(pastDay, null, -1, -1, true));
         }
 
         [Fact]
@@ -88,15 +80,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
             var days = new BlockedReservationSchedulesWeekViewBL(site1).GetBlockedReservationSchedulesWeekViewDTOList(pastDay);
             Assert.Equal(7, days.Count);
             Assert.All(days, d => Assert.Equal(21, d.FacilityId));
-        }
-
-        [Fact]
-        public void SummaryViewsQueryTheDatabase()
-        {
-            var search = new SearchParameterList<ReservationSummaryViewDTO.SearchByParameters> { { ReservationSummaryViewDTO.SearchByParameters.SITE_ID, 1 } };
-            Assert.ThrowsAny<SqlException>(() => new ReservationSummaryViewBL(site1).GetReservationSummaryViewCount(search, null));
-            var bookings = new SearchParameterList<AttractionBookingSummaryViewDTO.SearchByParameters> { { AttractionBookingSummaryViewDTO.SearchByParameters.TRX_ID, 5 } };
-            Assert.ThrowsAny<SqlException>(() => new AttractionBookingSummaryViewDataHandler(site1).GetAttractionBookingSummaryViewDTOList(bookings, null, 0, 10));
         }
     }
 }

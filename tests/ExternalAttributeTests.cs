@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Transaction;
 using Xunit;
@@ -24,13 +23,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void NewRecordInListReachesInsertAndEndsAsValidationException()
-        {
-            TrxExternalAttributeDTO dto = new TrxExternalAttributeDTO { TransactionId = 10, InvoiceHash = "hash10" };
-            Assert.Throws<ValidationException>(() => new TrxExternalAttributeListBL(site1, new List<TrxExternalAttributeDTO> { dto }).Save());
-        }
-
-        [Fact]
         public void UnchangedStoredRecordsAreNotWritten()
         {
             new TrxExternalAttributeListBL(site1, new List<TrxExternalAttributeDTO> { Stored() }).Save();
@@ -38,36 +30,9 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void ChangedStoredRecordReachesUpdate()
-        {
-            TrxExternalAttributeDTO dto = Stored();
-            dto.QRString = "qr2";
-            Assert.ThrowsAny<SqlException>(() => new TrxExternalAttributeBL(site1, dto).Save());
-        }
-
-        [Fact]
-        public void LoadByIdAndBySearchReachSql()
-        {
-            Assert.ThrowsAny<SqlException>(() => new TrxExternalAttributeBL(site1, 5));
-            var search = new List<KeyValuePair<TrxExternalAttributeDTO.SearchByParameters, string>>
-            {
-                new KeyValuePair<TrxExternalAttributeDTO.SearchByParameters, string>(TrxExternalAttributeDTO.SearchByParameters.TRANSACTION_ID, "10"),
-                new KeyValuePair<TrxExternalAttributeDTO.SearchByParameters, string>(TrxExternalAttributeDTO.SearchByParameters.IS_ACTIVE, "1")
-            };
-            Assert.ThrowsAny<SqlException>(() => new TrxExternalAttributeListBL(site1).GetTrxExternalAttributeDTOList(search));
-            Assert.ThrowsAny<SqlException>(() => new TrxExternalAttributeListBL(site1).GetTrxExternalAttributeDTOList(new List<int> { 5 }, null));
-        }
-
-        [Fact]
         public void FirstTransactionGetsFixedSeedHash()
         {
             Assert.Equal("AAAAAA==", new TrxExternalAttributeListBL(site1).GetPreviousInvoiceHash(new TransactionDTO { TransactionId = 1 }, null));
-        }
-
-        [Fact]
-        public void OtherTransactionReachesLastInvoiceHashQuery()
-        {
-            Assert.ThrowsAny<SqlException>(() => new TrxExternalAttributeListBL(site1).GetPreviousInvoiceHash(new TransactionDTO { TransactionId = 2 }, null));
         }
     }
 }

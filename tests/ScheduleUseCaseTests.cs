@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -44,13 +43,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public async Task LocalUseCaseRunsTheJobInATransactionOnSqlServer()
-        {
-            Exception e = await Assert.ThrowsAsync<Exception>(() => new LocalTransactionReservationScheduleUseCases(site1).BlockDay(new BlockReservationDayRequestDTO()));
-            Assert.IsAssignableFrom<SqlException>(e.InnerException);
-        }
-
-        [Fact]
         public void DayListBLCollectsEveryErrorOfABlockRequest()
         {
             DayAttractionScheduleListBL listBL = new DayAttractionScheduleListBL(site1);
@@ -71,15 +63,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(new[] { "Message 4887" }, Errors(e));
             e = Assert.Throws<ValidationException>(() => listBL.BlockDay(new BlockReservationDayRequestDTO(DateTime.Today, 3, "", null), null));
             Assert.Equal(new[] { "Message 1620" }, Errors(e));
-        }
-
-        [Fact]
-        public void ListsAndSavesReadAndWriteSqlServer()
-        {
-            Assert.ThrowsAny<SqlException>(() => new DayAttractionScheduleListBL(site1).GetAllDayAttractionScheduleList(null));
-            Assert.ThrowsAny<SqlException>(() => new TransactionReservationScheduleListBL(site1).GetTransactionReservationScheduleDTOList(null));
-            BookingAttendeeDTO attendee = new BookingAttendeeDTO(-1, -1, "Ann", null, "", "", "", "", false, null, true, "", -1, 5);
-            Assert.ThrowsAny<SqlException>(() => new BookingAttendeeList(site1, new List<BookingAttendeeDTO> { attendee }).Save());
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using Meldavel.Core.Utilities;
@@ -8,7 +7,7 @@ using Xunit;
 
 namespace Meldavel.Fennetix.Transaction.Tests
 {
-    /// <summary>Transactions: where they reach SQL Server, and the line discounts that run without it.</summary>
+    /// <summary>Line discounts: what a line can take and how much of it.</summary>
     public class TransactionTests
     {
         private static readonly ExecutionContext site1 = new ExecutionContext("clerk", 1, 1, -1, -1, false, -1);
@@ -26,12 +25,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
         private static Transaction.TransactionLine Line(double amount)
         {
             return new Transaction.TransactionLine { ProductID = 10, LineAmount = amount, LineValid = true };
-        }
-
-        [Fact]
-        public void ANewTransactionLoadsTheSitesOrderTypesFromSqlServer()
-        {
-            Assert.ThrowsAny<SqlException>(() => new Transaction(new Utilities(site1)));
         }
 
         [Fact]

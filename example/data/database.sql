@@ -1,0 +1,75 @@
+-- The example's database rows, in T-SQL: what the jobs read from SQL Server. The ids are those of the JSON records in
+-- this folder (facility maps 1 and 2, schedules 1 to 3, customers 1 and 2, payment modes 1 to 3, product 101 and 201 of the facility maps).
+
+INSERT INTO site (site_id, site_name, TimeZoneOffset) VALUES (1, N'Main site', 0);
+INSERT INTO users (user_id, username) VALUES (1, N'example');
+INSERT INTO TransactionOrderType (Id, Name, site_id) VALUES (1, N'Sale', 1), (2, N'Refund', 1), (3, N'Item Refund', 1);
+
+-- Products, their types and taxes
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES
+    (11, N'MANUAL', N'Manual', N'N'), (12, N'NEW', N'New card', N'Y'), (13, N'COMBO', N'Combo', N'N'), (14, N'CHECK-IN', N'Check-in', N'N'),
+    (15, N'LOCKER', N'Locker', N'N'), (16, N'RECHARGE', N'Recharge', N'Y'), (17, N'CARDDEPOSIT', N'Card deposit', N'N'),
+    (19, N'ATTRACTION', N'Attraction', N'N'), (20, N'BOOKINGS', N'Bookings', N'N');
+INSERT INTO tax (tax_id, tax_name, tax_percentage) VALUES (1, N'VAT', 10), (2, N'GST', 18);
+INSERT INTO TaxStructure (TaxStructureId, TaxId, StructureName, Percentage, ParentStructureId) VALUES (1, 1, N'VAT', 10, NULL), (2, 2, N'CGST', 9, NULL), (3, 2, N'SGST', 9, NULL);
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
+                      AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (101, N'Trampoline hour', 19, 15, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (201, N'Party room', 20, 150, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (301, N'Soda', 11, 2.5, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (302, N'Pizza slice', 11, 4, 2, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (303, N'Ice cream', 11, 3, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (311, N'Play card 20 credits', 12, 20, NULL, 2, 20, 5, 0, 0, 0, N'N', N'N', N'N', N'N', N'Y', N'Y', N'N', N'N'),
+    (312, N'Recharge 10 credits', 16, 10, NULL, 0, 10, 0, 0, 0, 0, N'N', N'N', N'N', N'N', N'Y', N'Y', N'N', N'N'),
+    (313, N'Card deposit', 17, 0, NULL, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (321, N'Play zone check-in', 14, 8, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (331, N'Locker for the day', 15, 3, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (341, N'Party combo', 13, 12, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N');
+INSERT INTO ComboProduct (Product_id, ChildProductId, Quantity, Price, IsActive, SortOrder) VALUES (341, 301, 2, 2, 1, 1), (341, 302, 1, 4, 1, 2);
+INSERT INTO games (game_id, game_profile_id) VALUES (1, NULL);
+INSERT INTO productGames (product_game_id, product_id, game_id, quantity, Frequency, EntitlementType) VALUES (1, 311, 1, 5, N'N', N'GAMES');
+
+-- Facility maps, facilities, attraction plays and schedules
+INSERT INTO FacilityMap (FacilityMapId, FacilityMapName, MasterScheduleId) VALUES (1, N'Trampoline Park', 1), (2, N'Party Rooms', 2);
+INSERT INTO CheckInFacility (FacilityId, FacilityName, active_flag) VALUES (11, N'Jump Zone', N'Y'), (21, N'Party Room 1', N'Y');
+INSERT INTO FacilityMapDetails (FacilityMapId, FacilityId, IsActive) VALUES (1, 11, 1), (2, 21, 1);
+INSERT INTO ProductsAllowedInFacility (ProductsId, FacilityMapId, IsActive) VALUES (101, 1, 1), (201, 2, 1);
+INSERT INTO AttractionPlays (AttractionPlayId, PlayName, price) VALUES (1, N'Jump session', 15);
+INSERT INTO AttractionSchedules (AttractionScheduleId, ScheduleName, AttractionPlayId, AttractionMasterScheduleId, ScheduleTime, ScheduleToTime) VALUES
+    (1, N'Morning jump', 1, 1, 10, 11), (3, N'Late jump', 1, 1, 11, 12);
+INSERT INTO DayAttractionSchedule (DayAttractionScheduleId, AttractionScheduleId, FacilityMapId, ScheduleDate, ScheduleDateTime, ScheduleToDateTime, ScheduleStatus,
+                                   IsActive, Source, AttractionPlayId, site_id, CreatedBy, LastUpdatedBy) VALUES
+    (1, 1, 1, '2027-01-15', '2027-01-15 10:00', '2027-01-15 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
+    (2, 3, 1, '2027-01-15', '2027-01-15 11:00', '2027-01-15 12:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
+    (3, 1, 1, '2027-01-14', '2027-01-14 10:00', '2027-01-14 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
+
+-- Customers (names as in CustomerDTO.json; phone and e-mail encrypted with the default CUSTOMER_ENCRYPTION_PASS_PHRASE)
+INSERT INTO Profile (Id, FirstName, LastName) VALUES (1, N'Ada', N'Moreau'), (2, N'Ben', N'Okafor');
+INSERT INTO customers (customer_id, customer_name, ProfileId) VALUES (1, N'Ada', 1), (2, N'Ben', 2);
+INSERT INTO ContactType (Id, Name) VALUES (1, N'PHONE'), (2, N'EMAIL');
+INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
+    (1, 1, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'+1 415 555 0101'), 1),
+    (2, 1, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'ada@example.com'), 1);
+INSERT INTO Address (Id, ProfileId, Line1, city, PostalCode, IsActive) VALUES (1, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'1 Market Street'), N'San Francisco', N'94105', 1);
+
+-- A paid attraction sale of four jumps on 2027-01-15 at 10:00 (and two on 2027-01-14), a paid party room reservation on 2027-01-15
+-- in the afternoon, and the card payments of two subscription charges (transactions 501 and 502)
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks) VALUES
+    (1001, '2027-01-05 12:00', 66, 6, 66, N'INV-0901', N'CLOSED', 1, 1, 1, N'POS-1', 1, NULL),
+    (1002, '2027-01-06 15:30', 165, 15, 165, N'INV-0902', N'CLOSED', 1, 1, 1, N'POS-1', 1, N'Birthday, 12 guests');
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
+    (1001, 1, 101, 15, 4, 66, 1, 10, 1),
+    (1002, 1, 201, 150, 1, 165, 1, 10, 1);
+INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, CreditCardNumber, NameOnCreditCard, CreditCardExpiry, Reference,
+                         CustomerCardProfileId, PaymentDate, SubscriptionAuthorizationMode, site_id) VALUES
+    (1, 501, 2, 49.99, 49.99, 5, N'TKN-8842', N'ADA MOREAU', N'1228', N'PSP-88213', N'PRF-1001', '2026-11-02 10:15', N'RECURRING', 1),
+    (2, 502, 3, 30, NULL, 0, N'************4242', N'ADA MOREAU', N'1228', N'CC-40117', N'PRF-1001', '2026-11-03 09:00', N'RECURRING', 1),
+    (3, 1001, 1, 66, 66, 0, NULL, NULL, NULL, NULL, NULL, '2027-01-05 12:00', NULL, 1),
+    (4, 1002, 2, 165, 165, 0, NULL, NULL, NULL, NULL, NULL, '2027-01-06 15:30', NULL, 1);
+INSERT INTO AttractionBookings (BookingId, DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, AttractionProductId, site_id) VALUES
+    (1, 1, 1001, 1, 4, NULL, 101, 1), (2, 3, 1001, 1, 2, NULL, 101, 1);
+INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
+    (1, N'Ada birthday party', N'RSV-1002', 1002, NULL, '2027-01-15 14:00', '2027-01-15 16:00', 12, N'BOOKED', N'Cake at 3 pm', 1);
+INSERT INTO TrxReservationSchedule (TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus, site_id, CreatedBy, LastUpdatedBy) VALUES
+    (1002, 1, 12, 2, '2027-01-15 14:00', '2027-01-15 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
+INSERT INTO BookingAttendees (BookingId, Name, Age, Gender, PartyHost, IsActive, CustomerId, TrxId, site_id) VALUES (1, N'Ada Moreau', 9, N'F', 1, 1, 1, 1002, 1);
