@@ -26,6 +26,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
+            string serverUrl = Environment.GetEnvironmentVariable("FENNETIX_SERVER_URL");
             Environment.SetEnvironmentVariable("FENNETIX_SERVER_URL", "http://127.0.0.1:" + port);
             try
             {
@@ -44,7 +45,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             finally
             {
                 listener.Stop();
-                Environment.SetEnvironmentVariable("FENNETIX_SERVER_URL", null);
+                Environment.SetEnvironmentVariable("FENNETIX_SERVER_URL", serverUrl);
             }
         }
 
