@@ -52,22 +52,24 @@ INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
     (2, 1, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'ada@example.com'), 1);
 INSERT INTO Address (Id, ProfileId, Line1, city, PostalCode, IsActive) VALUES (1, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'1 Market Street'), N'San Francisco', N'94105', 1);
 
--- A paid attraction sale of four jumps on 2027-01-15 at 10:00 (and two on 2027-01-14), a paid party room reservation on 2027-01-15
+-- A paid attraction sale of four jumps on 2027-01-15 at 10:00 and two on 2027-01-14, a paid party room reservation on 2027-01-15
 -- in the afternoon, and the card payments of two subscription charges (transactions 501 and 502)
-INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks) VALUES
-    (1001, '2027-01-05 12:00', 66, 6, 66, N'INV-0901', N'CLOSED', 1, 1, 1, N'POS-1', 1, NULL),
-    (1002, '2027-01-06 15:30', 165, 15, 165, N'INV-0902', N'CLOSED', 1, 1, 1, N'POS-1', 1, N'Birthday, 12 guests');
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (1001, '2027-01-05 12:00', 99, 9, 99, N'INV-0901', N'CLOSED', 1, 1, 1, N'POS-1', 1, NULL, 1, 99, 0, 0, 0),
+    (1002, '2027-01-06 15:30', 165, 15, 165, N'INV-0902', N'CLOSED', 1, 1, 1, N'POS-1', 1, N'Birthday, 12 guests', 2, 0, 165, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
     (1001, 1, 101, 15, 4, 66, 1, 10, 1),
+    (1001, 2, 101, 15, 2, 33, 1, 10, 1),
     (1002, 1, 201, 150, 1, 165, 1, 10, 1);
 INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, CreditCardNumber, NameOnCreditCard, CreditCardExpiry, Reference,
                          CustomerCardProfileId, PaymentDate, SubscriptionAuthorizationMode, site_id) VALUES
     (1, 501, 2, 49.99, 49.99, 5, N'TKN-8842', N'ADA MOREAU', N'1228', N'PSP-88213', N'PRF-1001', '2026-11-02 10:15', N'RECURRING', 1),
     (2, 502, 3, 30, NULL, 0, N'************4242', N'ADA MOREAU', N'1228', N'CC-40117', N'PRF-1001', '2026-11-03 09:00', N'RECURRING', 1),
-    (3, 1001, 1, 66, 66, 0, NULL, NULL, NULL, NULL, NULL, '2027-01-05 12:00', NULL, 1),
+    (3, 1001, 1, 99, 99, 0, NULL, NULL, NULL, NULL, NULL, '2027-01-05 12:00', NULL, 1),
     (4, 1002, 2, 165, 165, 0, NULL, NULL, NULL, NULL, NULL, '2027-01-06 15:30', NULL, 1);
 INSERT INTO AttractionBookings (BookingId, DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, AttractionProductId, site_id) VALUES
-    (1, 1, 1001, 1, 4, NULL, 101, 1), (2, 3, 1001, 1, 2, NULL, 101, 1);
+    (1, 1, 1001, 1, 4, NULL, 101, 1), (2, 3, 1001, 2, 2, NULL, 101, 1);
 INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
     (1, N'Ada birthday party', N'RSV-1002', 1002, NULL, '2027-01-15 14:00', '2027-01-15 16:00', 12, N'BOOKED', N'Cake at 3 pm', 1);
 INSERT INTO TrxReservationSchedule (TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus, site_id, CreatedBy, LastUpdatedBy) VALUES

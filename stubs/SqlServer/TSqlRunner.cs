@@ -273,7 +273,12 @@ namespace Meldavel.StandIn.SqlServer
                         while (reader.Read())
                         {
                             object[] row = new object[reader.FieldCount];
-                            reader.GetValues(row);
+                            for (int i = 0; i < row.Length; i++)
+                            {
+                                // a numeric with more digits than a decimal holds (SQL Server caps the scale of a quotient) is rounded
+                                try { row[i] = reader.GetValue(i); }
+                                catch (OverflowException) { row[i] = Numeric(reader.GetStream(i)); }
+                            }
                             result.Rows.Add(row);
                         }
                         result.Count = rowCount = result.Rows.Count;
@@ -294,6 +299,24 @@ namespace Meldavel.StandIn.SqlServer
                 if (transaction != null) { transaction.Rollback("tsql"); }
                 throw new TSqlException(e.SqlState == "23505" ? 2627 : e.SqlState == "23502" ? 515 : 50000, e.MessageText + (e.Detail != null ? " " + e.Detail : ""));
             }
+        }
+
+        /// <summary>A numeric of PostgreSQL's binary form (digits of base 10000) that has more digits than a decimal holds, to 10 decimal places.</summary>
+        private static decimal Numeric(System.IO.Stream stream)
+        {
+            byte[] b = new byte[stream.Length];
+            stream.Read(b, 0, b.Length);
+            Func<int, int> word = k => (b[k] << 8) | b[k + 1];
+            int digits = word(0), weight = (short)word(2);
+            decimal value = 0;
+            for (int i = 0; i < digits; i++)
+            {
+                decimal unit = 1;
+                for (int p = weight - i; p > 0; p--) { unit *= 10000; }
+                for (int p = weight - i; p < 0; p++) { unit /= 10000; }
+                value += word(8 + 2 * i) * unit;
+            }
+            return Math.Round(word(4) == 0x4000 ? -value : value, 10);
         }
 
         /// <summary>The value of an expression, converted to the given type.</summary>
