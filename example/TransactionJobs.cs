@@ -44,7 +44,10 @@ namespace Meldavel.Fennetix.Transaction.Example
                         Sale = Summary(trx, message),
                         Card = new { account.AccountId, account.TagNumber, account.Credits, account.Bonus, account.Courtesy, account.FaceValue },
                         Games = u.executeDataTable("select game_id, quantity, BalanceGames, FromDate, ExpiryDate from cardGames where card_id = @cardId", cardId),
-                        CreditPlus = u.executeDataTable("select CreditPlusType, CreditPlus, CreditPlusBalance, PeriodFrom, PeriodTo from CardCreditPlus where Card_Id = @cardId", cardId)
+                        CreditPlus = u.executeDataTable("select CreditPlusType, CreditPlus, CreditPlusBalance, PeriodFrom, PeriodTo from CardCreditPlus where Card_Id = @cardId", cardId),
+                        Discounts = new Meldavel.Fennetix.CardCore.CardDiscountsListBL().GetCardDiscountsDTOList(new List<KeyValuePair<Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters, string>>
+                            { new KeyValuePair<Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters, string>(Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters.CARD_ID, account.AccountId.ToString()) })
+                            .Select(d => new { d.DiscountId, d.ExpiryDate })
                     };
                 } },
             { "trx-attraction", (c, a) =>

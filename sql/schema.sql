@@ -1057,13 +1057,22 @@ CREATE TABLE ProductCreditPlusConsumption (
 );
 GO
 
--- Discounts held on cards by transaction line; used by src/Transaction.22.cs
+-- Discounts held on cards by transaction line, written by the card core stand-in; also used by src/Transaction.22.cs
 CREATE TABLE cardDiscounts (
+    CardDiscountId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    card_id int NULL,
+    discount_id int NULL,
     TransactionId int NULL,
     LineId int NULL,
     Expiry_Date datetime NULL,
+    active_flag char(1) NULL DEFAULT 'Y',
+    MembershipId int NULL,
+    MembershipRewardsId int NULL,
+    ExpireWithMembership char(1) NULL,
+    SubscriptionBillingScheduleId int NULL,
+    ValidityStatus nvarchar(20) NULL,
     last_updated_user nvarchar(50) NULL,
-    last_updated_date datetime NULL
+    last_updated_date datetime NULL DEFAULT getdate()
 );
 GO
 

@@ -1,6 +1,6 @@
 // Stand-in for the platform's card core module (Meldavel.Fennetix.CardCore): the card snapshot DTO,
-// card discounts (CardDiscountsDTO.json) and parent-child card links (ParentChildCardsDTO.json),
-// kept in memory.
+// card discounts in the table cardDiscounts, which the library's SQL updates too, and parent-child card
+// links (ParentChildCardsDTO.json), kept in memory.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -49,19 +49,21 @@ namespace Meldavel.Fennetix.CardCore
 
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            if (cardDiscountsDTO.CardDiscountId < 0)
-            {
-                cardDiscountsDTO.CardDiscountId = StandInRecords.NextId<CardDiscountsDTO>(d => d.CardDiscountId);
-            }
-            StandInRecords.Save(cardDiscountsDTO);
+            StandInTable.Save("cardDiscounts", "CardDiscountId", CardDiscountsListBL.Columns, cardDiscountsDTO, sqlTransaction);
         }
     }
 
     public class CardDiscountsListBL
     {
+        /// <summary>The DTO's properties whose column in cardDiscounts has another name.</summary>
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string>
+        {
+            { "CardId", "card_id" }, { "DiscountId", "discount_id" }, { "ExpiryDate", "Expiry_Date" }, { "IsActive", "active_flag" }
+        };
+
         public List<CardDiscountsDTO> GetCardDiscountsDTOList(List<KeyValuePair<CardDiscountsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<CardDiscountsDTO> result = StandInRecords.Get<CardDiscountsDTO>();
+            IEnumerable<CardDiscountsDTO> result = StandInTable.Select<CardDiscountsDTO>("cardDiscounts", Columns, "1 = 1 order by CardDiscountId", sqlTransaction);
             foreach (KeyValuePair<CardDiscountsDTO.SearchByParameters, string> p in searchParameters)
             {
                 string v = p.Value;

@@ -103,7 +103,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void ACardSaleIssuesTheCardWithTheProductsCreditsAndGames()
+        public void ACardSaleIssuesTheCardWithTheProductsCreditsGamesAndDiscounts()
         {
             string cardNumber = new Random().Next(80000000, 89999999).ToString();
             Card card = new Card(cardNumber, "test", utilities);
@@ -115,6 +115,9 @@ namespace Meldavel.Fennetix.Transaction.Tests
             AccountDTO account = new AccountBL(Example.Site1, new Card(cardNumber, "test", utilities).card_id).AccountDTO;
             Assert.Equal(new decimal?[] { 20, 5, 2 }, new[] { account.Credits, account.Bonus, account.FaceValue });
             Assert.Equal(5, Convert.ToInt32(utilities.executeScalar("select BalanceGames from cardGames where card_id = @cardId", new System.Data.SqlClient.SqlParameter("@cardId", account.AccountId))));
+            var discounts = new Meldavel.Fennetix.CardCore.CardDiscountsListBL().GetCardDiscountsDTOList(new List<KeyValuePair<Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters, string>>
+                { new KeyValuePair<Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters, string>(Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters.CARD_ID, account.AccountId.ToString()) });
+            Assert.Equal(ServerDateTime.Now.Date.AddDays(30).AddHours(6), discounts.Single(d => d.DiscountId == 2).ExpiryDate);
         }
 
         [Fact]
