@@ -166,6 +166,14 @@ namespace Meldavel.Fennetix.Transaction.Example
                     return new { info.TrxCustomerName, info.TaxableAmount, info.NonTaxableAmount, info.DiscountAmountExclTax, info.TrxTax, info.TrxProductSummary,
                                  info.PaymentCashAmount, info.PaymentCreditCardAmount, info.TotalPaymentAmount, info.ChangeAmount };
                 } },
+            { "trx-token", (c, a) => new TransactionBL(c, Int(a, 0)).GenerateTransactionBasedToken() },
+            { "trx-invoice-type", (c, a) => Prepared(c, Int(a, 0)).GetInvoiceType() },
+            { "trx-settle", (c, a) =>
+                {
+                    // the gateway stand-in declines, so the settlement ends in the code's decline path
+                    TransactionBL transactionBL = Prepared(c, Int(a, 0));
+                    return transactionBL.SettleTransactionPayment(new TransactionPaymentsBL(c, Int(a, 1)).TransactionPaymentsDTO);
+                } },
             { "line-discounts", (c, a) => LineDiscounts(c, a) },
             { "subscription-initial", (c, a) => Subscription(c, a[0]).GetInitialSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)), Int(a, 1), double.Parse(a[2], CultureInfo.InvariantCulture), Int(a, 3)) },
             { "subscription-recurring", (c, a) => Subscription(c, a[0]).GetSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)),
@@ -184,6 +192,14 @@ namespace Meldavel.Fennetix.Transaction.Example
             }
             trx.updateAmounts();
             return Summary(trx, message);
+        }
+
+        /// <summary>TransactionBL on a saved transaction, rebuilt from the database as a commit of the POS rebuilds it.</summary>
+        private static TransactionBL Prepared(ExecutionContext c, int trxId)
+        {
+            TransactionBL transactionBL = new TransactionBL(c, new TransactionDTO { TransactionId = trxId, CommitTransaction = true });
+            transactionBL.ApplyDiscounts();
+            return transactionBL;
         }
 
         /// <summary>Pays the net amount in the payment mode given and saves the transaction closed.</summary>

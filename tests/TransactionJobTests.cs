@@ -196,6 +196,37 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(new[] { -2.75, -2.75 }, new[] { loaded.Net_Transaction_Amount, loaded.TransactionPaymentsDTOList.Single().Amount });
         }
 
+        private static TransactionBL Prepared(int trxId)
+        {
+            TransactionBL transactionBL = new TransactionBL(Example.Site1, new TransactionDTO { TransactionId = trxId, CommitTransaction = true });
+            transactionBL.ApplyDiscounts();
+            return transactionBL;
+        }
+
+        [Fact]
+        public void TheInvoiceTypeIsTheOptionOfTheTransactionsPrinterOverrideRule()
+        {
+            Assert.Equal("TAX INVOICE", Prepared(1002).GetInvoiceType());
+            Assert.Equal("", Prepared(1001).GetInvoiceType());
+        }
+
+        [Fact]
+        public void ATransactionKeepsItsSecurityTokenUntilItExpires()
+        {
+            string token = new TransactionBL(Example.Site1, 1002).GenerateTransactionBasedToken();
+            Assert.Equal(32, token.Length);
+            Assert.Equal(token, new TransactionBL(Example.Site1, 1002).GenerateTransactionBasedToken());
+        }
+
+        [Fact]
+        public void ASettlementThatTheGatewayDeclinesIsRefused()
+        {
+            TransactionPaymentsDTO payment = new TransactionPaymentsBL(Example.Site1, 4).TransactionPaymentsDTO;
+            ValidationException e = Assert.Throws<ValidationException>(() => Prepared(1002).SettleTransactionPayment(payment));
+            Assert.Equal("Payment gateway declined the settlement of payment 4", e.Message);
+            Assert.Throws<ValidationException>(() => Prepared(1001).SettleTransactionPayment(payment));
+        }
+
         [Fact]
         public void TheReceiptTakesTheTaxLinesThatTheSaveWrote()
         {

@@ -75,3 +75,7 @@ INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, Fr
 INSERT INTO TrxReservationSchedule (TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus, site_id, CreatedBy, LastUpdatedBy) VALUES
     (1002, 1, 12, 2, '2027-01-15 14:00', '2027-01-15 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
 INSERT INTO BookingAttendees (BookingId, Name, Age, Gender, PartyHost, IsActive, CustomerId, TrxId, site_id) VALUES (1, N'Ada Moreau', 9, N'F', 1, 1, 1, 1002, 1);
+
+-- Transaction 1002 is printed as a tax invoice (the POS printer override option 1 of POSPrinterOverrideOptionsDTO.json)
+INSERT INTO TrxPOSPrinterOverrideRules (TrxId, POSPrinterId, POSPrinterOverrideRuleId, POSPrinterOverrideOptionId, OptionItemCode, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
+    (1002, 1, 1, 1, N'Template', 1, 1, N'example', N'example');
