@@ -36,7 +36,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             PaymentModeDTO cash = new PaymentMode(trx.Utilities.ExecutionContext, 1, null, false, false).GetPaymentModeDTO;
             trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = 1, paymentModeDTO = cash, Amount = trx.Net_Transaction_Amount,
                 TenderedAmount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now });
-            Assert.Equal(0, trx.SaveTransacation(ref message));
+            Assert.True(trx.SaveTransacation(ref message) == 0, message);
             return message;
         }
 
@@ -92,14 +92,15 @@ namespace Meldavel.Fennetix.Transaction.Tests
         [Fact]
         public void AnAttractionLineBooksItsSlotAtThePlayPrice()
         {
-            FacilityMapAttractionScheduleViewDTO slot = new FacilityMapAttractionScheduleViewBL(Example.Site1, null).GetFacilityMapAttractionScheduleViewDTOList(Example.Day, null, -1, -1, true)[1];
+            DateTime day = Example.Day.AddDays(2);
+            FacilityMapAttractionScheduleViewDTO slot = new FacilityMapAttractionScheduleViewBL(Example.Site1, null).GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1];
             AttractionBooking booking = new AttractionBooking(Example.Site1, new AttractionBookingDTO { AttractionProductId = 101, BookedUnits = 2, FacilityMapId = 1, AttractionScheduleId = slot.ScheduleId,
                 ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo, AvailableUnits = slot.ScheduleCapacity - (slot.BookedUnits ?? 0) });
             Transaction trx = new Transaction(utilities);
             string message = string.Empty;
             Assert.Equal(0, trx.CreateAttractionProduct(101, -1, 2, -1, booking, null, ref message));
             Assert.Equal(new[] { 15.0, 15.0 }, trx.TrxLines.Select(l => l.Price));
-            Assert.Equal(2, new FacilityMapAttractionScheduleViewBL(Example.Site1, null).GetFacilityMapAttractionScheduleViewDTOList(Example.Day, null, -1, -1, true)[1].BookedUnits);
+            Assert.Equal(2, new FacilityMapAttractionScheduleViewBL(Example.Site1, null).GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1].BookedUnits);
         }
 
         [Fact]
@@ -109,7 +110,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Card card = new Card(cardNumber, "test", utilities);
             Transaction trx = new Transaction(utilities);
             string message = string.Empty;
-            Assert.Equal(0, trx.createTransactionLine(card, 311, 1, ref message));
+            Assert.True(trx.createTransactionLine(card, 311, 1, ref message) == 0, message);
             Assert.Equal(new[] { 2.0, 18.0 }, trx.TrxLines.Select(l => l.Price));
             Paid(trx);
             AccountDTO account = new AccountBL(Example.Site1, new Card(cardNumber, "test", utilities).card_id).AccountDTO;
@@ -187,7 +188,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
             {
                 dbTransaction.BeginTransaction();
-                Assert.Equal(0, reversal.SaveOrder(ref message, dbTransaction.SQLTrx));
+                Assert.True(reversal.SaveOrder(ref message, dbTransaction.SQLTrx) == 0, message);
                 Assert.True(new TransactionUtils(utilities).ReverseCard(trx.Trx_id, -1, "test", true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection));
                 reversal.CreateReversePayment(trx.Trx_id, reversal.Trx_id, dbTransaction.SQLTrx);
                 dbTransaction.EndTransaction();

@@ -45,6 +45,9 @@ namespace Meldavel.StandIn.SqlServer
             connection = new NpgsqlConnection(connectionString);
             connection.Open();
             Sql("set datestyle = 'ISO, MDY'");
+            // getdate() is the time of the server's own zone, as this process sees it
+            try { Sql("set timezone = '" + TimeZoneInfo.Local.Id.Replace("'", "") + "'"); }
+            catch (PostgresException) { }
             if (names.IsEmpty)
             {
                 using (NpgsqlCommand command = new NpgsqlCommand("select name from tsql_names", connection))

@@ -6,11 +6,12 @@ UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'integer'::regtype AND c
 CREATE TABLE IF NOT EXISTS tsql_procedures (name text PRIMARY KEY, parameters text, body text);
 CREATE TABLE IF NOT EXISTS tsql_names (lower text PRIMARY KEY, name text);
 
--- getdate() is a datetime: a multiple of 1/300 second, the same for the whole statement.
+-- getdate() is a datetime: a multiple of 1/300 second (the one before, never later than the clock), the same for the
+-- whole statement.
 CREATE OR REPLACE FUNCTION tsql_getdate() RETURNS timestamp LANGUAGE sql STABLE AS
-$$ SELECT (to_timestamp(round(extract(epoch FROM statement_timestamp()) * 300) / 300))::timestamp $$;
+$$ SELECT (to_timestamp(floor(extract(epoch FROM statement_timestamp()) * 300) / 300))::timestamp $$;
 CREATE OR REPLACE FUNCTION tsql_getutcdate() RETURNS timestamp LANGUAGE sql STABLE AS
-$$ SELECT to_timestamp(round(extract(epoch FROM statement_timestamp()) * 300) / 300) AT TIME ZONE 'UTC' $$;
+$$ SELECT to_timestamp(floor(extract(epoch FROM statement_timestamp()) * 300) / 300) AT TIME ZONE 'UTC' $$;
 -- @@identity and scope_identity(): the last identity value this connection made.
 CREATE OR REPLACE FUNCTION tsql_identity() RETURNS numeric LANGUAGE plpgsql VOLATILE AS
 $$ BEGIN RETURN lastval(); EXCEPTION WHEN others THEN RETURN NULL; END $$;
