@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
 
 namespace Meldavel.StandIn.SqlServer
@@ -246,14 +245,12 @@ namespace Meldavel.StandIn.SqlServer
         private bool Execute(string sql, Dictionary<string, SqlValue> variables, bool inProcedure)
         {
             byte done = inProcedure ? (byte)0xFF : (byte)0xFD;
-            bool any = false;
             try
             {
                 runner.Run(sql, variables, result =>
                 {
                     if (result.Columns != null) { Rows(result); }
                     Done(done, 0x01 | 0x10, result.Columns != null ? 0xC1 : result.Command, result.Count);
-                    any = true;
                 });
             }
             catch (Exception e)
