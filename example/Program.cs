@@ -74,7 +74,8 @@ namespace Meldavel.Fennetix.Transaction.Example
             }
             catch (AggregateException ex)
             {
-                Console.WriteLine("Error: " + ex.InnerException.GetType().Name + ": " + ex.InnerException.Message);
+                ValidationException validation = ex.InnerException as ValidationException;
+                Console.WriteLine("Error: " + ex.InnerException.GetType().Name + ": " + (validation != null ? validation.GetAllValidationErrorMessages() : ex.InnerException.Message));
             }
             catch (ValidationException ex)
             {

@@ -36,7 +36,7 @@ INSERT INTO FacilityMapDetails (FacilityMapId, FacilityId, IsActive) VALUES (1, 
 INSERT INTO ProductsAllowedInFacility (ProductsId, FacilityMapId, IsActive) VALUES (101, 1, 1), (201, 2, 1);
 INSERT INTO AttractionPlays (AttractionPlayId, PlayName, price) VALUES (1, N'Jump session', 15);
 INSERT INTO AttractionSchedules (AttractionScheduleId, ScheduleName, AttractionPlayId, AttractionMasterScheduleId, ScheduleTime, ScheduleToTime) VALUES
-    (1, N'Morning jump', 1, 1, 10, 11), (3, N'Late jump', 1, 1, 11, 12);
+    (1, N'Morning jump', 1, 1, 10, 11), (2, N'Afternoon party', NULL, 2, 14, 16), (3, N'Late jump', 1, 1, 11, 12);
 INSERT INTO DayAttractionSchedule (DayAttractionScheduleId, AttractionScheduleId, FacilityMapId, ScheduleDate, ScheduleDateTime, ScheduleToDateTime, ScheduleStatus,
                                    IsActive, Source, AttractionPlayId, site_id, CreatedBy, LastUpdatedBy) VALUES
     (1, 1, 1, '2027-01-15', '2027-01-15 10:00', '2027-01-15 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
