@@ -174,6 +174,86 @@ namespace Meldavel.Fennetix.Transaction.Example
                     TransactionBL transactionBL = Prepared(c, Int(a, 0));
                     return transactionBL.SettleTransactionPayment(new TransactionPaymentsBL(c, Int(a, 1)).TransactionPaymentsDTO);
                 } },
+            { "trx-coupon", (c, a) => Sale(new Utilities(c), (Transaction t, ref string m) =>
+                  t.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref m) != 0 ? 1 : t.ApplyCoupon(a[2], "example") ? 0 : 1) },
+            { "trx-voucher", (c, a) =>
+                {
+                    // the voucher card prices the lines it has a consumption rule for; the saved order takes units off its balance
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    foreach (string productId in a.Skip(1))
+                    {
+                        if (trx.createTransactionLine(null, int.Parse(productId), 1, ref message) != 0)
+                        {
+                            return message;
+                        }
+                    }
+                    if (!trx.ApplyVoucher(new Card(a[0], c.GetUserId(), u), ref message))
+                    {
+                        return string.IsNullOrEmpty(message) ? "The voucher prices no line" : message;
+                    }
+                    return trx.SaveOrder(ref message) != 0 ? message : (object)new { Sale = Summary(trx, message), Voucher = u.executeDataTable(
+                        "select c.Productid, c.DiscountedPrice, c.ConsumptionBalance from CardCreditPlusConsumption c join CardCreditPlus cp on cp.CardCreditPlusId = c.CardCreditPlusId join cards on cards.card_id = cp.Card_Id where cards.card_number = @number",
+                        new System.Data.SqlClient.SqlParameter("@number", a[0])) };
+                } },
+            { "trx-charges", (c, a) => Sale(new Utilities(c), (Transaction t, ref string m) =>
+                {
+                    // the service charge and the gratuity of the lines' products; with "cancel" both lines are cancelled again
+                    if (t.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref m) != 0)
+                    {
+                        return 1;
+                    }
+                    t.ApplyServiceCharges(null);
+                    t.SetAutoGratuityAmount(null);
+                    if (a.Length > 2 && a[2] == "cancel")
+                    {
+                        t.CancelServiceChargeLine(null);
+                        t.CancelAutoGratuityLine(null);
+                    }
+                    return 0;
+                }) },
+            { "trx-profile", (c, a) =>
+                {
+                    // the sale saved as an order, then the profile applied to the whole transaction (which saves it again with its tax lines)
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 1), Dec(a, 2), ref message) != 0 || trx.SaveOrder(ref message) != 0)
+                    {
+                        return message;
+                    }
+                    trx.ApplyProfile(Int(a, 0));
+                    return new { Sale = Summary(trx, message), TaxLines = u.executeDataTable("select LineId, TaxId, TaxStructureId, Percentage, Amount from TrxTaxLines where TrxId = @trxId order by LineId, TaxStructureId",
+                        new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id)) };
+                } },
+            { "trx-roundoff", (c, a) =>
+                {
+                    // paid in cash rounded to the default RoundOffAmountTo, the difference a payment of the round-off payment mode
+                    Transaction trx = new Transaction(new Utilities(c));
+                    string message = string.Empty;
+                    return trx.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref message) == 0 && Pay(trx, 1, ref message, t => t.CreateRoundOffPayment()) == 0 ? Summary(trx, message) : message;
+                } },
+            { "trx-tip", (c, a) =>
+                {
+                    // paid in cash with a tip, which is shared by the users given
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 0), 1, ref message) != 0
+                        || Pay(trx, 1, ref message, t => t.TransactionPaymentsDTOList[0].TipAmount = double.Parse(a[1], CultureInfo.InvariantCulture)) != 0)
+                    {
+                        return message;
+                    }
+                    int paymentId = trx.TransactionPaymentsDTOList[0].PaymentId;
+                    if (!trx.CreateTipPayment(paymentId, a.Skip(2).Select(int.Parse).ToList(), null))
+                    {
+                        return "The tip of payment " + paymentId + " was not shared";
+                    }
+                    trx.getTotalPaidAmount(null);
+                    return new { Sale = Summary(trx, message), trx.Tip_Amount, Shares = u.executeDataTable("select PaymentId, user_id from TipPayment where PaymentId = @paymentId",
+                        new System.Data.SqlClient.SqlParameter("@paymentId", paymentId)) };
+                } },
             { "line-discounts", (c, a) => LineDiscounts(c, a) },
             { "subscription-initial", (c, a) => Subscription(c, a[0]).GetInitialSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)), Int(a, 1), double.Parse(a[2], CultureInfo.InvariantCulture), Int(a, 3)) },
             { "subscription-recurring", (c, a) => Subscription(c, a[0]).GetSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)),
@@ -203,12 +283,13 @@ namespace Meldavel.Fennetix.Transaction.Example
         }
 
         /// <summary>Pays the net amount in the payment mode given and saves the transaction closed.</summary>
-        private static int Pay(Transaction trx, int paymentModeId, ref string message)
+        private static int Pay(Transaction trx, int paymentModeId, ref string message, Action<Transaction> beforeSave = null)
         {
             trx.updateAmounts();
             PaymentModeDTO mode = new PaymentMode(trx.Utilities.ExecutionContext, paymentModeId, null, false, false).GetPaymentModeDTO;
             trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = paymentModeId, paymentModeDTO = mode, Amount = trx.Net_Transaction_Amount,
                 TenderedAmount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now, PosMachine = trx.Utilities.FennetixEnv.POSMachine });
+            beforeSave?.Invoke(trx);
             return trx.SaveTransacation(ref message);
         }
 
@@ -240,7 +321,7 @@ namespace Meldavel.Fennetix.Transaction.Example
             {
                 trx.Trx_id, trx.Trx_No, Status = trx.Status.ToString(), trx.Transaction_Amount, trx.Tax_Amount, trx.Discount_Amount, trx.Net_Transaction_Amount, trx.TotalPaidAmount,
                 Lines = trx.TrxLines.Where(l => l.LineValid).Select(l => new { l.ProductID, l.ProductName, l.CardNumber, l.Price, l.quantity, l.tax_amount, l.LineAmount }),
-                Payments = trx.TransactionPaymentsDTOList.Select(p => new { p.PaymentModeId, p.Amount }),
+                Payments = trx.TransactionPaymentsDTOList.Select(p => new { p.PaymentModeId, p.Amount, p.TipAmount }),
                 Message = message
             };
         }

@@ -79,12 +79,13 @@ namespace Meldavel.Core.Utilities
             return typeof(T).GetProperties().Where(p => p.CanWrite && found.Columns.Contains(Column(p, names))).ToList();
         }
 
-        /// <summary>A property's value as its column holds it: a flag in a text column is Y or N, a date SQL Server can't hold is NULL.</summary>
+        /// <summary>A property's value as its column holds it: a flag in a text column is Y or N, a date SQL Server can't hold and an empty unique identifier are NULL.</summary>
         private static object Value(object value, DataColumn column)
         {
             if (value is bool && column.DataType == typeof(string)) { return (bool)value ? "Y" : "N"; }
             if (value is Enum) { return value.ToString(); }
             if (value is DateTime && (DateTime)value < new DateTime(1753, 1, 1)) { return DBNull.Value; }
+            if (column.DataType == typeof(Guid) && value is string && (string)value == string.Empty) { return DBNull.Value; }
             return value ?? DBNull.Value;
         }
 

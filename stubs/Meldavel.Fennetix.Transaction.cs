@@ -7,8 +7,8 @@
 // Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
 // reference (ReservationDTO.json), moving the attraction bookings of a day schedule, and promotion prices
 // (ProductPromotionPrice.json); a reservation's booking transaction is loaded through TransactionUtils.
-// Credit plus consumption (CreditPlus): no credit plus balances or rules are held, so no product gets a
-// credit plus price. DiscountApplicationHistoryDTO: one discount or coupon applied to a transaction.
+// Credit plus consumption (CreditPlus): a card's consumption rules of the table CardCreditPlusConsumption price a
+// product while their balance lasts: their quantity less the saved lines that use them. DiscountApplicationHistoryDTO: one discount or coupon applied to a transaction.
 namespace Meldavel.Fennetix.Transaction
 {
     using System;
@@ -509,24 +509,66 @@ namespace Meldavel.Fennetix.Transaction
 
 namespace Meldavel.Fennetix.Transaction
 {
+    using System;
     using System.Data.SqlClient;
+    using System.Linq;
     using Meldavel.Core.Utilities;
 
     public class CreditPlus
     {
-        public CreditPlus(Meldavel.Core.Utilities.Utilities utilities) { }
+        private readonly Meldavel.Core.Utilities.Utilities utilities;
 
-        /// <summary>-1: no credit plus consumption applies to the product.</summary>
+        public CreditPlus(Meldavel.Core.Utilities.Utilities utilities) { this.utilities = utilities; }
+
+        /// <summary>
+        /// The product's price by the card's first valid consumption rule for it with balance left over what the
+        /// transaction's lines already use: its discounted price, else the price less its percentage or amount; -1 when none applies.
+        /// </summary>
         public double getPromotionPriceForProduct(int cardId, int productId, int posTypeId, Transaction transaction,
                                                   ref int creditPlusConsumptionId, ref bool fullConsumption, ref int orderTypeId)
         {
+            System.Data.DataTable rules = utilities.executeDataTable(@"select c.PkId, c.DiscountedPrice, c.DiscountPercentage, c.DiscountAmount, c.OrderTypeId, c.ConsumptionBalance, p.price
+                from CardCreditPlusConsumption c join CardCreditPlus cp on cp.CardCreditPlusId = c.CardCreditPlusId join products p on p.product_id = c.Productid
+                where cp.Card_Id = @cardId and c.Productid = @productId and c.ConsumptionBalance > 0 and (c.POSTypeId is null or c.POSTypeId = @posTypeId)
+                  and (c.ExpiryDate is null or c.ExpiryDate >= getdate()) and (cp.PeriodTo is null or cp.PeriodTo >= getdate()) order by c.PkId",
+                new SqlParameter("@cardId", cardId), new SqlParameter("@productId", productId), new SqlParameter("@posTypeId", posTypeId));
+            foreach (System.Data.DataRow rule in rules.Rows)
+            {
+                int pkId = Convert.ToInt32(rule["PkId"]);
+                int used = transaction == null ? 0 : transaction.TrxLines.Count(l => l.LineValid && l.CreditPlusConsumptionId == pkId);
+                int balance = Convert.ToInt32(rule["ConsumptionBalance"]);
+                if (balance <= used)
+                {
+                    continue;
+                }
+                creditPlusConsumptionId = pkId;
+                fullConsumption = balance - used == 1;
+                orderTypeId = rule["OrderTypeId"] == DBNull.Value ? -1 : Convert.ToInt32(rule["OrderTypeId"]);
+                double price = Convert.ToDouble(rule["price"]);
+                return rule["DiscountedPrice"] != DBNull.Value ? Convert.ToDouble(rule["DiscountedPrice"])
+                    : rule["DiscountPercentage"] != DBNull.Value ? price * (1 - Convert.ToDouble(rule["DiscountPercentage"]) / 100)
+                    : Math.Max(0, price - (rule["DiscountAmount"] == DBNull.Value ? 0 : Convert.ToDouble(rule["DiscountAmount"])));
+            }
             return -1;
         }
 
-        /// <summary>True when no line of the transaction uses a credit plus consumption, so there is nothing to deduct.</summary>
+        /// <summary>
+        /// The balance of each consumption rule that a valid line uses becomes its quantity less the saved lines, not cancelled,
+        /// that use it; false when that is below 0.
+        /// </summary>
         public bool deductCreditPlusConsumptionBalance(Transaction transaction, SqlTransaction sqlTransaction)
         {
-            return transaction.TrxLines.TrueForAll(line => line.CreditPlusConsumptionId == -1);
+            foreach (int pkId in transaction.TrxLines.Where(l => l.LineValid && l.CreditPlusConsumptionId != -1).Select(l => l.CreditPlusConsumptionId).Distinct())
+            {
+                object balance = utilities.executeScalar(@"update CardCreditPlusConsumption set LastUpdatedDate = getdate(), ConsumptionBalance = ConsumptionQty
+                    - (select count(*) from trx_lines where CreditPlusConsumptionId = @pkId and CancelledTime is null) where PkId = @pkId;
+                    select ConsumptionBalance from CardCreditPlusConsumption where PkId = @pkId", sqlTransaction, new SqlParameter("@pkId", pkId));
+                if (balance == null || balance == DBNull.Value || Convert.ToInt32(balance) < 0)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         public void deductCreditPlus(int transactionId, int cardId, double creditPlusToDeduct, Transaction transaction, SqlTransaction sqlTransaction,

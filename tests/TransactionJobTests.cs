@@ -238,5 +238,83 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(new[] { 4.0, 4.72 }, new[] { info.TaxableAmount, info.PaymentCashAmount });
             Assert.Equal(new object[] { "GST", 18m, 0.72m }, info.TrxTax.Select(t => new object[] { t.TaxName, t.Percentage, t.TaxAmount }).Single());
         }
+
+        [Fact]
+        public void ACouponTakesItsDiscountOffAndAnExpiredOneIsRefused()
+        {
+            Transaction trx = Sale(302, 2);
+            Assert.True(trx.ApplyCoupon("welcome5", "test"));
+            Assert.Equal(new[] { 5.0, 4.44 }, new[] { trx.Discount_Amount, trx.Net_Transaction_Amount });
+            Assert.Throws<ValidationException>(() => Sale(302, 1).ApplyCoupon("SUMMER2025"));
+            Assert.Throws<Meldavel.Fennetix.Discounts.CouponMandatoryException>(() => Sale(302, 1).ApplyCoupon(" "));
+        }
+
+        [Fact]
+        public void AVoucherPricesTheLinesWhileItsBalanceLasts()
+        {
+            Transaction trx = new Transaction(utilities);
+            string message = string.Empty;
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.Equal(0, trx.createTransactionLine(null, 302, 1, ref message));
+            }
+            Assert.True(trx.ApplyVoucher(new Card("VOUCHER-01", "test", utilities), ref message));
+            Assert.Equal(new[] { 1.5, 1.5, 4.0 }, trx.TrxLines.Select(l => l.Price));
+            Assert.Equal(0, trx.SaveOrder(ref message));
+            Assert.False(Sale(302, 1).ApplyVoucher(new Card("VOUCHER-01", "test", utilities), ref message));
+        }
+
+        [Fact]
+        public void TheServiceChargeAndGratuityAreTheirPercentagesOfTheUntaxedLinesAndCanBeCancelled()
+        {
+            Transaction trx = Sale(4101, 2);
+            trx.ApplyServiceCharges(null);
+            trx.SetAutoGratuityAmount(null);
+            Assert.Equal(new[] { 4.0, 6.0, 54.0 }, new[] { trx.GetServiceChargeAmountForTransaction(), trx.GetGratuityAmountForTransaction(), trx.Net_Transaction_Amount });
+            Assert.Equal("Message 4504", Assert.Throws<ValidationException>(() => trx.ApplyServiceCharges(null)).Message);
+            trx.CancelServiceChargeLine(null);
+            trx.CancelAutoGratuityLine(null);
+            Assert.Equal(44.0, trx.Net_Transaction_Amount);
+            Assert.Equal("Message 4506", Assert.Throws<ValidationException>(() => trx.CancelServiceChargeLine(null)).Message);
+        }
+
+        [Fact]
+        public void AProfileExemptsItsTaxStructureAndTheSavedTaxLinesFollow()
+        {
+            Transaction trx = Sale(302, 2);
+            string message = string.Empty;
+            Assert.Equal(0, trx.SaveOrder(ref message));
+            trx.ApplyProfile(4001);
+            Assert.Equal(new[] { 0.72, 8.72 }, new[] { trx.Tax_Amount, trx.Net_Transaction_Amount });
+            Assert.Equal(2, Convert.ToInt32(utilities.executeScalar("select TaxStructureId from TrxTaxLines where TrxId = @trxId", new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id))));
+        }
+
+        [Fact]
+        public void CashIsRoundedAndTheDifferenceIsARoundOffPayment()
+        {
+            Transaction trx = Sale(302, 1);
+            PaymentModeDTO cash = new PaymentMode(Example.Site1, 1, null, false, false).GetPaymentModeDTO;
+            trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = 1, paymentModeDTO = cash, Amount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now });
+            trx.CreateRoundOffPayment();
+            string message = string.Empty;
+            Assert.True(trx.SaveTransacation(ref message) == 0, message);
+            Assert.Equal(new[] { 4.7, 0.02 }, trx.TransactionPaymentsDTOList.Select(p => Math.Round(p.Amount, 2)));
+            Assert.Equal(Transaction.TrxStatus.CLOSED, trx.Status);
+        }
+
+        [Fact]
+        public void ATipIsSharedByItsUsersAndCountsInTheTipAmount()
+        {
+            Transaction trx = Sale(301, 1);
+            PaymentModeDTO cash = new PaymentMode(Example.Site1, 1, null, false, false).GetPaymentModeDTO;
+            trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = 1, paymentModeDTO = cash, Amount = trx.Net_Transaction_Amount, TipAmount = 1.5, PaymentDate = ServerDateTime.Now });
+            string message = string.Empty;
+            Assert.True(trx.SaveTransacation(ref message) == 0, message);
+            int paymentId = trx.TransactionPaymentsDTOList[0].PaymentId;
+            Assert.True(trx.CreateTipPayment(paymentId, new List<int> { 1, 2 }, null));
+            trx.getTotalPaidAmount(null);
+            Assert.Equal(1.5, trx.Tip_Amount);
+            Assert.Equal(2, Convert.ToInt32(utilities.executeScalar("select count(*) from TipPayment where PaymentId = @paymentId", new System.Data.SqlClient.SqlParameter("@paymentId", paymentId))));
+        }
     }
 }

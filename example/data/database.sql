@@ -79,3 +79,27 @@ INSERT INTO BookingAttendees (BookingId, Name, Age, Gender, PartyHost, IsActive,
 -- Transaction 1002 is printed as a tax invoice (the POS printer override option 1 of POSPrinterOverrideOptionsDTO.json)
 INSERT INTO TrxPOSPrinterOverrideRules (TrxId, POSPrinterId, POSPrinterOverrideRuleId, POSPrinterOverrideOptionId, OptionItemCode, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
     (1002, 1, 1, 1, N'Template', 1, 1, N'example', N'example');
+
+-- Voucher jobs: card VOUCHER-01 of customer 2 prices two pizza slices at 1.50 (credit plus consumption of a voucher)
+INSERT INTO cards (card_id, card_number, customer_id, credits, courtesy, bonus, time, ticket_count, face_value, issue_date, valid_flag, refund_flag) VALUES
+    (4001, N'VOUCHER-01', 2, 0, 0, 0, 0, 0, 0, '2026-12-01', N'Y', N'N');
+INSERT INTO CardCreditPlus (CardCreditPlusId, Card_Id, CreditPlus, CreditPlusBalance, CreditPlusType, PeriodFrom, PeriodTo, Remarks, site_id, IsActive) VALUES
+    (4001, 4001, 0, 0, N'A', '2026-12-01', '2030-12-31', N'Pizza voucher', 1, 1);
+INSERT INTO CardCreditPlusConsumption (PkId, CardCreditPlusId, Productid, DiscountedPrice, ConsumptionBalance, ConsumptionQty, site_id) VALUES
+    (4001, 4001, 302, 1.5, 2, 2, 1);
+
+-- Service charge and gratuity jobs: a dinner plate that takes both (ProductsContainerDTO.json), and the site's system products
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES
+    (4001, N'SERVICECHARGE', N'Service charge', N'N'), (4002, N'GRATUITY', N'Gratuity', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, TaxInclusivePrice, AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (4101, N'Dinner plate', 11, 20, 1, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (4151, N'Service charge', 4001, 0, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (4152, N'Gratuity', 4002, 0, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N');
+
+-- Transaction profile jobs: profile 4001 exempts the SGST half of GST (tax 2), profile 4002 the whole VAT (tax 1)
+INSERT INTO TrxProfiles (TrxProfileId, ProfileName, VerificationRequired) VALUES (4001, N'SGST exempt', N'N'), (4002, N'VAT exempt', N'N');
+INSERT INTO TrxProfileTaxRules (TrxProfileId, TaxId, TaxStructureId, Exempt) VALUES (4001, 2, 3, N'Y'), (4002, 1, NULL, N'Y');
+
+-- Payment modes as the payment mode records (PaymentModeDTO.json) have them; 4 is the round-off mode (the default RoundOffPaymentModeId)
+INSERT INTO PaymentModes (PaymentModeId, PaymentMode, isCash, isCreditCard, isDebitCard, isRoundOff) VALUES
+    (1, N'Cash', N'Y', N'N', N'N', N'N'), (2, N'Card (Adyen)', N'N', N'Y', N'N', N'N'), (3, N'Card (CardConnect)', N'N', N'Y', N'N', N'N'), (4, N'Round off', N'N', N'N', N'N', N'Y');
