@@ -79,3 +79,33 @@ INSERT INTO BookingAttendees (BookingId, Name, Age, Gender, PartyHost, IsActive,
 -- Transaction 1002 is printed as a tax invoice (the POS printer override option 1 of POSPrinterOverrideOptionsDTO.json)
 INSERT INTO TrxPOSPrinterOverrideRules (TrxId, POSPrinterId, POSPrinterOverrideRuleId, POSPrinterOverrideOptionId, OptionItemCode, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
     (1002, 1, 1, 1, N'Template', 1, 1, N'example', N'example');
+
+-- Reservation jobs
+-- A product that needs two signed waivers (waiver set 3001 of WaiversDTO.json), a party room rental (type RENTAL), a party package
+-- under it, a cancellation fee (the cancellation product of facility map 2), and a jump for the party (an attraction).
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES (3001, N'RENTAL', N'Rental', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, TaxInclusivePrice, AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, WaiverSetId,
+                      CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (3001, N'Jump pass with waiver', 11, 12, 1, N'N', N'N', N'N', N'Y', 3001, N'N', N'N', N'N', N'N'),
+    (3011, N'Party room rental', 3001, 100, 1, N'N', N'N', N'N', N'N', NULL, N'N', N'N', N'N', N'N'),
+    (3012, N'Party package', 20, 50, 1, N'N', N'N', N'N', N'N', NULL, N'N', N'N', N'N', N'N'),
+    (3013, N'Party cancellation fee', 11, 25, 1, N'N', N'N', N'N', N'N', NULL, N'N', N'N', N'N', N'N'),
+    (3014, N'Party jump', 19, 10, 1, N'N', N'N', N'N', N'N', NULL, N'N', N'N', N'N', N'N');
+-- Reservation 3001 (not yet paid, status BOOKING) of the party room on 2027-01-17 at 14:00 for ten guests: the rental line holds the
+-- schedule, the package line is its child, and seventeen jumps are booked that morning at 10:00.
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
+                        CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (3001, '2027-01-17 14:00', 352, 32, 352, NULL, N'BOOKING', 3001, 1, 1, N'POS-1', 1, N'Noah birthday, 10 guests', 0, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, ParentLineId, site_id) VALUES
+    (3001, 1, 3011, 100, 1, 110, 1, 10, NULL, 1), (3001, 2, 3012, 50, 1, 55, 1, 10, 1, 1), (3001, 3, 3014, 10, 17, 187, 1, 10, NULL, 1);
+INSERT INTO DayAttractionSchedule (DayAttractionScheduleId, AttractionScheduleId, FacilityMapId, ScheduleDate, ScheduleDateTime, ScheduleToDateTime, ScheduleStatus,
+                                   IsActive, Source, AttractionPlayId, site_id, CreatedBy, LastUpdatedBy) VALUES
+    (3001, 1, 1, '2027-01-17', '2027-01-17 10:00', '2027-01-17 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
+INSERT INTO AttractionBookings (BookingId, DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, Price, AttractionProductId, site_id) VALUES (3001, 3001, 3001, 3, 17, NULL, 10, 3014, 1);
+INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
+    (3001, N'Noah birthday party', N'RSV-3001', 3001, NULL, '2027-01-17 14:00', '2027-01-17 16:00', 10, N'BOOKED', NULL, 1);
+INSERT INTO TrxReservationSchedule (TrxReservationScheduleId, TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus,
+                                    site_id, CreatedBy, LastUpdatedBy) VALUES
+    (3001, 3001, 1, 10, 2, '2027-01-17 14:00', '2027-01-17 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
+INSERT INTO Profile (Id, FirstName, LastName) VALUES (3001, N'Noah', N'Rossi'), (3002, N'Mia', N'Chen');
+INSERT INTO customers (customer_id, customer_name, ProfileId) VALUES (3001, N'Noah', 3001), (3002, N'Mia', 3002);
