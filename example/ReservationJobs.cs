@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Customer;
+using Meldavel.Fennetix.Product;
 
 namespace Meldavel.Fennetix.Transaction.Example
 {
@@ -39,7 +41,48 @@ namespace Meldavel.Fennetix.Transaction.Example
                         PendingAfter = trx.GetPendingWaiversDTOList().Select(w => w.WaiverSetDetailId), StillPending = trx.IsWaiverSignaturePending()
                     };
                 } },
+            { "trx-reschedule", (c, a) =>
+                {
+                    // the reservation's schedule moved to the same schedule on another day, validated and saved in one database transaction
+                    Utilities u = new Utilities(c);
+                    Transaction trx = Load(u, Int(a, 0));
+                    Transaction.TransactionLine scheduleLine = trx.GetBookingProductParentScheduleLine();
+                    if (scheduleLine == null)
+                    {
+                        return "Transaction " + a[0] + " has no booking under a schedule line";
+                    }
+                    TransactionReservationScheduleDTO current = scheduleLine.GetCurrentTransactionReservationScheduleDTO();
+                    DateTime day = DateTime.ParseExact(a[1], "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    FacilityMapReservationScheduleViewDTO slot = new FacilityMapReservationScheduleViewBL(c, null).GetFacilityMapReservationScheduleViewDTOList(day, null, -1, -1, true, false)
+                        .Find(s => s.FacilityMapId == current.FacilityMapId && s.ScheduleId == current.SchedulesId);
+                    if (slot == null)
+                    {
+                        return "No schedule " + current.SchedulesId + " on " + a[1];
+                    }
+                    scheduleLine.SetTransactionReservationScheduleDTO(c, new TransactionReservationScheduleDTO { GuestQuantity = current.GuestQuantity, SchedulesId = slot.ScheduleId,
+                        ScheduleName = slot.ScheduleName, ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo, FacilityMapId = slot.FacilityMapId, ScheduleStatus = "OPEN" });
+                    List<string> errors = trx.ValidateRescheduleReservation(false).SelectMany(l => l.Value.Select(e => l.Key.ProductName + ": " + e.Message)).ToList();
+                    if (errors.Any())
+                    {
+                        return string.Join("; ", errors);
+                    }
+                    using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+                    {
+                        dbTransaction.BeginTransaction();
+                        trx.RescheduleReservation(false, dbTransaction.SQLTrx);
+                        dbTransaction.EndTransaction();
+                    }
+                    Transaction saved = Load(u, trx.Trx_id);
+                    return new
+                    {
+                        saved.Trx_id, saved.TrxDate, Schedules = saved.TrxLines.Where(l => l.TransactionReservationScheduleDTOList != null).SelectMany(l => l.TransactionReservationScheduleDTOList)
+                            .Select(s => new { s.TrxReservationScheduleId, s.ScheduleFromDate, s.ScheduleToDate, s.Cancelled }),
+                        Attractions = saved.TrxLines.Where(l => l.LineAtb != null).Select(l => new { l.ProductName, l.LineAtb.AttractionBookingDTO.BookedUnits, l.LineAtb.AttractionBookingDTO.ScheduleFromDate })
+                    };
+                } },
         };
+
+        private static Transaction Load(Utilities utilities, int trxId) { return TransactionJobs.Load(utilities, trxId); }
 
         private static int Int(string[] args, int index) { return int.Parse(args[index]); }
     }

@@ -46,5 +46,40 @@ namespace Meldavel.Fennetix.Transaction.Tests
             trx.MapCustomerWaiversToLine(0, customer);
             Assert.True(trx.IsWaiverSignaturePending());
         }
+
+        /// <summary>Reservation 3001 with the same party room schedule asked for on another day (the unsaved schedule the POS adds).</summary>
+        private Transaction MovedTo(DateTime day)
+        {
+            Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(3001, utilities);
+            Transaction.TransactionLine scheduleLine = trx.GetBookingProductParentScheduleLine();
+            scheduleLine.SetTransactionReservationScheduleDTO(Example.Site1, new TransactionReservationScheduleDTO { GuestQuantity = 10, SchedulesId = 2, FacilityMapId = 2,
+                ScheduleFromDate = day.AddHours(14), ScheduleToDate = day.AddHours(16), ScheduleStatus = "OPEN" });
+            return trx;
+        }
+
+        [Fact]
+        public void AReservationMovesWithItsJumpsToAnotherDay()
+        {
+            Transaction trx = MovedTo(Example.Day.AddDays(1));
+            Assert.All(trx.ValidateRescheduleReservation(false), l => Assert.Empty(l.Value));
+            using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+            {
+                // rolled back: the view tests offer the party room of 2027-01-16
+                dbTransaction.BeginTransaction();
+                trx.RescheduleReservation(false, dbTransaction.SQLTrx);
+                Assert.Equal(Example.Day.AddDays(1).AddHours(14), trx.TrxDate);
+                Assert.Equal(Example.Day.AddDays(1).AddHours(10), trx.TrxLines[2].LineAtb.AttractionBookingDTO.ScheduleFromDate);
+                Assert.Equal(Example.Day.AddDays(1).AddHours(14), Convert.ToDateTime(utilities.executeScalar("select ScheduleFromDate from TrxReservationSchedule where TrxId = 3001 and Cancelled = 0",
+                    dbTransaction.SQLTrx)));
+                dbTransaction.RollBack();
+            }
+        }
+
+        [Fact]
+        public void AReservationDoesNotMoveToADayWhereItsJumpsDoNotFit()
+        {
+            ValidationException e = Assert.Throws<ValidationException>(() => MovedTo(Example.Day).RescheduleReservation(false, null));
+            Assert.Equal("Message 326: 17, 16", e.ValidationErrorList.Single().Message);
+        }
     }
 }

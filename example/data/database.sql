@@ -101,7 +101,7 @@ INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_i
 INSERT INTO DayAttractionSchedule (DayAttractionScheduleId, AttractionScheduleId, FacilityMapId, ScheduleDate, ScheduleDateTime, ScheduleToDateTime, ScheduleStatus,
                                    IsActive, Source, AttractionPlayId, site_id, CreatedBy, LastUpdatedBy) VALUES
     (3001, 1, 1, '2027-01-17', '2027-01-17 10:00', '2027-01-17 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
-INSERT INTO AttractionBookings (BookingId, DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, Price, AttractionProductId, site_id) VALUES (3001, 3001, 3001, 3, 17, NULL, 10, 3014, 1);
+INSERT INTO AttractionBookings (BookingId, DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, Price, AttractionProductId, Source, site_id) VALUES (3001, 3001, 3001, 3, 17, NULL, 10, 3014, N'POS', 1);
 INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
     (3001, N'Noah birthday party', N'RSV-3001', 3001, NULL, '2027-01-17 14:00', '2027-01-17 16:00', 10, N'BOOKED', NULL, 1);
 INSERT INTO TrxReservationSchedule (TrxReservationScheduleId, TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus,
