@@ -80,6 +80,27 @@ namespace Meldavel.Fennetix.Transaction.Example
                         Attractions = saved.TrxLines.Where(l => l.LineAtb != null).Select(l => new { l.ProductName, l.LineAtb.AttractionBookingDTO.BookedUnits, l.LineAtb.AttractionBookingDTO.ScheduleFromDate })
                     };
                 } },
+            { "trx-cancellation-charge", (c, a) =>
+                {
+                    // before a reservation is cancelled, the POS adds the cancellation products of its facility maps that it lacks
+                    Utilities u = new Utilities(c);
+                    Transaction trx = Load(u, Int(a, 0));
+                    bool hadCharge = trx.HasBookingCancellationCharge(null);
+                    List<ProductsDTO> products = trx.GetBookingCancellationChargeProducts(null) ?? new List<ProductsDTO>();
+                    string message = string.Empty;
+                    foreach (ProductsDTO product in hadCharge ? new List<ProductsDTO>() : products)
+                    {
+                        if (trx.createTransactionLine(null, product.ProductId, 1, ref message) != 0)
+                        {
+                            return message;
+                        }
+                    }
+                    return new
+                    {
+                        HadCharge = hadCharge, Products = products.Select(p => p.ProductName), HasCharge = trx.HasBookingCancellationCharge(null),
+                        ChargeLines = (trx.GetBookingCancellationChargeLines(null) ?? new List<Transaction.TransactionLine>()).Select(l => new { l.ProductName, l.Price, l.LineAmount })
+                    };
+                } },
         };
 
         private static Transaction Load(Utilities utilities, int trxId) { return TransactionJobs.Load(utilities, trxId); }

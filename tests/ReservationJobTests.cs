@@ -81,5 +81,24 @@ namespace Meldavel.Fennetix.Transaction.Tests
             ValidationException e = Assert.Throws<ValidationException>(() => MovedTo(Example.Day).RescheduleReservation(false, null));
             Assert.Equal("Message 326: 17, 16", e.ValidationErrorList.Single().Message);
         }
+
+        [Fact]
+        public void TheCancellationFeeOfThePartyRoomIsTheChargeOfTheReservation()
+        {
+            Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(3001, utilities);
+            Assert.False(trx.HasBookingCancellationCharge(null));
+            Meldavel.Fennetix.Product.ProductsDTO fee = trx.GetBookingCancellationChargeProducts(null).Single();
+            string message = string.Empty;
+            Assert.Equal(0, trx.createTransactionLine(null, fee.ProductId, 1, ref message));
+            Assert.True(trx.HasBookingCancellationCharge(null));
+            Assert.Equal(27.5, trx.GetBookingCancellationChargeLines(null).Single().LineAmount);
+        }
+
+        [Fact]
+        public void AReservationWithoutScheduleHasNoCancellationCharge()
+        {
+            Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(3002, utilities);
+            Assert.Equal("Transaction is not having any reservation schedule details", Assert.Throws<ValidationException>(() => trx.HasBookingCancellationCharge(null)).Message);
+        }
     }
 }

@@ -109,3 +109,10 @@ INSERT INTO TrxReservationSchedule (TrxReservationScheduleId, TrxId, LineId, Gue
     (3001, 3001, 1, 10, 2, '2027-01-17 14:00', '2027-01-17 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
 INSERT INTO Profile (Id, FirstName, LastName) VALUES (3001, N'Noah', N'Rossi'), (3002, N'Mia', N'Chen');
 INSERT INTO customers (customer_id, customer_name, ProfileId) VALUES (3001, N'Noah', 3001), (3002, N'Mia', 3002);
+-- Reservation 3002: a booking whose schedule was never saved
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (3002, '2027-01-17 14:00', 55, 5, 55, NULL, N'BOOKING', 3002, 1, 1, N'POS-1', 1, 0, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES (3002, 1, 3012, 50, 1, 55, 1, 10, 1);
+INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
+    (3002, N'Mia birthday party', N'RSV-3002', 3002, NULL, '2027-01-17 14:00', '2027-01-17 16:00', 8, N'BOOKED', NULL, 1);
