@@ -101,6 +101,27 @@ namespace Meldavel.Fennetix.Transaction.Example
                         ChargeLines = (trx.GetBookingCancellationChargeLines(null) ?? new List<Transaction.TransactionLine>()).Select(l => new { l.ProductName, l.Price, l.LineAmount })
                     };
                 } },
+            { "trx-attendees", (c, a) =>
+                {
+                    // the customer added to the attendees of the reservation, saved against its booking
+                    Utilities u = new Utilities(c);
+                    Transaction trx = Load(u, Int(a, 0));
+                    CustomerDTO customer = new CustomerBL(c, Int(a, 1)).CustomerDTO;
+                    if (customer == null)
+                    {
+                        return "No customer " + a[1];
+                    }
+                    trx.AddUpdateCustomerAsTransactionAttendees(customer);
+                    object bookingId = u.executeScalar("select BookingId from Bookings where TrxId = @trxId", new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id));
+                    bool saved = trx.SaveTransactionAttendees(null, bookingId == null ? -1 : Convert.ToInt32(bookingId));
+                    return new
+                    {
+                        Saved = saved, Active = trx.HasActiveAttendeeList(),
+                        Attendees = new BookingAttendeeList(c).GetAllBookingAttendeeList(new List<KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>>
+                            { new KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>(BookingAttendeeDTO.SearchByParameters.TRX_ID, a[0]) })
+                            .Select(b => new { b.Id, b.BookingId, b.Name, b.Gender, b.PhoneNumber, b.Email, b.CustomerId })
+                    };
+                } },
         };
 
         private static Transaction Load(Utilities utilities, int trxId) { return TransactionJobs.Load(utilities, trxId); }

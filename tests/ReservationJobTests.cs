@@ -100,5 +100,16 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(3002, utilities);
             Assert.Equal("Transaction is not having any reservation schedule details", Assert.Throws<ValidationException>(() => trx.HasBookingCancellationCharge(null)).Message);
         }
+
+        [Fact]
+        public void ACustomerBecomesAnAttendeeOfTheReservationsBooking()
+        {
+            Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(3001, utilities);
+            trx.AddUpdateCustomerAsTransactionAttendees(new CustomerBL(Example.Site1, 3002).CustomerDTO);
+            Assert.True(trx.SaveTransactionAttendees(null, 3001));
+            BookingAttendeeDTO attendee = new BookingAttendeeList(Example.Site1).GetAllBookingAttendeeList(new List<KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>>
+                { new KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>(BookingAttendeeDTO.SearchByParameters.TRX_ID, "3001") }).Single(a => a.CustomerId == 3002);
+            Assert.Equal(new object[] { 3001, "Mia", "Female" }, new object[] { attendee.BookingId, attendee.Name, attendee.Gender });
+        }
     }
 }
