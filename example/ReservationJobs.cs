@@ -122,6 +122,58 @@ namespace Meldavel.Fennetix.Transaction.Example
                             .Select(b => new { b.Id, b.BookingId, b.Name, b.Gender, b.PhoneNumber, b.Email, b.CustomerId })
                     };
                 } },
+            { "trx-customer", (c, a) =>
+                {
+                    // a sale for a customer registered at the POS: the customer saved, the order saved for them, the guest contact stored on it
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 0), 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    trx.customerDTO = new CustomerDTO { FirstName = a[1], Email = a[2], PhoneNumber = a.Length > 3 ? a[3] : null };
+                    trx.SaveCustomer(null);
+                    if (trx.SaveOrder(ref message) != 0)
+                    {
+                        return message;
+                    }
+                    trx.SetGuestContactInfo(a[2], a.Length > 3 ? a[3] : null);
+                    System.Data.DataRow header = u.executeDataTable(@"select CustomerId, CustomerIdentifier, convert(nvarchar(max), decryptbypassphrase(@passPhrase, GuestContactEmail)) GuestContactEmail,
+                            convert(nvarchar(max), decryptbypassphrase(@passPhrase, GuestContactNumber)) GuestContactNumber from trx_header where TrxId = @trxId",
+                        new System.Data.SqlClient.SqlParameter("@passPhrase", FennetixDefaultContainerList.GetFennetixDefault(c, "CUSTOMER_ENCRYPTION_PASS_PHRASE")),
+                        new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id)).Rows[0];
+                    return new
+                    {
+                        trx.Trx_id, CustomerId = trx.customerDTO.Id, SavedCustomerId = header["CustomerId"], CustomerIdentifier = Encryption.Decrypt(header["CustomerIdentifier"].ToString()),
+                        GuestContactEmail = header["GuestContactEmail"], GuestContactNumber = header["GuestContactNumber"]
+                    };
+                } },
+            { "trx-membership-reward", (c, a) =>
+                {
+                    // the reward product of a membership given to the member's card at no charge and saved, as the membership job runs it
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+                    {
+                        dbTransaction.BeginTransaction();
+                        trx.CreateMembershipRewardTransactionLine(Int(a, 0), Int(a, 1), Int(a, 2), Int(a, 3), "Y", "N", double.Parse(a[4], CultureInfo.InvariantCulture), ServerDateTime.Now.Date, dbTransaction.SQLTrx);
+                        if (trx.SaveTransacation(dbTransaction.SQLTrx, ref message) != 0)
+                        {
+                            dbTransaction.RollBack();
+                            return message;
+                        }
+                        dbTransaction.EndTransaction();
+                    }
+                    return new
+                    {
+                        trx.Trx_id, Status = trx.Status.ToString(), trx.Net_Transaction_Amount, trx.Remarks, Customer = trx.customerDTO == null ? null : trx.customerDTO.FirstName,
+                        Lines = trx.TrxLines.Select(l => new { l.ProductName, l.Price, l.LineAmount, l.MembershipId, l.MembershipRewardsId }),
+                        Games = u.executeDataTable("select game_id, quantity, BalanceGames, MembershipId, MembershipRewardsId, ExpireWithMembership from cardGames where TrxId = @trxId",
+                            new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id))
+                    };
+                } },
         };
 
         private static Transaction Load(Utilities utilities, int trxId) { return TransactionJobs.Load(utilities, trxId); }

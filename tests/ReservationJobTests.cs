@@ -111,5 +111,45 @@ namespace Meldavel.Fennetix.Transaction.Tests
                 { new KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>(BookingAttendeeDTO.SearchByParameters.TRX_ID, "3001") }).Single(a => a.CustomerId == 3002);
             Assert.Equal(new object[] { 3001, "Mia", "Female" }, new object[] { attendee.BookingId, attendee.Name, attendee.Gender });
         }
+
+        [Fact]
+        public void ANewCustomerIsSavedWithTheOrderAndTheGuestContactIsStoredOnIt()
+        {
+            Transaction trx = new Transaction(utilities);
+            string message = string.Empty;
+            Assert.Equal(0, trx.createTransactionLine(null, 301, 1, ref message));
+            trx.customerDTO = new CustomerDTO { FirstName = "Lea", Email = "lea@example.com" };
+            trx.SaveCustomer(null);
+            Assert.True(trx.customerDTO.Id > 0);
+            Assert.Equal(0, trx.SaveOrder(ref message));
+            trx.SetGuestContactInfo("lea@example.com", "+1 4155553003");
+            System.Data.DataRow header = utilities.executeDataTable("select CustomerId, CustomerIdentifier, convert(nvarchar(max), decryptbypassphrase(@pass, GuestContactNumber)) Phone from trx_header where TrxId = @trxId",
+                new System.Data.SqlClient.SqlParameter("@pass", "example-passphrase"), new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id)).Rows[0];
+            Assert.Equal(new object[] { trx.customerDTO.Id, "lea@example.com|+1 4155553003", "+1 4155553003" },
+                new object[] { Convert.ToInt32(header["CustomerId"]), Encryption.Decrypt(header["CustomerIdentifier"].ToString()), header["Phone"] });
+        }
+
+        [Fact]
+        public void AGuestContactWithoutAValidEmailIsRefused()
+        {
+            Assert.Equal("Message 572", Assert.Throws<ValidationException>(() => new Transaction(utilities).SetGuestContactInfo("lea-at-example", null)).Message);
+        }
+
+        [Fact]
+        public void AMembershipRewardIsAFreeLineWhoseGamesCarryTheMembership()
+        {
+            Transaction trx = new Transaction(utilities);
+            string message = string.Empty;
+            Assert.Equal(0, trx.CreateMembershipRewardTransactionLine(3001, 3015, 3001, 3002, "Y", "N", 8, Example.Day, null));
+            Assert.Equal(new object[] { 0.0, "Noah", 3002 }, new object[] { trx.Net_Transaction_Amount, trx.customerDTO.FirstName, trx.TrxLines[0].MembershipRewardsId });
+            Assert.True(trx.SaveTransacation(ref message) == 0, message);
+            Assert.Equal(3002, Convert.ToInt32(utilities.executeScalar("select MembershipRewardsId from cardGames where TrxId = @trxId", new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id))));
+        }
+
+        [Fact]
+        public void AMembershipRewardForACardWithoutAccountEndsInTheCodesMessage()
+        {
+            Assert.Equal("Message 365", Assert.Throws<Exception>(() => new Transaction(utilities).CreateMembershipRewardTransactionLine(3999, 3015, 3001, 3002, "Y", "N", 8, Example.Day, null)).Message);
+        }
     }
 }

@@ -116,3 +116,10 @@ INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES (3002, 1, 3012, 50, 1, 55, 1, 10, 1);
 INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
     (3002, N'Mia birthday party', N'RSV-3002', 3002, NULL, '2027-01-17 14:00', '2027-01-17 16:00', 8, N'BOOKED', NULL, 1);
+-- Card 3001 of customer 3001 (a member) and a membership reward: a recharge of three games
+INSERT INTO cards (card_id, card_number, customer_id, credits, courtesy, bonus, time, ticket_count, face_value, issue_date, valid_flag, PrimaryCard) VALUES
+    (3001, N'M3001', 3001, 5, 0, 0, 0, 0, 0, '2026-10-01 12:00', N'Y', N'Y');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
+                      AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (3015, N'Member reward games', 16, 8, NULL, 0, 0, 0, 0, 0, 0, N'N', N'N', N'N', N'N', N'Y', N'Y', N'N', N'N');
+INSERT INTO productGames (product_game_id, product_id, game_id, quantity, Frequency, EntitlementType) VALUES (3001, 3015, 1, 3, N'N', N'GAMES');
