@@ -195,7 +195,7 @@ namespace Meldavel.Fennetix.Transaction.Example
         }
 
         /// <summary>TransactionBL on a saved transaction, rebuilt from the database as a commit of the POS rebuilds it.</summary>
-        private static TransactionBL Prepared(ExecutionContext c, int trxId)
+        internal static TransactionBL Prepared(ExecutionContext c, int trxId)
         {
             TransactionBL transactionBL = new TransactionBL(c, new TransactionDTO { TransactionId = trxId, CommitTransaction = true });
             transactionBL.ApplyDiscounts();

@@ -1,7 +1,9 @@
 // Stand-in for the platform's communication module (Meldavel.Fennetix.Communication): e-mail
 // templates and security tokens from the data folder (EmailTemplateDTO.json, SecurityTokenDTO.json;
 // generated tokens are added to the list); the messaging host (e-mail, SMS) is not reachable here:
-// purchase and subscription events send nothing, and the template renderer renders nothing.
+// purchase and subscription events send nothing. A transaction's e-mail is its template with the
+// @placeholders filled: the transaction's values, @Lines (a row per line) and the @Receipt and
+// @Tickets the POS built for it.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -22,6 +24,7 @@ namespace Meldavel.Fennetix.Communication
         public enum SearchByParameters { CODE, SITE_ID }
         public int EmailTemplateId { get; set; } = -1;
         public string Name { get; set; }
+        public string EmailTemplate { get; set; }
         public int SiteId { get; set; } = -1;
     }
 
@@ -45,12 +48,26 @@ namespace Meldavel.Fennetix.Communication
         }
     }
 
-    /// <summary>The e-mail template renderer: no renderer here, so it returns no content.</summary>
+    /// <summary>A transaction's e-mail from its template.</summary>
     public class TransactionEmailTemplatePrint
     {
-        public TransactionEmailTemplatePrint(ExecutionContext executionContext, Utilities utilities, int emailTemplateId, Meldavel.Fennetix.Transaction.Transaction transaction) { }
-        public string GenerateEmailTemplateContent(bool forTickets) { return null; }
-        public string GenerateTicketEmailTemplateContent() { return null; }
+        private readonly EmailTemplateDTO template;
+        private readonly Meldavel.Fennetix.Transaction.Transaction transaction;
+
+        public TransactionEmailTemplatePrint(ExecutionContext executionContext, Utilities utilities, int emailTemplateId, Meldavel.Fennetix.Transaction.Transaction transaction)
+        {
+            template = StandInRecords.Get<EmailTemplateDTO>().First(t => t.EmailTemplateId == emailTemplateId);
+            this.transaction = transaction;
+        }
+
+        public string GenerateEmailTemplateContent(bool forTickets)
+        {
+            string lines = string.Join("<br/>", transaction.TrxLines.Where(l => l.LineValid).Select(l => Printer.PrintTemplateValues.Fill("@Product x @Quantity: @Amount", transaction, l)));
+            return Printer.PrintTemplateValues.Fill((template.EmailTemplate ?? "").Replace("@Lines", lines)
+                .Replace("@Receipt", transaction.TransactionDTO.Receipt).Replace("@Tickets", transaction.TransactionDTO.Tickets), transaction);
+        }
+
+        public string GenerateTicketEmailTemplateContent() { return GenerateEmailTemplateContent(true); }
     }
 
     /// <summary>Purchase messages: the messaging host is not reachable here, so nothing is sent.</summary>

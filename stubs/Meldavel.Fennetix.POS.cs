@@ -224,13 +224,30 @@ namespace Meldavel.Fennetix.POS
         }
     }
 
-    /// <summary>The POS printers: nothing is printed here; kitchen printing succeeds without output.</summary>
+    /// <summary>
+    /// The POS printers: nothing reaches a printer here; kitchen printing succeeds without output. The receipt and the tickets
+    /// are made as text from the printer's template (POSPrint); the callers pass 303 as the fourth argument, not read here.
+    /// </summary>
     public class PrintTransaction
     {
         public PrintTransaction(List<POSPrinterDTO> posPrinterDTOList) { }
         public bool PrintKOT(Meldavel.Fennetix.Transaction.Transaction transaction, ref string message) { return true; }
-        public string printPosReceipt(Meldavel.Fennetix.Transaction.Transaction transaction, POSPrinterDTO posPrinterDTO, int splitId, int printTemplateId, int trxLineId, bool isReprint, bool forEmail) { return null; }
-        public List<string> printTickets(Meldavel.Fennetix.Transaction.Transaction transaction, POSPrinterDTO posPrinterDTO, int splitId, int printTemplateId, int trxLineId, bool isReprint, bool forEmail) { return null; }
+
+        /// <summary>The receipt's lines, columns separated by two spaces; null without a template.</summary>
+        public string printPosReceipt(Meldavel.Fennetix.Transaction.Transaction transaction, POSPrinterDTO posPrinterDTO, int splitId, int code, int trxLineId, bool isReprint, bool forEmail)
+        {
+            Printer.ReceiptClass receipt = Printer.POSPrint.PrintReceipt(transaction, posPrinterDTO);
+            return receipt == null ? null : string.Join("\n", receipt.ReceiptLines.Select(l => string.Join("  ", l.Data)));
+        }
+
+        /// <summary>One text per ticket of the lines whose product the ticket printer prints; null without a template.</summary>
+        public List<string> printTickets(Meldavel.Fennetix.Transaction.Transaction transaction, POSPrinterDTO posPrinterDTO, int splitId, int code, int trxLineId, bool isReprint, bool forEmail)
+        {
+            int index = 0;
+            List<Printer.clsTicket> tickets = Printer.POSPrint.GetTickets(posPrinterDTO.PrintTemplateId, transaction,
+                transaction.TrxLines.Where(l => l.LineValid && posPrinterDTO.POSPrinterSpecificProductDTOList.Exists(p => p.ProductId == l.ProductID)), ref index);
+            return tickets == null ? null : tickets.Select(t => string.Join("\n", t.PrintObjectList.Select(o => o.TextValue))).ToList();
+        }
     }
 
     public class ProgressReport

@@ -197,7 +197,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(new[] { -2.75, -2.75 }, new[] { loaded.Net_Transaction_Amount, loaded.TransactionPaymentsDTOList.Single().Amount });
         }
 
-        private static TransactionBL Prepared(int trxId)
+        internal static TransactionBL Prepared(int trxId)
         {
             TransactionBL transactionBL = new TransactionBL(Example.Site1, new TransactionDTO { TransactionId = trxId, CommitTransaction = true });
             transactionBL.ApplyDiscounts();

@@ -79,3 +79,13 @@ INSERT INTO BookingAttendees (BookingId, Name, Age, Gender, PartyHost, IsActive,
 -- Transaction 1002 is printed as a tax invoice (the POS printer override option 1 of POSPrinterOverrideOptionsDTO.json)
 INSERT INTO TrxPOSPrinterOverrideRules (TrxId, POSPrinterId, POSPrinterOverrideRuleId, POSPrinterOverrideOptionId, OptionItemCode, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
     (1002, 1, 1, 1, N'Template', 1, 1, N'example', N'example');
+
+-- Receipt jobs
+-- Transaction 2001: two sodas and a trampoline hour, paid in cash at POS-1 (POSMachineDTO.json 2001), receipt and tickets not printed yet
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (2001, '2027-01-08 11:00', 22, 2, 22, N'INV-2001', N'CLOSED', 1, 1, 2001, N'POS-1', 1, NULL, 1, 22, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
+    (2001, 1, 301, 2.5, 2, 5.5, 1, 10, 1), (2001, 2, 101, 15, 1, 16.5, 1, 10, 1);
+INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, PaymentDate, site_id) VALUES
+    (2001, 2001, 1, 22, 22, 0, '2027-01-08 11:00', 1);

@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using Meldavel.Core.Utilities;
+using Xunit;
+
+namespace Meldavel.Fennetix.Transaction.Tests
+{
+    /// <summary>TransactionBL on the saved transactions of the example: receipts, tickets and e-mails from the data's templates.</summary>
+    public class ReceiptJobTests
+    {
+        public ReceiptJobTests()
+        {
+            Example.Use();
+        }
+
+        [Fact]
+        public void PrintDetailsHoldTheReceiptAndTheTicketsOfTheLinesNotPrintedYet()
+        {
+            TransactionBL transactionBL = new TransactionBL(Example.Site1, 2001);
+            transactionBL.BuildTransactionWithPrintDetails(new Utilities(Example.Site1));
+            Assert.Equal(new[] { "Trampoline hour", "1 x 15.00", "16.50" }, transactionBL.TransactionDTO.ReceiptDTO.ReceiptLines[3].Data);
+            Assert.Equal("Admits 1", transactionBL.TransactionDTO.TicketPrinterMapDTOList.Single().TicketDTOList.Single().PrintObjectList[1].TextValue);
+            transactionBL = new TransactionBL(Example.Site1, 2001);
+            transactionBL.BuildTransactionWithPrintDetails(new Utilities(Example.Site1));
+            Assert.Null(transactionBL.TransactionDTO.ReceiptDTO);
+        }
+
+        [Fact]
+        public void TheReceiptAndTicketsOfThePOSComeWithTheirEMails()
+        {
+            TransactionBL transactionBL = TransactionJobTests.Prepared(2001);
+            transactionBL.TransactionDTO.PosMachine = "POS-1";
+            transactionBL.BuildTransactionReceiptAndTickets(true, true);
+            TransactionDTO dto = transactionBL.TransactionDTO;
+            Assert.Contains("\nTrampoline hour  1 x 15.00  16.50\nTax  2.00\nTotal  22.00", dto.Receipt);
+            Assert.Equal("Trampoline hour\nAdmits 1\nINV-2001 2027-01-08 11:00", dto.Tickets);
+            Assert.EndsWith("<pre>" + dto.Receipt + "</pre>", dto.ReceiptHTML);
+            Assert.EndsWith("<pre>" + dto.Tickets + "</pre>", dto.TicketsHTML);
+            transactionBL = TransactionJobTests.Prepared(2001);
+            transactionBL.TransactionDTO.PosMachine = "POS-9";
+            Assert.Equal("Message 1743: " + Environment.MachineName, Assert.Throws<Exception>(() => transactionBL.BuildTransactionReceiptAndTickets(true, true)).Message);
+        }
+
+        [Fact]
+        public void EMailsFillTheTemplateNamedOrEndInTheCodesMessage()
+        {
+            TransactionBL transactionBL = TransactionJobTests.Prepared(2001);
+            Assert.StartsWith("<p>Dear Ada Moreau, thank you for your purchase INV-2001 of 2027-01-08 11:00.</p><p>Soda x 2: 5.50<br/>Trampoline hour x 1: 16.50</p><p>Total 22.00 (tax 2.00)</p>",
+                transactionBL.GenerateReceiptEMailFromTemplate("Online receipt"));
+            Assert.StartsWith("<p>Your tickets of INV-2001, Ada Moreau: Soda x 2", transactionBL.GenerateTicketEMailFromTemplate("Online tickets"));
+            Assert.Equal("Email template for ONLINE_RECEIPT_EMAIL_TEMPLATE is not set : Nope", Assert.Throws<Exception>(() => transactionBL.GenerateReceiptEMailFromTemplate("Nope")).Message);
+            Assert.Equal("Message 1962Nope", Assert.Throws<Exception>(() => transactionBL.GenerateTicketEMailFromTemplate("Nope")).Message);
+        }
+    }
+}
