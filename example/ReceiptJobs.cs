@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Meldavel.Core.Utilities;
+using Meldavel.Fennetix.Customer.Accounts;
+using Meldavel.Fennetix.Device.PaymentGateway;
 
 namespace Meldavel.Fennetix.Transaction.Example
 {
@@ -34,6 +36,23 @@ namespace Meldavel.Fennetix.Transaction.Example
                     transactionBL.BuildTransactionReceiptAndTickets(true, true);
                     TransactionDTO dto = transactionBL.TransactionDTO;
                     return new { dto.Receipt, dto.ReceiptHTML, dto.Tickets, dto.TicketsHTML };
+                } },
+            { "trx-card-pay", (c, a) =>
+                {
+                    // the POS prices the lines, then closes the sale paid by the card it read: its credits pay the net amount
+                    Card card = new Card(a[0], c.GetUserId(), new Utilities(c));
+                    TransactionDTO request = new TransactionDTO { PrimaryCard = card.CardNumber, TransactionLinesDTOList = new List<TransactionLineDTO>
+                        { new TransactionLineDTO { ProductId = int.Parse(a[1]), Quantity = decimal.Parse(a[2]), ClientGuid = Guid.NewGuid().ToString() } } };
+                    TransactionBL transactionBL = new TransactionBL(c, request);
+                    decimal amount = transactionBL.ApplyDebitCardPayment().TransactionNetAmount ?? 0;
+                    request.CommitTransaction = request.CloseTransaction = true;
+                    request.TrxPaymentsDTOList = new List<TransactionPaymentsDTO> { new TransactionPaymentsDTO { PaymentModeId = 2001, CardId = card.card_id, Amount = (double)amount,
+                        paymentModeDTO = new PaymentMode(c, 2001, null, false, false).GetPaymentModeDTO, PaymentDate = ServerDateTime.Now } };
+                    TransactionDTO saved = transactionBL.ApplyDebitCardPayment();
+                    return new { saved.TransactionId, saved.TransactionNumber, saved.Status, saved.TransactionNetAmount,
+                        Payments = new Utilities(c).executeDataTable("select PaymentId, PaymentModeId, CardId, Amount from TrxPayments where TrxId = @trxId",
+                            new System.Data.SqlClient.SqlParameter("@trxId", saved.TransactionId)),
+                        CardCreditsAfter = new AccountBL(c, card.card_id).AccountDTO.Credits };
                 } },
             { "trx-email-receipt", (c, a) => TransactionJobs.Prepared(c, int.Parse(a[0])).GenerateReceiptEMailFromTemplate(a[1]) },
             { "trx-email-tickets", (c, a) => TransactionJobs.Prepared(c, int.Parse(a[0])).GenerateTicketEMailFromTemplate(a[1]) },

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Collections.Generic;
 using Meldavel.Core.Utilities;
+using Meldavel.Fennetix.Customer.Accounts;
+using Meldavel.Fennetix.Device.PaymentGateway;
 using Xunit;
 
 namespace Meldavel.Fennetix.Transaction.Tests
@@ -50,6 +53,30 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.StartsWith("<p>Your tickets of INV-2001, Ada Moreau: Soda x 2", transactionBL.GenerateTicketEMailFromTemplate("Online tickets"));
             Assert.Equal("Email template for ONLINE_RECEIPT_EMAIL_TEMPLATE is not set : Nope", Assert.Throws<Exception>(() => transactionBL.GenerateReceiptEMailFromTemplate("Nope")).Message);
             Assert.Equal("Message 1962Nope", Assert.Throws<Exception>(() => transactionBL.GenerateTicketEMailFromTemplate("Nope")).Message);
+        }
+
+        private static TransactionDTO PaidByCard(int productId, decimal quantity)
+        {
+            TransactionDTO request = new TransactionDTO { PrimaryCard = "GC002001", TransactionLinesDTOList = new List<TransactionLineDTO>
+                { new TransactionLineDTO { ProductId = productId, Quantity = quantity, ClientGuid = Guid.NewGuid().ToString() } } };
+            TransactionBL transactionBL = new TransactionBL(Example.Site1, request);
+            decimal amount = transactionBL.ApplyDebitCardPayment().TransactionNetAmount.Value;
+            request.CommitTransaction = request.CloseTransaction = true;
+            request.TrxPaymentsDTOList = new List<TransactionPaymentsDTO> { new TransactionPaymentsDTO { PaymentModeId = 2001, CardId = 2001, Amount = (double)amount,
+                paymentModeDTO = new PaymentMode(Example.Site1, 2001, null, false, false).GetPaymentModeDTO, PaymentDate = ServerDateTime.Now } };
+            return transactionBL.ApplyDebitCardPayment();
+        }
+
+        [Fact]
+        public void TheCardsCreditsPayTheSaleUnlessTheyAreTooFew()
+        {
+            decimal before = new AccountBL(Example.Site1, 2001).AccountDTO.Credits.Value;
+            TransactionDTO saved = PaidByCard(302, 2);
+            Assert.Equal(new object[] { "CLOSED", 9.44m }, new object[] { saved.Status, saved.TransactionNetAmount });
+            Assert.Equal(before - 9.44m, new AccountBL(Example.Site1, 2001).AccountDTO.Credits);
+            Assert.Equal(9.44m, Convert.ToDecimal(new Utilities(Example.Site1).executeScalar("select sum(amount) from TrxPayments where TrxId = @trxId and CardId = 2001",
+                new System.Data.SqlClient.SqlParameter("@trxId", saved.TransactionId))));
+            Assert.StartsWith("Message 49: 94.4, ", Assert.Throws<ValidationException>(() => PaidByCard(302, 20)).Message);
         }
     }
 }

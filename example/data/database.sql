@@ -89,3 +89,6 @@ INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_i
     (2001, 1, 301, 2.5, 2, 5.5, 1, 10, 1), (2001, 2, 101, 15, 1, 16.5, 1, 10, 1);
 INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, PaymentDate, site_id) VALUES
     (2001, 2001, 1, 22, 22, 0, '2027-01-08 11:00', 1);
+-- Card 2001 of customer 1 with 50 credits, which pay at the POS in the payment mode 2001 (game card) of PaymentModeDTO.json
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (2001, N'GC002001', 1, 50, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'Y');
