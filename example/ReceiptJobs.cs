@@ -54,8 +54,24 @@ namespace Meldavel.Fennetix.Transaction.Example
                             new System.Data.SqlClient.SqlParameter("@trxId", saved.TransactionId)),
                         CardCreditsAfter = new AccountBL(c, card.card_id).AccountDTO.Credits };
                 } },
+            { "trx-assign-rider", (c, a) => Riders(new TransactionBL(c, TransactionJobs.Load(new Utilities(c), int.Parse(a[0])).TransactionDTO)
+                  .AssignRider(new TransactionDeliveryDetailsDTO { RiderId = int.Parse(a[1]) })) },
+            { "trx-unassign-rider", (c, a) =>
+                {
+                    // the rider of the order's latest active delivery details
+                    TransactionDTO dto = TransactionJobs.Load(new Utilities(c), int.Parse(a[0])).TransactionDTO;
+                    TransactionDeliveryDetailsDTO details = dto.TransctionOrderDispensingDTO == null ? null
+                        : dto.TransctionOrderDispensingDTO.TransactionDeliveryDetailsDTOList.LastOrDefault(d => d.IsActive);
+                    return Riders(new TransactionBL(c, dto).UnAssignRider(details));
+                } },
             { "trx-email-receipt", (c, a) => TransactionJobs.Prepared(c, int.Parse(a[0])).GenerateReceiptEMailFromTemplate(a[1]) },
             { "trx-email-tickets", (c, a) => TransactionJobs.Prepared(c, int.Parse(a[0])).GenerateTicketEMailFromTemplate(a[1]) },
         };
+
+        private static object Riders(TransactionOrderDispensingDTO dispensing)
+        {
+            return new { dispensing.TransactionOrderDispensingId, dispensing.TransactionId,
+                Riders = dispensing.TransactionDeliveryDetailsDTOList.Select(d => new { d.TransactionDeliveryDetailsId, d.RiderId, d.IsActive }) };
+        }
     }
 }

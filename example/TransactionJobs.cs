@@ -212,7 +212,7 @@ namespace Meldavel.Fennetix.Transaction.Example
             return trx.SaveTransacation(ref message);
         }
 
-        private static Transaction Load(Utilities utilities, int trxId)
+        internal static Transaction Load(Utilities utilities, int trxId)
         {
             Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(trxId, utilities);
             if (trx == null)

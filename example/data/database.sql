@@ -92,3 +92,13 @@ INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount
 -- Card 2001 of customer 1 with 50 credits, which pay at the POS in the payment mode 2001 (game card) of PaymentModeDTO.json
 INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
     (2001, N'GC002001', 1, 50, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'Y');
+-- Transaction 2002: the open delivery order 2001 of two pizza slices for Ben, dispensed (2001) with rider 2001 assigned (delivery details 2001)
+INSERT INTO users (user_id, username) VALUES (2001, N'rider.sam'), (2002, N'rider.kim');
+INSERT INTO orderHeader (OrderId, OrderStatus, CustomerName, POSMachineId, UserId, TransactionOrderTypeId) VALUES (2001, N'OPEN', N'Ben', 2001, 1, 1);
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, OrderId,
+                        CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (2002, '2027-01-09 18:00', 9.44, 1.44, 9.44, N'INV-2002', N'OPEN', 2, 1, 2001, N'POS-1', 1, 2001, 0, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES (2002, 1, 302, 4, 2, 9.44, 2, 18, 1);
+INSERT INTO TransactionOrderDispensing (TransactionOrderDispensingId, TrxId) VALUES (2001, 2002);
+INSERT INTO TransactionDeliveryDetails (TransactionDeliveryDetailsId, TransactionOrderDispensingId, RiderId, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
+    (2001, 2001, 2001, 1, 1, N'example', N'example');
