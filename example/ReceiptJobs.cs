@@ -64,6 +64,16 @@ namespace Meldavel.Fennetix.Transaction.Example
                         : dto.TransctionOrderDispensingDTO.TransactionDeliveryDetailsDTOList.LastOrDefault(d => d.IsActive);
                     return Riders(new TransactionBL(c, dto).UnAssignRider(details));
                 } },
+            { "trx-execute-online", (c, a) =>
+                {
+                    // the lines of the temp cards (numbers starting with T) go onto the physical cards given, one for each line in order
+                    TransactionBL transactionBL = new TransactionBL(c, int.Parse(a[0]));
+                    List<TransactionLineDTO> tempCardLines = transactionBL.TransactionDTO.TransactionLinesDTOList.Where(l => l.CardNumber != null && l.CardNumber.StartsWith("T")).ToList();
+                    transactionBL.ExecuteOnlineTransaction(new Utilities(c), null, tempCardLines, a.Skip(1).ToList());
+                    List<string> numbers = tempCardLines.Select(l => l.CardNumber).Concat(a.Skip(1)).ToList();
+                    return new Utilities(c).executeDataTable("select card_id, card_number, customer_id, valid_flag, credits, bonus from cards where card_number in ("
+                        + string.Join(", ", numbers.Select((n, i) => "@n" + i)) + ") order by card_id", numbers.Select((n, i) => new System.Data.SqlClient.SqlParameter("@n" + i, n)).ToArray());
+                } },
             { "trx-email-receipt", (c, a) => TransactionJobs.Prepared(c, int.Parse(a[0])).GenerateReceiptEMailFromTemplate(a[1]) },
             { "trx-email-tickets", (c, a) => TransactionJobs.Prepared(c, int.Parse(a[0])).GenerateTicketEMailFromTemplate(a[1]) },
         };

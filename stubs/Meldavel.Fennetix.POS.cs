@@ -1,7 +1,8 @@
 // Stand-in for the platform's POS module (Meldavel.Fennetix.POS): POS machines, their printers and
 // printer override options and rules from the data folder (POSMachineDTO.json,
 // POSMachineContainerDTO.json, POSPrinterDTO.json, POSPrinterOverrideOptionsDTO.json); POS tasks
-// (card transfers, consolidations, special pricing, ...) kept in memory as TaskDTO records; a
+// (card transfers, consolidations, special pricing, ...) kept in memory as TaskDTO records, transfers and
+// consolidations moving the balances of the card accounts (table cards); a
 // printer stand-in that prints nothing; card lookups through Card; a card-roaming remote client
 // that answers nothing. The last transaction number of a POS comes from trx_header (SQL).
 using System;
@@ -9,6 +10,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using Meldavel.Core.Utilities;
+using Meldavel.Fennetix.Customer.Accounts;
 using Meldavel.Fennetix.Transaction;
 
 namespace Meldavel.Fennetix.POS
@@ -160,7 +162,7 @@ namespace Meldavel.Fennetix.POS
         public DateTime TaskDate { get; set; }
     }
 
-    /// <summary>POS tasks on cards: each is recorded as a TaskDTO; the card balances themselves stay with the cards.</summary>
+    /// <summary>POS tasks on cards: each is recorded as a TaskDTO; transfers and consolidations move the card balances.</summary>
     public class TaskProcs
     {
         public enum TaskTypes { SPECIALPRICING, SALESRETURNEXCHANGE }
@@ -196,13 +198,47 @@ namespace Meldavel.Fennetix.POS
             Record("LinkChildCard", new[] { parentCardId }.Concat(childCardIds), 0, -1, -1, null);
         }
 
+        /// <summary>Moves the balances of an account into another; the emptied account is invalidated when asked.</summary>
+        private static void Move(AccountDTO from, AccountDTO into, bool invalidate, SqlTransaction sqlTransaction)
+        {
+            into.Credits = (into.Credits ?? 0) + (from.Credits ?? 0); into.Bonus = (into.Bonus ?? 0) + (from.Bonus ?? 0);
+            into.Courtesy = (into.Courtesy ?? 0) + (from.Courtesy ?? 0); into.Time = (into.Time ?? 0) + (from.Time ?? 0);
+            into.TicketCount = (into.TicketCount ?? 0) + (from.TicketCount ?? 0);
+            from.Credits = from.Bonus = from.Courtesy = from.Time = 0;
+            from.TicketCount = 0;
+            from.ValidFlag = from.ValidFlag && !invalidate;
+            from.LastUpdateDate = into.LastUpdateDate = ServerDateTime.Now;
+            Accounts.Save(from, sqlTransaction);
+        }
+
+        /// <summary>The balances of the first count - 1 cards go to the last of them; false with a message when a card has no account.</summary>
         public bool Consolidate(List<Card> cards, int count, string remarks, ref string message, SqlTransaction sqlTransaction, bool consolidateEntitlements, bool invalidateCards)
         {
+            List<AccountDTO> accounts = cards.Take(count).Select(c => Accounts.Get(c.card_id, sqlTransaction)).ToList();
+            if (accounts.Contains(null))
+            {
+                message = "Card " + cards[accounts.IndexOf(null)].CardNumber + " has no account";
+                return false;
+            }
+            accounts.Take(count - 1).ToList().ForEach(a => Move(a, accounts[count - 1], invalidateCards, sqlTransaction));
+            Accounts.Save(accounts[count - 1], sqlTransaction);
             return Record("Consolidate", cards.Take(count).Select(c => c.card_id), 0, -1, -1, remarks);
         }
 
+        /// <summary>The account of fromCard moves to the number of toCard, a new account with its customer and balances; fromCard's is invalidated.</summary>
         public bool transferCard(Card fromCard, Card toCard, string remarks, ref string message, SqlTransaction sqlTransaction, int trxId)
         {
+            AccountDTO from = Accounts.Get(fromCard.card_id, sqlTransaction);
+            if (from == null)
+            {
+                message = "Card " + fromCard.CardNumber + " has no account";
+                return false;
+            }
+            AccountDTO to = new AccountDTO { TagNumber = toCard.CardNumber, CustomerId = from.CustomerId, FaceValue = from.FaceValue, IssueDate = ServerDateTime.Now,
+                ExpiryDate = from.ExpiryDate, PrimaryAccount = from.PrimaryAccount };
+            Move(from, to, true, sqlTransaction);
+            Accounts.Save(to, sqlTransaction);
+            toCard.getCardDetails(to.AccountId, sqlTransaction);
             return Record("transferCard", new[] { fromCard.card_id, toCard.card_id }, 0, trxId, -1, remarks);
         }
 

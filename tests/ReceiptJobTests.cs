@@ -94,5 +94,21 @@ namespace Meldavel.Fennetix.Transaction.Tests
                 Assert.Throws<ValidationException>(() => noOrder.AssignRider(new TransactionDeliveryDetailsDTO { RiderId = 2002 })).Message);
             Assert.Equal("Cannot unassign rider as order dispensing details are missing for the transaction", Assert.Throws<ValidationException>(() => noOrder.UnAssignRider(assigned)).Message);
         }
+
+        [Fact]
+        public void AnOnlineSaleIsExecutedOntoThePhysicalCardsOnce()
+        {
+            Utilities utilities = new Utilities(Example.Site1);
+            decimal before = new AccountBL(Example.Site1, 2001).AccountDTO.Credits.Value;
+            TransactionBL transactionBL = new TransactionBL(Example.Site1, 2003);
+            List<TransactionLineDTO> tempCardLines = transactionBL.TransactionDTO.TransactionLinesDTOList;
+            transactionBL.ExecuteOnlineTransaction(utilities, null, tempCardLines, new List<string> { "GC002020", "GC002001" });
+            Card card = new Card("GC002020", "test", utilities);
+            Assert.Equal(new object[] { "ISSUED", 2, 20.0, 5.0 }, new object[] { card.CardStatus, card.customer_id, card.credits, card.bonus });
+            Assert.Equal(before + 10, new AccountBL(Example.Site1, 2001).AccountDTO.Credits);
+            Assert.False(new AccountBL(Example.Site1, 2002).AccountDTO.ValidFlag);
+            Assert.Equal("Message 1684: T0002003",
+                Assert.Throws<Exception>(() => transactionBL.ExecuteOnlineTransaction(utilities, null, tempCardLines, new List<string> { "GC002021", "GC002001" })).Message);
+        }
     }
 }

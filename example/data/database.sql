@@ -102,3 +102,13 @@ INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_i
 INSERT INTO TransactionOrderDispensing (TransactionOrderDispensingId, TrxId) VALUES (2001, 2002);
 INSERT INTO TransactionDeliveryDetails (TransactionDeliveryDetailsId, TransactionOrderDispensingId, RiderId, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
     (2001, 2001, 2001, 1, 1, N'example', N'example');
+-- Transaction 2003: a play card and a recharge sold online for Ben on the temp cards T0002003 and T0002004 (cards 2002 and 2003),
+-- to be executed at the POS onto physical cards
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (2002, N'T0002003', 2, 20, 5, 0, 0, 0, 2, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'Y'),
+    (2003, N'T0002004', 2, 10, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (2003, '2027-01-09 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
+    (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
