@@ -9,7 +9,8 @@ namespace Meldavel.Fennetix.Transaction.Example
 {
     /// <summary>
     /// TransactionBL on a saved transaction as the POS and the online store call it: receipts and tickets from the POS machine's
-    /// printer templates, e-mails from the e-mail templates of the data folder.
+    /// printer templates, e-mails from the e-mail templates of the data folder, a sale paid by a card's credits, the rider of a
+    /// delivery order, an online sale executed onto physical cards.
     /// </summary>
     internal static class ReceiptJobs
     {
