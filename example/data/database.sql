@@ -100,9 +100,10 @@ INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, 
 INSERT INTO TrxProfiles (TrxProfileId, ProfileName, VerificationRequired) VALUES (4001, N'SGST exempt', N'N'), (4002, N'VAT exempt', N'N');
 INSERT INTO TrxProfileTaxRules (TrxProfileId, TaxId, TaxStructureId, Exempt) VALUES (4001, 2, 3, N'Y'), (4002, 1, NULL, N'Y');
 
--- Payment modes as the payment mode records (PaymentModeDTO.json) have them; 4 is the round-off mode (the default RoundOffPaymentModeId)
+-- Payment modes as the payment mode records (PaymentModeDTO.json) have them; 4 is the round-off mode (the default RoundOffPaymentModeId), 2001 the game card
 INSERT INTO PaymentModes (PaymentModeId, PaymentMode, isCash, isCreditCard, isDebitCard, isRoundOff) VALUES
-    (1, N'Cash', N'Y', N'N', N'N', N'N'), (2, N'Card (Adyen)', N'N', N'Y', N'N', N'N'), (3, N'Card (CardConnect)', N'N', N'Y', N'N', N'N'), (4, N'Round off', N'N', N'N', N'N', N'Y');
+    (1, N'Cash', N'Y', N'N', N'N', N'N'), (2, N'Card (Adyen)', N'N', N'Y', N'N', N'N'), (3, N'Card (CardConnect)', N'N', N'Y', N'N', N'N'), (4, N'Round off', N'N', N'N', N'N', N'Y'),
+    (2001, N'Game card', N'N', N'N', N'Y', N'N');
 
 -- Reservation jobs
 -- A product that needs two signed waivers (waiver set 3001 of WaiversDTO.json), a party room rental (type RENTAL), a party package
@@ -147,3 +148,36 @@ INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, 
                       AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
     (3015, N'Member reward games', 16, 8, NULL, 0, 0, 0, 0, 0, 0, N'N', N'N', N'N', N'N', N'Y', N'Y', N'N', N'N');
 INSERT INTO productGames (product_game_id, product_id, game_id, quantity, Frequency, EntitlementType) VALUES (3001, 3015, 1, 3, N'N', N'GAMES');
+
+-- Receipt jobs
+-- Transaction 2001: two sodas and a trampoline hour, paid in cash at POS-1 (POSMachineDTO.json 2001), receipt and tickets not printed yet
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (2001, '2027-01-08 11:00', 22, 2, 22, N'INV-2001', N'CLOSED', 1, 1, 2001, N'POS-1', 1, NULL, 1, 22, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
+    (2001, 1, 301, 2.5, 2, 5.5, 1, 10, 1), (2001, 2, 101, 15, 1, 16.5, 1, 10, 1);
+INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, PaymentDate, site_id) VALUES
+    (2001, 2001, 1, 22, 22, 0, '2027-01-08 11:00', 1);
+-- Card 2001 of customer 1 with 50 credits, which pay at the POS in the payment mode 2001 (game card) of PaymentModeDTO.json
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (2001, N'GC002001', 1, 50, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'Y');
+-- Transaction 2002: the open delivery order 2001 of two pizza slices for Ben, dispensed (2001) with rider 2001 assigned (delivery details 2001)
+INSERT INTO users (user_id, username) VALUES (2001, N'rider.sam'), (2002, N'rider.kim');
+INSERT INTO orderHeader (OrderId, OrderStatus, CustomerName, POSMachineId, UserId, TransactionOrderTypeId) VALUES (2001, N'OPEN', N'Ben', 2001, 1, 1);
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, OrderId,
+                        CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (2002, '2027-01-09 18:00', 9.44, 1.44, 9.44, N'INV-2002', N'OPEN', 2, 1, 2001, N'POS-1', 1, 2001, 0, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES (2002, 1, 302, 4, 2, 9.44, 2, 18, 1);
+INSERT INTO TransactionOrderDispensing (TransactionOrderDispensingId, TrxId) VALUES (2001, 2002);
+INSERT INTO TransactionDeliveryDetails (TransactionDeliveryDetailsId, TransactionOrderDispensingId, RiderId, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
+    (2001, 2001, 2001, 1, 1, N'example', N'example');
+-- Transaction 2003: a play card and a recharge sold online for Ben on the temp cards T0002003 and T0002004 (cards 2002 and 2003),
+-- to be executed at the POS onto physical cards
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (2002, N'T0002003', 2, 20, 5, 0, 0, 0, 2, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'Y'),
+    (2003, N'T0002004', 2, 10, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (2003, '2027-01-09 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
+    (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
