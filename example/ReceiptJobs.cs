@@ -55,15 +55,13 @@ namespace Meldavel.Fennetix.Transaction.Example
                             new System.Data.SqlClient.SqlParameter("@trxId", saved.TransactionId)),
                         CardCreditsAfter = new AccountBL(c, card.card_id).AccountDTO.Credits };
                 } },
-            { "trx-assign-rider", (c, a) => Riders(new TransactionBL(c, TransactionJobs.Load(new Utilities(c), int.Parse(a[0])).TransactionDTO)
-                  .AssignRider(new TransactionDeliveryDetailsDTO { RiderId = int.Parse(a[1]) })) },
+            { "trx-assign-rider", (c, a) => Riders(new TransactionBL(c, int.Parse(a[0])).AssignRider(new TransactionDeliveryDetailsDTO { RiderId = int.Parse(a[1]) })) },
             { "trx-unassign-rider", (c, a) =>
                 {
                     // the rider of the order's latest active delivery details
-                    TransactionDTO dto = TransactionJobs.Load(new Utilities(c), int.Parse(a[0])).TransactionDTO;
-                    TransactionDeliveryDetailsDTO details = dto.TransctionOrderDispensingDTO == null ? null
-                        : dto.TransctionOrderDispensingDTO.TransactionDeliveryDetailsDTOList.LastOrDefault(d => d.IsActive);
-                    return Riders(new TransactionBL(c, dto).UnAssignRider(details));
+                    TransactionBL transactionBL = new TransactionBL(c, int.Parse(a[0]));
+                    TransactionOrderDispensingDTO dispensing = transactionBL.TransactionDTO.TransctionOrderDispensingDTO;
+                    return Riders(transactionBL.UnAssignRider(dispensing == null ? null : dispensing.TransactionDeliveryDetailsDTOList.LastOrDefault(d => d.IsActive)));
                 } },
             { "trx-execute-online", (c, a) =>
                 {

@@ -28,7 +28,8 @@ namespace Meldavel.Fennetix.Transaction
         /// <summary>
         /// Returns the transactions matching the search parameters, by transaction id; one page of them
         /// when pageSize is above 0 (pages count from 0). loadChildRecords reads their lines, only the
-        /// lines not cancelled when activeChildRecords is true; loadPayments reads their payments.
+        /// lines not cancelled when activeChildRecords is true, and their order dispensing with its delivery
+        /// details; loadPayments reads their payments.
         /// With utilities, the net amounts are rounded to its rounding precision, away from zero.
         /// </summary>
         public List<TransactionDTO> GetTransactionDTOList(List<KeyValuePair<TransactionDTO.SearchByParameters, string>> searchParameters, Utilities utilities,
@@ -51,9 +52,13 @@ namespace Meldavel.Fennetix.Transaction
                 {
                     TransactionLineDataHandler transactionLineDataHandler = new TransactionLineDataHandler(sqlTransaction);
                     List<TransactionLineDTO> transactionLineDTOList = transactionLineDataHandler.GetTransactionLineDTOList(transactionDTOList.Select(x => x.TransactionId).ToList(), activeChildRecords);
+                    TransactionOrderDispensingListBL transactionOrderDispensingListBL = new TransactionOrderDispensingListBL(executionContext);
                     foreach (TransactionDTO transactionDTO in transactionDTOList)
                     {
                         transactionDTO.TransactionLinesDTOList = transactionLineDTOList.Where(x => x.TransactionId == transactionDTO.TransactionId).ToList();
+                        List<KeyValuePair<TransactionOrderDispensingDTO.SearchByParameters, string>> dispensingSearchParameters = new List<KeyValuePair<TransactionOrderDispensingDTO.SearchByParameters, string>>();
+                        dispensingSearchParameters.Add(new KeyValuePair<TransactionOrderDispensingDTO.SearchByParameters, string>(TransactionOrderDispensingDTO.SearchByParameters.TRANSACTION_ID, transactionDTO.TransactionId.ToString()));
+                        transactionDTO.TransctionOrderDispensingDTO = transactionOrderDispensingListBL.GetTransctionOrderDispensing(dispensingSearchParameters, true, activeChildRecords, sqlTransaction).FirstOrDefault();
                     }
                 }
                 if (loadPayments)

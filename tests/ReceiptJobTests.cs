@@ -82,14 +82,12 @@ namespace Meldavel.Fennetix.Transaction.Tests
         [Fact]
         public void ARiderIsAssignedToTheDeliveryOrderAndUnassignedAgain()
         {
-            Utilities utilities = new Utilities(Example.Site1);
-            TransactionOrderDispensingDTO dispensing = new TransactionBL(Example.Site1, new TransactionUtils(utilities).CreateTransactionFromDB(2002, utilities).TransactionDTO)
-                .AssignRider(new TransactionDeliveryDetailsDTO { RiderId = 2002 });
+            TransactionOrderDispensingDTO dispensing = new TransactionBL(Example.Site1, 2002).AssignRider(new TransactionDeliveryDetailsDTO { RiderId = 2002 });
             TransactionDeliveryDetailsDTO assigned = dispensing.TransactionDeliveryDetailsDTOList.Last();
             Assert.Equal(new object[] { 2002, true }, new object[] { assigned.RiderId, assigned.IsActive });
-            dispensing = new TransactionBL(Example.Site1, new TransactionUtils(utilities).CreateTransactionFromDB(2002, utilities).TransactionDTO).UnAssignRider(assigned);
+            dispensing = new TransactionBL(Example.Site1, 2002).UnAssignRider(assigned);
             Assert.False(dispensing.TransactionDeliveryDetailsDTOList.Single(d => d.TransactionDeliveryDetailsId == assigned.TransactionDeliveryDetailsId).IsActive);
-            TransactionBL noOrder = new TransactionBL(Example.Site1, new TransactionUtils(utilities).CreateTransactionFromDB(2001, utilities).TransactionDTO);
+            TransactionBL noOrder = new TransactionBL(Example.Site1, 2001);
             Assert.Equal("Cannot assign rider as order dispensing details are missing for the transaction",
                 Assert.Throws<ValidationException>(() => noOrder.AssignRider(new TransactionDeliveryDetailsDTO { RiderId = 2002 })).Message);
             Assert.Equal("Cannot unassign rider as order dispensing details are missing for the transaction", Assert.Throws<ValidationException>(() => noOrder.UnAssignRider(assigned)).Message);
