@@ -1,5 +1,5 @@
 -- The example's database rows, in T-SQL: what the jobs read from SQL Server. The ids are those of the JSON records in
--- this folder (facility maps 1 and 2, schedules 1 to 3, customers 1 and 2, payment modes 1 to 3, product 101 and 201 of the facility maps).
+-- this folder (facility maps 1 and 2, schedules 1 to 3, customers 1 and 2, payment modes, product 101 and 201 of the facility maps); the rows of each group of jobs added later follow at the end.
 
 INSERT INTO site (site_id, site_name, TimeZoneOffset) VALUES (1, N'Main site', 0);
 INSERT INTO users (user_id, username) VALUES (1, N'example');
