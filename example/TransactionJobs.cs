@@ -63,6 +63,15 @@ namespace Meldavel.Fennetix.Transaction.Example
                     AttractionBooking booking = new AttractionBooking(c, new AttractionBookingDTO { AttractionProductId = Int(a, 0), BookedUnits = Int(a, 1), FacilityMapId = slot.FacilityMapId,
                         AttractionScheduleId = slot.ScheduleId, ScheduleName = slot.ScheduleName, ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo,
                         ScheduleFromTime = slot.ScheduleTimeFrom, ScheduleToTime = slot.ScheduleTimeTo, AvailableUnits = (slot.ScheduleCapacity ?? 0) - (slot.BookedUnits ?? 0) });
+                    // the POS checks that the units fit the day schedule before it adds the lines, as a reschedule does
+                    try
+                    {
+                        booking.ValidateDayAttractionBooking(null);
+                    }
+                    catch (ValidationException e)
+                    {
+                        return e.Message;
+                    }
                     return Sale(new Utilities(c), (Transaction t, ref string m) => t.CreateAttractionProduct(Int(a, 0), -1, Int(a, 1), -1, booking, null, ref m));
                 } },
             { "trx-checkin", (c, a) =>
