@@ -33,7 +33,7 @@ namespace Meldavel.Fennetix.Transaction
         /// </summary>
         /// <param name="productId">product id</param>
         /// <param name="card">primary card of the transaction; card promotions are applied by the caller</param>
-        /// <returns>data table with one row per matching product</returns>
+        /// <returns>data table with the product's row; a product that is not found is refused (message 111)</returns>
         public DataTable getProductDetails(int productId, Card card)
         {
             log.LogMethodEntry(productId, card);
@@ -60,6 +60,11 @@ namespace Meldavel.Fennetix.Transaction
                               where p.product_id = @productId";
             DataTable productDataTable = Utilities.executeDataTable(query, new SqlParameter("@productId", productId));
             log.LogVariableState("@productId", productId);
+            if (productDataTable.Rows.Count == 0)
+            {
+                log.LogMethodExit(null, "Throwing ValidationException - Product not found");
+                throw new ValidationException(MessageContainerList.GetMessage(Utilities.ExecutionContext, 111));
+            }
             log.LogMethodExit(productDataTable);
             return productDataTable;
         }
