@@ -240,7 +240,8 @@ CREATE TABLE products (
     ZoneId int NULL,
     CustomDataSetId int NULL,
     isGroupMeal char(1) NULL,
-    ExternalSystemReference nvarchar(100) NULL
+    ExternalSystemReference nvarchar(100) NULL,
+    active_flag char(1) NULL DEFAULT 'Y'
 );
 GO
 

@@ -33,7 +33,7 @@ namespace Meldavel.Fennetix.Transaction
         /// </summary>
         /// <param name="productId">product id</param>
         /// <param name="card">primary card of the transaction; card promotions are applied by the caller</param>
-        /// <returns>data table with the product's row; a product that is not found is refused (message 111)</returns>
+        /// <returns>data table with the product's row; a product that is not found or not active is refused (message 111)</returns>
         public DataTable getProductDetails(int productId, Card card)
         {
             log.LogMethodEntry(productId, card);
@@ -57,7 +57,8 @@ namespace Meldavel.Fennetix.Transaction
                                     inner join product_type pt on pt.product_type_id = p.product_type_id
                                     left outer join tax t on t.tax_id = p.tax_id
                                     left outer join LockerZones lzn on lzn.ZoneId = p.ZoneId
-                              where p.product_id = @productId";
+                              where p.product_id = @productId
+                                and isnull(p.active_flag, 'Y') = 'Y'";
             DataTable productDataTable = Utilities.executeDataTable(query, new SqlParameter("@productId", productId));
             log.LogVariableState("@productId", productId);
             if (productDataTable.Rows.Count == 0)

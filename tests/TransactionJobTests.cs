@@ -130,7 +130,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal("Message 2049: 0, Ice cream", message);
             Assert.NotEqual(0, trx.createTransactionLine(new Card("80000009", "test", utilities), 312, 1, ref message));
             Assert.Equal("Message 365", message);
-            Assert.Equal("Message 111", Assert.Throws<ValidationException>(() => trx.createTransactionLine(null, 9999, 1, ref message)).Message);
+            Assert.Equal("Message 111", Assert.Throws<ValidationException>(() => trx.createTransactionLine(null, 304, 1, ref message)).Message);
             Assert.DoesNotContain(trx.TrxLines, l => l.LineValid);
         }
 

@@ -25,6 +25,7 @@ INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, 
     (321, N'Play zone check-in', 14, 8, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
     (331, N'Locker for the day', 15, 3, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
     (341, N'Party combo', 13, 12, 1, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, active_flag) VALUES (304, N'Hot dog', 11, 3.5, 1, N'N');
 INSERT INTO ComboProduct (Product_id, ChildProductId, Quantity, Price, IsActive, SortOrder) VALUES (341, 301, 2, 2, 1, 1), (341, 302, 1, 4, 1, 2);
 INSERT INTO games (game_id, game_profile_id) VALUES (1, NULL);
 INSERT INTO productGames (product_game_id, product_id, game_id, quantity, Frequency, EntitlementType) VALUES (1, 311, 1, 5, N'N', N'GAMES');
