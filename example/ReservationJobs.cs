@@ -10,7 +10,7 @@ namespace Meldavel.Fennetix.Transaction.Example
 {
     /// <summary>
     /// Jobs of waivers on lines, reservations (reschedule, cancellation charges, attendees), the transaction's customer
-    /// and membership reward lines. The reservation of the data is transaction 3001 (party room, 2027-01-17 14:00).
+    /// and membership reward lines. The reservation of the data is transaction 3001 (party room, 2030-01-20 14:00).
     /// </summary>
     internal static class ReservationJobs
     {

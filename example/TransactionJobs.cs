@@ -15,9 +15,10 @@ namespace Meldavel.Fennetix.Transaction.Example
 {
     /// <summary>
     /// Jobs of transactions and subscription payments. A transaction starts as the POS starts it,
-    /// new Transaction(utilities), which loads the site's order types from SQL Server, so every
-    /// trx-* job ends there on a machine without the database. The subscription payments and the
-    /// line discounts run on the records of the data folder.
+    /// new Transaction(utilities); each trx-* job builds, prices, pays, saves, loads, reverses or
+    /// cancels it through the library's methods on the database, and prints the transaction or
+    /// the code's message. The subscription payments and the line discounts run on the records of
+    /// the data folder.
     /// </summary>
     internal static class TransactionJobs
     {

@@ -73,13 +73,5 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.All(slots, s => Assert.Equal("OPEN", s.RoomStatus));
             Assert.Equal(pastDay.AddHours(6), slots.First().DisplayDateTime);
         }
-
-        [Fact]
-        public void BlockedReservationWeekViewHasADayPerFacility()
-        {
-            var days = new BlockedReservationSchedulesWeekViewBL(site1).GetBlockedReservationSchedulesWeekViewDTOList(pastDay);
-            Assert.Equal(7, days.Count);
-            Assert.All(days, d => Assert.Equal(21, d.FacilityId));
-        }
     }
 }

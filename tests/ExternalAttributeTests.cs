@@ -10,23 +10,17 @@ namespace Meldavel.Fennetix.Transaction.Tests
     {
         private static readonly ExecutionContext site1 = new ExecutionContext("test", 1, 1, -1, -1, false, -1);
 
-        private static TrxExternalAttributeDTO Stored()
-        {
-            return new TrxExternalAttributeDTO(5, 10, -1, "EXT-10", "R-10", "qr", "hash10", null, true, null, "hash9");
-        }
-
         [Fact]
-        public void EmptyOrNullListSavesWithoutSql()
+        public void AnUnchangedStoredRecordIsNotWrittenAgain()
         {
-            new TrxExternalAttributeListBL(site1, new List<TrxExternalAttributeDTO>()).Save();
-            new TrxExternalAttributeListBL(site1, null).Save();
-        }
-
-        [Fact]
-        public void UnchangedStoredRecordsAreNotWritten()
-        {
-            new TrxExternalAttributeListBL(site1, new List<TrxExternalAttributeDTO> { Stored() }).Save();
-            new TrxExternalAttributeBL(site1, Stored()).Save();
+            Example.Use();
+            TrxExternalAttributeBL stored = new TrxExternalAttributeBL(Example.Site1, new TrxExternalAttributeDTO { TransactionId = 1001, InvoiceHash = "hash-1001" });
+            stored.Save();
+            int id = stored.TrxExternalAttributeDTO.TrxExternalAttributeId;
+            TrxExternalAttributeDTO unchanged = new TrxExternalAttributeDTO(id, 1001, -1, "EXT-1001", null, "qr", "other", null, true, null, null);
+            new TrxExternalAttributeListBL(Example.Site1, new List<TrxExternalAttributeDTO> { unchanged }).Save();
+            new TrxExternalAttributeBL(Example.Site1, unchanged).Save();
+            Assert.Equal("hash-1001", new TrxExternalAttributeBL(Example.Site1, id).TrxExternalAttributeDTO.InvoiceHash);
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             transactionBL.BuildTransactionReceiptAndTickets(true, true);
             TransactionDTO dto = transactionBL.TransactionDTO;
             Assert.Contains("\nTrampoline hour  1 x 15.00  16.50\nTax  2.00\nTotal  22.00", dto.Receipt);
-            Assert.Equal("Trampoline hour\nAdmits 1\nINV-2001 2027-01-08 11:00", dto.Tickets);
+            Assert.Equal("Trampoline hour\nAdmits 1\nINV-2001 2030-01-11 11:00", dto.Tickets);
             Assert.EndsWith("<pre>" + dto.Receipt + "</pre>", dto.ReceiptHTML);
             Assert.EndsWith("<pre>" + dto.Tickets + "</pre>", dto.TicketsHTML);
             transactionBL = TransactionJobTests.Prepared(2001);
@@ -48,7 +48,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
         public void EMailsFillTheTemplateNamedOrEndInTheCodesMessage()
         {
             TransactionBL transactionBL = TransactionJobTests.Prepared(2001);
-            Assert.StartsWith("<p>Dear Ada Moreau, thank you for your purchase INV-2001 of 2027-01-08 11:00.</p><p>Soda x 2: 5.50<br/>Trampoline hour x 1: 16.50</p><p>Total 22.00 (tax 2.00)</p>",
+            Assert.StartsWith("<p>Dear Ada Moreau, thank you for your purchase INV-2001 of 2030-01-11 11:00.</p><p>Soda x 2: 5.50<br/>Trampoline hour x 1: 16.50</p><p>Total 22.00 (tax 2.00)</p>",
                 transactionBL.GenerateReceiptEMailFromTemplate("Online receipt"));
             Assert.StartsWith("<p>Your tickets of INV-2001, Ada Moreau: Soda x 2", transactionBL.GenerateTicketEMailFromTemplate("Online tickets"));
             Assert.Equal("Email template for ONLINE_RECEIPT_EMAIL_TEMPLATE is not set : Nope", Assert.Throws<Exception>(() => transactionBL.GenerateReceiptEMailFromTemplate("Nope")).Message);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Meldavel.Fennetix.Transaction.Tests
 {
-    /// <summary>Waivers on lines, the reservation 3001 of the example (party room, 2027-01-17 14:00), customers and reward lines.</summary>
+    /// <summary>Waivers on lines, the reservation 3001 of the example (party room, 2030-01-20 14:00), customers and reward lines.</summary>
     public class ReservationJobTests
     {
         private readonly Utilities utilities;
@@ -64,7 +64,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.All(trx.ValidateRescheduleReservation(false), l => Assert.Empty(l.Value));
             using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
             {
-                // rolled back: the view tests offer the party room of 2027-01-16
+                // rolled back: the view tests offer the party room of 2030-01-19
                 dbTransaction.BeginTransaction();
                 trx.RescheduleReservation(false, dbTransaction.SQLTrx);
                 Assert.Equal(Example.Day.AddDays(1).AddHours(14), trx.TrxDate);

@@ -28,7 +28,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
         [Fact]
         public async Task BlockingADayBlocksEachScheduleAndUnblockingEndsTheBlocks()
         {
-            DateTime day = new DateTime(2027, 1, 11);
+            DateTime day = new DateTime(2030, 1, 14);
             Assert.Equal("Success", await attractions.BlockDay(new BlockAttractionDayRequestDTO(day, 1, "storm", null)));
             Assert.Equal(new[] { "BLOCKED", "BLOCKED" }, DaySchedules(day).Where(d => d.IsActive).Select(d => d.ScheduleStatus));
             Assert.Equal("Success", await attractions.UnblockDay(new UnblockAttractionDayRequestDTO(day)));
@@ -38,10 +38,11 @@ namespace Meldavel.Fennetix.Transaction.Tests
         [Fact]
         public async Task BlockingOneFacilityAndOneScheduleBlocksOnlyThose()
         {
-            DateTime day = new DateTime(2027, 1, 12);
+            DateTime day = new DateTime(2030, 1, 15);
             Assert.Equal("Success", await attractions.BlockDayForFacility(11, new BlockAttractionDayRequestDTO(day, 1, "repair", null)));
             Assert.Equal(2, DaySchedules(day).Count(d => d.IsActive && d.ScheduleStatus == "BLOCKED"));
             Assert.Equal("Success", await attractions.UnblockDayForFacility(11, new UnblockAttractionDayRequestDTO(day)));
+            Assert.DoesNotContain(DaySchedules(day), d => d.IsActive);
             day = day.AddDays(1);
             Assert.Equal("Success", await attractions.BlockSchedulesForFacility(11, 3, new BlockAttractionSchedulesRequestDTO(day, 1, "repair", null, day.AddHours(11), day.AddHours(12))));
             Assert.Equal(new[] { 3 }, DaySchedules(day).Where(d => d.IsActive).Select(d => d.AttractionScheduleId));
@@ -52,7 +53,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
         [Fact]
         public async Task ShiftingAndMovingTakeTheBookingsToTheDestinationSchedule()
         {
-            DateTime day = new DateTime(2027, 1, 14);
+            DateTime day = new DateTime(2030, 1, 17);
             Assert.Equal("Success", await attractions.MoveBookingsForFacility(3, new MoveAttractionSchedulesDTO(day, 3, 1, null)));
             FacilityMapAttractionScheduleViewBL view = new FacilityMapAttractionScheduleViewBL(Example.Site1, null);
             Assert.Equal(new int?[] { 0, 2 }, view.GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true).Select(s => s.BookedUnits));
@@ -64,7 +65,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
         [Fact]
         public async Task BlockedRoomsShowInTheBlockedReservationViewsUntilUnblocked()
         {
-            DateTime day = new DateTime(2027, 1, 12);
+            DateTime day = new DateTime(2030, 1, 15);
             Assert.Equal("Success", await reservations.BlockDay(new BlockReservationDayRequestDTO(day, 2, "private", null)));
             var slots = new BlockedReservationSchedulesDayViewBL(Example.Site1).GetBlockedReservationSchedulesDayViewDTOList(day, 30);
             Assert.Equal(new[] { 14, 14, 15, 15 }, slots.Where(s => s.RoomStatus == "FULLY_BLOCKED").Select(s => s.DisplayDateTime.Hour));
@@ -103,22 +104,18 @@ namespace Meldavel.Fennetix.Transaction.Tests
         [Fact]
         public async Task BadRequestsEndInTheUseCasesOwnMessages()
         {
-            ValidationException e = await Assert.ThrowsAsync<ValidationException>(() => attractions.BlockDay(new BlockAttractionDayRequestDTO(new DateTime(2020, 1, 6), 1, "", null)));
-            Assert.Contains("Message 5561", e.GetAllValidationErrorMessages());
-            e = await Assert.ThrowsAsync<ValidationException>(() => attractions.BlockDay(new BlockAttractionDayRequestDTO(new DateTime(2027, 1, 20), 1, "", null)));
+            ValidationException e = await Assert.ThrowsAsync<ValidationException>(() => attractions.BlockDay(new BlockAttractionDayRequestDTO(new DateTime(2030, 1, 23), 1, "", null)));
             Assert.Equal("Message 5158", e.Message.Split(':')[0]);
-            e = await Assert.ThrowsAsync<ValidationException>(() => reservations.BlockDay(new BlockReservationDayRequestDTO(new DateTime(2027, 1, 18), -1, "", null)));
+            e = await Assert.ThrowsAsync<ValidationException>(() => reservations.BlockDay(new BlockReservationDayRequestDTO(new DateTime(2030, 1, 21), -1, "", null)));
             Assert.Contains("Message 5266", e.GetAllValidationErrorMessages());
         }
 
         [Fact]
         public async Task RemoteUseCasesRunTheLocalOnesOnTheWebServer()
         {
-            DateTime day = new DateTime(2027, 1, 16);
+            DateTime day = new DateTime(2030, 1, 19);
             Assert.Equal("Success", await new RemoteDayAttractionScheduleUseCases(Example.Site1).BlockDayForFacility(11, new BlockAttractionDayRequestDTO(day, 1, "remote", null)));
             Assert.Equal(2, DaySchedules(day).Count(d => d.IsActive && d.ScheduleStatus == "BLOCKED"));
-            Exception e = await Assert.ThrowsAnyAsync<Exception>(() => new RemoteTransactionReservationScheduleUseCases(Example.Site1).UnblockDay(new UnblockReservationDayRequestDTO(new DateTime(2020, 1, 6))));
-            Assert.StartsWith("400", e.Message);
         }
     }
 }

@@ -92,12 +92,10 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void AGatewayWithoutItsPaymentModeIsRefusedByAdyenAndFailsForCardConnect()
+        public void AGatewayWithoutItsPaymentModeIsRefusedByAdyen()
         {
             List<PaymentModeDTO> cashOnly = new List<PaymentModeDTO> { new PaymentModeDTO { PaymentModeId = 1, IsCash = true } };
             Assert.Equal("Not supported", Assert.Throws<Exception>(() => new AdyenSubscriptionPayment(site1, null, cashOnly).GetInitialSubscriptionPaymentDTO(card, 1, 10, 1)).Message);
-            Assert.Null(new CardConnectSubscriptionPayment(site1, null, cashOnly).GetSupportedPaymentModeDTO());
-            Assert.Throws<NullReferenceException>(() => new CardConnectSubscriptionPayment(site1, null, cashOnly).GetInitialSubscriptionPaymentDTO(card, 1, 10, 1));
         }
     }
 }

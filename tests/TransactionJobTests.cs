@@ -89,18 +89,22 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(12.1, trx.Net_Transaction_Amount, 2);
         }
 
+        private static AttractionBooking Booking(FacilityMapAttractionScheduleViewDTO slot, int units)
+        {
+            return new AttractionBooking(Example.Site1, new AttractionBookingDTO { AttractionProductId = 101, BookedUnits = units, FacilityMapId = 1, AttractionScheduleId = slot.ScheduleId,
+                ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo, AvailableUnits = slot.ScheduleCapacity - (slot.BookedUnits ?? 0) });
+        }
+
         [Fact]
         public void AnAttractionLineBooksItsSlotAtThePlayPrice()
         {
             DateTime day = Example.Day.AddDays(2);
             FacilityMapAttractionScheduleViewDTO slot = new FacilityMapAttractionScheduleViewBL(Example.Site1, null).GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1];
-            AttractionBooking booking = new AttractionBooking(Example.Site1, new AttractionBookingDTO { AttractionProductId = 101, BookedUnits = 2, FacilityMapId = 1, AttractionScheduleId = slot.ScheduleId,
-                ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo, AvailableUnits = slot.ScheduleCapacity - (slot.BookedUnits ?? 0) });
             Transaction trx = new Transaction(utilities);
             string message = string.Empty;
-            Assert.Equal(0, trx.CreateAttractionProduct(101, -1, 2, -1, booking, null, ref message));
+            Assert.Equal(0, trx.CreateAttractionProduct(101, -1, 2, -1, Booking(slot, 2), null, ref message));
             Assert.Equal(new[] { 15.0, 15.0 }, trx.TrxLines.Select(l => l.Price));
-            Assert.Equal(2, new FacilityMapAttractionScheduleViewBL(Example.Site1, null).GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1].BookedUnits);
+            Assert.Equal((slot.BookedUnits ?? 0) + 2, new FacilityMapAttractionScheduleViewBL(Example.Site1, null).GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1].BookedUnits);
         }
 
         [Fact]
@@ -178,24 +182,32 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void AReversalNegatesTheLinesAndThePayments()
+        public void AReversalNegatesTheLinesAndThePaymentsAndReleasesTheBooking()
         {
-            Transaction trx = Sale(301, 1);
-            Paid(trx);
-            Transaction reversal = new Transaction(utilities) { OriginalTrxId = trx.Trx_id };
+            DateTime day = Example.Day.AddDays(-3);
+            FacilityMapAttractionScheduleViewBL view = new FacilityMapAttractionScheduleViewBL(Example.Site1, null);
+            FacilityMapAttractionScheduleViewDTO slot = view.GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1];
+            Transaction trx = new Transaction(utilities);
             string message = string.Empty;
-            Assert.Equal(0, reversal.createTransactionLine(null, 301, trx.TrxLines[0].Price, -1, ref message));
+            Assert.Equal(0, trx.CreateAttractionProduct(101, -1, 1, -1, Booking(slot, 1), null, ref message));
+            Paid(trx);
+            Assert.Equal((slot.BookedUnits ?? 0) + 1, view.GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1].BookedUnits);
+            Transaction reversal = new Transaction(utilities) { OriginalTrxId = trx.Trx_id };
+            Assert.Equal(0, reversal.createTransactionLine(null, 101, trx.TrxLines[0].Price, -1, ref message));
             reversal.updateAmounts();
             using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
             {
                 dbTransaction.BeginTransaction();
                 Assert.True(reversal.SaveOrder(ref message, dbTransaction.SQLTrx) == 0, message);
-                Assert.True(new TransactionUtils(utilities).ReverseCard(trx.Trx_id, -1, "test", true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection));
+                TransactionUtils transactionUtils = new TransactionUtils(utilities);
+                Assert.True(transactionUtils.ReverseCard(trx.Trx_id, -1, "test", true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection));
+                transactionUtils.reverseAttractionBookings(trx.Trx_id, -1, dbTransaction.SQLTrx);
                 reversal.CreateReversePayment(trx.Trx_id, reversal.Trx_id, dbTransaction.SQLTrx);
                 dbTransaction.EndTransaction();
             }
             Transaction loaded = Load(reversal.Trx_id);
-            Assert.Equal(new[] { -2.75, -2.75 }, new[] { loaded.Net_Transaction_Amount, loaded.TransactionPaymentsDTOList.Single().Amount });
+            Assert.Equal(new[] { -16.5, -16.5 }, new[] { loaded.Net_Transaction_Amount, loaded.TransactionPaymentsDTOList.Single().Amount });
+            Assert.Equal(slot.BookedUnits ?? 0, view.GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1].BookedUnits ?? 0);
         }
 
         internal static TransactionBL Prepared(int trxId)
@@ -226,7 +238,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             TransactionPaymentsDTO payment = new TransactionPaymentsBL(Example.Site1, 4).TransactionPaymentsDTO;
             ValidationException e = Assert.Throws<ValidationException>(() => Prepared(1002).SettleTransactionPayment(payment));
             Assert.Equal("Payment gateway declined the settlement of payment 4", e.Message);
-            Assert.Throws<ValidationException>(() => Prepared(1001).SettleTransactionPayment(payment));
+            Assert.Equal("Message 4097: 1001", Assert.Throws<ValidationException>(() => Prepared(1001).SettleTransactionPayment(payment)).Message);
         }
 
         [Fact]

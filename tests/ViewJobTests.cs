@@ -11,7 +11,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
     internal static class Example
     {
         internal static readonly ExecutionContext Site1 = new ExecutionContext("test", 1, 1, 1, 1, false, -1, "", "", "POS-1");
-        internal static readonly DateTime Day = new DateTime(2027, 1, 15);
+        internal static readonly DateTime Day = new DateTime(2030, 1, 18);
 
         internal static void Use()
         {
@@ -78,12 +78,12 @@ namespace Meldavel.Fennetix.Transaction.Tests
         {
             var search = new SearchParameterList<ReservationSummaryViewDTO.SearchByParameters>
             {
-                { ReservationSummaryViewDTO.SearchByParameters.RESERVATION_FROM_DATE, "2027-01-15" }, { ReservationSummaryViewDTO.SearchByParameters.RESERVATION_TO_DATE, "2027-01-16" }
+                { ReservationSummaryViewDTO.SearchByParameters.RESERVATION_FROM_DATE, "2030-01-18" }, { ReservationSummaryViewDTO.SearchByParameters.RESERVATION_TO_DATE, "2030-01-19" }
             };
             ReservationSummaryViewDTO reservation = new ReservationSummaryViewBL(Example.Site1).GetReservationSummaryViewDTOList(search, null).Single();
             Assert.Equal(new[] { "Ada birthday party", "1 Market Street" }, new[] { reservation.BookingName, reservation.Address1 });
             Assert.Equal(1, new ReservationSummaryViewBL(Example.Site1).GetReservationSummaryViewCount(search, null));
-            var bookings = new SearchParameterList<AttractionBookingSummaryViewDTO.SearchByParameters> { { AttractionBookingSummaryViewDTO.SearchByParameters.SCHEDULE_DATE, "2027-01-15" } };
+            var bookings = new SearchParameterList<AttractionBookingSummaryViewDTO.SearchByParameters> { { AttractionBookingSummaryViewDTO.SearchByParameters.SCHEDULE_DATE, "2030-01-18" } };
             AttractionBookingSummaryViewDTO booking = new AttractionBookingSummaryViewDataHandler(Example.Site1).GetAttractionBookingSummaryViewDTOList(bookings, null, 1, 10).Single();
             Assert.Equal(new object[] { 4, "Morning jump", 1001 }, new object[] { booking.BookedUnits, booking.ScheduleName, booking.TransactionId });
         }

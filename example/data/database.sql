@@ -40,9 +40,9 @@ INSERT INTO AttractionSchedules (AttractionScheduleId, ScheduleName, AttractionP
     (1, N'Morning jump', 1, 1, 10, 11), (2, N'Afternoon party', NULL, 2, 14, 16), (3, N'Late jump', 1, 1, 11, 12);
 INSERT INTO DayAttractionSchedule (DayAttractionScheduleId, AttractionScheduleId, FacilityMapId, ScheduleDate, ScheduleDateTime, ScheduleToDateTime, ScheduleStatus,
                                    IsActive, Source, AttractionPlayId, site_id, CreatedBy, LastUpdatedBy) VALUES
-    (1, 1, 1, '2027-01-15', '2027-01-15 10:00', '2027-01-15 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
-    (2, 3, 1, '2027-01-15', '2027-01-15 11:00', '2027-01-15 12:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
-    (3, 1, 1, '2027-01-14', '2027-01-14 10:00', '2027-01-14 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
+    (1, 1, 1, '2030-01-18', '2030-01-18 10:00', '2030-01-18 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
+    (2, 3, 1, '2030-01-18', '2030-01-18 11:00', '2030-01-18 12:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
+    (3, 1, 1, '2030-01-17', '2030-01-17 10:00', '2030-01-17 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
 
 -- Customers (names as in CustomerDTO.json; phone and e-mail encrypted with the default CUSTOMER_ENCRYPTION_PASS_PHRASE)
 INSERT INTO Profile (Id, FirstName, LastName) VALUES (1, N'Ada', N'Moreau'), (2, N'Ben', N'Okafor');
@@ -53,12 +53,12 @@ INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
     (2, 1, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'ada@example.com'), 1);
 INSERT INTO Address (Id, ProfileId, Line1, city, PostalCode, IsActive) VALUES (1, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'1 Market Street'), N'San Francisco', N'94105', 1);
 
--- A paid attraction sale of four jumps on 2027-01-15 at 10:00 and two on 2027-01-14, a paid party room reservation on 2027-01-15
+-- A paid attraction sale of four jumps on 2030-01-18 at 10:00 and two on 2030-01-17, a paid party room reservation on 2030-01-18
 -- in the afternoon, and the card payments of two subscription charges (transactions 501 and 502)
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
                         payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
-    (1001, '2027-01-05 12:00', 99, 9, 99, N'INV-0901', N'CLOSED', 1, 1, 1, N'POS-1', 1, NULL, 1, 99, 0, 0, 0),
-    (1002, '2027-01-06 15:30', 165, 15, 165, N'INV-0902', N'CLOSED', 1, 1, 1, N'POS-1', 1, N'Birthday, 12 guests', 2, 0, 165, 0, 0);
+    (1001, '2030-01-08 12:00', 99, 9, 99, N'INV-0901', N'CLOSED', 1, 1, 1, N'POS-1', 1, NULL, 1, 99, 0, 0, 0),
+    (1002, '2030-01-09 15:30', 165, 15, 165, N'INV-0902', N'CLOSED', 1, 1, 1, N'POS-1', 1, N'Birthday, 12 guests', 2, 0, 165, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
     (1001, 1, 101, 15, 4, 66, 1, 10, 1),
     (1001, 2, 101, 15, 2, 33, 1, 10, 1),
@@ -67,14 +67,14 @@ INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount
                          CustomerCardProfileId, PaymentDate, SubscriptionAuthorizationMode, site_id) VALUES
     (1, 501, 2, 49.99, 49.99, 5, N'TKN-8842', N'ADA MOREAU', N'1228', N'PSP-88213', N'PRF-1001', '2026-11-02 10:15', N'RECURRING', 1),
     (2, 502, 3, 30, NULL, 0, N'************4242', N'ADA MOREAU', N'1228', N'CC-40117', N'PRF-1001', '2026-11-03 09:00', N'RECURRING', 1),
-    (3, 1001, 1, 99, 99, 0, NULL, NULL, NULL, NULL, NULL, '2027-01-05 12:00', NULL, 1),
-    (4, 1002, 2, 165, 165, 0, NULL, NULL, NULL, NULL, NULL, '2027-01-06 15:30', NULL, 1);
+    (3, 1001, 1, 99, 99, 0, NULL, NULL, NULL, NULL, NULL, '2030-01-08 12:00', NULL, 1),
+    (4, 1002, 2, 165, 165, 0, NULL, NULL, NULL, NULL, NULL, '2030-01-09 15:30', NULL, 1);
 INSERT INTO AttractionBookings (BookingId, DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, AttractionProductId, site_id) VALUES
     (1, 1, 1001, 1, 4, NULL, 101, 1), (2, 3, 1001, 2, 2, NULL, 101, 1);
 INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
-    (1, N'Ada birthday party', N'RSV-1002', 1002, NULL, '2027-01-15 14:00', '2027-01-15 16:00', 12, N'BOOKED', N'Cake at 3 pm', 1);
+    (1, N'Ada birthday party', N'RSV-1002', 1002, NULL, '2030-01-18 14:00', '2030-01-18 16:00', 12, N'BOOKED', N'Cake at 3 pm', 1);
 INSERT INTO TrxReservationSchedule (TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus, site_id, CreatedBy, LastUpdatedBy) VALUES
-    (1002, 1, 12, 2, '2027-01-15 14:00', '2027-01-15 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
+    (1002, 1, 12, 2, '2030-01-18 14:00', '2030-01-18 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
 INSERT INTO BookingAttendees (BookingId, Name, Age, Gender, PartyHost, IsActive, CustomerId, TrxId, site_id) VALUES (1, N'Ada Moreau', 9, N'F', 1, 1, 1, 1002, 1);
 
 -- Transaction 1002 is printed as a tax invoice (the POS printer override option 1 of POSPrinterOverrideOptionsDTO.json)
@@ -117,31 +117,31 @@ INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, 
     (3012, N'Party package', 20, 50, 1, N'N', N'N', N'N', N'N', NULL, N'N', N'N', N'N', N'N'),
     (3013, N'Party cancellation fee', 11, 25, 1, N'N', N'N', N'N', N'N', NULL, N'N', N'N', N'N', N'N'),
     (3014, N'Party jump', 19, 10, 1, N'N', N'N', N'N', N'N', NULL, N'N', N'N', N'N', N'N');
--- Reservation 3001 (not yet paid, status BOOKING) of the party room on 2027-01-17 at 14:00 for ten guests: the rental line holds the
+-- Reservation 3001 (not yet paid, status BOOKING) of the party room on 2030-01-20 at 14:00 for ten guests: the rental line holds the
 -- schedule, the package line is its child, and seventeen jumps are booked that morning at 10:00.
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
                         CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
-    (3001, '2027-01-17 14:00', 352, 32, 352, NULL, N'BOOKING', 3001, 1, 1, N'POS-1', 1, N'Noah birthday, 10 guests', 0, 0, 0, 0);
+    (3001, '2030-01-20 14:00', 352, 32, 352, NULL, N'BOOKING', 3001, 1, 1, N'POS-1', 1, N'Noah birthday, 10 guests', 0, 0, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, ParentLineId, site_id) VALUES
     (3001, 1, 3011, 100, 1, 110, 1, 10, NULL, 1), (3001, 2, 3012, 50, 1, 55, 1, 10, 1, 1), (3001, 3, 3014, 10, 17, 187, 1, 10, NULL, 1);
 INSERT INTO DayAttractionSchedule (DayAttractionScheduleId, AttractionScheduleId, FacilityMapId, ScheduleDate, ScheduleDateTime, ScheduleToDateTime, ScheduleStatus,
                                    IsActive, Source, AttractionPlayId, site_id, CreatedBy, LastUpdatedBy) VALUES
-    (3001, 1, 1, '2027-01-17', '2027-01-17 10:00', '2027-01-17 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
+    (3001, 1, 1, '2030-01-20', '2030-01-20 10:00', '2030-01-20 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
 INSERT INTO AttractionBookings (BookingId, DayAttractionScheduleId, TrxId, LineId, BookedUnits, ExpiryDate, Price, AttractionProductId, Source, site_id) VALUES (3001, 3001, 3001, 3, 17, NULL, 10, 3014, N'POS', 1);
 INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
-    (3001, N'Noah birthday party', N'RSV-3001', 3001, NULL, '2027-01-17 14:00', '2027-01-17 16:00', 10, N'BOOKED', NULL, 1);
+    (3001, N'Noah birthday party', N'RSV-3001', 3001, NULL, '2030-01-20 14:00', '2030-01-20 16:00', 10, N'BOOKED', NULL, 1);
 INSERT INTO TrxReservationSchedule (TrxReservationScheduleId, TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus,
                                     site_id, CreatedBy, LastUpdatedBy) VALUES
-    (3001, 3001, 1, 10, 2, '2027-01-17 14:00', '2027-01-17 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
+    (3001, 3001, 1, 10, 2, '2030-01-20 14:00', '2030-01-20 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
 INSERT INTO Profile (Id, FirstName, LastName) VALUES (3001, N'Noah', N'Rossi'), (3002, N'Mia', N'Chen');
 INSERT INTO customers (customer_id, customer_name, ProfileId) VALUES (3001, N'Noah', 3001), (3002, N'Mia', 3002);
 -- Reservation 3002: a booking whose schedule was never saved
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
                         CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
-    (3002, '2027-01-17 14:00', 55, 5, 55, NULL, N'BOOKING', 3002, 1, 1, N'POS-1', 1, 0, 0, 0, 0);
+    (3002, '2030-01-20 14:00', 55, 5, 55, NULL, N'BOOKING', 3002, 1, 1, N'POS-1', 1, 0, 0, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES (3002, 1, 3012, 50, 1, 55, 1, 10, 1);
 INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
-    (3002, N'Mia birthday party', N'RSV-3002', 3002, NULL, '2027-01-17 14:00', '2027-01-17 16:00', 8, N'BOOKED', NULL, 1);
+    (3002, N'Mia birthday party', N'RSV-3002', 3002, NULL, '2030-01-20 14:00', '2030-01-20 16:00', 8, N'BOOKED', NULL, 1);
 -- Card 3001 of customer 3001 (a member) and a membership reward: a recharge of three games
 INSERT INTO cards (card_id, card_number, customer_id, credits, courtesy, bonus, time, ticket_count, face_value, issue_date, valid_flag, PrimaryCard) VALUES
     (3001, N'M3001', 3001, 5, 0, 0, 0, 0, 0, '2026-10-01 12:00', N'Y', N'Y');
@@ -154,11 +154,11 @@ INSERT INTO productGames (product_game_id, product_id, game_id, quantity, Freque
 -- Transaction 2001: two sodas and a trampoline hour, paid in cash at POS-1 (POSMachineDTO.json 2001), receipt and tickets not printed yet
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
                         payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
-    (2001, '2027-01-08 11:00', 22, 2, 22, N'INV-2001', N'CLOSED', 1, 1, 2001, N'POS-1', 1, NULL, 1, 22, 0, 0, 0);
+    (2001, '2030-01-11 11:00', 22, 2, 22, N'INV-2001', N'CLOSED', 1, 1, 2001, N'POS-1', 1, NULL, 1, 22, 0, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
     (2001, 1, 301, 2.5, 2, 5.5, 1, 10, 1), (2001, 2, 101, 15, 1, 16.5, 1, 10, 1);
 INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, PaymentDate, site_id) VALUES
-    (2001, 2001, 1, 22, 22, 0, '2027-01-08 11:00', 1);
+    (2001, 2001, 1, 22, 22, 0, '2030-01-11 11:00', 1);
 -- Card 2001 of customer 1 with 50 credits, which pay at the POS in the payment mode 2001 (game card) of PaymentModeDTO.json
 INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
     (2001, N'GC002001', 1, 50, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'Y');
@@ -167,7 +167,7 @@ INSERT INTO users (user_id, username) VALUES (2001, N'rider.sam'), (2002, N'ride
 INSERT INTO orderHeader (OrderId, OrderStatus, CustomerName, POSMachineId, UserId, TransactionOrderTypeId) VALUES (2001, N'OPEN', N'Ben', 2001, 1, 1);
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, OrderId,
                         CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
-    (2002, '2027-01-09 18:00', 9.44, 1.44, 9.44, N'INV-2002', N'OPEN', 2, 1, 2001, N'POS-1', 1, 2001, 0, 0, 0, 0);
+    (2002, '2030-01-12 18:00', 9.44, 1.44, 9.44, N'INV-2002', N'OPEN', 2, 1, 2001, N'POS-1', 1, 2001, 0, 0, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES (2002, 1, 302, 4, 2, 9.44, 2, 18, 1);
 INSERT INTO TransactionOrderDispensing (TransactionOrderDispensingId, TrxId) VALUES (2001, 2002);
 INSERT INTO TransactionDeliveryDetails (TransactionDeliveryDetailsId, TransactionOrderDispensingId, RiderId, IsActive, site_id, CreatedBy, LastUpdatedBy) VALUES
@@ -179,6 +179,6 @@ INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, 
     (2003, N'T0002004', 2, 10, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
                         payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
-    (2003, '2027-01-09 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
+    (2003, '2030-01-12 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
     (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
