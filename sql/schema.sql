@@ -343,23 +343,29 @@ CREATE TABLE ContactType (
 GO
 
 -- Waivers signed by customers; used by src/ReservationSummaryViewDataHandler.cs
--- Waivers signed by customers; used by src/Transaction.33.cs
+-- Waivers signed by customers; used by src/Transaction.33.cs; kept by the customer waivers stand-in
 CREATE TABLE CustomerSignedWaiver (
     SignedFor int NULL,
     WaiverSetDetailId int NULL,
     ExpiryDate datetime NULL,
-    CustomerSignedWaiverId int NOT NULL PRIMARY KEY
+    CustomerSignedWaiverId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    WaiverFileName nvarchar(200) NULL,
+    IsActive bit NULL DEFAULT 1
 );
 GO
 
 -- Waivers signed for transactions; used by src/ReservationSummaryViewDataHandler.cs
--- Waivers signed for transaction lines; used by src/Transaction.9.cs, Transaction.33.cs
+-- Waivers signed for transaction lines; used by src/Transaction.9.cs, Transaction.33.cs; kept by the waiver stand-in (waiver signatures)
 CREATE TABLE WaiversSigned (
+    WaiverSignedId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     TrxId int NULL,
     WaiverSetDetailId int NULL,
     IsActive bit NULL DEFAULT 1,
     LineId int NULL,
     CustomerSignedWaiverId int NULL,
+    SignedMode nvarchar(50) NULL,
+    IsOverriden bit NULL,
+    site_id int NULL,
     lastUpdatedDate datetime NULL,
     LastUpdatedBy nvarchar(50) NULL
 );
@@ -1125,17 +1131,24 @@ CREATE TABLE FacilityWaiver (
 );
 GO
 
--- Check-ins of transactions; used by src/TransactionUtils.3.cs
+-- Check-ins of transactions; used by src/TransactionUtils.3.cs; kept by the product stand-in
 CREATE TABLE CheckIns (
-    CheckInId int NOT NULL PRIMARY KEY,
-    CheckInTrxId int NULL
+    CheckInId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    CheckInTrxId int NULL,
+    CardId int NULL,
+    AccountNumber nvarchar(50) NULL,
+    AllowedTimeInMinutes int NULL
 );
 GO
 
--- Check-in and check-out details of transaction lines; used by src/TransactionUtils.3.cs
+-- Check-in and check-out details of transaction lines; used by src/TransactionUtils.3.cs; kept by the product stand-in
 CREATE TABLE CheckInDetails (
-    CheckInDetailId int NOT NULL PRIMARY KEY,
+    CheckInDetailId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CheckInId int NULL,
+    CardId int NULL,
+    AccountNumber nvarchar(50) NULL,
+    Detail nvarchar(200) NULL,
+    Status nvarchar(20) NULL,
     CheckInTime datetime NULL,
     CheckOutTime datetime NULL,
     CheckInTrxId int NULL,
@@ -1171,16 +1184,18 @@ CREATE TABLE Lockers (
 );
 GO
 
--- Lockers allocated to cards by transaction line; used by src/Transaction.9.cs, Transaction.11.cs, Transaction.32.cs, TransactionUtils.3.cs
+-- Lockers allocated to cards by transaction line; used by src/Transaction.9.cs, Transaction.11.cs, Transaction.32.cs, TransactionUtils.3.cs; kept by the locker stand-in
 CREATE TABLE LockerAllocation (
-    Id int NOT NULL PRIMARY KEY,
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     LockerId int NULL,
     TrxId int NULL,
     TrxLineId int NULL,
     cardId int NULL,
     cardNumber nvarchar(50) NULL,
     ValidFromTime datetime NULL,
-    ValidToTime datetime NULL
+    ValidToTime datetime NULL,
+    Refunded bit NULL DEFAULT 0,
+    ZoneCode nvarchar(50) NULL
 );
 GO
 
@@ -1205,15 +1220,21 @@ CREATE TABLE RentalAllocation (
 );
 GO
 
--- Notification tags (devices) issued to cards by transaction line; used by src/Transaction.9.cs, Transaction.11.cs, TransactionUtils.3.cs
+-- Notification tags (devices) issued to cards by transaction line; used by src/Transaction.9.cs, Transaction.11.cs, TransactionUtils.3.cs; kept by the stand-in NotificationTagIssuedBL
 CREATE TABLE NotificationTagIssued (
-    NotificationTagIssuedId int NOT NULL PRIMARY KEY,
+    NotificationTagIssuedId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     cardId int NULL,
     TrxId int NULL,
     LineId int NULL,
+    NotificationTagProfileId int NULL,
+    IssueDate datetime NULL,
+    StartDate datetime NULL,
     IsReturned bit NULL,
     ReturnDate datetime NULL,
     ExpiryDate datetime NULL,
+    LastSessionAlertTime datetime NULL,
+    LastAlertTimeBeforeExpiry datetime NULL,
+    LastAlertTimeOnExpiry datetime NULL,
     LastUpdateDate datetime NULL,
     LastUpdatedBy nvarchar(50) NULL
 );

@@ -1,5 +1,5 @@
 // Stand-in for the platform's customer waivers module (Meldavel.Fennetix.Customer.Waivers): the waivers
-// customers have signed (CustomerSignedWaiverDTO.json), kept in memory.
+// customers have signed, kept in the table CustomerSignedWaiver, which the library's SQL reads too (StandInTable).
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -23,7 +23,7 @@ namespace Meldavel.Fennetix.Customer.Waivers
     {
         public CustomerSignedWaiverBL(ExecutionContext executionContext, int customerSignedWaiverId, SqlTransaction sqlTransaction = null)
         {
-            GetCustomerSignedWaiverDTO = StandInRecords.Get<CustomerSignedWaiverDTO>().FirstOrDefault(w => w.CustomerSignedWaiverId == customerSignedWaiverId);
+            GetCustomerSignedWaiverDTO = CustomerSignedWaiverListBL.Select("CustomerSignedWaiverId = @id", sqlTransaction, new SqlParameter("@id", customerSignedWaiverId)).FirstOrDefault();
         }
         public CustomerSignedWaiverDTO GetCustomerSignedWaiverDTO { get; private set; }
     }
@@ -32,15 +32,20 @@ namespace Meldavel.Fennetix.Customer.Waivers
     {
         public CustomerSignedWaiverListBL(ExecutionContext executionContext) { }
 
+        /// <summary>The signed waivers of the rows that match.</summary>
+        internal static List<CustomerSignedWaiverDTO> Select(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
+        {
+            return StandInTable.Select<CustomerSignedWaiverDTO>("CustomerSignedWaiver", null, where + " order by CustomerSignedWaiverId", sqlTransaction, parameters);
+        }
+
         public List<CustomerSignedWaiverDTO> GetAllCustomerSignedWaiverList(List<KeyValuePair<CustomerSignedWaiverDTO.SearchByCSWParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<CustomerSignedWaiverDTO> result = StandInRecords.Get<CustomerSignedWaiverDTO>();
+            IEnumerable<CustomerSignedWaiverDTO> result = Select("1 = 1", sqlTransaction);
             foreach (KeyValuePair<CustomerSignedWaiverDTO.SearchByCSWParameters, string> p in searchParameters)
             {
                 if (p.Key == CustomerSignedWaiverDTO.SearchByCSWParameters.CUSTOMER_SIGNED_WAIVER_ID_LIST)
                 {
-                    List<string> ids = p.Value.Split(',').Select(s => s.Trim()).ToList();
-                    result = result.Where(w => ids.Contains(w.CustomerSignedWaiverId.ToString()));
+                    result = result.Where(w => StandInSearch.InList(p.Value, w.CustomerSignedWaiverId));
                 }
             }
             return result.ToList();

@@ -91,7 +91,7 @@ namespace Meldavel.Fennetix.Customer
         /// <summary>The customer's active signed waiver of that waiver set detail valid on the date, else -1.</summary>
         public int GetCustomerSignedWaiverId(int waiverSetDetailId, DateTime signedFor)
         {
-            CustomerSignedWaiverDTO signedWaiver = StandInRecords.Get<CustomerSignedWaiverDTO>().FirstOrDefault(w => CustomerDTO != null && w.SignedFor == CustomerDTO.Id
+            CustomerSignedWaiverDTO signedWaiver = CustomerSignedWaiverListBL.Select("1 = 1", null).FirstOrDefault(w => CustomerDTO != null && w.SignedFor == CustomerDTO.Id
                 && w.WaiverSetDetailId == waiverSetDetailId && w.IsActive && (w.ExpiryDate == null || w.ExpiryDate >= signedFor));
             return signedWaiver == null ? -1 : signedWaiver.CustomerSignedWaiverId;
         }
@@ -107,7 +107,7 @@ namespace Meldavel.Fennetix.Customer
             List<CustomerDTO> result = customers.ToList();
             if (loadChildRecords)
             {
-                result.ForEach(c => c.CustomerSignedWaiverDTOList = StandInRecords.Get<CustomerSignedWaiverDTO>().Where(w => w.SignedFor == c.Id).ToList());
+                result.ForEach(c => c.CustomerSignedWaiverDTOList = CustomerSignedWaiverListBL.Select("SignedFor = @customerId", null, new SqlParameter("@customerId", c.Id)));
             }
             return result;
         }

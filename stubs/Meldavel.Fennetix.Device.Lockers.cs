@@ -1,8 +1,8 @@
-// Stand-in for the platform's locker module (Meldavel.Fennetix.Device.Lockers): lockers, panels, zones,
-// blocked cards and locker allocations kept in memory from the data folder (LockerDTO.json,
-// LockerPanelDTO.json, LockerZonesDTO.json, LockerBlockedCardsDTO.json, LockerAllocationDTO.json).
-// The lock card handlers are devices: they write no card and send nothing; a handler only keeps
-// the allocation record that its card would carry (saved on CreateLockerCard, refunded on ReturnLocker).
+// Stand-in for the platform's locker module (Meldavel.Fennetix.Device.Lockers): lockers, panels, zones and
+// blocked cards kept in memory from the data folder (LockerDTO.json, LockerPanelDTO.json, LockerZonesDTO.json,
+// LockerBlockedCardsDTO.json); locker allocations in the table LockerAllocation, which the library's SQL reads
+// and updates too (StandInTable). The lock card handlers are devices: they write no card and send nothing; a
+// handler only keeps the allocation record that its card would carry (saved on CreateLockerCard, refunded on ReturnLocker).
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -75,7 +75,7 @@ namespace Meldavel.Fennetix.Device.Lockers
             getLockerDTO = StandInRecords.Get<LockerDTO>().FirstOrDefault(l => l.LockerId == lockerId);
             if (getLockerDTO != null)
             {
-                getLockerDTO.LockerAllocated = StandInRecords.Get<LockerAllocationDTO>().LastOrDefault(a => a.LockerId == lockerId && !a.Refunded);
+                getLockerDTO.LockerAllocated = LockerAllocationList.Select("LockerId = @lockerId and Refunded = 0", sqlTransaction, new SqlParameter("@lockerId", lockerId)).LastOrDefault();
             }
         }
         public Locker(ExecutionContext executionContext, LockerDTO lockerDTO) { getLockerDTO = lockerDTO; }
@@ -158,7 +158,7 @@ namespace Meldavel.Fennetix.Device.Lockers
         public LockerAllocation() { }
         public LockerAllocation(int id, SqlTransaction sqlTransaction = null)
         {
-            GetLockerAllocationDTO = StandInRecords.Get<LockerAllocationDTO>().FirstOrDefault(a => a.Id == id);
+            GetLockerAllocationDTO = LockerAllocationList.Select("Id = @id", sqlTransaction, new SqlParameter("@id", id)).FirstOrDefault();
         }
         public LockerAllocation(LockerAllocationDTO lockerAllocationDTO) { GetLockerAllocationDTO = lockerAllocationDTO; }
         public LockerAllocationDTO GetLockerAllocationDTO { get; private set; }
@@ -166,31 +166,33 @@ namespace Meldavel.Fennetix.Device.Lockers
         /// <summary>The allocation of the card (and of the locker, unless -1) that is not refunded and not yet over.</summary>
         public LockerAllocationDTO GetValidAllocation(int lockerId, int cardId)
         {
-            return StandInRecords.Get<LockerAllocationDTO>().LastOrDefault(a => a.CardId == cardId && (lockerId == -1 || a.LockerId == lockerId)
-                                                                            && !a.Refunded && a.ValidToTime > ServerDateTime.Now);
+            return LockerAllocationList.Select("cardId = @cardId and (LockerId = @lockerId or @lockerId = -1) and Refunded = 0 and ValidToTime > @now", null,
+                new SqlParameter("@cardId", cardId), new SqlParameter("@lockerId", lockerId), new SqlParameter("@now", ServerDateTime.Now)).LastOrDefault();
         }
 
         public void LoadAllocationByCardId(int cardId)
         {
-            GetLockerAllocationDTO = StandInRecords.Get<LockerAllocationDTO>().LastOrDefault(a => a.CardId == cardId);
+            GetLockerAllocationDTO = LockerAllocationList.Select("cardId = @cardId", null, new SqlParameter("@cardId", cardId)).LastOrDefault();
         }
 
+        /// <summary>Adds the allocation (Id -1 gets the table's next id) or updates the row of its id.</summary>
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            if (GetLockerAllocationDTO.Id < 0)
-            {
-                GetLockerAllocationDTO.Id = StandInRecords.NextId<LockerAllocationDTO>(a => a.Id);
-            }
-            StandInRecords.Get<LockerAllocationDTO>().RemoveAll(a => a.Id == GetLockerAllocationDTO.Id && a != GetLockerAllocationDTO);
-            StandInRecords.Save(GetLockerAllocationDTO);
+            StandInTable.Save("LockerAllocation", "Id", null, GetLockerAllocationDTO, sqlTransaction);
         }
     }
 
     public class LockerAllocationList
     {
+        /// <summary>The allocations of the rows that match, oldest first.</summary>
+        internal static List<LockerAllocationDTO> Select(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
+        {
+            return StandInTable.Select<LockerAllocationDTO>("LockerAllocation", null, where + " order by Id", sqlTransaction, parameters);
+        }
+
         public List<LockerAllocationDTO> GetAllLockerAllocations(List<KeyValuePair<LockerAllocationDTO.SearchByLockerAllocationParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<LockerAllocationDTO> result = StandInRecords.Get<LockerAllocationDTO>();
+            IEnumerable<LockerAllocationDTO> result = Select("1 = 1", sqlTransaction);
             foreach (KeyValuePair<LockerAllocationDTO.SearchByLockerAllocationParameters, string> p in searchParameters)
             {
                 string v = p.Value;
@@ -213,7 +215,7 @@ namespace Meldavel.Fennetix.Device.Lockers
         /// <summary>The card's allocation that is not refunded, else null.</summary>
         public LockerAllocationDTO GetLockerAllocationCardDetails(int cardId)
         {
-            lockerAllocationDTO = StandInRecords.Get<LockerAllocationDTO>().LastOrDefault(a => a.CardId == cardId && !a.Refunded);
+            lockerAllocationDTO = LockerAllocationList.Select("cardId = @cardId and Refunded = 0", null, new SqlParameter("@cardId", cardId)).LastOrDefault();
             return lockerAllocationDTO;
         }
 

@@ -2,7 +2,8 @@
 // schedules from the data folder (FacilityMapDTO.json, FacilityMapScheduleContainerDTO.json), and
 // the business week (Monday to Sunday) of a date; products, their containers, combos, modifier sets
 // and availability; facilities, seats, facility waivers, master schedules and the schedules eligible
-// for a slot (from the facility map schedules); attraction bookings (in the table AttractionBookings); check-ins; reservations;
+// for a slot (from the facility map schedules); attraction bookings (in the table AttractionBookings); check-ins and their details
+// (in the tables CheckIns and CheckInDetails); reservations;
 // subscription billing schedules; order type groups. Each record type is read from
 // <data folder>/<type name>.json and added to by the Save methods; orders live in the table orderHeader. Two methods read this library's
 // own tables through DataAccessHandler: the guests already booked on a facility map
@@ -144,7 +145,7 @@ namespace Meldavel.Fennetix.Product
     public enum ManualProductType { CREDITPLUS }
     public enum PRODUCT_TYPE_ENUM { ATTRACTION }
     public enum ProductType_VALUES { ATTRACTION }
-    public enum CheckInStatus { PENDING, ORDERED, CHECKEDIN, PAUSED }
+    public enum CheckInStatus { PENDING, ORDERED, CHECKEDIN, PAUSED, CHECKEDOUT }
 
     public class ProductsDTO
     {
@@ -1033,7 +1034,7 @@ namespace Meldavel.Fennetix.Product
         public CheckInBL(ExecutionContext executionContext, CheckInDTO checkInDTO) { CheckInDTO = checkInDTO; }
         public CheckInBL(ExecutionContext executionContext, int checkInId, bool loadChildRecords, bool activeChildRecords, SqlTransaction sqlTransaction)
         {
-            CheckInDTO = StandInRecords.Get<CheckInDTO>().Find(c => c.CheckInId == checkInId);
+            CheckInDTO = StandInTable.Select<CheckInDTO>("CheckIns", null, "CheckInId = @id", sqlTransaction, new SqlParameter("@id", checkInId)).FirstOrDefault();
         }
         public CheckInDTO CheckInDTO { get; private set; }
 
@@ -1043,13 +1044,10 @@ namespace Meldavel.Fennetix.Product
             return productsDTO == null ? -1 : productsDTO.Price;
         }
 
+        /// <summary>Adds the check-in (CheckInId -1 gets the table's next id) or updates the row of its id.</summary>
         public void Save(SqlTransaction sqlTransaction)
         {
-            if (CheckInDTO.CheckInId < 0)
-            {
-                CheckInDTO.CheckInId = StandInRecords.NextId<CheckInDTO>(c => c.CheckInId);
-            }
-            StandInRecords.Save(CheckInDTO);
+            StandInTable.Save("CheckIns", "CheckInId", null, CheckInDTO, sqlTransaction);
         }
 
         /// <summary>Checks the details out now.</summary>
@@ -1058,7 +1056,7 @@ namespace Meldavel.Fennetix.Product
             foreach (CheckInDetailDTO detail in checkInDetailDTOList ?? new List<CheckInDetailDTO>())
             {
                 detail.CheckOutTime = ServerDateTime.Now;
-                detail.Status = CheckInStatus.CHECKEDIN;
+                detail.Status = CheckInStatus.CHECKEDOUT;
                 new CheckInDetailBL(null, detail).Save(sqlTransaction);
             }
         }
@@ -1069,16 +1067,14 @@ namespace Meldavel.Fennetix.Product
         public CheckInDetailBL(ExecutionContext executionContext, CheckInDetailDTO checkInDetailDTO) { CheckInDetailDTO = checkInDetailDTO; }
         public CheckInDetailBL(ExecutionContext executionContext, int checkInDetailId, bool loadChildRecords, bool activeChildRecords, SqlTransaction sqlTransaction)
         {
-            CheckInDetailDTO = StandInRecords.Get<CheckInDetailDTO>().Find(c => c.CheckInDetailId == checkInDetailId);
+            CheckInDetailDTO = StandInTable.Select<CheckInDetailDTO>("CheckInDetails", null, "CheckInDetailId = @id", sqlTransaction, new SqlParameter("@id", checkInDetailId)).FirstOrDefault();
         }
         public CheckInDetailDTO CheckInDetailDTO { get; private set; }
+
+        /// <summary>Adds the detail (CheckInDetailId -1 gets the table's next id) or updates the row of its id.</summary>
         public void Save(SqlTransaction sqlTransaction)
         {
-            if (CheckInDetailDTO.CheckInDetailId < 0)
-            {
-                CheckInDetailDTO.CheckInDetailId = StandInRecords.NextId<CheckInDetailDTO>(c => c.CheckInDetailId);
-            }
-            StandInRecords.Save(CheckInDetailDTO);
+            StandInTable.Save("CheckInDetails", "CheckInDetailId", null, CheckInDetailDTO, sqlTransaction);
         }
     }
 

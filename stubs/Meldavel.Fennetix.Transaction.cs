@@ -2,7 +2,7 @@
 // (Meldavel.Fennetix.Transaction). Cards: Card and MifareCard read and write their account through the
 // accounts stand-in (the table cards) and their customer through the customer stand-in; the card
 // reader is a device, so nothing is read from or written to a physical card. Notification tags issued
-// with a line (NotificationTagIssuedDTO.json); random tag numbers of the lengths in the default
+// with a line (the table NotificationTagIssued, StandInTable); random tag numbers of the lengths in the default
 // TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
 // Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
 // reference (ReservationDTO.json), moving the attraction bookings of a day schedule, and promotion prices
@@ -256,19 +256,14 @@ namespace Meldavel.Fennetix.Transaction
         public NotificationTagIssuedBL(ExecutionContext executionContext, NotificationTagIssuedDTO notificationTagIssuedDTO) { GetNotificationTagIssuedDTO = notificationTagIssuedDTO; }
         public NotificationTagIssuedBL(ExecutionContext executionContext, int notificationTagIssuedId, SqlTransaction sqlTransaction = null)
         {
-            GetNotificationTagIssuedDTO = StandInRecords.Get<NotificationTagIssuedDTO>().FirstOrDefault(t => t.NotificationTagIssuedId == notificationTagIssuedId);
+            GetNotificationTagIssuedDTO = NotificationTagIssuedListBL.Select("NotificationTagIssuedId = @id", sqlTransaction, new SqlParameter("@id", notificationTagIssuedId)).FirstOrDefault();
         }
         public NotificationTagIssuedDTO GetNotificationTagIssuedDTO { get; private set; }
 
+        /// <summary>Adds the tag issued (NotificationTagIssuedId -1 gets the table's next id) or updates the row of its id.</summary>
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            NotificationTagIssuedDTO dto = GetNotificationTagIssuedDTO;
-            if (dto.NotificationTagIssuedId < 0)
-            {
-                dto.NotificationTagIssuedId = StandInRecords.NextId<NotificationTagIssuedDTO>(t => t.NotificationTagIssuedId);
-            }
-            StandInRecords.Get<NotificationTagIssuedDTO>().RemoveAll(t => t.NotificationTagIssuedId == dto.NotificationTagIssuedId && t != dto);
-            StandInRecords.Save(dto);
+            StandInTable.Save("NotificationTagIssued", "NotificationTagIssuedId", NotificationTagIssuedListBL.Columns, GetNotificationTagIssuedDTO, sqlTransaction);
         }
     }
 
@@ -276,9 +271,17 @@ namespace Meldavel.Fennetix.Transaction
     {
         public NotificationTagIssuedListBL(ExecutionContext executionContext) { }
 
+        /// <summary>The DTO's properties whose column in NotificationTagIssued has another name.</summary>
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string> { { "TransactionId", "TrxId" } };
+
+        internal static List<NotificationTagIssuedDTO> Select(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
+        {
+            return StandInTable.Select<NotificationTagIssuedDTO>("NotificationTagIssued", Columns, where + " order by NotificationTagIssuedId", sqlTransaction, parameters);
+        }
+
         public List<NotificationTagIssuedDTO> GetAllNotificationTagIssuedDTOList(List<KeyValuePair<NotificationTagIssuedDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<NotificationTagIssuedDTO> result = StandInRecords.Get<NotificationTagIssuedDTO>();
+            IEnumerable<NotificationTagIssuedDTO> result = Select("1 = 1", sqlTransaction);
             foreach (KeyValuePair<NotificationTagIssuedDTO.SearchByParameters, string> p in searchParameters)
             {
                 string v = p.Value;

@@ -1,6 +1,6 @@
 // Stand-in for the platform's waiver module (Meldavel.Fennetix.Waiver): waiver sets with their details
-// (WaiverSetDTO.json), the waivers of a set (WaiversDTO.json) and the waiver signatures of
-// transaction lines (WaiverSignatureDTO.json), kept in memory.
+// (WaiverSetDTO.json) and the waivers of a set (WaiversDTO.json), kept in memory; the waiver signatures of
+// transaction lines in the table WaiversSigned, which the library's SQL reads and updates too (StandInTable).
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -89,13 +89,10 @@ namespace Meldavel.Fennetix.Waiver
         private readonly WaiverSignatureDTO waiverSignatureDTO;
         public WaiverSignatureBL(ExecutionContext executionContext, WaiverSignatureDTO waiverSignatureDTO) { this.waiverSignatureDTO = waiverSignatureDTO; }
 
+        /// <summary>Adds the signature (WaiverSignatureId -1 gets the table's next id) or updates the row of its id.</summary>
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            if (waiverSignatureDTO.WaiverSignatureId < 0)
-            {
-                waiverSignatureDTO.WaiverSignatureId = StandInRecords.NextId<WaiverSignatureDTO>(w => w.WaiverSignatureId);
-            }
-            StandInRecords.Save(waiverSignatureDTO);
+            StandInTable.Save("WaiversSigned", "WaiverSignatureId", WaiverSignatureListBL.Columns, waiverSignatureDTO, sqlTransaction);
         }
     }
 
@@ -103,18 +100,22 @@ namespace Meldavel.Fennetix.Waiver
     {
         public WaiverSignatureListBL(ExecutionContext executionContext) { }
 
+        /// <summary>The DTO's properties whose column in WaiversSigned has another name.</summary>
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string> { { "WaiverSignatureId", "WaiverSignedId" } };
+
         public List<WaiverSignatureDTO> GetWaiverSignatureDTOList(List<KeyValuePair<WaiverSignatureDTO.SearchByWaiverSignatureParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<WaiverSignatureDTO> result = StandInRecords.Get<WaiverSignatureDTO>();
+            string where = "1 = 1";
+            List<SqlParameter> parameters = new List<SqlParameter>();
             foreach (KeyValuePair<WaiverSignatureDTO.SearchByWaiverSignatureParameters, string> p in searchParameters)
             {
-                string v = p.Value;
                 if (p.Key == WaiverSignatureDTO.SearchByWaiverSignatureParameters.HEADER_ID)
                 {
-                    result = result.Where(w => w.TrxId.ToString() == v);
+                    where += " and TrxId = @trxId";
+                    parameters.Add(new SqlParameter("@trxId", Convert.ToInt32(p.Value)));
                 }
             }
-            return result.ToList();
+            return StandInTable.Select<WaiverSignatureDTO>("WaiversSigned", Columns, where + " order by WaiverSignedId", sqlTransaction, parameters.ToArray());
         }
     }
 }

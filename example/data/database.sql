@@ -182,3 +182,17 @@ INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_
     (2003, '2030-01-12 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
     (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
+
+-- Check-in, waiver and locker records (kept in their tables by the stand-ins)
+-- The waivers customers have signed (once CustomerSignedWaiverDTO.json): Noah (3001) the jump rules and the liability waiver of waiver
+-- set 3001, Mia (3002) the jump rules, expired.
+INSERT INTO CustomerSignedWaiver (CustomerSignedWaiverId, SignedFor, WaiverSetDetailId, WaiverFileName, ExpiryDate, IsActive) VALUES
+    (3001, 3001, 3001, N'jump-rules-noah.pdf', NULL, 1), (3002, 3001, 3002, N'liability-noah.pdf', '2030-12-31', 1), (3003, 3002, 3001, N'jump-rules-mia.pdf', '2026-06-30', 1);
+-- Noah attends his party (reservation 3001); his two signed waivers are mapped to the party's jumps (line 3).
+INSERT INTO BookingAttendees (Id, BookingId, Name, Age, Gender, PartyHost, IsActive, CustomerId, TrxId, site_id) VALUES (6001, 3001, N'Noah Rossi', 10, N'M', 1, 1, 3001, 3001, 1);
+INSERT INTO WaiversSigned (WaiverSignedId, TrxId, LineId, WaiverSetDetailId, CustomerSignedWaiverId, IsActive, site_id) VALUES
+    (6001, 3001, 3, 3001, 3001, 1, -1), (6002, 3001, 3, 3002, 3002, 1, -1);
+-- A play card that issues a notification tag (profile 6001) with its sale.
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
+                      AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber, IssueNotificationDevice, NotificationTagProfileId) VALUES
+    (6001, N'Play card with tag', 12, 20, NULL, 2, 20, 0, 0, 0, 0, N'N', N'N', N'N', N'N', N'Y', N'Y', N'N', N'N', 1, 6001);
