@@ -77,16 +77,43 @@ namespace Meldavel.Fennetix.Transaction.Example
                 } },
             { "trx-checkin", (c, a) =>
                 {
+                    // the check-in sold, paid in cash and saved; the transaction read back has its check-in and detail
+                    Utilities u = new Utilities(c);
                     CheckInDetailDTO detail = new CheckInDetailDTO { Detail = a[1], CheckInTime = ServerDateTime.Now };
-                    return Sale(new Utilities(c), (Transaction t, ref string m) => t.createTransactionLine(null, Int(a, 0), new CheckInDTO(), detail, -1, 1, ref m));
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 0), new CheckInDTO(), detail, -1, 1, ref message) != 0 || Pay(trx, 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    Transaction.TransactionLine line = Load(u, trx.Trx_id).TrxLines.Single(l => l.LineCheckInDetailDTO != null);
+                    return new
+                    {
+                        Sale = Summary(trx, message),
+                        CheckIn = new { line.LineCheckInDTO.CheckInId, line.LineCheckInDTO.CheckInTrxId, line.LineCheckInDetailDTO.CheckInDetailId, line.LineCheckInDetailDTO.CheckInTrxLineId,
+                                        line.LineCheckInDetailDTO.Detail, line.LineCheckInDetailDTO.CheckInTime, Status = line.LineCheckInDetailDTO.Status.ToString(), line.ProductName }
+                    };
                 } },
             { "trx-locker", (c, a) =>
                 {
+                    // the locker sold on the card, paid in cash and saved; the transaction read back has the card's allocation
                     Utilities u = new Utilities(c);
                     Card card = new Card(a[1], c.GetUserId(), u);
                     LockerAllocationDTO allocation = new LockerAllocationDTO { LockerId = Int(a, 2), CardId = card.card_id, CardNumber = card.CardNumber,
                         ValidFromTime = ServerDateTime.Now, ValidToTime = ServerDateTime.Now.AddHours(Int(a, 3)) };
-                    return Sale(u, (Transaction t, ref string m) => t.createLockerProduct(card, Int(a, 0), -1, 1, allocation, FennetixLockCardHandlerDTO.LockerMake.NONE.ToString(), null, ref m, null));
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createLockerProduct(card, Int(a, 0), -1, 1, allocation, FennetixLockCardHandlerDTO.LockerMake.NONE.ToString(), null, ref message, null) != 0 || Pay(trx, 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    Transaction.TransactionLine line = Load(u, trx.Trx_id).TrxLines.Single(l => l.lockerAllocationDTO != null);
+                    return new
+                    {
+                        Sale = Summary(trx, message),
+                        Allocation = new { line.lockerAllocationDTO.Id, line.lockerAllocationDTO.LockerId, line.lockerAllocationDTO.CardNumber, line.lockerAllocationDTO.TrxId,
+                                           line.lockerAllocationDTO.TrxLineId, line.lockerAllocationDTO.ValidFromTime, line.lockerAllocationDTO.ValidToTime, line.lockerAllocationDTO.Refunded, line.LockerName }
+                    };
                 } },
             { "trx-combo", (c, a) => Sale(new Utilities(c), (Transaction t, ref string m) => t.CreateComboProduct(Int(a, 0), -1, Dec(a, 1), ref m, null, null, null)) },
             { "trx-modifiers", (c, a) =>
