@@ -44,6 +44,10 @@ namespace Meldavel.Fennetix.Transaction.Example
                 } },
             { "external-attributes-save-empty", (c, a) => { new TrxExternalAttributeListBL(c, new List<TrxExternalAttributeDTO>()).Save(); return "saved, nothing to write"; } },
             { "previous-invoice-hash", (c, a) => new TrxExternalAttributeListBL(c).GetPreviousInvoiceHash(new TransactionDTO { TransactionId = Int(a, 0) }, null) },
+            { "reservation-block-facility-day", (c, a) => Reservations(c).BlockDayForFacility(Int(a, 0), new BlockReservationDayRequestDTO(Date(a, 1), Int(a, 2), "example", null)).Result },
+            { "reservation-unblock-facility-day", (c, a) => Reservations(c).UnblockDayForFacility(Int(a, 0), new UnblockReservationDayRequestDTO(Date(a, 1))).Result },
+            { "reservation-unblock-schedules", (c, a) => Reservations(c).UnblockSchedulesForFacility(Int(a, 0), Int(a, 1),
+                  new UnblockReservationSchedulesRequestDTO(Date(a, 2), Date(a, 2).AddHours(Int(a, 3)), Date(a, 2).AddHours(Int(a, 4)))).Result },
         };
 
         private static bool Remote { get { return Environment.GetEnvironmentVariable("FENNETIX_USE_CASES") == "remote"; } }
