@@ -269,6 +269,38 @@ namespace Meldavel.Fennetix.Transaction.Example
             { "subscription-recurring", (c, a) => Subscription(c, a[0]).GetSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)),
                   new Transaction { Trx_id = Int(a, 2), Net_Transaction_Amount = double.Parse(a[3], CultureInfo.InvariantCulture), TrxDate = DateTime.ParseExact(a[4], "yyyy-MM-dd", CultureInfo.InvariantCulture) }, null) },
             { "subscription-refund", (c, a) => Subscription(c, a[0]).GetRefundTransactionPaymentDTO(new TransactionPaymentsBL(c, Int(a, 1)).TransactionPaymentsDTO) },
+            { "trx-rental", (c, a) =>
+                {
+                    // the rental sold with its deposit line, paid in cash and saved: each rental unit's allocation kept, the stock taken
+                    Transaction trx = new Transaction(new Utilities(c));
+                    string message = string.Empty;
+                    return trx.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref message) == 0 && Pay(trx, 1, ref message) == 0 ? Rental(trx, Int(a, 0), message) : message;
+                } },
+            { "trx-rental-return", (c, a) =>
+                {
+                    // as the POS takes back the rentals of a transaction: a return line for each rental allocated by it, refunding its
+                    // deposit, the refund paid in cash and the sale saved (the allocations marked returned, the stock put back)
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    int rentalProductId = -1;
+                    foreach (System.Data.DataRow allocation in u.executeDataTable("select ProductId, DepositAmount from RentalAllocation where TrxId = @trxId order by id",
+                        new System.Data.SqlClient.SqlParameter("@trxId", Int(a, 0))).Rows)
+                    {
+                        rentalProductId = Convert.ToInt32(allocation["ProductId"]);
+                        if (trx.createTransactionLine(null, Int(a, 1), Convert.ToDouble(allocation["DepositAmount"]), 1, ref message) != 0)
+                        {
+                            return message;
+                        }
+                        trx.TrxLines.Last().OrigRentalTrxId = Int(a, 0);
+                        trx.TrxLines.Last().RentalProductId = rentalProductId;
+                    }
+                    if (rentalProductId == -1)
+                    {
+                        return "Transaction " + a[0] + " rented nothing";
+                    }
+                    return Pay(trx, 1, ref message) == 0 ? Rental(trx, rentalProductId, message) : message;
+                } },
         };
 
         /// <summary>A new sale with one line made by addLine, priced; the refusal message when the line is refused.</summary>
@@ -333,6 +365,19 @@ namespace Meldavel.Fennetix.Transaction.Example
                 Lines = trx.TrxLines.Where(l => l.LineValid).Select(l => new { l.ProductID, l.ProductName, l.CardNumber, l.Price, l.quantity, l.tax_amount, l.LineAmount }),
                 Payments = trx.TransactionPaymentsDTOList.Select(p => new { p.PaymentModeId, p.Amount, p.TipAmount }),
                 Message = message
+            };
+        }
+
+        /// <summary>The saved sale, the rental allocations it made or returned, and the stock left of the rental product.</summary>
+        private static object Rental(Transaction trx, int rentalProductId, string message)
+        {
+            string inventoryCode = trx.getProductDetails(rentalProductId)["InventoryProductCode"].ToString();
+            return new
+            {
+                Sale = Summary(trx, message),
+                Allocations = trx.Utilities.executeDataTable("select TrxId, TrxLineId, ProductId, DepositAmount, Refunded, ReturnTrxId from RentalAllocation where TrxId = @trxId or ReturnTrxId = @trxId order by id",
+                    new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id)),
+                Stock = new { InventoryProductCode = inventoryCode, Quantity = Inventory.getStock(inventoryCode, null, trx.Utilities.FennetixEnv.POSMachine, trx.Utilities.ExecutionContext.GetSiteId()) }
             };
         }
 

@@ -1205,6 +1205,15 @@ CREATE TABLE RentalAllocation (
 );
 GO
 
+-- Stock per inventory product code and site, kept by the inventory stand-in (stubs/Meldavel.Fennetix.Inventory.cs); moved by src/Transaction.10.cs, Transaction.9.cs, TransactionBL.cs
+CREATE TABLE InventoryStock (
+    InventoryStockId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    ProductCode nvarchar(50) NULL,
+    SiteId int NULL,
+    Quantity decimal(18,4) NULL
+);
+GO
+
 -- Notification tags (devices) issued to cards by transaction line; used by src/Transaction.9.cs, Transaction.11.cs, TransactionUtils.3.cs
 CREATE TABLE NotificationTagIssued (
     NotificationTagIssuedId int NOT NULL PRIMARY KEY,

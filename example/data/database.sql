@@ -182,3 +182,14 @@ INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_
     (2003, '2030-01-12 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
     (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
+
+-- Rental jobs (ids 9001-9099): a bouncy castle rental (type RENTAL, price 60 of which 20 is its deposit, face_value), taken from the
+-- stock of inventory code CASTLE (two castles), the rental deposit product (type DEPOSIT, the default rentalDepositProductId) and the
+-- rental return (type RENTAL_RETURN), whose line refunds the deposit.
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES (9001, N'DEPOSIT', N'Deposit', N'N'), (9002, N'RENTAL_RETURN', N'Rental return', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, InventoryProductCode, TaxInclusivePrice, AllowPriceOverride, ManagerApprovalRequired,
+                      WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (9001, N'Bouncy castle rental', 3001, 60, 1, 20, N'CASTLE', N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (9002, N'Rental deposit', 9001, 0, NULL, NULL, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (9003, N'Rental return', 9002, 0, NULL, NULL, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N');
+INSERT INTO InventoryStock (InventoryStockId, ProductCode, SiteId, Quantity) VALUES (9001, N'CASTLE', 1, 2);
