@@ -196,3 +196,14 @@ INSERT INTO WaiversSigned (WaiverSignedId, TrxId, LineId, WaiverSetDetailId, Cus
 INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
                       AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber, IssueNotificationDevice, NotificationTagProfileId) VALUES
     (6001, N'Play card with tag', 12, 20, NULL, 2, 20, 0, 0, 0, 0, N'N', N'N', N'N', N'N', N'Y', N'Y', N'N', N'N', 1, 6001);
+
+-- Rental jobs (ids 9001-9099): a bouncy castle rental (type RENTAL, price 60 of which 20 is its deposit, face_value), taken from the
+-- stock of inventory code CASTLE (two castles), the rental deposit product (type DEPOSIT, the default rentalDepositProductId) and the
+-- rental return (type RENTAL_RETURN), whose line refunds the deposit.
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES (9001, N'DEPOSIT', N'Deposit', N'N'), (9002, N'RENTAL_RETURN', N'Rental return', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, InventoryProductCode, TaxInclusivePrice, AllowPriceOverride, ManagerApprovalRequired,
+                      WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (9001, N'Bouncy castle rental', 3001, 60, 1, 20, N'CASTLE', N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (9002, N'Rental deposit', 9001, 0, NULL, NULL, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (9003, N'Rental return', 9002, 0, NULL, NULL, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N');
+INSERT INTO InventoryStock (InventoryStockId, ProductCode, SiteId, Quantity) VALUES (9001, N'CASTLE', 1, 2);
