@@ -265,19 +265,23 @@ CREATE TABLE tax (
 GO
 
 -- Customers; used by src/AttractionBookingSummaryViewDataHandler.cs, ReservationSummaryViewDataHandler.cs
--- Customers; used by src/Transaction.17.cs, Transaction.33.cs, TransactionInfo.cs
+-- Customers; used by src/Transaction.17.cs, Transaction.33.cs, TransactionInfo.cs; written by the customer stand-in (guid, membership, fiscal name)
 CREATE TABLE customers (
-    customer_id int NOT NULL PRIMARY KEY,
+    customer_id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     customer_name nvarchar(200) NULL,
     ProfileId int NULL,
-    CustomDataSetId int NULL
+    CustomDataSetId int NULL,
+    Guid uniqueidentifier NULL DEFAULT newid(),
+    MembershipId int NULL,
+    FiscalName nvarchar(200) NULL,
+    LastUpdateDate datetime NULL
 );
 GO
 
 -- Personal profiles of customers (names); used by src/ReservationSummaryViewDataHandler.cs
--- Personal profiles of customers (birth date, anniversary, unique id and tax code encrypted with ENCRYPTBYPASSPHRASE; read through Profile.*); used by src/Transaction.17.cs, Transaction.33.cs, TransactionInfo.cs
+-- Personal profiles of customers (birth date, anniversary, unique id and tax code encrypted with ENCRYPTBYPASSPHRASE; read through Profile.*); used by src/Transaction.17.cs, Transaction.33.cs, TransactionInfo.cs; written by the customer stand-in (gender)
 CREATE TABLE Profile (
-    Id int NOT NULL PRIMARY KEY,
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FirstName nvarchar(100) NULL,
     MiddleName nvarchar(100) NULL,
     LastName nvarchar(100) NULL,
@@ -285,14 +289,15 @@ CREATE TABLE Profile (
     Anniversary varbinary(max) NULL,
     UniqueId varbinary(max) NULL,
     TaxCode varbinary(max) NULL,
-    PhotoURL nvarchar(500) NULL
+    PhotoURL nvarchar(500) NULL,
+    Gender nvarchar(10) NULL
 );
 GO
 
 -- Addresses of profiles, first line encrypted with ENCRYPTBYPASSPHRASE; used by src/ReservationSummaryViewDataHandler.cs
--- Addresses of profiles, lines encrypted with ENCRYPTBYPASSPHRASE (read through Address.*); used by src/Transaction.33.cs
+-- Addresses of profiles, lines encrypted with ENCRYPTBYPASSPHRASE (read through Address.*); used by src/Transaction.33.cs; written by the customer stand-in (postal code)
 CREATE TABLE Address (
-    Id int NOT NULL PRIMARY KEY,
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     ProfileId int NULL,
     Line1 varbinary(max) NULL,
     city nvarchar(100) NULL,
@@ -323,13 +328,13 @@ CREATE TABLE country (
 GO
 
 -- Contacts (phone, email) of profiles, value encrypted with ENCRYPTBYPASSPHRASE; used by src/ReservationSummaryViewDataHandler.cs
--- Contacts (phones) of profiles, value encrypted with ENCRYPTBYPASSPHRASE (read through Contact.*); used by src/Transaction.33.cs
+-- Contacts (phones) of profiles, value encrypted with ENCRYPTBYPASSPHRASE (read through Contact.*); used by src/Transaction.33.cs; written by the customer stand-in
 CREATE TABLE contact (
     ProfileId int NULL,
     ContactTypeId int NULL,
     Attribute1 varbinary(max) NULL,
     IsActive bit NULL DEFAULT 1,
-    Id int NOT NULL PRIMARY KEY,
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     LastUpdateDate datetime NULL
 );
 GO
@@ -661,10 +666,12 @@ CREATE TABLE TrxPOSPrinterOverrideRules (
 );
 GO
 
--- Number sequences, found by guid; used by src/TrxPOSPrinterOverrideRulesDataHandler.cs
+-- Number sequences, found by guid; used by src/TrxPOSPrinterOverrideRulesDataHandler.cs; their prefix and current value kept by the invoice stand-in
 CREATE TABLE Sequences (
     SequenceId int NOT NULL PRIMARY KEY,
-    Guid uniqueidentifier NULL DEFAULT newid()
+    Guid uniqueidentifier NULL DEFAULT newid(),
+    Prefix nvarchar(50) NULL,
+    CurrentValue int NULL
 );
 GO
 
@@ -706,13 +713,18 @@ CREATE TABLE TrxTaxLines (
 );
 GO
 
--- Discounts applied to transaction lines; used by src/Transaction.3.cs, Transaction.9.cs, Transaction.32.cs, TransactionBL.cs, TransactionInfo.cs, TransactionClass.2.cs
+-- Discounts applied to transaction lines, written by the discounts stand-in; also used by src/Transaction.3.cs, Transaction.9.cs, Transaction.32.cs, TransactionBL.cs, TransactionInfo.cs, TransactionClass.2.cs
 CREATE TABLE TrxDiscounts (
+    TrxDiscountId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     TrxId int NULL,
     LineId int NULL,
     DiscountId int NULL,
     DiscountPercentage decimal(18,4) NULL,
-    DiscountAmount decimal(18,4) NULL
+    DiscountAmount decimal(18,4) NULL,
+    Remarks nvarchar(2000) NULL,
+    ApprovedBy int NULL,
+    Applicability nvarchar(20) NULL,
+    site_id int NULL
 );
 GO
 
@@ -722,19 +734,57 @@ CREATE TABLE discounts (
 );
 GO
 
--- Coupon sets and their used count; used by src/Transaction.3.cs
+-- Coupon sets and their used count, written by the discounts stand-in; also used by src/Transaction.3.cs
 CREATE TABLE DiscountCoupons (
-    CouponSetId int NOT NULL PRIMARY KEY,
-    UsedCount int NULL
+    CouponSetId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    UsedCount int NULL,
+    DiscountCouponHeaderId int NULL,
+    DiscountId int NULL,
+    FromNumber nvarchar(50) NULL,
+    TrxId int NULL,
+    LineId int NULL,
+    StartDate datetime NULL,
+    ExpiryDate datetime NULL,
+    Count int NULL,
+    IsActive bit NULL DEFAULT 1,
+    site_id int NULL
 );
 GO
 
--- Coupons used by transactions; used by src/Transaction.3.cs
+-- Coupons used by transactions, written by the discounts stand-in; also used by src/Transaction.3.cs
 CREATE TABLE DiscountCouponsUsed (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CouponSetId int NULL,
     CouponNumber nvarchar(50) NULL,
     TrxId int NULL,
-    DiscountCouponHeaderId int NULL
+    LineId int NULL,
+    DiscountCouponHeaderId int NULL,
+    IsActive bit NULL DEFAULT 1,
+    site_id int NULL
+);
+GO
+
+-- Invoice number series (prefix, last number given, end number, expiry), kept by the invoice stand-in; the library has no SQL on them
+CREATE TABLE InvoiceSequenceSetup (
+    InvoiceSequenceSetupId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Prefix nvarchar(50) NULL,
+    CurrentValue int NULL,
+    EndNumber int NULL,
+    ExpiryDate datetime NULL
+);
+GO
+
+-- Security tokens of objects (a transaction's guid), kept by the communication stand-in; the library has no SQL on them
+CREATE TABLE SecurityTokens (
+    TokenId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    Token nvarchar(100) NULL,
+    ObjectGuid nvarchar(100) NULL,
+    ObjectType nvarchar(50) NULL,
+    LoginId nvarchar(50) NULL,
+    IsAutoGenerated bit NULL,
+    IsVerified bit NULL,
+    ActiveFlag bit NULL DEFAULT 1,
+    ExpiryTime datetime NULL
 );
 GO
 

@@ -63,7 +63,8 @@ namespace Meldavel.Core.Utilities
     /// <summary>
     /// Records of a stand-in that live in a table of the database, because the library's own SQL reads that table too: each
     /// property is the column of the same name (or of the name given), a record whose key is below 0 is inserted with the table's
-    /// identity, else updated.
+    /// identity, else updated. A varbinary column of a property that is no byte array holds its value encrypted with the default
+    /// CUSTOMER_ENCRYPTION_PASS_PHRASE (ENCRYPTBYPASSPHRASE), as the platform keeps a customer's personal data.
     /// </summary>
     public static class StandInTable
     {
@@ -79,12 +80,30 @@ namespace Meldavel.Core.Utilities
             return typeof(T).GetProperties().Where(p => p.CanWrite && found.Columns.Contains(Column(p, names))).ToList();
         }
 
-        /// <summary>A property's value as its column holds it: a flag in a text column is Y or N, a date SQL Server can't hold and an empty unique identifier are NULL.</summary>
+        private static bool Encrypted(System.Reflection.PropertyInfo property, DataColumn column)
+        {
+            return column.DataType == typeof(byte[]) && property.PropertyType != typeof(byte[]);
+        }
+
+        private static SqlParameter PassPhrase()
+        {
+            return new SqlParameter("@standInPassPhrase", FennetixDefaultContainerList.GetFennetixDefault(null, "CUSTOMER_ENCRYPTION_PASS_PHRASE"));
+        }
+
+        /// <summary>
+        /// A property's value as its column holds it: a flag in a text column is Y or N, an enum its name in a text column and its
+        /// number in another, a date SQL Server can't hold and an empty unique identifier are NULL, a value to encrypt is text.
+        /// </summary>
         private static object Value(object value, DataColumn column)
         {
             if (value is bool && column.DataType == typeof(string)) { return (bool)value ? "Y" : "N"; }
-            if (value is Enum) { return value.ToString(); }
+            if (value is Enum) { return column.DataType == typeof(string) ? value.ToString() : (object)Convert.ToInt32(value); }
             if (value is DateTime && (DateTime)value < new DateTime(1753, 1, 1)) { return DBNull.Value; }
+            if (column.DataType == typeof(byte[]) && !(value is byte[]))
+            {
+                return value == null ? (object)DBNull.Value : value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
+                    : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            }
             if (column.DataType == typeof(Guid) && value is string && (string)value == string.Empty) { return DBNull.Value; }
             return value ?? DBNull.Value;
         }
@@ -93,14 +112,22 @@ namespace Meldavel.Core.Utilities
         {
             DataTable columns;
             List<System.Reflection.PropertyInfo> properties = Properties<T>(table, names, sqlTransaction, out columns);
+            List<System.Reflection.PropertyInfo> encrypted = properties.Where(p => Encrypted(p, columns.Columns[Column(p, names)])).ToList();
+            // an encrypted column is read decrypted, as the column of its name with Text after it
+            Func<System.Reflection.PropertyInfo, string> source = p => Column(p, names) + (encrypted.Contains(p) ? "Text" : "");
+            string decrypted = string.Concat(encrypted.Select(p => ", convert(nvarchar(max), decryptbypassphrase(@standInPassPhrase, " + Column(p, names) + ")) " + source(p)));
+            if (encrypted.Any())
+            {
+                parameters = (parameters ?? new SqlParameter[0]).Concat(new[] { PassPhrase() }).ToArray();
+            }
             List<T> records = new List<T>();
-            foreach (DataRow row in new DataAccessHandler().executeSelectQuery("select * from " + table + " where " + where, parameters, sqlTransaction).Rows)
+            foreach (DataRow row in new DataAccessHandler().executeSelectQuery("select *" + decrypted + " from " + table + " where " + where, parameters, sqlTransaction).Rows)
             {
                 T record = new T();
-                foreach (System.Reflection.PropertyInfo property in properties.Where(p => row[Column(p, names)] != DBNull.Value))
+                foreach (System.Reflection.PropertyInfo property in properties.Where(p => row[source(p)] != DBNull.Value))
                 {
                     Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-                    object value = row[Column(property, names)];
+                    object value = row[source(property)];
                     property.SetValue(record, type.IsEnum ? Enum.Parse(type, value.ToString()) : type == typeof(bool) && value is string ? (string)value == "Y"
                         : type == typeof(string) ? value.ToString()
                         : Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture));
@@ -118,16 +145,23 @@ namespace Meldavel.Core.Utilities
             System.Reflection.PropertyInfo keyProperty = properties.First(p => p.Name == key);
             List<System.Reflection.PropertyInfo> values = properties.Where(p => p != keyProperty).ToList();
             List<SqlParameter> parameters = values.Select(p => new SqlParameter("@" + p.Name, Value(p.GetValue(record), columns.Columns[Column(p, names)]))).ToList();
+            List<System.Reflection.PropertyInfo> encrypted = values.Where(p => Encrypted(p, columns.Columns[Column(p, names)])).ToList();
+            Func<System.Reflection.PropertyInfo, string> value = p => encrypted.Contains(p) ? "encryptbypassphrase(@standInPassPhrase, @" + p.Name + ")" : "@" + p.Name;
+            encrypted.ForEach(p => parameters.Single(x => x.ParameterName == "@" + p.Name).SqlDbType = SqlDbType.NVarChar);
+            if (encrypted.Any())
+            {
+                parameters.Add(PassPhrase());
+            }
             int id = (int)keyProperty.GetValue(record);
             if (id < 0)
             {
                 string insert = "insert into " + table + " (" + string.Join(", ", values.Select(p => Column(p, names))) + ") values ("
-                    + string.Join(", ", values.Select(p => "@" + p.Name)) + "); select cast(scope_identity() as int)";
+                    + string.Join(", ", values.Select(value)) + "); select cast(scope_identity() as int)";
                 keyProperty.SetValue(record, Convert.ToInt32(new DataAccessHandler().executeScalar(insert, parameters.ToArray(), sqlTransaction)));
                 return;
             }
             parameters.Add(new SqlParameter("@" + key, id));
-            new DataAccessHandler().executeUpdateQuery("update " + table + " set " + string.Join(", ", values.Select(p => Column(p, names) + " = @" + p.Name))
+            new DataAccessHandler().executeUpdateQuery("update " + table + " set " + string.Join(", ", values.Select(p => Column(p, names) + " = " + value(p)))
                 + " where " + Column(keyProperty, names) + " = @" + key, parameters.ToArray(), sqlTransaction);
         }
     }

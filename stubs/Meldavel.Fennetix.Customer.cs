@@ -1,7 +1,9 @@
-// Stand-in for the platform's customer module (Meldavel.Fennetix.Customer): customers with profile,
-// addresses and contacts (CustomerDTO.json), their stored credit cards (CustomerCreditCardsDTO.json),
-// loyalty rules (LoyaltyRuleDTO.json) and loyalty credit plus lines on an account, kept in memory.
-// A customer id that is not in the records loads as no customer (CustomerDTO null).
+// Stand-in for the platform's customer module (Meldavel.Fennetix.Customer): customers in the table customers
+// with their profile (names, gender, birth date and anniversary) in Profile, their e-mail and phone among
+// their contacts in contact and their postal codes in Address, which the library's SQL reads too
+// (StandInTable; contacts, birth date and anniversary encrypted with the default CUSTOMER_ENCRYPTION_PASS_PHRASE);
+// their stored credit cards (CustomerCreditCardsDTO.json), loyalty rules (LoyaltyRuleDTO.json) and loyalty credit
+// plus lines on an account, kept in memory. A customer id that is not in the table loads as no customer (CustomerDTO null).
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -12,12 +14,15 @@ using Meldavel.Fennetix.Customer.Waivers;
 
 namespace Meldavel.Fennetix.Customer
 {
-    public enum ContactType { PHONE, EMAIL }
+    /// <summary>Contact types, numbered as the ids of the table ContactType.</summary>
+    public enum ContactType { PHONE = 1, EMAIL = 2 }
 
     public enum CustomerSearchByParameters { FISCAL_NAME }
 
     public class AddressDTO
     {
+        public int Id { get; set; } = -1;
+        public int ProfileId { get; set; } = -1;
         public string PostalCode { get; set; }
     }
 
@@ -29,6 +34,7 @@ namespace Meldavel.Fennetix.Customer
     public class ContactDTO
     {
         public int Id { get; set; } = -1;
+        public int ProfileId { get; set; } = -1;
         public ContactType ContactType { get; set; }
         public string Attribute1 { get; set; }
         public bool IsActive { get; set; } = true;
@@ -37,6 +43,7 @@ namespace Meldavel.Fennetix.Customer
     public class CustomerDTO
     {
         public int Id { get; set; } = -1;
+        public int ProfileId { get; set; } = -1;
         public string Guid { get; set; } = System.Guid.NewGuid().ToString();
         public string FirstName { get; set; }
         public string LastName { get; set; }
@@ -61,20 +68,15 @@ namespace Meldavel.Fennetix.Customer
         public CustomerBL(ExecutionContext executionContext, CustomerDTO customerDTO, AccountDTO accountDTO, bool loadChildRecords, SqlTransaction sqlTransaction) { CustomerDTO = customerDTO; }
         public CustomerBL(ExecutionContext executionContext, int id, bool loadChildRecords = true, bool activeChildRecords = true, SqlTransaction sqlTransaction = null)
         {
-            CustomerDTO = CustomerListBL.Load(StandInRecords.Get<CustomerDTO>().Where(c => c.Id == id), loadChildRecords).FirstOrDefault();
+            CustomerDTO = CustomerListBL.Load(Customers.Select("customer_id = @id", sqlTransaction, new SqlParameter("@id", id)), loadChildRecords).FirstOrDefault();
         }
         public CustomerDTO CustomerDTO { get; private set; }
 
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            if (CustomerDTO.Id < 0)
-            {
-                CustomerDTO.Id = StandInRecords.NextId<CustomerDTO>(c => c.Id);
-            }
-            StandInRecords.Get<CustomerDTO>().RemoveAll(c => c.Id == CustomerDTO.Id && c != CustomerDTO);
             CustomerDTO.LastUpdateDate = ServerDateTime.Now;
+            Customers.Save(CustomerDTO, sqlTransaction);
             CustomerDTO.IsChanged = false;
-            StandInRecords.Save(CustomerDTO);
         }
 
         /// <summary>The customer module's own field rules are not part of this stand-in: no errors.</summary>
@@ -97,6 +99,64 @@ namespace Meldavel.Fennetix.Customer
         }
     }
 
+    /// <summary>
+    /// The customers as rows of customers (first name also as customer_name) and Profile; the e-mail and phone are the
+    /// latest active contacts of their type, and a saved e-mail or phone that is not among the contacts is added to them.
+    /// </summary>
+    internal static class Customers
+    {
+        private const string View = "(select c.customer_id, c.ProfileId, c.Guid, c.MembershipId, c.FiscalName, c.LastUpdateDate, p.FirstName, p.LastName, p.Gender, p.DateOfBirth, p.Anniversary"
+            + " from customers c left outer join Profile p on p.Id = c.ProfileId) customers";
+        private static readonly Dictionary<string, string> viewColumns = new Dictionary<string, string> { { "Id", "customer_id" } };
+        private static readonly Dictionary<string, string> customerColumns = new Dictionary<string, string> { { "Id", "customer_id" }, { "FirstName", "customer_name" } };
+        /// <summary>The profile's key is the customer's ProfileId; the customer's own id is no column of Profile.</summary>
+        private static readonly Dictionary<string, string> profileColumns = new Dictionary<string, string> { { "ProfileId", "Id" }, { "Id", "customer_id" } };
+        private static readonly Dictionary<string, string> contactColumns = new Dictionary<string, string> { { "ContactType", "ContactTypeId" } };
+
+        internal static List<CustomerDTO> Select(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
+        {
+            List<CustomerDTO> customers = StandInTable.Select<CustomerDTO>(View, viewColumns, where + " order by customer_id", sqlTransaction, parameters);
+            foreach (CustomerDTO customer in customers)
+            {
+                customer.ContactDTOList = StandInTable.Select<ContactDTO>("contact", contactColumns, "ProfileId = @profileId order by Id", sqlTransaction, new SqlParameter("@profileId", customer.ProfileId));
+                customer.Email = Latest(customer, ContactType.EMAIL);
+                customer.PhoneNumber = Latest(customer, ContactType.PHONE);
+                customer.ProfileDTO = new ProfileDTO { AddressDTOList = StandInTable.Select<AddressDTO>("Address", null, "ProfileId = @profileId and IsActive = 1 order by Id", sqlTransaction,
+                    new SqlParameter("@profileId", customer.ProfileId)) };
+            }
+            return customers;
+        }
+
+        private static string Latest(CustomerDTO customer, ContactType contactType)
+        {
+            ContactDTO contactDTO = customer.ContactDTOList.LastOrDefault(c => c.IsActive && c.ContactType == contactType);
+            return contactDTO == null ? null : contactDTO.Attribute1;
+        }
+
+        internal static void Save(CustomerDTO customer, SqlTransaction sqlTransaction)
+        {
+            StandInTable.Save("Profile", "ProfileId", profileColumns, customer, sqlTransaction);
+            StandInTable.Save("customers", "Id", customerColumns, customer, sqlTransaction);
+            foreach (KeyValuePair<ContactType, string> contact in new Dictionary<ContactType, string> { { ContactType.EMAIL, customer.Email }, { ContactType.PHONE, customer.PhoneNumber } })
+            {
+                if (!string.IsNullOrWhiteSpace(contact.Value) && Latest(customer, contact.Key) != contact.Value)
+                {
+                    customer.ContactDTOList.Add(new ContactDTO { ContactType = contact.Key, Attribute1 = contact.Value });
+                }
+            }
+            foreach (ContactDTO contactDTO in customer.ContactDTOList)
+            {
+                contactDTO.ProfileId = customer.ProfileId;
+                StandInTable.Save("contact", "Id", contactColumns, contactDTO, sqlTransaction);
+            }
+            foreach (AddressDTO addressDTO in customer.ProfileDTO == null ? new List<AddressDTO>() : customer.ProfileDTO.AddressDTOList)
+            {
+                addressDTO.ProfileId = customer.ProfileId;
+                StandInTable.Save("Address", "Id", null, addressDTO, sqlTransaction);
+            }
+        }
+    }
+
     public class CustomerListBL
     {
         public CustomerListBL(ExecutionContext executionContext) { }
@@ -114,21 +174,19 @@ namespace Meldavel.Fennetix.Customer
 
         public List<CustomerDTO> GetCustomerDTOList(List<int> customerIdList, bool loadChildRecords = false, bool loadProfile = false, bool loadCompleteCustomerAddresses = false)
         {
-            return Load(StandInRecords.Get<CustomerDTO>().Where(c => customerIdList.Contains(c.Id)), loadChildRecords);
+            return Load(customerIdList.SelectMany(id => Customers.Select("customer_id = @id", null, new SqlParameter("@id", id))), loadChildRecords);
         }
 
         public List<CustomerDTO> GetCustomerDTOList(List<KeyValuePair<CustomerSearchByParameters, string>> searchParameters, bool loadChildRecords = false, bool activeChildRecords = false, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<CustomerDTO> result = StandInRecords.Get<CustomerDTO>();
-            foreach (KeyValuePair<CustomerSearchByParameters, string> p in searchParameters)
+            string where = "1 = 1";
+            List<SqlParameter> parameters = new List<SqlParameter>();
+            foreach (KeyValuePair<CustomerSearchByParameters, string> p in searchParameters.Where(p => p.Key == CustomerSearchByParameters.FISCAL_NAME))
             {
-                string v = p.Value;
-                if (p.Key == CustomerSearchByParameters.FISCAL_NAME)
-                {
-                    result = result.Where(c => c.FiscalName == v);
-                }
+                where += " and FiscalName = @fiscalName" + parameters.Count;
+                parameters.Add(new SqlParameter("@fiscalName" + parameters.Count, p.Value));
             }
-            return Load(result, loadChildRecords);
+            return Load(Customers.Select(where, sqlTransaction, parameters.ToArray()), loadChildRecords);
         }
     }
 

@@ -1,6 +1,8 @@
 // Stand-in for the platform's discounts module (Meldavel.Fennetix.Discounts): discount definitions
-// (DiscountContainerDTO), coupons, used coupons, product discounts and transaction discounts, kept in
-// memory and started from the data folder (StandInRecords: <data folder>/<DTO type name>.json). A
+// (DiscountContainerDTO) and product discounts, kept in memory and started from the data folder
+// (StandInRecords: <data folder>/<DTO type name>.json); coupons (their use counts), used coupons and
+// transaction discounts in the tables DiscountCoupons, DiscountCouponsUsed and TrxDiscounts, which the
+// library's SQL reads and deletes too (StandInTable, in the caller's SQL transaction). A
 // discount's purchase criteria and discounted products are the product ids of its
 // PurchaseCriteriaProductIdList and DiscountedProductIdList (an empty or missing DiscountedProductIdList
 // discounts every product). DiscountedLineCollection fills a discount's purchase criteria with
@@ -153,12 +155,14 @@ namespace Meldavel.Fennetix.Discounts
 
         public DiscountCouponsBL(ExecutionContext executionContext, string couponNumber, SqlTransaction sqlTransaction = null)
         {
-            DiscountCouponsDTO = StandInSearch.Copy(StandInRecords.Get<DiscountCouponsDTO>().FirstOrDefault(x => string.Equals(x.FromNumber, couponNumber, StringComparison.OrdinalIgnoreCase)));
+            DiscountCouponsDTO = StandInTable.Select<DiscountCouponsDTO>("DiscountCoupons", DiscountCouponsListBL.Columns, "upper(FromNumber) = upper(@couponNumber)", sqlTransaction,
+                new SqlParameter("@couponNumber", couponNumber ?? string.Empty)).FirstOrDefault();
         }
 
         public DiscountCouponsBL(ExecutionContext executionContext, int couponSetId, SqlTransaction sqlTransaction)
         {
-            DiscountCouponsDTO = StandInSearch.Copy(StandInRecords.Get<DiscountCouponsDTO>().FirstOrDefault(x => x.CouponSetId == couponSetId));
+            DiscountCouponsDTO = StandInTable.Select<DiscountCouponsDTO>("DiscountCoupons", DiscountCouponsListBL.Columns, "CouponSetId = @couponSetId", sqlTransaction,
+                new SqlParameter("@couponSetId", couponSetId)).FirstOrDefault();
         }
 
         public DiscountCouponsDTO DiscountCouponsDTO { get; private set; }
@@ -198,12 +202,26 @@ namespace Meldavel.Fennetix.Discounts
 
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            if (DiscountCouponsDTO.CouponSetId < 0)
+            StandInTable.Save("DiscountCoupons", "CouponSetId", DiscountCouponsListBL.Columns, DiscountCouponsDTO, sqlTransaction);
+        }
+    }
+
+    /// <summary>The search of the discount tables: each parameter finds the rows whose column holds one of its ids; a site id of -1 finds every site.</summary>
+    internal static class DiscountTables
+    {
+        internal static string Where<TKey>(List<KeyValuePair<TKey, string>> searchParameters, Func<TKey, string> column, List<SqlParameter> parameters)
+        {
+            string where = "1 = 1";
+            foreach (KeyValuePair<TKey, string> p in searchParameters)
             {
-                DiscountCouponsDTO.CouponSetId = StandInRecords.NextId<DiscountCouponsDTO>(x => x.CouponSetId);
+                List<string> names = p.Value.Split(',').Select(v =>
+                {
+                    parameters.Add(new SqlParameter("@p" + parameters.Count, int.Parse(v.Trim())));
+                    return "@p" + (parameters.Count - 1);
+                }).ToList();
+                where += p.Key.ToString() == "SITE_ID" ? " and (site_id = " + names[0] + " or " + names[0] + " = -1)" : " and " + column(p.Key) + " in (" + string.Join(", ", names) + ")";
             }
-            StandInRecords.Get<DiscountCouponsDTO>().RemoveAll(x => x.CouponSetId == DiscountCouponsDTO.CouponSetId);
-            StandInRecords.Save(StandInSearch.Copy(DiscountCouponsDTO));
+            return where;
         }
     }
 
@@ -214,20 +232,14 @@ namespace Meldavel.Fennetix.Discounts
         public DiscountCouponsListBL(ExecutionContext executionContext) { }
         public DiscountCouponsListBL(ExecutionContext executionContext, List<DiscountCouponsDTO> discountCouponsDTOList) { this.discountCouponsDTOList = discountCouponsDTOList; }
 
+        /// <summary>The DTO's properties whose column in DiscountCoupons has another name.</summary>
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string> { { "TransactionId", "TrxId" }, { "SiteId", "site_id" } };
+
         public List<DiscountCouponsDTO> GetDiscountCouponsDTOList(List<KeyValuePair<DiscountCouponsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<DiscountCouponsDTO> result = StandInRecords.Get<DiscountCouponsDTO>();
-            foreach (KeyValuePair<DiscountCouponsDTO.SearchByParameters, string> p in searchParameters)
-            {
-                switch (p.Key)
-                {
-                    case DiscountCouponsDTO.SearchByParameters.TRANSACTION_ID:
-                    case DiscountCouponsDTO.SearchByParameters.TRX_ID: result = result.Where(x => x.TransactionId.ToString() == p.Value); break;
-                    case DiscountCouponsDTO.SearchByParameters.TRX_LINE_ID: result = result.Where(x => x.LineId.ToString() == p.Value); break;
-                    case DiscountCouponsDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
-                }
-            }
-            return result.Select(StandInSearch.Copy).ToList();
+            List<SqlParameter> parameters = new List<SqlParameter>();
+            string where = DiscountTables.Where(searchParameters, k => k == DiscountCouponsDTO.SearchByParameters.TRX_LINE_ID ? "LineId" : "TrxId", parameters);
+            return StandInTable.Select<DiscountCouponsDTO>("DiscountCoupons", Columns, where + " order by CouponSetId", sqlTransaction, parameters.ToArray());
         }
 
         public void Save(SqlTransaction sqlTransaction = null)
@@ -261,12 +273,7 @@ namespace Meldavel.Fennetix.Discounts
 
         public void Save(SqlTransaction sqlTransaction = null)
         {
-            if (discountCouponsUsedDTO.Id < 0)
-            {
-                discountCouponsUsedDTO.Id = StandInRecords.NextId<DiscountCouponsUsedDTO>(x => x.Id);
-            }
-            StandInRecords.Get<DiscountCouponsUsedDTO>().RemoveAll(x => x.Id == discountCouponsUsedDTO.Id);
-            StandInRecords.Save(StandInSearch.Copy(discountCouponsUsedDTO));
+            StandInTable.Save("DiscountCouponsUsed", "Id", DiscountCouponsUsedListBL.Columns, discountCouponsUsedDTO, sqlTransaction);
         }
     }
 
@@ -274,18 +281,14 @@ namespace Meldavel.Fennetix.Discounts
     {
         public DiscountCouponsUsedListBL(ExecutionContext executionContext) { }
 
+        /// <summary>The DTO's properties whose column in DiscountCouponsUsed has another name.</summary>
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string> { { "TransactionId", "TrxId" }, { "SiteId", "site_id" } };
+
         public List<DiscountCouponsUsedDTO> GetDiscountCouponsUsedDTOList(List<KeyValuePair<DiscountCouponsUsedDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<DiscountCouponsUsedDTO> result = StandInRecords.Get<DiscountCouponsUsedDTO>();
-            foreach (KeyValuePair<DiscountCouponsUsedDTO.SearchByParameters, string> p in searchParameters)
-            {
-                switch (p.Key)
-                {
-                    case DiscountCouponsUsedDTO.SearchByParameters.TRANSACTION_ID_LIST: result = result.Where(x => StandInSearch.InList(p.Value, x.TransactionId)); break;
-                    case DiscountCouponsUsedDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
-                }
-            }
-            return result.Select(StandInSearch.Copy).ToList();
+            List<SqlParameter> parameters = new List<SqlParameter>();
+            string where = DiscountTables.Where(searchParameters, k => "TrxId", parameters);
+            return StandInTable.Select<DiscountCouponsUsedDTO>("DiscountCouponsUsed", Columns, where + " order by Id", sqlTransaction, parameters.ToArray());
         }
     }
 
@@ -358,17 +361,12 @@ namespace Meldavel.Fennetix.Discounts
             {
                 new DiscountCouponsUsedBL(null, transactionDiscountsDTO.DiscountCouponsUsedDTO).Save(sqlTransaction);
             }
-            if (transactionDiscountsDTO.TransactionDiscountId < 0)
-            {
-                transactionDiscountsDTO.TransactionDiscountId = StandInRecords.NextId<TransactionDiscountsDTO>(x => x.TransactionDiscountId);
-            }
-            StandInRecords.Get<TransactionDiscountsDTO>().RemoveAll(x => x.TransactionDiscountId == transactionDiscountsDTO.TransactionDiscountId);
-            StandInRecords.Save(StandInSearch.Copy(transactionDiscountsDTO));
+            StandInTable.Save("TrxDiscounts", "TransactionDiscountId", TransactionDiscountsListBL.Columns, transactionDiscountsDTO, sqlTransaction);
         }
 
         public void Delete(SqlTransaction sqlTransaction = null)
         {
-            StandInRecords.Get<TransactionDiscountsDTO>().RemoveAll(x => x.TransactionDiscountId == transactionDiscountsDTO.TransactionDiscountId);
+            new DataAccessHandler().executeUpdateQuery("delete from TrxDiscounts where TrxDiscountId = @id", new[] { new SqlParameter("@id", transactionDiscountsDTO.TransactionDiscountId) }, sqlTransaction);
         }
     }
 
@@ -376,21 +374,23 @@ namespace Meldavel.Fennetix.Discounts
     {
         public TransactionDiscountsListBL(ExecutionContext executionContext) { }
 
+        /// <summary>The DTO's properties whose column in TrxDiscounts has another name.</summary>
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string>
+        {
+            { "TransactionDiscountId", "TrxDiscountId" }, { "TransactionId", "TrxId" }, { "SiteId", "site_id" }
+        };
+
+        /// <summary>With child records each discount has the active used coupon of its line whose coupon set gives that discount.</summary>
         public List<TransactionDiscountsDTO> GetTransactionDiscountsDTOList(List<KeyValuePair<TransactionDiscountsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null, bool loadChildRecords = false)
         {
-            IEnumerable<TransactionDiscountsDTO> result = StandInRecords.Get<TransactionDiscountsDTO>();
-            foreach (KeyValuePair<TransactionDiscountsDTO.SearchByParameters, string> p in searchParameters)
+            List<SqlParameter> parameters = new List<SqlParameter>();
+            string where = DiscountTables.Where(searchParameters, k => "TrxId", parameters);
+            List<TransactionDiscountsDTO> list = StandInTable.Select<TransactionDiscountsDTO>("TrxDiscounts", Columns, where + " order by TrxDiscountId", sqlTransaction, parameters.ToArray());
+            foreach (TransactionDiscountsDTO discount in loadChildRecords ? list : new List<TransactionDiscountsDTO>())
             {
-                switch (p.Key)
-                {
-                    case TransactionDiscountsDTO.SearchByParameters.TRANSACTION_ID: result = result.Where(x => x.TransactionId.ToString() == p.Value); break;
-                    case TransactionDiscountsDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
-                }
-            }
-            List<TransactionDiscountsDTO> list = result.Select(StandInSearch.Copy).ToList();
-            if (!loadChildRecords)
-            {
-                list.ForEach(x => x.DiscountCouponsUsedDTO = null);
+                discount.DiscountCouponsUsedDTO = StandInTable.Select<DiscountCouponsUsedDTO>("DiscountCouponsUsed", DiscountCouponsUsedListBL.Columns,
+                    "TrxId = @trxId and LineId = @lineId and IsActive = 1 and CouponSetId in (select CouponSetId from DiscountCoupons where DiscountId = @discountId) order by Id", sqlTransaction,
+                    new SqlParameter("@trxId", discount.TransactionId), new SqlParameter("@lineId", discount.LineId), new SqlParameter("@discountId", discount.DiscountId)).FirstOrDefault();
             }
             return list;
         }

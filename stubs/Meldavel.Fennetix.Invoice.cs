@@ -1,7 +1,8 @@
 // Stand-in for the platform's invoice numbering (Meldavel.Fennetix.Invoice): invoice sequence
-// mappings, invoice sequence series and plain sequences from the data folder
-// (InvoiceSequenceMappingDTO.json, InvoiceSequenceSetupDTO.json, SequencesDTO.json); taking a number
-// moves the series' current value on, and an expired or used-up series throws.
+// mappings from the data folder (InvoiceSequenceMappingDTO.json); invoice sequence series and plain
+// sequences in the tables InvoiceSequenceSetup and Sequences (StandInTable), so that a later run goes on
+// from the last number; taking a number moves the series' current value on in the caller's SQL
+// transaction, and an expired or used-up series throws.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -71,7 +72,7 @@ namespace Meldavel.Fennetix.Invoice
 
         public InvoiceSequenceSetupBL(ExecutionContext executionContext, int id, SqlTransaction sqlTransaction = null)
         {
-            invoiceSequenceSetupDTO = StandInRecords.Get<InvoiceSequenceSetupDTO>().FirstOrDefault(x => x.InvoiceSequenceSetupId == id);
+            invoiceSequenceSetupDTO = StandInTable.Select<InvoiceSequenceSetupDTO>("InvoiceSequenceSetup", null, "InvoiceSequenceSetupId = @id", sqlTransaction, new SqlParameter("@id", id)).FirstOrDefault();
         }
 
         /// <summary>The next number of the series (prefix and value), or null when there is no such series.</summary>
@@ -90,6 +91,7 @@ namespace Meldavel.Fennetix.Invoice
                 throw new SeriesEndNumberExceededException("Invoice sequence series " + invoiceSequenceSetupDTO.InvoiceSequenceSetupId + " has reached its end number");
             }
             invoiceSequenceSetupDTO.CurrentValue++;
+            StandInTable.Save("InvoiceSequenceSetup", "InvoiceSequenceSetupId", null, invoiceSequenceSetupDTO, sqlTransaction);
             return invoiceSequenceSetupDTO.Prefix + invoiceSequenceSetupDTO.CurrentValue;
         }
     }
@@ -105,7 +107,7 @@ namespace Meldavel.Fennetix.Invoice
     {
         public SequencesBL(ExecutionContext executionContext, int sequenceId, SqlTransaction sqlTransaction)
         {
-            GetSequencesDTO = StandInRecords.Get<SequencesDTO>().FirstOrDefault(x => x.SequenceId == sequenceId);
+            GetSequencesDTO = StandInTable.Select<SequencesDTO>("Sequences", null, "SequenceId = @id", sqlTransaction, new SqlParameter("@id", sequenceId)).FirstOrDefault();
         }
         public SequencesBL(ExecutionContext executionContext, SequencesDTO sequencesDTO) { GetSequencesDTO = sequencesDTO; }
         public SequencesDTO GetSequencesDTO { get; private set; }
@@ -114,6 +116,7 @@ namespace Meldavel.Fennetix.Invoice
         public string GetNextSequenceNo(SqlTransaction sqlTransaction = null)
         {
             GetSequencesDTO.CurrentValue++;
+            StandInTable.Save("Sequences", "SequenceId", null, GetSequencesDTO, sqlTransaction);
             return GetSequencesDTO.Prefix + GetSequencesDTO.CurrentValue;
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Customer;
 using Meldavel.Fennetix.Device.PaymentGateway;
@@ -8,7 +7,7 @@ using Xunit;
 
 namespace Meldavel.Fennetix.Transaction.Tests
 {
-    /// <summary>Adyen and CardConnect subscription payment records for customers of the data folder.</summary>
+    /// <summary>Adyen and CardConnect subscription payment records for the example's customers 1 (postal code 94105) and 2 (no address).</summary>
     public class SubscriptionPaymentTests
     {
         private static readonly ExecutionContext site1 = new ExecutionContext("clerk", 1, 1, -1, -1, false, -1);
@@ -22,18 +21,14 @@ namespace Meldavel.Fennetix.Transaction.Tests
 
         public SubscriptionPaymentTests()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "fennetix-subscriptions-" + Guid.NewGuid());
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "CustomerDTO.json"), @"[ { 'Id': 1, 'Guid': 'guid-1', 'ProfileDTO': { 'AddressDTOList': [ { 'PostalCode': '94105' }, { 'PostalCode': '10001' } ] } },
-                { 'Id': 2, 'Guid': 'guid-2' } ]");
-            Environment.SetEnvironmentVariable("FENNETIX_DATA_FOLDER", folder);
+            Example.Use();
         }
 
         [Fact]
         public void InitialChargeTakesTheCustomersGuidAsCardProfileAndNoCardDetails()
         {
             TransactionPaymentsDTO payment = new AdyenSubscriptionPayment(site1, null, modes).GetInitialSubscriptionPaymentDTO(card, 1, 49.99, 601);
-            Assert.Equal(new object[] { 2, 49.99, 601, SubscriptionAuthorizationMode.INITIAL, "guid-1", null },
+            Assert.Equal(new object[] { 2, 49.99, 601, SubscriptionAuthorizationMode.INITIAL, "5b0e7a52-3c1d-4f7e-9a41-0d6c2b8e1f30", null },
                          new object[] { payment.PaymentModeId, payment.Amount, payment.TransactionId, payment.SubscriptionAuthorizationMode, payment.CustomerCardProfileId, payment.CreditCardNumber });
         }
 

@@ -1,5 +1,5 @@
 -- The example's database rows, in T-SQL: what the jobs read from SQL Server. The ids are those of the JSON records in
--- this folder (facility maps 1 and 2, schedules 1 to 3, customers 1 and 2, payment modes, product 101 and 201 of the facility maps); the rows of each group of jobs added later follow at the end.
+-- this folder (facility maps 1 and 2, schedules 1 to 3, payment modes, product 101 and 201 of the facility maps); the rows of each group of jobs added later follow at the end.
 
 INSERT INTO site (site_id, site_name, TimeZoneOffset) VALUES (1, N'Main site', 0);
 INSERT INTO users (user_id, username) VALUES (1, N'example');
@@ -44,9 +44,10 @@ INSERT INTO DayAttractionSchedule (DayAttractionScheduleId, AttractionScheduleId
     (2, 3, 1, '2030-01-18', '2030-01-18 11:00', '2030-01-18 12:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example'),
     (3, 1, 1, '2030-01-17', '2030-01-17 10:00', '2030-01-17 11:00', N'OPEN', 1, N'POS', 1, 1, N'example', N'example');
 
--- Customers (names as in CustomerDTO.json; phone and e-mail encrypted with the default CUSTOMER_ENCRYPTION_PASS_PHRASE)
+-- Customers 1 and 2 (phone and e-mail encrypted with the default CUSTOMER_ENCRYPTION_PASS_PHRASE)
 INSERT INTO Profile (Id, FirstName, LastName) VALUES (1, N'Ada', N'Moreau'), (2, N'Ben', N'Okafor');
-INSERT INTO customers (customer_id, customer_name, ProfileId) VALUES (1, N'Ada', 1), (2, N'Ben', 2);
+INSERT INTO customers (customer_id, customer_name, ProfileId, Guid) VALUES
+    (1, N'Ada', 1, '5b0e7a52-3c1d-4f7e-9a41-0d6c2b8e1f30'), (2, N'Ben', 2, 'c8d2f4e6-71a9-4b3c-8e05-6a9f1d2b7c44');
 INSERT INTO ContactType (Id, Name) VALUES (1, N'PHONE'), (2, N'EMAIL');
 INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
     (1, 1, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'+1 415 555 0101'), 1),
@@ -133,8 +134,9 @@ INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, Fr
 INSERT INTO TrxReservationSchedule (TrxReservationScheduleId, TrxId, LineId, GuestQuantity, SchedulesId, ScheduleFromDate, ScheduleToDate, Cancelled, FacilityMapId, ScheduleStatus,
                                     site_id, CreatedBy, LastUpdatedBy) VALUES
     (3001, 3001, 1, 10, 2, '2030-01-20 14:00', '2030-01-20 16:00', 0, 2, N'OPEN', 1, N'example', N'example');
-INSERT INTO Profile (Id, FirstName, LastName) VALUES (3001, N'Noah', N'Rossi'), (3002, N'Mia', N'Chen');
-INSERT INTO customers (customer_id, customer_name, ProfileId) VALUES (3001, N'Noah', 3001), (3002, N'Mia', 3002);
+INSERT INTO Profile (Id, FirstName, LastName, Gender) VALUES (3001, N'Noah', N'Rossi', N'M'), (3002, N'Mia', N'Chen', N'F');
+INSERT INTO customers (customer_id, customer_name, ProfileId, Guid) VALUES
+    (3001, N'Noah', 3001, '0f6c1e2a-5d3b-4a7e-9c1f-3001a0b0c0d0'), (3002, N'Mia', 3002, '0f6c1e2a-5d3b-4a7e-9c1f-3002a0b0c0d0');
 -- Reservation 3002: a booking whose schedule was never saved
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
                         CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
@@ -182,3 +184,12 @@ INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_
     (2003, '2030-01-12 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
     (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
+
+-- Records the library reads back in a later run (issue 22): the phones and e-mails of customers 3001 and 3002, the coupon sets
+-- WELCOME5 (1) and SUMMER2025 (2, expired) of the discount 5, and the invoice series 1 (INV-, last number 1000)
+INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
+    (5001, 3001, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'+1 415 555 3001'), 1), (5002, 3001, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'noah@example.com'), 1),
+    (5003, 3002, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'+1 415 555 3002'), 1), (5004, 3002, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'mia@example.com'), 1);
+INSERT INTO DiscountCoupons (CouponSetId, DiscountId, FromNumber, StartDate, ExpiryDate, Count, UsedCount, IsActive) VALUES
+    (1, 5, N'WELCOME5', '2026-01-01', '2030-12-31 23:59:59', 100, 0, 1), (2, 5, N'SUMMER2025', '2025-06-01', '2025-08-31 23:59:59', 100, 0, 1);
+INSERT INTO InvoiceSequenceSetup (InvoiceSequenceSetupId, Prefix, CurrentValue, EndNumber, ExpiryDate) VALUES (1, N'INV-', 1000, 999999, NULL);
