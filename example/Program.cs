@@ -41,7 +41,7 @@ namespace Meldavel.Fennetix.Transaction.Example
             {
                 jobs.Add(viewJob.Key, (c, a) => viewJob.Value(c, a.Length > 0 ? DateTime.ParseExact(a[0], "yyyy-MM-dd", CultureInfo.InvariantCulture) : DateTime.Today));
             }
-            foreach (KeyValuePair<string, Func<ExecutionContext, string[], object>> job in ScheduleJobs.Jobs.Concat(TransactionJobs.Jobs).Concat(ReservationJobs.Jobs).Concat(ReceiptJobs.Jobs))
+            foreach (KeyValuePair<string, Func<ExecutionContext, string[], object>> job in ScheduleJobs.Jobs.Concat(TransactionJobs.Jobs).Concat(ReservationJobs.Jobs).Concat(ReceiptJobs.Jobs).Concat(PosJobs.Jobs))
             {
                 jobs.Add(job.Key, job.Value);
             }

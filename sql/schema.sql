@@ -51,7 +51,7 @@ CREATE TABLE trx_header (
     payment_mode int NULL,
     TransactionClosedBy nvarchar(50) NULL,
     PrintCount int NULL,
-    ReprintCount int NULL
+    ReprintCount int NULL DEFAULT 0
 );
 GO
 

@@ -3,7 +3,8 @@
 // generated tokens are added to the list); the messaging host (e-mail, SMS) is not reachable here:
 // purchase and subscription events send nothing. A transaction's e-mail is its template with the
 // @placeholders filled: the transaction's values, @Lines (a row per line) and the @Receipt and
-// @Tickets the POS built for it.
+// @Tickets the POS built for it. A transaction event's message (the purchase message) is built from the e-mail template named
+// after the event and kept in memory as a MessagingRequestDTO, unsent.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -70,12 +71,52 @@ namespace Meldavel.Fennetix.Communication
         public string GenerateTicketEmailTemplateContent() { return GenerateEmailTemplateContent(true); }
     }
 
-    /// <summary>Purchase messages: the messaging host is not reachable here, so nothing is sent.</summary>
+    /// <summary>A message of an event for the messaging host, kept in memory: the host is not reachable here, so it is never sent.</summary>
+    public class MessagingRequestDTO
+    {
+        public int Id { get; set; } = -1;
+        public string EventName { get; set; }
+        public string MessageType { get; set; }
+        public int TransactionId { get; set; } = -1;
+        public int CustomerId { get; set; } = -1;
+        public string ToEmail { get; set; }
+        public string Body { get; set; }
+    }
+
+    /// <summary>
+    /// A transaction's event message: its body is the override content, else the e-mail template named after the event filled with
+    /// the transaction (none without that template), addressed to the transaction's customer and kept as a MessagingRequestDTO.
+    /// </summary>
     public class TransactionEventsBL
     {
+        private readonly ExecutionContext executionContext;
+        private readonly FennetixFunctionEvents fennetixFunctionEvent;
+        private readonly Meldavel.Fennetix.Transaction.Transaction transaction;
+
         public TransactionEventsBL(ExecutionContext executionContext, Utilities utilities, FennetixFunctionEvents fennetixFunctionEvent, Meldavel.Fennetix.Transaction.Transaction transaction,
-            object receiptContent, object ticketContent, SqlTransaction sqlTransaction) { }
-        public void SendMessage(MessagingClientDTO.MessagingChanelType messagingChanelType, string overrideContent, SqlTransaction sqlTransaction) { }
+            object receiptContent, object ticketContent, SqlTransaction sqlTransaction)
+        {
+            this.executionContext = executionContext;
+            this.fennetixFunctionEvent = fennetixFunctionEvent;
+            this.transaction = transaction;
+        }
+
+        public void SendMessage(MessagingClientDTO.MessagingChanelType messagingChanelType, string overrideContent, SqlTransaction sqlTransaction)
+        {
+            EmailTemplateDTO template = StandInRecords.Get<EmailTemplateDTO>().FirstOrDefault(t => t.Name == fennetixFunctionEvent.ToString()
+                && (t.SiteId == -1 || t.SiteId == executionContext.GetSiteId()));
+            if (overrideContent == null && template == null)
+            {
+                return;
+            }
+            StandInRecords.Save(new MessagingRequestDTO
+            {
+                Id = StandInRecords.NextId<MessagingRequestDTO>(m => m.Id), EventName = fennetixFunctionEvent.ToString(), MessageType = messagingChanelType.ToString(),
+                TransactionId = transaction.Trx_id, CustomerId = transaction.customerDTO == null ? -1 : transaction.customerDTO.Id,
+                ToEmail = transaction.customerDTO == null ? null : transaction.customerDTO.Email,
+                Body = overrideContent ?? new TransactionEmailTemplatePrint(executionContext, null, template.EmailTemplateId, transaction).GenerateEmailTemplateContent(false)
+            });
+        }
     }
 
     /// <summary>Subscription messages: the messaging host is not reachable here, so nothing is sent.</summary>

@@ -14,13 +14,16 @@ using Newtonsoft.Json;
 
 namespace Meldavel.Fennetix.Discounts
 {
-    /// <summary>Whether a discount was applied to the whole order or to one line.</summary>
+    /// <summary>
+    /// Whether a discount was applied to the whole order or to one line. The transaction's load rebuilds a LINE row (spread over the
+    /// lines, coupons among them) as an order application and a TRANSACTION row as an application on its line, so Order is LINE.
+    /// </summary>
     public enum DiscountApplicability
     {
         TRANSACTION,
         LINE,
-        Order = TRANSACTION,
-        TransactionLine = LINE,
+        Order = LINE,
+        TransactionLine = TRANSACTION,
         found,
         notfound
     }

@@ -170,7 +170,7 @@ namespace Meldavel.Fennetix.Product
     public class ProductsList
     {
         public ProductsList(ExecutionContext executionContext) { }
-        /// <summary>Products matching the parameters (POS_TYPE has no counterpart in the records and is not matched).</summary>
+        /// <summary>Products matching the parameters (POS_TYPE, as its caller looks up SERVICECHARGE, matches the product type).</summary>
         public List<ProductsDTO> GetProductsDTOList(List<KeyValuePair<ProductsDTO.SearchByProductParameters, string>> searchParameters)
         {
             IEnumerable<ProductsDTO> result = StandInRecords.Get<ProductsDTO>();
@@ -180,6 +180,7 @@ namespace Meldavel.Fennetix.Product
                 {
                     case ProductsDTO.SearchByProductParameters.ACTIVE_FLAG: bool active = p.Value == "Y" || p.Value == "1"; result = result.Where(x => x.ActiveFlag == active); break;
                     case ProductsDTO.SearchByProductParameters.CATEGORY_ID: result = result.Where(x => x.CategoryId.ToString() == p.Value); break;
+                    case ProductsDTO.SearchByProductParameters.POS_TYPE:
                     case ProductsDTO.SearchByProductParameters.PRODUCTTYPE: result = result.Where(x => x.ProductType == p.Value); break;
                     case ProductsDTO.SearchByProductParameters.SITE_ID: result = result.Where(x => p.Value == "-1" || x.SiteId == -1 || x.SiteId.ToString() == p.Value); break;
                 }

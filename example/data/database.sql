@@ -182,3 +182,46 @@ INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_
     (2003, '2030-01-12 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
     (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
+
+-- POS calls on a transaction (issue 25)
+-- Transaction 8001: two sodas paid in cash at POS-1, to be reopened; 8002: a pending sale the POS cancelled, to be abandoned;
+-- 8003: a paid pizza slice of Noah, whose receipt is reprinted and whose purchase message is built
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount, PrintCount) VALUES
+    (8001, '2030-01-15 12:00', 5.5, 0.5, 5.5, N'INV-8001', N'CLOSED', 1, 1, 2001, N'POS-1', 1, 1, 5.5, 0, 0, 0, 1),
+    (8002, '2030-01-15 12:30', 2.75, 0.25, 2.75, NULL, N'CANCELLED', NULL, 1, 2001, N'POS-1', 1, NULL, 0, 0, 0, 0, NULL),
+    (8003, '2030-01-15 13:00', 4.72, 0.72, 4.72, N'INV-8003', N'CLOSED', 3001, 1, 2001, N'POS-1', 1, 1, 4.72, 0, 0, 0, 1);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
+    (8001, 1, 301, 2.5, 2, 5.5, 1, 10, 1), (8002, 1, 301, 2.5, 1, 2.75, 1, 10, 1), (8003, 1, 302, 4, 1, 4.72, 2, 18, 1);
+INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, PaymentDate, site_id) VALUES
+    (8001, 8001, 1, 5.5, 5.5, 0, '2030-01-15 12:00', 1), (8003, 8003, 1, 4.72, 4.72, 0, '2030-01-15 13:00', 1);
+-- Transaction 8004: an open order whose pizza slices and first soda went to the kitchen (a kitchen order ticket printed), the second soda not yet
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (8004, '2030-01-15 18:00', 14.94, 1.94, 14.94, N'INV-8004', N'OPEN', 2, 1, 2001, N'POS-1', 1, 0, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, KOTPrintCount, site_id) VALUES
+    (8004, 1, 302, 4, 2, 9.44, 2, 18, 1, 1), (8004, 2, 301, 2.5, 1, 2.75, 1, 10, 1, 1), (8004, 3, 301, 2.5, 1, 2.75, 1, 10, NULL, 1);
+-- Transaction 8005: two sodas paid by credit card (payment mode 2, Adyen), to be reversed with the card payment refunded
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (8005, '2030-01-15 19:00', 5.5, 0.5, 5.5, N'INV-8005', N'CLOSED', 1, 1, 2001, N'POS-1', 1, 2, 0, 5.5, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES (8005, 1, 301, 2.5, 2, 5.5, 1, 10, 1);
+INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, CreditCardNumber, NameOnCreditCard, Reference, PaymentDate, site_id) VALUES
+    (8005, 8005, 2, 5.5, 5.5, 0, N'************1111', N'ADA MOREAU', N'PSP-8005', '2030-01-15 19:00', 1);
+-- Card LOYAL-8001 of Mia (customer 3002): its consumption rule prices a soda (301) at 1.00, a hundred times
+INSERT INTO cards (card_id, card_number, customer_id, credits, courtesy, bonus, time, ticket_count, face_value, issue_date, valid_flag, refund_flag, PrimaryCard) VALUES
+    (8001, N'LOYAL-8001', 3002, 0, 0, 0, 0, 0, 0, '2029-12-01', N'Y', N'N', N'Y');
+INSERT INTO CardCreditPlus (CardCreditPlusId, Card_Id, CreditPlus, CreditPlusBalance, CreditPlusType, PeriodFrom, PeriodTo, Remarks, site_id, IsActive) VALUES
+    (8001, 8001, 0, 0, N'A', '2029-12-01', '2030-12-31', N'Soda offer', 1, 1);
+INSERT INTO CardCreditPlusConsumption (PkId, CardCreditPlusId, Productid, DiscountedPrice, ConsumptionBalance, ConsumptionQty, site_id) VALUES
+    (8001, 8001, 301, 1, 100, 100, 1);
+-- Reservation 8101 of Ben on 2030-01-16 at 14:00: the party package (a booking product) with the sodas and pizza slices of the package
+-- (combo entries 8001 and 8002 of ComboProductDTO.json) and ten party jumps added (combo entry 8003)
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id, Remarks,
+                        CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (8101, '2030-01-16 14:00', 165, 15, 165, NULL, N'BOOKING', 2, 1, 2001, N'POS-1', 1, N'Ben birthday, 10 guests', 0, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, ParentLineId, comboProductId, Remarks, site_id) VALUES
+    (8101, 1, 3012, 50, 1, 55, 1, 10, NULL, NULL, NULL, 1), (8101, 2, 301, 0, 10, 0, 1, 10, 1, 8001, N'Served cold', 1),
+    (8101, 3, 302, 0, 4, 0, 2, 18, 1, 8002, NULL, 1), (8101, 4, 3014, 10, 10, 110, 1, 10, 1, 8003, NULL, 1);
+INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
+    (8101, N'Ben birthday party', N'RSV-8101', 8101, NULL, '2030-01-16 14:00', '2030-01-16 16:00', 10, N'BOOKED', NULL, 1);
