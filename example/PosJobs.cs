@@ -6,7 +6,6 @@ using System.Linq;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Communication;
 using Meldavel.Fennetix.POS;
-using Meldavel.Fennetix.Product;
 
 namespace Meldavel.Fennetix.Transaction.Example
 {
