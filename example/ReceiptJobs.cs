@@ -40,20 +40,21 @@ namespace Meldavel.Fennetix.Transaction.Example
                 } },
             { "trx-card-pay", (c, a) =>
                 {
-                    // the POS prices the lines, then closes the sale paid by the card it read: its credits pay the net amount
+                    // the POS prices the lines, then closes the sale paid by the card it read: its card balance credit plus pays first, its credits the rest
                     Card card = new Card(a[0], c.GetUserId(), new Utilities(c));
                     TransactionDTO request = new TransactionDTO { PrimaryCard = card.CardNumber, TransactionLinesDTOList = new List<TransactionLineDTO>
                         { new TransactionLineDTO { ProductId = int.Parse(a[1]), Quantity = decimal.Parse(a[2]), ClientGuid = Guid.NewGuid().ToString() } } };
                     TransactionBL transactionBL = new TransactionBL(c, request);
-                    decimal amount = transactionBL.ApplyDebitCardPayment().TransactionNetAmount ?? 0;
+                    double amount = (double)(transactionBL.ApplyDebitCardPayment().TransactionNetAmount ?? 0);
+                    double creditPlus = Math.Min(card.CreditPlusCardBalance, amount);
                     request.CommitTransaction = request.CloseTransaction = true;
-                    request.TrxPaymentsDTOList = new List<TransactionPaymentsDTO> { new TransactionPaymentsDTO { PaymentModeId = 2001, CardId = card.card_id, Amount = (double)amount,
-                        paymentModeDTO = new PaymentMode(c, 2001, null, false, false).GetPaymentModeDTO, PaymentDate = ServerDateTime.Now } };
+                    request.TrxPaymentsDTOList = new List<TransactionPaymentsDTO> { new TransactionPaymentsDTO { PaymentModeId = 2001, CardId = card.card_id, Amount = amount - creditPlus,
+                        PaymentUsedCreditPlus = creditPlus, paymentModeDTO = new PaymentMode(c, 2001, null, false, false).GetPaymentModeDTO, PaymentDate = ServerDateTime.Now } };
                     TransactionDTO saved = transactionBL.ApplyDebitCardPayment();
                     return new { saved.TransactionId, saved.TransactionNumber, saved.Status, saved.TransactionNetAmount,
-                        Payments = new Utilities(c).executeDataTable("select PaymentId, PaymentModeId, CardId, Amount from TrxPayments where TrxId = @trxId",
+                        Payments = new Utilities(c).executeDataTable("select PaymentId, PaymentModeId, CardId, CardCreditPlusId, Amount from TrxPayments where TrxId = @trxId",
                             new System.Data.SqlClient.SqlParameter("@trxId", saved.TransactionId)),
-                        CardCreditsAfter = new AccountBL(c, card.card_id).AccountDTO.Credits };
+                        CardCreditsAfter = new AccountBL(c, card.card_id).AccountDTO.Credits, CardCreditPlusBalanceAfter = new Card(a[0], c.GetUserId(), new Utilities(c)).CreditPlusCardBalance };
                 } },
             { "trx-assign-rider", (c, a) => Riders(new TransactionBL(c, int.Parse(a[0])).AssignRider(new TransactionDeliveryDetailsDTO { RiderId = int.Parse(a[1]) })) },
             { "trx-unassign-rider", (c, a) =>

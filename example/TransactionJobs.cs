@@ -34,7 +34,8 @@ namespace Meldavel.Fennetix.Transaction.Example
                     Card card = new Card(a[0], c.GetUserId(), u);
                     Transaction trx = new Transaction(u);
                     string message = string.Empty;
-                    if (trx.createTransactionLine(card, Int(a, 1), Dec(a, 2), ref message) != 0 || Pay(trx, 1, ref message) != 0)
+                    if ((a.Length > 3 ? trx.createTransactionLine(card, Int(a, 1), double.Parse(a[3], CultureInfo.InvariantCulture), Dec(a, 2), ref message)
+                        : trx.createTransactionLine(card, Int(a, 1), Dec(a, 2), ref message)) != 0 || Pay(trx, 1, ref message) != 0)
                     {
                         return message;
                     }
@@ -50,6 +51,52 @@ namespace Meldavel.Fennetix.Transaction.Example
                             { new KeyValuePair<Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters, string>(Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters.CARD_ID, account.AccountId.ToString()) })
                             .Select(d => new { d.DiscountId, d.ExpiryDate })
                     };
+                } },
+            { "trx-card-children", (c, a) =>
+                {
+                    // a card sale whose lines for the child cards (a card deposit, or a variable card on issued cards, at the price given) are
+                    // children of the parent card's line: the save moves that line's credits, bonus, courtesy and tickets to the child cards and links them
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    Transaction.TransactionLine parentLine = new Transaction.TransactionLine();
+                    if (trx.createTransactionLine(new Card(a[0], c.GetUserId(), u), Int(a, 1), -1, 1, null, ref message, parentLine) != 0)
+                    {
+                        return message;
+                    }
+                    foreach (string child in a.Skip(4))
+                    {
+                        if (trx.createTransactionLine(new Card(child, c.GetUserId(), u), Int(a, 2), double.Parse(a[3], CultureInfo.InvariantCulture), 1, parentLine, ref message) != 0)
+                        {
+                            return message;
+                        }
+                    }
+                    if (Pay(trx, 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    return new { Sale = Summary(trx, message), Cards = Cards(u, new[] { a[0] }.Concat(a.Skip(4))), Links = a.Skip(4).Select(n => new Card(n, c.GetUserId(), u)).Select(child => new
+                        {
+                            child.CardNumber, ParentCardIds = new Meldavel.Fennetix.CardCore.ParentChildCardsListBL(c).GetParentChildCardsDTOList(new List<KeyValuePair<Meldavel.Fennetix.CardCore.ParentChildCardsDTO.SearchByParameters, string>>
+                            {
+                                new KeyValuePair<Meldavel.Fennetix.CardCore.ParentChildCardsDTO.SearchByParameters, string>(Meldavel.Fennetix.CardCore.ParentChildCardsDTO.SearchByParameters.CHILD_CARD_ID, child.card_id.ToString()),
+                                new KeyValuePair<Meldavel.Fennetix.CardCore.ParentChildCardsDTO.SearchByParameters, string>(Meldavel.Fennetix.CardCore.ParentChildCardsDTO.SearchByParameters.IS_ACTIVE, "1")
+                            }).Select(l => l.ParentCardId)
+                        }) };
+                } },
+            { "trx-card-time", (c, a) =>
+                {
+                    // a card sale whose card lines the POS marks for conversion into play time: the save turns their credits into minutes
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    string conversion = Guid.NewGuid().ToString();
+                    if (trx.createTransactionLine(new Card(a[0], c.GetUserId(), u), Int(a, 1), Dec(a, 2), ref message) != 0
+                        || Pay(trx, 1, ref message, t => t.TrxLines.Where(l => l.LineValid && l.card != null).ToList().ForEach(l => { l.MultiPointConversionRequired = true; l.ConvertToTimeGuid = conversion; })) != 0)
+                    {
+                        return message;
+                    }
+                    return new { Sale = Summary(trx, message), Cards = Cards(u, new[] { a[0] }) };
                 } },
             { "trx-attraction", (c, a) =>
                 {
@@ -323,6 +370,14 @@ namespace Meldavel.Fennetix.Transaction.Example
                 Lines = (dto.TransactionLinesDTOList ?? new List<TransactionLineDTO>()).Select(l => new { l.LineId, l.ProductName, l.Amount, l.CancelledTime }),
                 Message = message
             };
+        }
+
+        /// <summary>The balances of the cards as their rows hold them.</summary>
+        private static object Cards(Utilities utilities, IEnumerable<string> cardNumbers)
+        {
+            List<string> numbers = cardNumbers.ToList();
+            return utilities.executeDataTable("select card_id, card_number, credits, bonus, courtesy, time, ticket_count from cards where valid_flag = 'Y' and card_number in ("
+                + string.Join(", ", numbers.Select((n, i) => "@n" + i)) + ") order by card_id", numbers.Select((n, i) => new System.Data.SqlClient.SqlParameter("@n" + i, n)).ToArray());
         }
 
         private static object Summary(Transaction trx, string message)

@@ -475,19 +475,21 @@ CREATE TABLE AttractionBookings (
 GO
 
 -- Seats of attraction bookings; used by src/AttractionBookingSummaryViewDataHandler.cs
--- Seats of attraction bookings; used by src/Transaction.9.cs, Transaction.32.cs, Transaction.33.cs, TransactionUtils.6.cs
+-- Seats of attraction bookings (with the card each seat is for), written by the product module stand-in; used by src/Transaction.9.cs, Transaction.32.cs, Transaction.33.cs, TransactionUtils.6.cs
 CREATE TABLE AttractionBookingSeats (
-    BookingSeatId int NOT NULL PRIMARY KEY,
+    BookingSeatId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     BookingId int NULL,
-    SeatId int NULL
+    SeatId int NULL,
+    CardId int NULL
 );
 GO
 
 -- Seats of facilities; used by src/AttractionBookingSummaryViewDataHandler.cs
--- Seats of facilities; used by src/Transaction.32.cs, Transaction.33.cs
+-- Seats of facilities (the facility each is in, read by the product module stand-in); used by src/Transaction.32.cs, Transaction.33.cs
 CREATE TABLE FacilitySeats (
     SeatId int NOT NULL PRIMARY KEY,
-    SeatName nvarchar(100) NULL
+    SeatName nvarchar(100) NULL,
+    FacilityId int NULL
 );
 GO
 
@@ -1077,6 +1079,16 @@ CREATE TABLE cardDiscounts (
 );
 GO
 
+-- Parent and child card links, written by the POS stand-in when a card sale links child cards to their parent; read by the card core stand-in (src/Transaction.15.cs)
+CREATE TABLE ParentChildCards (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    ParentCardId int NULL,
+    ChildCardId int NULL,
+    IsActive bit NULL DEFAULT 1,
+    LastUpdatedDate datetime NULL DEFAULT getdate()
+);
+GO
+
 -- Custom data values by custom data set (a view in the real platform, written here as a plain table); used by src/Transaction.33.cs
 CREATE TABLE CustomDataView (
     CustomDataSetId int NULL,
@@ -1219,8 +1231,9 @@ CREATE TABLE NotificationTagIssued (
 );
 GO
 
--- Card tasks (special pricing, sales return, transfers, consolidations); used by src/Transaction.8.cs, Transaction.10.cs, TransactionUtils.3.cs
+-- Card tasks (special pricing, sales return, transfers, consolidations, child card links, credits to time), written by the POS stand-in; used by src/Transaction.8.cs, Transaction.10.cs, TransactionUtils.3.cs
 CREATE TABLE tasks (
+    task_id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     task_type_id int NULL,
     TrxId int NULL,
     card_id int NULL,
@@ -1233,7 +1246,8 @@ CREATE TABLE tasks (
     consolidate_card3 int NULL,
     consolidate_card4 int NULL,
     consolidate_card5 int NULL,
-    task_date datetime NULL
+    task_date datetime NULL,
+    Remarks nvarchar(2000) NULL
 );
 GO
 

@@ -1,6 +1,6 @@
 // Stand-in for the platform's card core module (Meldavel.Fennetix.CardCore): the card snapshot DTO,
 // card discounts in the table cardDiscounts, which the library's SQL updates too, and parent-child card
-// links (ParentChildCardsDTO.json), kept in memory.
+// links in the table ParentChildCards (written when a card sale links child cards to their parent).
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -39,7 +39,7 @@ namespace Meldavel.Fennetix.CardCore
         public int MembershipRewardsId { get; set; } = -1;
         public string ExpireWithMembership { get; set; } = "N";
         public int SubscriptionBillingScheduleId { get; set; } = -1;
-        public CardCoreDTO.CardValidityStatus ValidityStatus { get; set; }
+        public CardCoreDTO.CardValidityStatus ValidityStatus { get; set; } = CardCoreDTO.CardValidityStatus.DATE_RANGE;
     }
 
     public class CardDiscountsBL
@@ -89,8 +89,9 @@ namespace Meldavel.Fennetix.CardCore
         public ParentChildCardsDTO() { }
         public ParentChildCardsDTO(int id, int parentCardId, int childCardId, bool isActive, int dailyLimitPercentage, string guid)
         {
-            ParentCardId = parentCardId; ChildCardId = childCardId; IsActive = isActive;
+            Id = id; ParentCardId = parentCardId; ChildCardId = childCardId; IsActive = isActive;
         }
+        public int Id { get; set; } = -1;
         public int ParentCardId { get; set; } = -1;
         public int ChildCardId { get; set; } = -1;
         public bool IsActive { get; set; } = true;
@@ -102,7 +103,7 @@ namespace Meldavel.Fennetix.CardCore
 
         public List<ParentChildCardsDTO> GetParentChildCardsDTOList(List<KeyValuePair<ParentChildCardsDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<ParentChildCardsDTO> result = StandInRecords.Get<ParentChildCardsDTO>();
+            IEnumerable<ParentChildCardsDTO> result = StandInTable.Select<ParentChildCardsDTO>("ParentChildCards", null, "1 = 1 order by Id", sqlTransaction);
             foreach (KeyValuePair<ParentChildCardsDTO.SearchByParameters, string> p in searchParameters)
             {
                 string v = p.Value;

@@ -1,15 +1,17 @@
 // Stand-in for the platform's POS module (Meldavel.Fennetix.POS): POS machines, their printers and
 // printer override options and rules from the data folder (POSMachineDTO.json,
 // POSMachineContainerDTO.json, POSPrinterDTO.json, POSPrinterOverrideOptionsDTO.json); POS tasks
-// (card transfers, consolidations, special pricing, ...) kept in memory as TaskDTO records, transfers and
-// consolidations moving the balances of the card accounts (table cards); a
-// printer stand-in that prints nothing; card lookups through Card; a card-roaming remote client
+// (card transfers, consolidations, special pricing, ...) kept in the table tasks (their types in task_type),
+// which do their work on the cards' rows: transfers, consolidations (with the cards' entitlements), balance
+// transfers from a parent card to its child cards, child card links (table ParentChildCards) and credits
+// turned into play time (one minute a credit); a printer stand-in that prints nothing; card lookups through Card; a card-roaming remote client
 // that answers nothing. The last transaction number of a POS comes from trx_header (SQL).
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
 using Meldavel.Core.Utilities;
+using Meldavel.Fennetix.CardCore;
 using Meldavel.Fennetix.Customer.Accounts;
 using Meldavel.Fennetix.Transaction;
 
@@ -149,33 +151,54 @@ namespace Meldavel.Fennetix.POS
         }
     }
 
-    /// <summary>A POS task, kept in memory (TaskDTO.json).</summary>
+    /// <summary>A POS task, a row of the table tasks; the ids that do not apply are null.</summary>
     public class TaskDTO
     {
         public int TaskId { get; set; } = -1;
-        public string TaskType { get; set; }
-        public List<int> CardIdList { get; set; } = new List<int>();
+        public int TaskTypeId { get; set; } = -1;
+        public int? CardId { get; set; }
         public decimal Value { get; set; }
-        public int TrxId { get; set; } = -1;
-        public int TrxLineId { get; set; } = -1;
+        public int? TrxId { get; set; }
+        public int? Attribute1 { get; set; }
+        public int? Attribute2 { get; set; }
+        public int? TransferToCardId { get; set; }
+        public int? ConsolidateCard1 { get; set; }
+        public int? ConsolidateCard2 { get; set; }
+        public int? ConsolidateCard3 { get; set; }
+        public int? ConsolidateCard4 { get; set; }
+        public int? ConsolidateCard5 { get; set; }
         public string Remarks { get; set; }
         public DateTime TaskDate { get; set; }
     }
 
-    /// <summary>POS tasks on cards: each is recorded as a TaskDTO; transfers and consolidations move the card balances.</summary>
+    /// <summary>POS tasks on cards: each is a row of tasks, in the caller's SQL transaction, and does its work on the cards' rows.</summary>
     public class TaskProcs
     {
-        public enum TaskTypes { SPECIALPRICING, SALESRETURNEXCHANGE }
+        public enum TaskTypes { SPECIALPRICING, SALESRETURNEXCHANGE, BALANCETRANSFER, LINKCHILDCARD, CONSOLIDATE, TRANSFERCARD, CONVERTCREDITSFORTIME }
+        private static readonly Dictionary<string, string> columns = new Dictionary<string, string>
+        {
+            { "TaskId", "task_id" }, { "TaskTypeId", "task_type_id" }, { "CardId", "card_id" }, { "Value", "value_loaded" }, { "TransferToCardId", "transfer_to_card_id" },
+            { "ConsolidateCard1", "consolidate_card1" }, { "ConsolidateCard2", "consolidate_card2" }, { "ConsolidateCard3", "consolidate_card3" },
+            { "ConsolidateCard4", "consolidate_card4" }, { "ConsolidateCard5", "consolidate_card5" }, { "TaskDate", "task_date" }
+        };
+        private const int MINUTES_PER_CREDIT = 1;
         private readonly Utilities utilities;
         public TaskProcs(Utilities utilities) { this.utilities = utilities; }
 
-        private bool Record(string taskType, IEnumerable<int> cardIds, decimal value, int trxId, int trxLineId, string remarks)
+        private static int? Id(int id) { return id > -1 ? id : (int?)null; }
+
+        /// <summary>Saves the task as a row of tasks with the id of its type in task_type; a type that is not set up throws.</summary>
+        private static bool Record(string taskType, TaskDTO taskDTO, SqlTransaction sqlTransaction)
         {
-            StandInRecords.Save(new TaskDTO
+            object taskTypeId = new DataAccessHandler().executeScalar("select task_type_id from task_type where task_type = @taskType",
+                new[] { new SqlParameter("@taskType", taskType) }, sqlTransaction);
+            if (taskTypeId == null || taskTypeId == DBNull.Value)
             {
-                TaskId = StandInRecords.NextId<TaskDTO>(t => t.TaskId), TaskType = taskType, CardIdList = cardIds.ToList(), Value = value,
-                TrxId = trxId, TrxLineId = trxLineId, Remarks = remarks, TaskDate = ServerDateTime.Now
-            });
+                throw new EntityNotFoundException("Task type " + taskType + " is not set up");
+            }
+            taskDTO.TaskTypeId = Convert.ToInt32(taskTypeId);
+            taskDTO.TaskDate = ServerDateTime.Now;
+            StandInTable.Save("tasks", "TaskId", columns, taskDTO, sqlTransaction);
             return true;
         }
 
@@ -183,19 +206,72 @@ namespace Meldavel.Fennetix.POS
             int attribute1, int trxId, string remarks, SqlTransaction sqlTransaction, int attribute2 = -1, int attribute3 = -1, int attribute4 = -1, int attribute5 = -1,
             int sourceTrxId = -1, int parentTaskId = 0)
         {
-            Record(taskType, new[] { cardId, transferToCardId, consolidateCardId1, consolidateCardId2, consolidateCardId3 }.Where(id => id > -1), (decimal)value,
-                trxId > -1 ? trxId : sourceTrxId, -1, remarks);
+            Record(taskType, new TaskDTO { CardId = Id(cardId), Value = (decimal)value, TransferToCardId = Id(transferToCardId), ConsolidateCard1 = Id(consolidateCardId1),
+                ConsolidateCard2 = Id(consolidateCardId2), ConsolidateCard3 = Id(consolidateCardId3), Attribute1 = Id(attribute1), Attribute2 = Id(attribute2),
+                TrxId = Id(trxId > -1 ? trxId : sourceTrxId), Remarks = remarks }, sqlTransaction);
         }
 
+        /// <summary>The share of an amount that the card at the index gets when it is split among count cards: whole shares, the rest to the first card.</summary>
+        private static decimal Share(decimal amount, int count, int index)
+        {
+            decimal share = Math.Floor(amount / count);
+            return index == 0 ? amount - share * (count - 1) : share;
+        }
+
+        /// <summary>
+        /// The credits, bonus, courtesy and tickets given leave the parent card and are split among the child cards, each transfer a
+        /// task of the transaction; false with a message when a card has no account or the parent has less than it gives.
+        /// </summary>
         public bool BalanceTransferWithCreditPlus(int fromCardId, List<int> toCardIdList, decimal credits, decimal bonus, decimal courtesy, decimal tickets, string remarks,
             ref string message, int trxId, int trxLineId, SqlTransaction sqlTransaction)
         {
-            return Record("BalanceTransferWithCreditPlus", new[] { fromCardId }.Concat(toCardIdList), credits + bonus + courtesy + tickets, trxId, trxLineId, remarks);
+            AccountDTO from = Accounts.Get(fromCardId, sqlTransaction);
+            List<AccountDTO> children = toCardIdList.Select(id => Accounts.Get(id, sqlTransaction)).ToList();
+            if (from == null || children.Contains(null))
+            {
+                message = "Card " + (from == null ? fromCardId : toCardIdList[children.IndexOf(null)]) + " has no account";
+                return false;
+            }
+            if ((from.Credits ?? 0) < credits || (from.Bonus ?? 0) < bonus || (from.Courtesy ?? 0) < courtesy || (from.TicketCount ?? 0) < tickets)
+            {
+                message = "Card " + from.TagNumber + " has less than it transfers";
+                return false;
+            }
+            from.Credits -= credits; from.Bonus -= bonus; from.Courtesy -= courtesy; from.TicketCount -= (int)tickets;
+            from.LastUpdateDate = ServerDateTime.Now;
+            Accounts.Save(from, sqlTransaction);
+            for (int i = 0; i < children.Count; i++)
+            {
+                AccountDTO child = children[i];
+                child.Credits = (child.Credits ?? 0) + Share(credits, children.Count, i); child.Bonus = (child.Bonus ?? 0) + Share(bonus, children.Count, i);
+                child.Courtesy = (child.Courtesy ?? 0) + Share(courtesy, children.Count, i); child.TicketCount = (child.TicketCount ?? 0) + (int)Share(tickets, children.Count, i);
+                child.LastUpdateDate = ServerDateTime.Now;
+                Accounts.Save(child, sqlTransaction);
+                Record(TaskTypes.BALANCETRANSFER.ToString(), new TaskDTO { CardId = fromCardId, TransferToCardId = child.AccountId, Value = Share(credits, children.Count, i),
+                    TrxId = Id(trxId), Remarks = remarks }, sqlTransaction);
+            }
+            return true;
         }
 
+        /// <summary>Each child card gets an active link to the parent (ParentChildCards), in place of a link it had to another parent.</summary>
         public void LinkChildCard(int parentCardId, SqlTransaction sqlTransaction, int[] childCardIds)
         {
-            Record("LinkChildCard", new[] { parentCardId }.Concat(childCardIds), 0, -1, -1, null);
+            foreach (int childCardId in childCardIds)
+            {
+                List<ParentChildCardsDTO> links = StandInTable.Select<ParentChildCardsDTO>("ParentChildCards", null, "ChildCardId = @childCardId and IsActive = 1", sqlTransaction,
+                    new SqlParameter("@childCardId", childCardId));
+                if (links.Exists(l => l.ParentCardId == parentCardId))
+                {
+                    continue;
+                }
+                foreach (ParentChildCardsDTO link in links)
+                {
+                    link.IsActive = false;
+                    StandInTable.Save("ParentChildCards", "Id", null, link, sqlTransaction);
+                }
+                StandInTable.Save("ParentChildCards", "Id", null, new ParentChildCardsDTO(-1, parentCardId, childCardId, true, -1, null), sqlTransaction);
+                Record(TaskTypes.LINKCHILDCARD.ToString(), new TaskDTO { CardId = parentCardId, TransferToCardId = childCardId }, sqlTransaction);
+            }
         }
 
         /// <summary>Moves the balances of an account into another; the emptied account is invalidated when asked.</summary>
@@ -211,7 +287,10 @@ namespace Meldavel.Fennetix.POS
             Accounts.Save(from, sqlTransaction);
         }
 
-        /// <summary>The balances of the first count - 1 cards go to the last of them; false with a message when a card has no account.</summary>
+        /// <summary>
+        /// The balances of the first count - 1 cards go to the last of them, with their games, credit plus and discounts when
+        /// consolidateEntitlements is set; false with a message when a card has no account.
+        /// </summary>
         public bool Consolidate(List<Card> cards, int count, string remarks, ref string message, SqlTransaction sqlTransaction, bool consolidateEntitlements, bool invalidateCards)
         {
             List<AccountDTO> accounts = cards.Take(count).Select(c => Accounts.Get(c.card_id, sqlTransaction)).ToList();
@@ -220,9 +299,21 @@ namespace Meldavel.Fennetix.POS
                 message = "Card " + cards[accounts.IndexOf(null)].CardNumber + " has no account";
                 return false;
             }
-            accounts.Take(count - 1).ToList().ForEach(a => Move(a, accounts[count - 1], invalidateCards, sqlTransaction));
-            Accounts.Save(accounts[count - 1], sqlTransaction);
-            return Record("Consolidate", cards.Take(count).Select(c => c.card_id), 0, -1, -1, remarks);
+            AccountDTO into = accounts[count - 1];
+            foreach (AccountDTO from in accounts.Take(count - 1))
+            {
+                Move(from, into, invalidateCards, sqlTransaction);
+                if (consolidateEntitlements)
+                {
+                    new DataAccessHandler().executeUpdateQuery(@"update cardGames set card_id = @into where card_id = @from; update CardCreditPlus set Card_Id = @into where Card_Id = @from;
+                        update cardDiscounts set card_id = @into where card_id = @from",
+                        new[] { new SqlParameter("@into", into.AccountId), new SqlParameter("@from", from.AccountId) }, sqlTransaction);
+                }
+            }
+            Accounts.Save(into, sqlTransaction);
+            List<int?> sources = accounts.Take(count - 1).Select(a => (int?)a.AccountId).Concat(Enumerable.Repeat((int?)null, 5)).ToList();
+            return Record(TaskTypes.CONSOLIDATE.ToString(), new TaskDTO { CardId = into.AccountId, ConsolidateCard1 = sources[0], ConsolidateCard2 = sources[1],
+                ConsolidateCard3 = sources[2], ConsolidateCard4 = sources[3], ConsolidateCard5 = sources[4], Remarks = remarks }, sqlTransaction);
         }
 
         /// <summary>The account of fromCard moves to the number of toCard, a new account with its customer and balances; fromCard's is invalidated.</summary>
@@ -239,12 +330,28 @@ namespace Meldavel.Fennetix.POS
             Move(from, to, true, sqlTransaction);
             Accounts.Save(to, sqlTransaction);
             toCard.getCardDetails(to.AccountId, sqlTransaction);
-            return Record("transferCard", new[] { fromCard.card_id, toCard.card_id }, 0, trxId, -1, remarks);
+            return Record(TaskTypes.TRANSFERCARD.ToString(), new TaskDTO { CardId = fromCard.card_id, TransferToCardId = to.AccountId, TrxId = Id(trxId), Remarks = remarks }, sqlTransaction);
         }
 
+        /// <summary>
+        /// The credits given leave the card (found by its number when it is new to the caller) and come back as play time, one
+        /// minute a credit; false with a message when the card has no account or fewer credits.
+        /// </summary>
         public bool ConvertCreditsForTime(Card card, double credits, int trxId, int trxLineId, bool multiPointConversion, string remarks, ref string message, SqlTransaction sqlTransaction)
         {
-            return Record("ConvertCreditsForTime", new[] { card.card_id }, (decimal)credits, trxId, trxLineId, remarks);
+            AccountDTO account = card.card_id > -1 ? Accounts.Get(card.card_id, sqlTransaction)
+                : Accounts.All(sqlTransaction).FirstOrDefault(a => a.TagNumber == card.CardNumber && a.ValidFlag);
+            if (account == null || (account.Credits ?? 0) < (decimal)credits)
+            {
+                message = "Card " + card.CardNumber + (account == null ? " has no account" : " has fewer than " + credits + " credits");
+                return false;
+            }
+            account.Credits -= (decimal)credits;
+            account.Time = (account.Time ?? 0) + (decimal)credits * MINUTES_PER_CREDIT;
+            account.LastUpdateDate = ServerDateTime.Now;
+            Accounts.Save(account, sqlTransaction);
+            card.getCardDetails(account.AccountId, sqlTransaction);
+            return Record(TaskTypes.CONVERTCREDITSFORTIME.ToString(), new TaskDTO { CardId = account.AccountId, Value = (decimal)credits, TrxId = Id(trxId), Remarks = remarks }, sqlTransaction);
         }
     }
 

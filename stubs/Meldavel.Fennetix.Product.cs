@@ -1,8 +1,9 @@
 // Stand-in for the platform's product module (Meldavel.Fennetix.Product): facility maps and their
 // schedules from the data folder (FacilityMapDTO.json, FacilityMapScheduleContainerDTO.json), and
 // the business week (Monday to Sunday) of a date; products, their containers, combos, modifier sets
-// and availability; facilities, seats, facility waivers, master schedules and the schedules eligible
-// for a slot (from the facility map schedules); attraction bookings (in the table AttractionBookings); check-ins; reservations;
+// and availability; facilities, facility waivers, master schedules and the schedules eligible
+// for a slot (from the facility map schedules); the seats of facilities (in the table FacilitySeats); attraction bookings and
+// their seats (in the tables AttractionBookings and AttractionBookingSeats); check-ins; reservations;
 // subscription billing schedules; order type groups. Each record type is read from
 // <data folder>/<type name>.json and added to by the Save methods; orders live in the table orderHeader. Two methods read this library's
 // own tables through DataAccessHandler: the guests already booked on a facility map
@@ -587,7 +588,7 @@ namespace Meldavel.Fennetix.Product
         {
             List<AttractionBookingDTO> bookings = AttractionBookings.Live("AttractionScheduleId = @scheduleId and ScheduleFromDate = @from", null,
                 new SqlParameter("@scheduleId", scheduleId), new SqlParameter("@from", scheduleFromDate));
-            List<FacilitySeatsDTO> seats = StandInRecords.Get<FacilitySeatsDTO>().Where(s => s.FacilityId == facilityId).Select(StandInCopy.Of).ToList();
+            List<FacilitySeatsDTO> seats = StandInTable.Select<FacilitySeatsDTO>("FacilitySeats", null, "FacilityId = @facilityId order by SeatId", null, new SqlParameter("@facilityId", facilityId));
             foreach (FacilitySeatsDTO seat in seats)
             {
                 AttractionBookingDTO booking = bookings.Find(b => b.AttractionBookingSeatsDTOList != null && b.AttractionBookingSeatsDTOList.Exists(s => s.SeatId == seat.SeatId));
@@ -765,8 +766,9 @@ namespace Meldavel.Fennetix.Product
         public AttractionBookingSeatsDTO(int bookingSeatId, int bookingId, int seatId, int cardId, string guid, bool synchStatus, int siteId, int masterEntityId,
             string createdBy, DateTime creationDate, string lastUpdatedBy, DateTime lastUpdateDate, string seatName)
         {
-            BookingId = bookingId; SeatId = seatId; CardId = cardId; SeatName = seatName;
+            BookingSeatId = bookingSeatId; BookingId = bookingId; SeatId = seatId; CardId = cardId; SeatName = seatName;
         }
+        public int BookingSeatId { get; set; } = -1;
         public int BookingId { get; set; } = -1;
         public int SeatId { get; set; } = -1;
         public string SeatName { get; set; }
@@ -866,6 +868,7 @@ namespace Meldavel.Fennetix.Product
             }
         }
 
+        /// <summary>Saves the booking and its seats (AttractionBookingSeats), each seat for the card given unless it has one.</summary>
         public void Save(int cardId = -1, SqlTransaction sqlTransaction = null)
         {
             AttractionBookings.Save(executionContext, AttractionBookingDTO, sqlTransaction);
@@ -876,6 +879,7 @@ namespace Meldavel.Fennetix.Product
                 {
                     seat.CardId = cardId;
                 }
+                StandInTable.Save("AttractionBookingSeats", "BookingSeatId", null, seat, sqlTransaction);
             }
         }
 
@@ -904,7 +908,7 @@ namespace Meldavel.Fennetix.Product
     /// <summary>
     /// The attraction bookings as rows of the table AttractionBookings, which the library's SQL reads too, each with the schedule,
     /// facility map and times of its day schedule (DayAttractionSchedule); a booking for a slot without an active day schedule
-    /// gets one. Seats are not kept.
+    /// gets one; each booking is read with its seats (AttractionBookingSeats, their names from FacilitySeats).
     /// </summary>
     public static class AttractionBookings
     {
@@ -917,9 +921,16 @@ namespace Meldavel.Fennetix.Product
                                                  LEFT OUTER JOIN AttractionSchedules asch ON asch.AttractionScheduleId = ds.AttractionScheduleId
                                                  LEFT OUTER JOIN AttractionPlays ap ON ap.AttractionPlayId = ds.AttractionPlayId) bookings";
 
+        private const string SEATS = @"(SELECT s.BookingSeatId, s.BookingId, s.SeatId, s.CardId, fs.SeatName
+                                          FROM AttractionBookingSeats s LEFT OUTER JOIN FacilitySeats fs ON fs.SeatId = s.SeatId) seats";
+
         public static List<AttractionBookingDTO> Where(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
         {
-            return StandInTable.Select<AttractionBookingDTO>(BOOKINGS, null, where + " order by BookingId", sqlTransaction, parameters);
+            List<AttractionBookingDTO> bookings = StandInTable.Select<AttractionBookingDTO>(BOOKINGS, null, where + " order by BookingId", sqlTransaction, parameters);
+            List<AttractionBookingSeatsDTO> seats = StandInTable.Select<AttractionBookingSeatsDTO>(SEATS, null, "BookingId in (SELECT BookingId FROM " + BOOKINGS + " WHERE "
+                + where + ") order by BookingSeatId", sqlTransaction, parameters);
+            bookings.ForEach(b => b.AttractionBookingSeatsDTOList = seats.Where(s => s.BookingId == b.BookingId).ToList());
+            return bookings;
         }
 
         /// <summary>The bookings that match and have not expired.</summary>

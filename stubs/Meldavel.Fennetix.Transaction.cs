@@ -1,14 +1,16 @@
 // Stand-ins of other platform modules that the Transaction files use in this library's namespace
 // (Meldavel.Fennetix.Transaction). Cards: Card and MifareCard read and write their account through the
-// accounts stand-in (the table cards) and their customer through the customer stand-in; the card
-// reader is a device, so nothing is read from or written to a physical card. Notification tags issued
+// accounts stand-in (the table cards; the credit plus figures from CardCreditPlus) and their customer
+// through the customer stand-in; the deposits held on a card for a locker allocation are the saved
+// deposit lines of the allocation's transaction (trx_lines); the card reader is a device, so nothing is read from or written to a physical card. Notification tags issued
 // with a line (NotificationTagIssuedDTO.json); random tag numbers of the lengths in the default
 // TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
 // Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
 // reference (ReservationDTO.json), moving the attraction bookings of a day schedule, and promotion prices
 // (ProductPromotionPrice.json); a reservation's booking transaction is loaded through TransactionUtils.
 // Credit plus consumption (CreditPlus): a card's consumption rules of the table CardCreditPlusConsumption price a
-// product while their balance lasts: their quantity less the saved lines that use them. DiscountApplicationHistoryDTO: one discount or coupon applied to a transaction.
+// product while their balance lasts: their quantity less the saved lines that use them; a card pays with its
+// card balance credit plus (CardCreditPlus), each part taken a payment of the transaction. DiscountApplicationHistoryDTO: one discount or coupon applied to a transaction.
 namespace Meldavel.Fennetix.Transaction
 {
     using System;
@@ -74,7 +76,7 @@ namespace Meldavel.Fennetix.Transaction
         public Card(string cardNumber, string loginId, Meldavel.Core.Utilities.Utilities utilities, SqlTransaction sqlTransaction = null) : this(utilities)
         {
             CardNumber = cardNumber;
-            Load(Accounts.All(sqlTransaction).FirstOrDefault(a => a.TagNumber == cardNumber && a.ValidFlag));
+            Load(Accounts.WithChildren(Accounts.All(sqlTransaction).FirstOrDefault(a => a.TagNumber == cardNumber && a.ValidFlag), true, sqlTransaction));
         }
         public Card(int cardId, string loginId, Meldavel.Core.Utilities.Utilities utilities, SqlTransaction sqlTransaction = null) : this(utilities)
         {
@@ -99,7 +101,7 @@ namespace Meldavel.Fennetix.Transaction
             return accountDTO;
         }
 
-        /// <summary>Takes the card's fields from its account; no account leaves a NEW card.</summary>
+        /// <summary>Takes the card's fields from its account (loaded with its child records); no account leaves a NEW card.</summary>
         private void Load(AccountDTO accountDTO)
         {
             if (accountDTO == null)
@@ -122,17 +124,19 @@ namespace Meldavel.Fennetix.Transaction
             valid_flag = accountDTO.ValidFlag ? 'Y' : 'N';
             primaryCard = accountDTO.PrimaryAccount ? "Y" : "N";
             last_update_time = accountDTO.LastUpdateDate;
+            CreditPlusCardBalance = Convert.ToDouble(Accounts.CreditPlusBalance(accountDTO, CreditPlusType.CARDLOAD, ServerDateTime.Now));
+            CreditPlusCredits = Convert.ToDouble(Accounts.CreditPlusBalance(accountDTO, CreditPlusType.GAMEPLAYCREDIT, ServerDateTime.Now));
         }
 
         private void SaveAccount(AccountDTO accountDTO, SqlTransaction sqlTransaction)
         {
             new AccountBL(Utilities == null ? null : Utilities.ExecutionContext, accountDTO).Save(sqlTransaction);
-            Load(accountDTO);
+            getCardDetails(accountDTO.AccountId, sqlTransaction);
         }
 
         public void getCardDetails(int cardId, SqlTransaction sqlTransaction)
         {
-            Load(Accounts.Get(cardId, sqlTransaction));
+            Load(Accounts.WithChildren(Accounts.Get(cardId, sqlTransaction), true, sqlTransaction));
         }
 
         /// <summary>Creates the card's account with what this sale adds to it.</summary>
@@ -208,8 +212,18 @@ namespace Meldavel.Fennetix.Transaction
             SaveAccount(Account(sqlTransaction), sqlTransaction);
         }
 
-        /// <summary>Deposits are transaction lines in the database, which this stand-in does not hold: none.</summary>
-        public double getOtherDeposits(LockerAllocationDTO lockerAllocationDTO) { return 0; }
+        /// <summary>The deposits (not the card deposit) held on the card for the allocation: the saved, not cancelled deposit lines of its transaction.</summary>
+        public double getOtherDeposits(LockerAllocationDTO lockerAllocationDTO)
+        {
+            if (lockerAllocationDTO == null)
+            {
+                return 0;
+            }
+            return Convert.ToDouble(new DataAccessHandler().executeScalar(@"select isnull(sum(l.price * l.quantity), 0) from trx_lines l, products p, product_type t
+                where l.TrxId = @trxId and l.card_id = @cardId and l.CancelledTime is null and p.product_id = l.product_id and t.product_type_id = p.product_type_id
+                  and t.product_type in ('DEPOSIT', 'LOCKERDEPOSIT')", new[] { new SqlParameter("@trxId", lockerAllocationDTO.TrxId),
+                new SqlParameter("@cardId", lockerAllocationDTO.CardId > -1 ? lockerAllocationDTO.CardId : card_id) }));
+        }
 
         /// <summary>Entitlements that a Mifare card carries on the card itself (a device): nothing is written or read.</summary>
         public void AddEntitlements(int productId) { }
@@ -510,9 +524,11 @@ namespace Meldavel.Fennetix.Transaction
 namespace Meldavel.Fennetix.Transaction
 {
     using System;
+    using System.Collections.Generic;
     using System.Data.SqlClient;
     using System.Linq;
     using Meldavel.Core.Utilities;
+    using Meldavel.Fennetix.Customer.Accounts;
 
     public class CreditPlus
     {
@@ -571,13 +587,35 @@ namespace Meldavel.Fennetix.Transaction
             return true;
         }
 
+        /// <summary>
+        /// Takes the amount off the card's card balance credit plus valid now, the one that ends first first, each part a payment of
+        /// the transaction in the debit card payment's mode with its CardCreditPlusId; throws when the balance is too small.
+        /// </summary>
         public void deductCreditPlus(int transactionId, int cardId, double creditPlusToDeduct, Transaction transaction, SqlTransaction sqlTransaction,
                                      int posTypeId, string loginId, int splitId, string paymentModeOTP)
         {
-            if (creditPlusToDeduct != 0)
+            AccountBL accountBL = new AccountBL(utilities.ExecutionContext, cardId, true, true, sqlTransaction);
+            List<AccountCreditPlusDTO> creditPlusList = Accounts.Usable(accountBL.AccountDTO, CreditPlusType.CARDLOAD, ServerDateTime.Now);
+            decimal left = Convert.ToDecimal(creditPlusToDeduct);
+            if (left < 0 || creditPlusList.Sum(c => c.CreditPlusBalance) < left)
             {
-                throw new ValidationException("Card has no credit plus balance");
+                throw new ValidationException("Card has too little credit plus balance for " + creditPlusToDeduct);
             }
+            Device.PaymentGateway.TransactionPaymentsDTO cardPayment = (transaction.TransactionPaymentsDTOList ?? new List<Device.PaymentGateway.TransactionPaymentsDTO>())
+                .Find(p => p.CardId == cardId && p.PaymentId == -1 && p.PaymentUsedCreditPlus == creditPlusToDeduct);
+            foreach (AccountCreditPlusDTO creditPlus in creditPlusList.TakeWhile(c => left > 0))
+            {
+                decimal taken = Math.Min(creditPlus.CreditPlusBalance, left);
+                creditPlus.CreditPlusBalance -= taken;
+                left -= taken;
+                new Device.PaymentGateway.TransactionPaymentsBL(utilities.ExecutionContext, new Device.PaymentGateway.TransactionPaymentsDTO
+                {
+                    TransactionId = transactionId, PaymentModeId = cardPayment == null ? -1 : cardPayment.PaymentModeId, CardId = cardId,
+                    CardCreditPlusId = creditPlus.AccountCreditPlusId, Amount = Convert.ToDouble(taken), PaymentDate = ServerDateTime.Now, SplitId = splitId,
+                    PaymentModeOTP = paymentModeOTP, CreatedBy = loginId, PosMachine = utilities.FennetixEnv.POSMachine, SiteId = utilities.ExecutionContext.GetSiteId()
+                }).Save(sqlTransaction);
+            }
+            accountBL.Save(sqlTransaction);
         }
     }
 }

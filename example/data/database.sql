@@ -182,3 +182,45 @@ INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_
     (2003, '2030-01-12 09:00', 30, 0, 30, N'WEB-2003', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 30, 0, 0);
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
     (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
+
+-- Card entitlement jobs (ids 7000-7999): POS task types, a variable card, cards with credit plus, an online sale whose temp card holds
+-- entitlements, locker deposits
+INSERT INTO task_type (task_type_id, task_type) VALUES (7001, N'SPECIALPRICING'), (7002, N'SALESRETURNEXCHANGE'), (7003, N'BALANCETRANSFER'), (7004, N'LINKCHILDCARD'),
+    (7005, N'CONSOLIDATE'), (7006, N'TRANSFERCARD'), (7007, N'CONVERTCREDITSFORTIME');
+-- A gift card of variable amount (loaded as card balance credit plus), a locker with a deposit of 5 (the default LockerDepositProductId 7002) and its return
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES
+    (7001, N'VARIABLECARD', N'Variable card', N'Y'), (7002, N'LOCKERDEPOSIT', N'Locker deposit', N'N'), (7003, N'LOCKER_RETURN', N'Locker return', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
+                      AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (7001, N'Gift card', 7001, 0, NULL, 0, 1, 0, 0, 0, 0, N'N', N'Y', N'N', N'N', N'Y', N'Y', N'N', N'N'),
+    (7002, N'Locker deposit', 7002, 0, NULL, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (7003, N'Locker with deposit', 15, 3, 1, 5, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (7004, N'Locker return', 7003, 0, NULL, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N');
+-- Cards GC007001 (the README's) and GC007002 of customer 1 with 20 of card balance credit plus (CARDLOAD) and no credits
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (7001, N'GC007001', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N'),
+    (7002, N'GC007002', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
+INSERT INTO CardCreditPlus (CardCreditPlusId, Card_Id, CreditPlus, CreditPlusBalance, CreditPlusType, PeriodFrom, PeriodTo, ExtendOnReload, Remarks, site_id, IsActive) VALUES
+    (7001, 7001, 20, 20, N'A', '2026-01-01', '2030-12-31', N'N', N'Gift card balance', 1, 1),
+    (7002, 7002, 20, 20, N'A', '2026-01-01', '2030-12-31', N'N', N'Gift card balance', 1, 1);
+-- Transaction 7001: a play card sold online for Ben on the temp card T0007001 (card 7003), which holds its games, a credit plus and a
+-- discount, to be executed onto the issued card GC007004 (card 7004, no entitlements) with trx-execute-online 7001 GC007004
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (7003, N'T0007001', 2, 20, 5, 0, 0, 0, 2, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N'),
+    (7004, N'GC007004', 2, 10, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (7001, '2030-01-14 09:00', 20, 0, 20, N'WEB-7001', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 20, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
+    (7001, 1, 311, 20, 1, 20, 7003, N'T0007001', 20, 5, 1);
+INSERT INTO cardGames (card_game_id, card_id, game_id, quantity, BalanceGames, Frequency, TrxId, TrxLineId, EntitlementType, IsActive, site_id) VALUES
+    (7001, 7003, 1, 5, 5, N'N', 7001, 1, N'GAMES', 1, 1);
+INSERT INTO CardCreditPlus (CardCreditPlusId, Card_Id, CreditPlus, CreditPlusBalance, CreditPlusType, PeriodFrom, PeriodTo, ExtendOnReload, Remarks, TrxId, LineId, site_id, IsActive) VALUES
+    (7003, 7003, 10, 10, N'A', '2026-01-01', '2030-12-31', N'N', N'Online bonus balance', 7001, 1, 1, 1);
+INSERT INTO cardDiscounts (CardDiscountId, card_id, discount_id, TransactionId, LineId, Expiry_Date, active_flag, ValidityStatus) VALUES
+    (7001, 7003, 2, 7001, 1, '2030-12-31', N'Y', N'DATE_RANGE');
+-- Card GC007005 of customer 1, for lockers with a deposit
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (7005, N'GC007005', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
+-- Two seats of the jump zone (facility 11), for attraction bookings with seats
+INSERT INTO FacilitySeats (SeatId, SeatName, FacilityId) VALUES (7001, N'Trampoline A', 11), (7002, N'Trampoline B', 11);
