@@ -71,7 +71,9 @@ namespace Meldavel.Fennetix.Transaction.Example
                     List<TransactionLineDTO> tempCardLines = transactionBL.TransactionDTO.TransactionLinesDTOList.Where(l => l.CardNumber != null && l.CardNumber.StartsWith("T")).ToList();
                     transactionBL.ExecuteOnlineTransaction(new Utilities(c), null, tempCardLines, a.Skip(1).ToList());
                     List<string> numbers = tempCardLines.Select(l => l.CardNumber).Concat(a.Skip(1)).ToList();
-                    return new Utilities(c).executeDataTable("select card_id, card_number, customer_id, valid_flag, credits, bonus from cards where card_number in ("
+                    return new Utilities(c).executeDataTable("select card_id, card_number, customer_id, valid_flag, credits, bonus, (select count(*) from cardGames g where g.card_id = c.card_id) games, "
+                        + "(select isnull(sum(CreditPlusBalance), 0) from CardCreditPlus p where p.Card_Id = c.card_id) credit_plus, "
+                        + "(select count(*) from cardDiscounts d where d.card_id = c.card_id) discounts from cards c where card_number in ("
                         + string.Join(", ", numbers.Select((n, i) => "@n" + i)) + ") order by card_id", numbers.Select((n, i) => new System.Data.SqlClient.SqlParameter("@n" + i, n)).ToArray());
                 } },
             { "trx-email-receipt", (c, a) => TransactionJobs.Prepared(c, int.Parse(a[0])).GenerateReceiptEMailFromTemplate(a[1]) },

@@ -183,10 +183,12 @@ INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_
 INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
     (2003, 1, 311, 20, 1, 20, 2002, N'T0002003', 20, 5, 1), (2003, 2, 312, 10, 1, 10, 2003, N'T0002004', 10, 0, 1);
 
--- Card entitlement jobs (ids 7000-7999): POS task types, a variable card, cards with credit plus, an online sale whose temp card holds
+-- Card entitlement jobs (ids 7000-7999, and card 1 of customer 1, moved here from AccountDTO.json with its id): POS task types, a variable card, cards with credit plus, an online sale whose temp card holds
 -- entitlements, locker deposits
 INSERT INTO task_type (task_type_id, task_type) VALUES (7001, N'SPECIALPRICING'), (7002, N'SALESRETURNEXCHANGE'), (7003, N'BALANCETRANSFER'), (7004, N'LINKCHILDCARD'),
     (7005, N'CONSOLIDATE'), (7006, N'TRANSFERCARD'), (7007, N'CONVERTCREDITSFORTIME');
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (1, N'A1B2C3D4', 1, 25, 5, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'Y');
 -- A gift card of variable amount (loaded as card balance credit plus), a locker with a deposit of 5 (the default LockerDepositProductId 7002) and its return
 INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES
     (7001, N'VARIABLECARD', N'Variable card', N'Y'), (7002, N'LOCKERDEPOSIT', N'Locker deposit', N'N'), (7003, N'LOCKER_RETURN', N'Locker return', N'N');
