@@ -1,8 +1,8 @@
 // Stand-ins of other platform modules that the Transaction files use in this library's namespace
 // (Meldavel.Fennetix.Transaction). Cards: Card and MifareCard read and write their account through the
-// accounts stand-in (the table cards; the credit plus figures from CardCreditPlus) and their customer
-// through the customer stand-in; the deposits held on a card for a locker allocation are the saved
-// deposit lines of the allocation's transaction (trx_lines); the card reader is a device, so nothing is read from or written to a physical card. Notification tags issued
+// accounts stand-in (the table cards, the credit plus figures from CardCreditPlus; the deposits held for a
+// locker allocation are the saved deposit lines of its transaction) and their customer through the customer stand-in; the card
+// reader is a device, so nothing is read from or written to a physical card. Notification tags issued
 // with a line (NotificationTagIssuedDTO.json); random tag numbers of the lengths in the default
 // TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
 // Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
