@@ -8,12 +8,22 @@ using Meldavel.Fennetix.Product;
 namespace Meldavel.Fennetix.Transaction
 {
     /// <summary>
-    /// Use cases of transactions run in this process. Each runs on a thread-pool task in its own database transaction.
+    /// Use cases of transactions run in this process. Each runs in its own database transaction.
     /// </summary>
     public class LocalTransactionUseCases : ITransactionUseCases
     {
         private static readonly Meldavel.Fennetix.logging.Logger log = new Meldavel.Fennetix.logging.Logger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         private readonly ExecutionContext executionContext;
+
+        /// <summary>
+        /// The status a check-in detail must have for each status it may be updated to: it is paused when checked in and checked
+        /// in again when paused.
+        /// </summary>
+        private static readonly Dictionary<CheckInStatus, CheckInStatus> statusUpdatedFrom = new Dictionary<CheckInStatus, CheckInStatus>
+        {
+            { CheckInStatus.PAUSED, CheckInStatus.CHECKEDIN },
+            { CheckInStatus.CHECKEDIN, CheckInStatus.PAUSED }
+        };
 
         /// <summary>
         /// Parameterized constructor
@@ -27,43 +37,53 @@ namespace Meldavel.Fennetix.Transaction
 
         /// <summary>
         /// Saves the given details of the check-in, status included, in one database transaction.
-        /// Every detail must belong to the check-in.
+        /// Every detail must belong to the check-in, and its status as saved must be the one its new status follows.
+        /// The work runs on the caller's thread and the task returned is complete, so a caller that does not wait for it
+        /// (the save of a pause or unpause line) finds the statuses saved, or the refusal thrown, when the call returns.
         /// </summary>
-        public async Task<List<CheckInDetailDTO>> UpdateCheckInStatus(int checkInId, List<CheckInDetailDTO> checkInDetailDTOList)
+        public Task<List<CheckInDetailDTO>> UpdateCheckInStatus(int checkInId, List<CheckInDetailDTO> checkInDetailDTOList)
         {
             log.LogMethodEntry(checkInId, checkInDetailDTOList);
-            return await Task<List<CheckInDetailDTO>>.Factory.StartNew(() =>
+            if (checkInDetailDTOList == null || checkInDetailDTOList.Exists(x => x == null || x.CheckInId != checkInId))
             {
-                if (checkInDetailDTOList == null || checkInDetailDTOList.Exists(x => x == null || x.CheckInId != checkInId))
+                string message = MessageContainerList.GetMessage(executionContext, "The check-in details to update are not those of check-in &1", checkInId);
+                log.Error(message);
+                throw new ValidationException(message);
+            }
+            List<CheckInDetailDTO> result = new List<CheckInDetailDTO>();
+            using (FennetixDBTransaction fennetixDBTrx = new FennetixDBTransaction())
+            {
+                try
                 {
-                    string message = MessageContainerList.GetMessage(executionContext, "The check-in details to update are not those of check-in {0}", checkInId);
-                    log.Error(message);
-                    throw new ValidationException(message);
-                }
-                List<CheckInDetailDTO> result = new List<CheckInDetailDTO>();
-                using (FennetixDBTransaction fennetixDBTrx = new FennetixDBTransaction())
-                {
-                    try
+                    fennetixDBTrx.BeginTransaction();
+                    foreach (CheckInDetailDTO checkInDetailDTO in checkInDetailDTOList)
                     {
-                        fennetixDBTrx.BeginTransaction();
-                        foreach (CheckInDetailDTO checkInDetailDTO in checkInDetailDTOList)
+                        CheckInDetailDTO savedCheckInDetailDTO = new CheckInDetailBL(executionContext, checkInDetailDTO.CheckInDetailId, false, false, fennetixDBTrx.SQLTrx).CheckInDetailDTO;
+                        if (savedCheckInDetailDTO == null || savedCheckInDetailDTO.CheckInId != checkInId)
                         {
-                            CheckInDetailBL checkInDetailBL = new CheckInDetailBL(executionContext, checkInDetailDTO);
-                            checkInDetailBL.Save(fennetixDBTrx.SQLTrx);
-                            result.Add(checkInDetailBL.CheckInDetailDTO);
+                            throw new ValidationException(MessageContainerList.GetMessage(executionContext, "The check-in details to update are not those of check-in &1", checkInId));
                         }
-                        fennetixDBTrx.EndTransaction();
+                        CheckInStatus previousStatus;
+                        if (!statusUpdatedFrom.TryGetValue(checkInDetailDTO.Status, out previousStatus) || savedCheckInDetailDTO.Status != previousStatus)
+                        {
+                            throw new ValidationException(MessageContainerList.GetMessage(executionContext, "Check-in detail &1 is &2; it can't be set &3",
+                                checkInDetailDTO.CheckInDetailId, savedCheckInDetailDTO.Status, checkInDetailDTO.Status));
+                        }
+                        CheckInDetailBL checkInDetailBL = new CheckInDetailBL(executionContext, checkInDetailDTO);
+                        checkInDetailBL.Save(fennetixDBTrx.SQLTrx);
+                        result.Add(checkInDetailBL.CheckInDetailDTO);
                     }
-                    catch (Exception ex)
-                    {
-                        fennetixDBTrx.RollBack();
-                        log.Error(ex);
-                        throw;
-                    }
+                    fennetixDBTrx.EndTransaction();
                 }
-                log.LogMethodExit(result);
-                return result;
-            });
+                catch (Exception ex)
+                {
+                    fennetixDBTrx.RollBack();
+                    log.Error(ex);
+                    throw;
+                }
+            }
+            log.LogMethodExit(result);
+            return Task.FromResult(result);
         }
     }
 }

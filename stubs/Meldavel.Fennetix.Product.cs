@@ -3,7 +3,7 @@
 // the business week (Monday to Sunday) of a date; products, their containers, combos, modifier sets
 // and availability; facilities, seats, facility waivers, master schedules and the schedules eligible
 // for a slot (from the facility map schedules); attraction bookings (in the table AttractionBookings); check-ins and their details
-// (in the tables CheckIns and CheckInDetails); reservations;
+// (in the tables CheckIns and CheckInDetails; a check-out refuses a guest not checked in or paused); reservations;
 // subscription billing schedules; order type groups. Each record type is read from
 // <data folder>/<type name>.json and added to by the Save methods; orders live in the table orderHeader. Two methods read this library's
 // own tables through DataAccessHandler: the guests already booked on a facility map
@@ -1051,11 +1051,16 @@ namespace Meldavel.Fennetix.Product
             StandInTable.Save("CheckIns", "CheckInId", null, CheckInDTO, sqlTransaction);
         }
 
-        /// <summary>Checks the details out now.</summary>
+        /// <summary>Checks the details out now; a detail not checked in (or paused) as saved is refused.</summary>
         public void PerformCheckOut(List<CheckInDetailDTO> checkInDetailDTOList, SqlTransaction sqlTransaction)
         {
             foreach (CheckInDetailDTO detail in checkInDetailDTOList ?? new List<CheckInDetailDTO>())
             {
+                CheckInDetailDTO saved = new CheckInDetailBL(null, detail.CheckInDetailId, false, false, sqlTransaction).CheckInDetailDTO;
+                if (saved == null || (saved.Status != CheckInStatus.CHECKEDIN && saved.Status != CheckInStatus.PAUSED))
+                {
+                    throw new ValidationException("Check-in detail " + detail.CheckInDetailId + " is not checked in");
+                }
                 detail.CheckOutTime = ServerDateTime.Now;
                 detail.Status = CheckInStatus.CHECKEDOUT;
                 new CheckInDetailBL(null, detail).Save(sqlTransaction);
