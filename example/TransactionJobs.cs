@@ -328,6 +328,9 @@ namespace Meldavel.Fennetix.Transaction.Example
                     }
                     return Pay(trx, 1, ref message) == 0 ? Rental(trx, rentalProductId, message) : message;
                 } },
+            { "trx-checkout", (c, a) => CheckInStatusSale(c, Int(a, 0), Int(a, 1)) },
+            { "trx-checkin-pause", (c, a) => CheckInStatusSale(c, Int(a, 0), Int(a, 1)) },
+            { "trx-checkin-unpause", (c, a) => CheckInStatusSale(c, Int(a, 0), Int(a, 1)) },
         };
 
         /// <summary>A new sale with one line made by addLine, priced; the refusal message when the line is refused.</summary>
@@ -405,6 +408,31 @@ namespace Meldavel.Fennetix.Transaction.Example
                 Allocations = trx.Utilities.executeDataTable("select TrxId, TrxLineId, ProductId, DepositAmount, Refunded, ReturnTrxId from RentalAllocation where TrxId = @trxId or ReturnTrxId = @trxId order by id",
                     new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id)),
                 Stock = new { InventoryProductCode = inventoryCode, Quantity = Inventory.getStock(inventoryCode, null, trx.Utilities.FennetixEnv.POSMachine, trx.Utilities.ExecutionContext.GetSiteId()) }
+            };
+        }
+
+        /// <summary>
+        /// A check-out, pause or unpause (resume) line of the product given for a guest of a check-in, as the POS makes it from the guest's
+        /// check-in detail and its check-in read back, paid in cash and saved; the detail's status read back after the save.
+        /// </summary>
+        private static object CheckInStatusSale(ExecutionContext c, int productId, int checkInDetailId)
+        {
+            CheckInDetailDTO detail = new CheckInDetailBL(c, checkInDetailId, false, false, null).CheckInDetailDTO;
+            if (detail == null)
+            {
+                return "No check-in detail " + checkInDetailId;
+            }
+            Transaction trx = new Transaction(new Utilities(c));
+            string message = string.Empty;
+            if (trx.createTransactionLine(null, productId, new CheckInBL(c, detail.CheckInId, true, true, null).CheckInDTO, detail, -1, 1, ref message) != 0 || Pay(trx, 1, ref message) != 0)
+            {
+                return message;
+            }
+            CheckInDetailDTO saved = new CheckInDetailBL(c, checkInDetailId, false, false, null).CheckInDetailDTO;
+            return new
+            {
+                Sale = Summary(trx, message),
+                CheckInDetail = new { saved.CheckInDetailId, saved.CheckInId, saved.Detail, saved.CheckInTime, saved.CheckOutTime, saved.CheckOutTrxId, Status = saved.Status.ToString() }
             };
         }
 

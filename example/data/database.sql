@@ -261,3 +261,24 @@ INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_i
     (8101, 3, 302, 0, 4, 0, 2, 18, 1, 8002, NULL, 1), (8101, 4, 3014, 10, 10, 110, 1, 10, 1, 8003, NULL, 1);
 INSERT INTO Bookings (BookingId, BookingName, ReservationCode, TrxId, CardId, FromDate, ToDate, Quantity, Status, Remarks, site_id) VALUES
     (8101, N'Ben birthday party', N'RSV-8101', 8101, NULL, '2030-01-16 14:00', '2030-01-16 16:00', 10, N'BOOKED', NULL, 1);
+
+-- Check-out, pause and resume jobs (issue 24, ids 9501-9599): the product type CHECK-OUT; a play zone check-out (9501), a pause
+-- (9502, a CHECK-OUT product whose PauseType in ProductsContainerDTO.json is Pause) and a resume (9503, a CHECK-IN product of
+-- PauseType UnPause), at no charge. Transaction 9501 sold four play zone check-ins on 2030-01-15 (check-in 9501, a detail per
+-- guest and line): Tag 9501 and Tag 9502 checked in, Tag 9503 paused, Tag 9504 not yet checked in at the gate (PENDING).
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES (9501, N'CHECK-OUT', N'Check-out', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
+                      AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (9501, N'Play zone check-out', 9501, 0, NULL, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (9502, N'Play zone pause', 9501, 0, NULL, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N'),
+    (9503, N'Play zone resume', 14, 0, NULL, NULL, NULL, NULL, NULL, NULL, NULL, N'N', N'N', N'N', N'N', N'N', N'N', N'N', N'N');
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (9501, '2030-01-15 10:00', 35.2, 3.2, 35.2, N'INV-9501', N'CLOSED', NULL, 1, 2001, N'POS-1', 1, 1, 35.2, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
+    (9501, 1, 321, 8, 1, 8.8, 1, 10, 1), (9501, 2, 321, 8, 1, 8.8, 1, 10, 1), (9501, 3, 321, 8, 1, 8.8, 1, 10, 1), (9501, 4, 321, 8, 1, 8.8, 1, 10, 1);
+INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, PaymentDate, site_id) VALUES (9501, 9501, 1, 35.2, 35.2, 0, '2030-01-15 10:00', 1);
+INSERT INTO CheckIns (CheckInId, CheckInTrxId, CardId, AccountNumber, AllowedTimeInMinutes) VALUES (9501, 9501, -1, NULL, 0);
+INSERT INTO CheckInDetails (CheckInDetailId, CheckInId, CardId, Detail, Status, CheckInTime, CheckOutTime, CheckInTrxId, CheckInTrxLineId, CheckOutTrxId, TrxLineId) VALUES
+    (9501, 9501, -1, N'Tag 9501', N'CHECKEDIN', '2030-01-15 10:00', NULL, 9501, 1, -1, -1), (9502, 9501, -1, N'Tag 9502', N'CHECKEDIN', '2030-01-15 10:00', NULL, 9501, 2, -1, -1),
+    (9503, 9501, -1, N'Tag 9503', N'PAUSED', '2030-01-15 10:00', NULL, 9501, 3, -1, -1), (9504, 9501, -1, N'Tag 9504', N'PENDING', NULL, NULL, 9501, 4, -1, -1);
