@@ -41,9 +41,7 @@ namespace Meldavel.Fennetix.Transaction
                     List<KeyValuePair<ComboProductDTO.SearchByParameters, string>> searchParameters = new List<KeyValuePair<ComboProductDTO.SearchByParameters, string>>();
                     searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.PRODUCT_ID, bookingProductTrxLine.ProductID.ToString()));
                     searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.SITE_ID, Utilities.ExecutionContext.GetSiteId().ToString()));
-                    // The active flag is inverted here. When package products are requested, combo
-                    // entries with IS_ACTIVE "0" are searched, otherwise those with "1".
-                    searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.IS_ACTIVE, packageProducts ? "0" : "1"));
+                    searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.ADDITIONAL_PRODUCT, packageProducts ? "0" : "1"));
                     List<ComboProductDTO> comboProductDTOList = comboProductList.GetComboProductDTOList(searchParameters);
                     if (comboProductDTOList != null && comboProductDTOList.Count > 0)
                     {
@@ -88,7 +86,7 @@ namespace Meldavel.Fennetix.Transaction
                     List<KeyValuePair<ComboProductDTO.SearchByParameters, string>> searchParameters = new List<KeyValuePair<ComboProductDTO.SearchByParameters, string>>();
                     searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.PRODUCT_ID, bookingProductTrxLine.ProductID.ToString()));
                     searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.SITE_ID, Utilities.ExecutionContext.GetSiteId().ToString()));
-                    searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.IS_ACTIVE, packageProducts ? "0" : "1"));
+                    searchParameters.Add(new KeyValuePair<ComboProductDTO.SearchByParameters, string>(ComboProductDTO.SearchByParameters.ADDITIONAL_PRODUCT, packageProducts ? "0" : "1"));
                     List<ComboProductDTO> comboProductDTOList = comboProductList.GetComboProductDTOList(searchParameters);
                     if (comboProductDTOList != null && comboProductDTOList.Count > 0)
                     {

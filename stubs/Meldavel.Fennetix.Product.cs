@@ -327,7 +327,7 @@ namespace Meldavel.Fennetix.Product
 
     public class ComboProductDTO
     {
-        public enum SearchByParameters { ID, PRODUCT_ID, IS_ACTIVE, ISACTIVE, SITE_ID }
+        public enum SearchByParameters { ID, PRODUCT_ID, IS_ACTIVE, ISACTIVE, ADDITIONAL_PRODUCT, SITE_ID }
         public ComboProductDTO() { }
         public ComboProductDTO(int comboProductId, int productId, int childProductId, int? quantity, int categoryId, string displayGroup, bool priceInclusive,
             bool additionalProduct, int displayOrder, decimal? price, int? sortOrder, int siteId, string guid, bool synchStatus, int masterEntityId,
@@ -336,7 +336,7 @@ namespace Meldavel.Fennetix.Product
         {
             ComboProductId = comboProductId; ProductId = productId; ChildProductId = childProductId; Quantity = quantity; CategoryId = categoryId;
             Price = price; SiteId = siteId; ChildProductType = childProductType; ChildProductName = childProductName; IsActive = isActive;
-            MaximumQuantity = maximumQuantity; AllocatedPricePercentage = allocatedPricePercentage;
+            AdditionalProduct = additionalProduct; MaximumQuantity = maximumQuantity; AllocatedPricePercentage = allocatedPricePercentage;
         }
         public int ComboProductId { get; set; } = -1;
         public int ProductId { get; set; } = -1;
@@ -348,6 +348,7 @@ namespace Meldavel.Fennetix.Product
         public int? MaximumQuantity { get; set; }
         public decimal? Price { get; set; }
         public decimal? AllocatedPricePercentage { get; set; }
+        public bool AdditionalProduct { get; set; }
         public bool IsActive { get; set; } = true;
         public int SiteId { get; set; } = -1;
     }
@@ -376,6 +377,7 @@ namespace Meldavel.Fennetix.Product
                     case ComboProductDTO.SearchByParameters.PRODUCT_ID: result = result.Where(x => x.ProductId.ToString() == p.Value); break;
                     case ComboProductDTO.SearchByParameters.IS_ACTIVE:
                     case ComboProductDTO.SearchByParameters.ISACTIVE: bool active = p.Value == "1" || p.Value == "Y"; result = result.Where(x => x.IsActive == active); break;
+                    case ComboProductDTO.SearchByParameters.ADDITIONAL_PRODUCT: bool additional = p.Value == "1" || p.Value == "Y"; result = result.Where(x => x.AdditionalProduct == additional); break;
                     case ComboProductDTO.SearchByParameters.SITE_ID: result = result.Where(x => p.Value == "-1" || x.SiteId == -1 || x.SiteId.ToString() == p.Value); break;
                 }
             }

@@ -175,12 +175,10 @@ namespace Meldavel.Fennetix.Transaction.Tests
         public void TheBookingContentListsTheComboEntriesOfTheBookingProduct()
         {
             Transaction trx = Load(8101);
-            // the package content searches the booking product's combo entries that are not active (Transaction.19.cs), and there are none
-            Assert.Equal(string.Empty, trx.GenerateBookingPkgProductContent());
-            string additional = trx.GenerateBookingAdditionalProductContent();
-            Assert.StartsWith("\t\t Party jump [Qty.: 10.0000]" + Environment.NewLine + "\t Party jump [Price: 10] [QTY.:10.0000]" + Environment.NewLine, additional);
-            Assert.Contains("\t\t Soda [Qty.: 10.0000]", additional);
-            Assert.EndsWith(" Served cold" + Environment.NewLine, additional);
+            Assert.Equal("\t\t Party jump [Qty.: 10.0000]" + Environment.NewLine + Environment.NewLine + "\t\t Soda [Qty.: 10.0000]" + Environment.NewLine + " Served cold" + Environment.NewLine,
+                trx.GenerateBookingPkgProductContent());
+            Assert.Equal("\t\t Pizza slice [Qty.: 4.0000]" + Environment.NewLine + "\t Pizza slice [Price: 0] [QTY.:4.0000]" + Environment.NewLine + Environment.NewLine,
+                trx.GenerateBookingAdditionalProductContent());
             Assert.Equal(string.Empty, Load(2001).GenerateBookingAdditionalProductContent());
         }
 
