@@ -146,36 +146,10 @@ namespace Meldavel.Fennetix.Transaction.Example
                     // the sale reversed as trx-reverse does it, then its credit card payments refunded through the gateway, in one database
                     // transaction: the gateway stand-in declines, so the reversal is rolled back with the decline message
                     Utilities u = new Utilities(c);
-                    Transaction trx = Load(u, Int(a, 0));
-                    Transaction reversal = new Transaction(u) { OriginalTrxId = trx.Trx_id };
-                    TransactionUtils transactionUtils = new TransactionUtils(u);
                     string message = string.Empty;
-                    foreach (Transaction.TransactionLine line in trx.TrxLines.Where(l => l.LineValid && l.ParentLine == null).ToList())
-                    {
-                        if (reversal.createTransactionLine(line.card, line.ProductID, line.Price, -line.quantity, ref message) != 0)
-                        {
-                            return message;
-                        }
-                    }
-                    reversal.updateAmounts();
-                    using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
-                    {
-                        dbTransaction.BeginTransaction();
-                        if (reversal.SaveOrder(ref message, dbTransaction.SQLTrx) != 0
-                            || !transactionUtils.ReverseCard(trx.Trx_id, -1, u.FennetixEnv.LoginID, true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection))
-                        {
-                            dbTransaction.RollBack();
-                            return message;
-                        }
-                        reversal.CreateReversePayment(trx.Trx_id, reversal.Trx_id, dbTransaction.SQLTrx);
-                        if (!reversal.refundCreditCardPayments(trx.Trx_id, reversal.Trx_id, dbTransaction.SQLTrx, ref message))
-                        {
-                            dbTransaction.RollBack();
-                            return message;
-                        }
-                        dbTransaction.EndTransaction();
-                    }
-                    return new { Reversal = Header(u, reversal.Trx_id), Payments = Payments(u, reversal.Trx_id) };
+                    Transaction reversal = TransactionJobs.Reverse(u, Int(a, 0), ref message,
+                        (Transaction t, Transaction r, SqlTransaction sqlTransaction, ref string m) => r.refundCreditCardPayments(t.Trx_id, r.Trx_id, sqlTransaction, ref m));
+                    return reversal == null ? (object)message : new { Reversal = Header(u, reversal.Trx_id), Payments = Payments(u, reversal.Trx_id) };
                 } },
             { "trx-waiver-override", (c, a) =>
                 {

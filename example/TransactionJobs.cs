@@ -196,35 +196,10 @@ namespace Meldavel.Fennetix.Transaction.Example
             { "trx-load", (c, a) => Summary(Load(new Utilities(c), Int(a, 0)), string.Empty) },
             { "trx-reverse", (c, a) =>
                 {
-                    // The reversal is a new transaction with the original's lines at negative quantities; the original's cards and
-                    // bookings are reversed and its payments made again, negated, on the reversal.
                     Utilities u = new Utilities(c);
-                    Transaction trx = Load(u, Int(a, 0));
-                    Transaction reversal = new Transaction(u) { OriginalTrxId = trx.Trx_id };
-                    TransactionUtils transactionUtils = new TransactionUtils(u);
                     string message = string.Empty;
-                    foreach (Transaction.TransactionLine line in trx.TrxLines.Where(l => l.LineValid && l.ParentLine == null).ToList())
-                    {
-                        if (reversal.createTransactionLine(line.card, line.ProductID, line.Price, -line.quantity, ref message) != 0)
-                        {
-                            return message;
-                        }
-                    }
-                    reversal.updateAmounts();
-                    using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
-                    {
-                        dbTransaction.BeginTransaction();
-                        if (reversal.SaveOrder(ref message, dbTransaction.SQLTrx) != 0
-                            || !transactionUtils.ReverseCard(trx.Trx_id, -1, u.FennetixEnv.LoginID, true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection))
-                        {
-                            dbTransaction.RollBack();
-                            return message;
-                        }
-                        transactionUtils.reverseAttractionBookings(trx.Trx_id, -1, dbTransaction.SQLTrx);
-                        reversal.CreateReversePayment(trx.Trx_id, reversal.Trx_id, dbTransaction.SQLTrx);
-                        dbTransaction.EndTransaction();
-                    }
-                    return Summary(Load(u, reversal.Trx_id), message);
+                    Transaction reversal = Reverse(u, Int(a, 0), ref message, null);
+                    return reversal == null ? message : Summary(Load(u, reversal.Trx_id), message);
                 } },
             { "trx-cancel-line", (c, a) =>
                 {
@@ -399,6 +374,47 @@ namespace Meldavel.Fennetix.Transaction.Example
             TransactionBL transactionBL = new TransactionBL(c, new TransactionDTO { TransactionId = trxId, CommitTransaction = true });
             transactionBL.ApplyDiscounts();
             return transactionBL;
+        }
+
+        internal delegate bool ReversalStep(Transaction trx, Transaction reversal, System.Data.SqlClient.SqlTransaction sqlTransaction, ref string message);
+
+        /// <summary>
+        /// Reverses a saved transaction: a new transaction with the original's lines at negative quantities, saved in one database
+        /// transaction with the original's cards and bookings reversed and its payments made again, negated; lastStep, when given, runs
+        /// last and rolls it all back when it fails. Null, with the message, when the reversal is refused.
+        /// </summary>
+        internal static Transaction Reverse(Utilities u, int trxId, ref string message, ReversalStep lastStep)
+        {
+            Transaction trx = Load(u, trxId);
+            Transaction reversal = new Transaction(u) { OriginalTrxId = trx.Trx_id };
+            TransactionUtils transactionUtils = new TransactionUtils(u);
+            foreach (Transaction.TransactionLine line in trx.TrxLines.Where(l => l.LineValid && l.ParentLine == null).ToList())
+            {
+                if (reversal.createTransactionLine(line.card, line.ProductID, line.Price, -line.quantity, ref message) != 0)
+                {
+                    return null;
+                }
+            }
+            reversal.updateAmounts();
+            using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+            {
+                dbTransaction.BeginTransaction();
+                if (reversal.SaveOrder(ref message, dbTransaction.SQLTrx) != 0
+                    || !transactionUtils.ReverseCard(trx.Trx_id, -1, u.FennetixEnv.LoginID, true, ref message, -1, dbTransaction.SQLTrx, dbTransaction.SQLTrx.Connection))
+                {
+                    dbTransaction.RollBack();
+                    return null;
+                }
+                transactionUtils.reverseAttractionBookings(trx.Trx_id, -1, dbTransaction.SQLTrx);
+                reversal.CreateReversePayment(trx.Trx_id, reversal.Trx_id, dbTransaction.SQLTrx);
+                if (lastStep != null && !lastStep(trx, reversal, dbTransaction.SQLTrx, ref message))
+                {
+                    dbTransaction.RollBack();
+                    return null;
+                }
+                dbTransaction.EndTransaction();
+            }
+            return reversal;
         }
 
         /// <summary>Pays the net amount in the payment mode given and saves the transaction closed.</summary>
