@@ -39,12 +39,13 @@ namespace Meldavel.Fennetix.Transaction.Example
                     {
                         return message;
                     }
-                    AccountDTO account = new AccountBL(c, new Card(a[0], c.GetUserId(), u).card_id).AccountDTO;
+                    Card saved = new Card(a[0], c.GetUserId(), u);
+                    AccountDTO account = new AccountBL(c, saved.card_id).AccountDTO;
                     System.Data.SqlClient.SqlParameter cardId = new System.Data.SqlClient.SqlParameter("@cardId", account.AccountId);
                     return new
                     {
                         Sale = Summary(trx, message),
-                        Card = new { account.AccountId, account.TagNumber, account.Credits, account.Bonus, account.Courtesy, account.FaceValue },
+                        Card = new { account.AccountId, account.TagNumber, account.Credits, account.Bonus, account.Courtesy, account.FaceValue, saved.CreditPlusCardBalance },
                         Games = u.executeDataTable("select game_id, quantity, BalanceGames, FromDate, ExpiryDate from cardGames where card_id = @cardId", cardId),
                         CreditPlus = u.executeDataTable("select CreditPlusType, CreditPlus, CreditPlusBalance, PeriodFrom, PeriodTo from CardCreditPlus where Card_Id = @cardId", cardId),
                         Discounts = new Meldavel.Fennetix.CardCore.CardDiscountsListBL().GetCardDiscountsDTOList(new List<KeyValuePair<Meldavel.Fennetix.CardCore.CardDiscountsDTO.SearchByParameters, string>>
@@ -374,6 +375,29 @@ namespace Meldavel.Fennetix.Transaction.Example
                         return "Transaction " + a[0] + " rented nothing";
                     }
                     return Pay(trx, 1, ref message) == 0 ? Rental(trx, rentalProductId, message) : message;
+                } },
+            { "trx-locker-return", (c, a) =>
+                {
+                    // the return of each card's locker in one sale: a return line refunding the deposit held for the card's allocation
+                    // (a card named twice is refused), the refund paid in cash and the sale saved; the cards' allocations read back
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    foreach (string cardNumber in a.Skip(1))
+                    {
+                        if (trx.createTransactionLine(new Card(cardNumber, c.GetUserId(), u), Int(a, 0), 1, ref message) != 0)
+                        {
+                            return message;
+                        }
+                    }
+                    if (Pay(trx, 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    return new { Sale = Summary(trx, message), OrderType = trx.TransactionOrderTypes.First(t => t.Value == trx.Order.OrderHeaderDTO.TransactionOrderTypeId).Key, Allocations = trx.TrxLines.Select(l => l.card.card_id).Distinct().SelectMany(cardId => new LockerAllocationList().GetAllLockerAllocations(
+                        new List<KeyValuePair<LockerAllocationDTO.SearchByLockerAllocationParameters, string>>
+                        { new KeyValuePair<LockerAllocationDTO.SearchByLockerAllocationParameters, string>(LockerAllocationDTO.SearchByLockerAllocationParameters.CARD_ID, cardId.ToString()) }))
+                        .Select(l => new { l.Id, l.LockerId, l.CardNumber, l.TrxId, l.TrxLineId, l.ValidToTime, l.Refunded }) };
                 } },
         };
 

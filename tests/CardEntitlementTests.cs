@@ -5,7 +5,6 @@ using System.Linq;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.CardCore;
 using Meldavel.Fennetix.Customer.Accounts;
-using Meldavel.Fennetix.Device.Lockers;
 using Meldavel.Fennetix.Device.PaymentGateway;
 using Meldavel.Fennetix.Product;
 using Xunit;
@@ -120,20 +119,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(new object[] { 7001, 7003, 7001 }, new object[] { account.AccountGameDTOList.Single().AccountGameId, account.AccountCreditPlusDTOList.Single().AccountCreditPlusId,
                 account.AccountDiscountDTOList.Single().AccountDiscountId });
             Assert.Equal(10, new Card("GC007004", "test", utilities).CreditPlusCardBalance);
-        }
-
-        [Fact]
-        public void ALockerReturnRefundsTheDepositHeldOnTheCard()
-        {
-            Card card = new Card("GC007005", "test", utilities);
-            Transaction trx = new Transaction(utilities);
-            string message = string.Empty;
-            LockerAllocationDTO allocation = new LockerAllocationDTO { LockerId = 1, CardNumber = card.CardNumber, ValidFromTime = ServerDateTime.Now, ValidToTime = ServerDateTime.Now.AddHours(2) };
-            Assert.True(trx.createLockerProduct(card, 7003, -1, 1, allocation, FennetixLockCardHandlerDTO.LockerMake.NONE.ToString(), null, ref message, null) == 0, message);
-            Saved(trx);
-            Transaction lockerReturn = new Transaction(utilities);
-            Assert.True(lockerReturn.createTransactionLine(new Card("GC007005", "test", utilities), 7004, 1, ref message) == 0, message);
-            Assert.Equal(-5, lockerReturn.TrxLines.Single().Price);
         }
 
         [Fact]

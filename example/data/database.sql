@@ -305,3 +305,24 @@ INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, 
     (7005, N'GC007005', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
 -- Two seats of the jump zone (facility 11), for attraction bookings with seats
 INSERT INTO FacilitySeats (SeatId, SeatName, FacilityId) VALUES (7001, N'Trampoline A', 11), (7002, N'Trampoline B', 11);
+
+-- Locker return and variable card jobs (ids 9800-9999): card GC009801 of customer 1 holds locker 9801 with its deposit of 5, sold in
+-- transaction 9801 (the locker deposit line 1 and the locker line 2 of product 7003, paid in cash), for trx-locker-return 7004 GC009801;
+-- a gift card of variable amount, tax inclusive, that loads 2 credits of card balance a unit of its net price (product 9801), and the
+-- issued card GC009802 with no entitlements, for trx-card GC009802 9801 1 22; card GC009803 for its test
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (9801, N'GC009801', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N'),
+    (9802, N'GC009802', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N'),
+    (9803, N'GC009803', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (9801, '2030-01-14 10:00', 5, 0, 5, N'LCK-9801', N'CLOSED', 1, 1, 2001, N'POS-1', 1, 1, 5, 0, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, tax_id, tax_percentage, site_id) VALUES
+    (9801, 1, 7002, 5, 1, 5, 9801, N'GC009801', NULL, 0, 1), (9801, 2, 7003, 0, 1, 0, 9801, N'GC009801', 1, 10, 1);
+INSERT INTO TrxPayments (PaymentId, TrxId, PaymentModeId, amount, TenderedAmount, TipAmount, PaymentDate, site_id) VALUES
+    (9801, 9801, 1, 5, 5, 0, '2030-01-14 10:00', 1);
+INSERT INTO LockerAllocation (Id, LockerId, TrxId, TrxLineId, cardId, cardNumber, ValidFromTime, ValidToTime, Refunded) VALUES
+    (9801, 9801, 9801, 2, 9801, N'GC009801', '2030-01-14 10:00', '2030-01-20 22:00', 0);
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
+                      AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (9801, N'Gift card 2 credits a unit', 7001, 0, 1, 0, 2, 0, 0, 0, 0, N'Y', N'Y', N'N', N'N', N'Y', N'Y', N'N', N'N');
