@@ -37,18 +37,20 @@ namespace Meldavel.Fennetix.Transaction.Example
                 } },
             { "trx-reprint", (c, a) =>
                 {
-                    // a reprint of the receipt: the first is allowed without approval, later ones need a manager's approval
+                    // a reprint of the receipt, made when the library allows it and needs no manager's approval for it (none is given here):
+                    // under ALLOW_ONE_TRANSACTION_REPRINT_WITH_APPROVAL a transaction is reprinted once and refused after that
                     Utilities u = new Utilities(c);
                     Transaction trx = Load(u, Int(a, 0));
                     bool allowed = trx.CheckReprintAllowed(trx.Trx_id);
                     bool withoutApproval = trx.CanAllowFirstTransactionReprintWithoutApproval(trx.Trx_id);
-                    bool needsApproval = !allowed || (trx.ReprintNeedsApproval() && !withoutApproval);
-                    if (!needsApproval)
+                    bool requiresApproval = trx.ReprintNeedsApproval();
+                    bool reprinted = allowed && (!requiresApproval || withoutApproval);
+                    if (reprinted)
                     {
                         trx.UpdatePrintCount();
                         trx.updateReprintCount();
                     }
-                    return new { trx.Trx_id, Allowed = allowed, FirstWithoutApproval = withoutApproval, NeedsApproval = needsApproval, Reprinted = !needsApproval, Counts = Counts(u, trx.Trx_id) };
+                    return new { trx.Trx_id, Allowed = allowed, FirstWithoutApproval = withoutApproval, RequiresManagerApproval = requiresApproval, Reprinted = reprinted, Counts = Counts(u, trx.Trx_id) };
                 } },
             { "trx-kitchen", (c, a) =>
                 {

@@ -287,6 +287,14 @@ namespace Meldavel.Fennetix.POS
             Accounts.Save(from, sqlTransaction);
         }
 
+        /// <summary>The games, credit plus and discounts of an account move to another.</summary>
+        private static void MoveEntitlements(AccountDTO from, AccountDTO into, SqlTransaction sqlTransaction)
+        {
+            new DataAccessHandler().executeUpdateQuery(@"update cardGames set card_id = @into where card_id = @from; update CardCreditPlus set Card_Id = @into where Card_Id = @from;
+                update cardDiscounts set card_id = @into where card_id = @from",
+                new[] { new SqlParameter("@into", into.AccountId), new SqlParameter("@from", from.AccountId) }, sqlTransaction);
+        }
+
         /// <summary>
         /// The balances of the first count - 1 cards go to the last of them, with their games, credit plus and discounts when
         /// consolidateEntitlements is set; false with a message when a card has no account.
@@ -305,9 +313,7 @@ namespace Meldavel.Fennetix.POS
                 Move(from, into, invalidateCards, sqlTransaction);
                 if (consolidateEntitlements)
                 {
-                    new DataAccessHandler().executeUpdateQuery(@"update cardGames set card_id = @into where card_id = @from; update CardCreditPlus set Card_Id = @into where Card_Id = @from;
-                        update cardDiscounts set card_id = @into where card_id = @from",
-                        new[] { new SqlParameter("@into", into.AccountId), new SqlParameter("@from", from.AccountId) }, sqlTransaction);
+                    MoveEntitlements(from, into, sqlTransaction);
                 }
             }
             Accounts.Save(into, sqlTransaction);
@@ -316,7 +322,7 @@ namespace Meldavel.Fennetix.POS
                 ConsolidateCard3 = sources[2], ConsolidateCard4 = sources[3], ConsolidateCard5 = sources[4], Remarks = remarks }, sqlTransaction);
         }
 
-        /// <summary>The account of fromCard moves to the number of toCard, a new account with its customer and balances; fromCard's is invalidated.</summary>
+        /// <summary>The account of fromCard moves to the number of toCard, a new account with its customer, balances and entitlements; fromCard's is invalidated.</summary>
         public bool transferCard(Card fromCard, Card toCard, string remarks, ref string message, SqlTransaction sqlTransaction, int trxId)
         {
             AccountDTO from = Accounts.Get(fromCard.card_id, sqlTransaction);
@@ -329,6 +335,7 @@ namespace Meldavel.Fennetix.POS
                 ExpiryDate = from.ExpiryDate, PrimaryAccount = from.PrimaryAccount };
             Move(from, to, true, sqlTransaction);
             Accounts.Save(to, sqlTransaction);
+            MoveEntitlements(from, to, sqlTransaction);
             toCard.getCardDetails(to.AccountId, sqlTransaction);
             return Record(TaskTypes.TRANSFERCARD.ToString(), new TaskDTO { CardId = fromCard.card_id, TransferToCardId = to.AccountId, TrxId = Id(trxId), Remarks = remarks }, sqlTransaction);
         }

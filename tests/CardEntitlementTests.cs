@@ -110,7 +110,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void AnOnlineSaleExecutedOntoAnIssuedCardTakesTheTempCardsEntitlements()
+        public void AnOnlineSaleExecutedOntoAnIssuedOrANewCardTakesTheTempCardsEntitlements()
         {
             TransactionBL transactionBL = new TransactionBL(Example.Site1, 7001);
             transactionBL.ExecuteOnlineTransaction(utilities, null, transactionBL.TransactionDTO.TransactionLinesDTOList, new List<string> { "GC007004" });
@@ -119,6 +119,13 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(new object[] { 7001, 7003, 7001 }, new object[] { account.AccountGameDTOList.Single().AccountGameId, account.AccountCreditPlusDTOList.Single().AccountCreditPlusId,
                 account.AccountDiscountDTOList.Single().AccountDiscountId });
             Assert.Equal(10, new Card("GC007004", "test", utilities).CreditPlusCardBalance);
+            TransactionBL ontoNewCard = new TransactionBL(Example.Site1, 7002);
+            ontoNewCard.ExecuteOnlineTransaction(utilities, null, ontoNewCard.TransactionDTO.TransactionLinesDTOList, new List<string> { "GC007006" });
+            account = Reloaded("GC007006");
+            Assert.Equal(new object[] { 20m, 5m, 7002, 7004, 7002 }, new object[] { account.Credits, account.Bonus, account.AccountGameDTOList.Single().AccountGameId,
+                account.AccountCreditPlusDTOList.Single().AccountCreditPlusId, account.AccountDiscountDTOList.Single().AccountDiscountId });
+            Assert.Equal(0, Convert.ToInt32(utilities.executeScalar("select (select count(*) from cardGames where card_id = 7006) + (select count(*) from CardCreditPlus where Card_Id = 7006)"
+                + " + (select count(*) from cardDiscounts where card_id = 7006)")));
         }
 
         [Fact]

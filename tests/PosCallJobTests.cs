@@ -64,7 +64,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void TheFirstReprintIsAllowedWithoutApprovalAndTheSecondNeedsIt()
+        public void TheFirstReprintIsAllowedWithoutApprovalAndTheSecondIsRefused()
         {
             Transaction trx = Sale(302);
             string message = string.Empty;

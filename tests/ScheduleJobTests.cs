@@ -74,7 +74,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             day = day.AddDays(1);
             Assert.Equal("Success", await reservations.BlockSchedulesForFacility(21, 2, new BlockReservationSchedulesRequestDTO(day, 2, "private", null, day.AddHours(14), day.AddHours(16))));
             var week = new BlockedReservationSchedulesWeekViewBL(Example.Site1).GetBlockedReservationSchedulesWeekViewDTOList(day);
-            Assert.NotEqual("OPEN", week.Single(d => d.DisplayDateTime.Date == day).RoomStatus);
+            Assert.Equal(new[] { "OPEN", "FULLY_BLOCKED", "OPEN" }, week.Where(d => Math.Abs((d.DisplayDateTime.Date - day).TotalDays) <= 1).Select(d => d.RoomStatus));
         }
 
         [Fact]

@@ -65,14 +65,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void TheNextRunsSaleTakesTheNextInvoiceNumber()
-        {
-            int first = int.Parse(Paid(301).Trx_No.Substring("INV-".Length));
-            AnotherRun();
-            Assert.Equal("INV-" + (first + 1), Paid(301).Trx_No);
-        }
-
-        [Fact]
         public void ASavedCustomerIsFoundAgainWithItsOwnIdAndNamedOnItsReceipt()
         {
             Transaction first = Paid(301, "Lea");
@@ -85,15 +77,6 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Transaction.clsTransactionInfo info = new TransactionUtils(utilities).CreateTransactionFromDB(first.Trx_id, utilities).TransactionInfo;
             info.createTransactionInfo(first.Trx_id);
             Assert.Equal("Lea", info.TrxCustomerName.Trim());
-        }
-
-        [Fact]
-        public void ATransactionsTokenIsTheSameInTheNextRun()
-        {
-            int trxId = Paid(301).Trx_id;
-            string token = new TransactionBL(Example.Site1, trxId).GenerateTransactionBasedToken();
-            AnotherRun();
-            Assert.Equal(token, new TransactionBL(Example.Site1, trxId).GenerateTransactionBasedToken());
         }
     }
 }

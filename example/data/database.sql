@@ -300,6 +300,20 @@ INSERT INTO CardCreditPlus (CardCreditPlusId, Card_Id, CreditPlus, CreditPlusBal
     (7003, 7003, 10, 10, N'A', '2026-01-01', '2030-12-31', N'N', N'Online bonus balance', 7001, 1, 1, 1);
 INSERT INTO cardDiscounts (CardDiscountId, card_id, discount_id, TransactionId, LineId, Expiry_Date, active_flag, ValidityStatus) VALUES
     (7001, 7003, 2, 7001, 1, '2030-12-31', N'Y', N'DATE_RANGE');
+-- Transaction 7002: the same online sale on the temp card T0007002 (card 7006), to be executed onto a card not yet issued
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
+    (7006, N'T0007002', 2, 20, 5, 0, 0, 0, 2, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount) VALUES
+    (7002, '2030-01-14 09:30', 20, 0, 20, N'WEB-7002', N'CLOSED', 2, 1, 2001, N'POS-1', 1, 2, 0, 20, 0, 0);
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, card_id, card_number, credits, bonus, site_id) VALUES
+    (7002, 1, 311, 20, 1, 20, 7006, N'T0007002', 20, 5, 1);
+INSERT INTO cardGames (card_game_id, card_id, game_id, quantity, BalanceGames, Frequency, TrxId, TrxLineId, EntitlementType, IsActive, site_id) VALUES
+    (7002, 7006, 1, 5, 5, N'N', 7002, 1, N'GAMES', 1, 1);
+INSERT INTO CardCreditPlus (CardCreditPlusId, Card_Id, CreditPlus, CreditPlusBalance, CreditPlusType, PeriodFrom, PeriodTo, ExtendOnReload, Remarks, TrxId, LineId, site_id, IsActive) VALUES
+    (7004, 7006, 10, 10, N'A', '2026-01-01', '2030-12-31', N'N', N'Online bonus balance', 7002, 1, 1, 1);
+INSERT INTO cardDiscounts (CardDiscountId, card_id, discount_id, TransactionId, LineId, Expiry_Date, active_flag, ValidityStatus) VALUES
+    (7002, 7006, 2, 7002, 1, '2030-12-31', N'Y', N'DATE_RANGE');
 -- Card GC007005 of customer 1, for lockers with a deposit
 INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, last_update_time, valid_flag, PrimaryCard) VALUES
     (7005, N'GC007005', 1, 0, 0, 0, 0, 0, 0, '2026-01-10 12:00', '2026-01-10 12:00', 'Y', 'N');
