@@ -10,7 +10,7 @@ namespace Meldavel.Fennetix.Transaction.Example
 {
     /// <summary>
     /// Jobs of waivers on lines, reservations (reschedule, cancellation charges, attendees), the transaction's customer
-    /// and membership reward lines. The reservation of the data is transaction 3001 (party room, 2030-01-20 14:00).
+    /// and membership reward lines, a booking found by its event code. The reservation of the data is transaction 3001 (party room, 2030-01-20 14:00).
     /// </summary>
     internal static class ReservationJobs
     {
@@ -173,6 +173,43 @@ namespace Meldavel.Fennetix.Transaction.Example
                         Games = u.executeDataTable("select game_id, quantity, BalanceGames, MembershipId, MembershipRewardsId, ExpireWithMembership from cardGames where TrxId = @trxId",
                             new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id))
                     };
+                } },
+            { "event-code", (c, a) =>
+                {
+                    // a booking found by its booking reference or its transaction's OTP: its waiver sets, the participants still to sign
+                    // for each of its products, and whether the customers given can be added to it
+                    TransactionUtils utils = new TransactionUtils(new Utilities(c));
+                    List<Meldavel.Fennetix.Waiver.WaiverSetDTO> waiverSets = utils.GetEventCodeWaiverSetDTOList(a[0]);
+                    Transaction trx = utils.GetEventCodeTransaction(a[0]);
+                    List<CustomerDTO> customers = a.Skip(1).Select(id => new CustomerBL(c, int.Parse(id)).CustomerDTO).ToList();
+                    return new
+                    {
+                        trx.Trx_id, trx.Trx_No, trx.TrxDate, Status = trx.Status.ToString(),
+                        WaiverSets = waiverSets.Select(s => new { s.WaiverSetId, s.Name, Waivers = s.WaiverSetDetailDTOList.Select(d => d.WaiverSetDetailId) }),
+                        PendingSigning = trx.TrxLines.Select(l => l.ProductID).Distinct().Select(p => new { ProductId = p, Participants = trx.GetCountOfParticipantsRequireWiaverSigning(p),
+                            Lines = trx.GetWaiverPendingLinesForTheProduct(p).Select(l => new { l.DBLineId, l.ProductName }) }),
+                        CanAdd = customers.Any() ? utils.CanAddToEventCode(a[0], customers) : (bool?)null
+                    };
+                } },
+            { "event-code-waiver", (c, a) =>
+                {
+                    // the waiver screen on a line of the booking: a customer's signed waiver mapped, the line's customer shown, the mapping removed
+                    Transaction trx = new TransactionUtils(new Utilities(c)).GetEventCodeTransaction(a[0]);
+                    int line = Int(a, 1);
+                    Meldavel.Fennetix.Customer.Waivers.CustomerSignedWaiverDTO signed = new Meldavel.Fennetix.Customer.Waivers.CustomerSignedWaiverBL(c, Int(a, 2)).GetCustomerSignedWaiverDTO;
+                    if (signed == null)
+                    {
+                        return "No signed waiver " + a[2];
+                    }
+                    Meldavel.Fennetix.Waiver.WaiversDTO waiver = new Meldavel.Fennetix.Waiver.WaiversListBL(c).GetWaiversDTOList(new List<KeyValuePair<Meldavel.Fennetix.Waiver.WaiversDTO.SearchByWaivers, string>>
+                        { new KeyValuePair<Meldavel.Fennetix.Waiver.WaiversDTO.SearchByWaivers, string>(Meldavel.Fennetix.Waiver.WaiversDTO.SearchByWaivers.WAIVER_SET_DETAIL_ID_LIST, signed.WaiverSetDetailId.ToString()) }).Single();
+                    Func<object> lines = () => trx.TrxLines.Select((l, i) => new { Line = i, Customer = trx.GetMappedCustomerForWaiver(i) == null ? null : trx.GetMappedCustomerForWaiver(i).FirstName,
+                        Pending = trx.GetTransactionLinesPendingWaiverSign().Contains(l) }).ToList();
+                    trx.MapCustomerSignedWaiver(waiver, signed.CustomerSignedWaiverId);
+                    object mapped = lines();
+                    CustomerDTO customer = trx.GetMappedCustomerForWaiver(line);
+                    trx.RemoveMappedWaivers(line);
+                    return new { trx.Trx_id, waiver.WaiverSetDetailId, MappedCustomer = customer == null ? null : customer.FirstName, Mapped = mapped, AfterRemove = lines() };
                 } },
         };
 

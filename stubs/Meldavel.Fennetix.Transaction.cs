@@ -6,7 +6,7 @@
 // with a line (the table NotificationTagIssued, StandInTable); random tag numbers of the lengths in the default
 // TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
 // Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
-// reference (ReservationDTO.json), moving the attraction bookings of a day schedule, and promotion prices
+// reference (the table Bookings), moving the attraction bookings of a day schedule, and promotion prices
 // (ProductPromotionPrice.json); a reservation's booking transaction is loaded through TransactionUtils.
 // Credit plus consumption (CreditPlus): a card's consumption rules of the table CardCreditPlusConsumption price a
 // product while their balance lasts: their quantity less the saved lines that use them; a card pays with its
@@ -438,7 +438,7 @@ namespace Meldavel.Fennetix.Transaction
         /// <summary>True when a reservation has this booking reference.</summary>
         public bool ValidEventCode(string eventCode)
         {
-            return !string.IsNullOrWhiteSpace(eventCode) && StandInRecords.Get<ReservationDTO>().Exists(r => r.ReservationCode == eventCode);
+            return !string.IsNullOrWhiteSpace(eventCode) && ReservationBL.Find(eventCode) != null;
         }
     }
 
@@ -457,7 +457,12 @@ namespace Meldavel.Fennetix.Transaction
         public ReservationBL(ExecutionContext executionContext, Meldavel.Core.Utilities.Utilities utilities, string reservationCode)
         {
             this.utilities = utilities;
-            reservationDTO = StandInRecords.Get<ReservationDTO>().Find(r => r.ReservationCode == reservationCode);
+            reservationDTO = Find(reservationCode);
+        }
+        /// <summary>The reservation of the booking reference, read from the table Bookings; null when none has it.</summary>
+        internal static ReservationDTO Find(string reservationCode)
+        {
+            return StandInTable.Select<ReservationDTO>("Bookings", null, "ReservationCode = @reservationCode", null, new SqlParameter("@reservationCode", reservationCode)).FirstOrDefault();
         }
     }
 

@@ -19,6 +19,8 @@ namespace Meldavel.Fennetix.Waiver
 
     public class WaiverSetDTO
     {
+        public int WaiverSetId { get; set; } = -1;
+        public string Name { get; set; }
         public int SiteId { get; set; } = -1;
         public List<WaiverSetDetailDTO> WaiverSetDetailDTOList { get; set; } = new List<WaiverSetDetailDTO>();
     }

@@ -347,3 +347,18 @@ INSERT INTO LockerAllocation (Id, LockerId, TrxId, TrxLineId, cardId, cardNumber
 INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
                       AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
     (9801, N'Gift card 2 credits a unit', 7001, 0, 1, 0, 2, 0, 0, 0, 0, N'Y', N'Y', N'N', N'N', N'Y', N'Y', N'N', N'N');
+
+-- Event code jobs (ids 9201-9299): a climbing pass that needs the climbing waiver (waiver 9201 of waiver set 9201, WaiverSetDTO.json and
+-- WaiversDTO.json), which Noah (3001) has signed (9201); transaction 9201, an online sale of two passes for 2030-01-19 11:00 found by its
+-- OTP 92019201, both passes still waiting for a signature
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, TaxInclusivePrice, AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, WaiverSetId,
+                      CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (9201, N'Climbing pass with waiver', 11, 14, 1, N'N', N'N', N'N', N'Y', 9201, N'N', N'N', N'N', N'N');
+INSERT INTO CustomerSignedWaiver (CustomerSignedWaiverId, SignedFor, WaiverSetDetailId, WaiverFileName, ExpiryDate, IsActive) VALUES (9201, 3001, 9201, N'climbing-noah.pdf', NULL, 1);
+INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
+                        payment_mode, CashAmount, CreditCardAmount, GameCardAmount, OtherPaymentModeAmount, TransactionOTP) VALUES
+    (9201, '2030-01-19 11:00', 30.8, 2.8, 30.8, N'WEB-9201', N'CLOSED', 3001, 1, 2001, N'POS-1', 1, 2, 0, 30.8, 0, 0, N'92019201');
+INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_id, tax_percentage, site_id) VALUES
+    (9201, 1, 9201, 14, 1, 15.4, 1, 10, 1), (9201, 2, 9201, 14, 1, 15.4, 1, 10, 1);
+INSERT INTO WaiversSigned (WaiverSignedId, TrxId, LineId, WaiverSetDetailId, CustomerSignedWaiverId, IsActive, site_id) VALUES
+    (9201, 9201, 1, 9201, -1, 1, -1), (9202, 9201, 2, 9201, -1, 1, -1);
