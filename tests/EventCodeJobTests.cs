@@ -7,7 +7,8 @@ using Xunit;
 namespace Meldavel.Fennetix.Transaction.Tests
 {
     /// <summary>
-    /// The jobs event-code and event-code-waiver: a booking found by its booking reference (RSV-1002 of transaction 1002) or by its
+    /// The jobs event-code and event-code-waiver: a booking found by its booking reference (RSV-1002 of transaction 1002, RSV-3001 of the
+    /// reservation 3001 whose jumps need waiver set 3001) or by its
     /// transaction's OTP (92019201 of the online sale 9201: two climbing passes pending the waiver 9201 of waiver set 9201).
     /// </summary>
     public class EventCodeJobTests
@@ -26,11 +27,12 @@ namespace Meldavel.Fennetix.Transaction.Tests
         }
 
         [Fact]
-        public void TheBookingReferenceFindsItsReservationWhosePartyRoomHasNoPlaceToSign()
+        public void TheBookingReferenceFindsItsReservationAndTheWaiverSetsOfItsProducts()
         {
             Assert.Equal(1002, utils.GetEventCodeTransaction("RSV-1002").Trx_id);
             Assert.Empty(utils.GetEventCodeWaiverSetDTOList("RSV-1002"));
             Assert.False(utils.CanAddToEventCode("RSV-1002", Customers(3001)));
+            Assert.Equal(3001, utils.GetEventCodeWaiverSetDTOList("RSV-3001").Single().WaiverSetId);
         }
 
         [Fact]
