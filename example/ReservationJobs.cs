@@ -9,7 +9,7 @@ using Meldavel.Fennetix.Product;
 namespace Meldavel.Fennetix.Transaction.Example
 {
     /// <summary>
-    /// Jobs of waivers on lines, reservations (reschedule, cancellation charges, attendees), the transaction's customer
+    /// Jobs of waivers on lines, reservations (reschedule, cancellation charges, attendees, a party room slot booked), the transaction's customer
     /// and membership reward lines. The reservation of the data is transaction 3001 (party room, 2030-01-20 14:00).
     /// </summary>
     internal static class ReservationJobs
@@ -103,7 +103,8 @@ namespace Meldavel.Fennetix.Transaction.Example
                 } },
             { "trx-attendees", (c, a) =>
                 {
-                    // the customer added to the attendees of the reservation, saved against its booking
+                    // the customer added to the attendees of the reservation, or with "remove" the attendee of the customer removed (a saved
+                    // one marked inactive), saved against its booking; the attendee customers before and after
                     Utilities u = new Utilities(c);
                     Transaction trx = Load(u, Int(a, 0));
                     CustomerDTO customer = new CustomerBL(c, Int(a, 1)).CustomerDTO;
@@ -111,15 +112,73 @@ namespace Meldavel.Fennetix.Transaction.Example
                     {
                         return "No customer " + a[1];
                     }
-                    trx.AddUpdateCustomerAsTransactionAttendees(customer);
+                    var before = trx.GetAttendeeCustomers().Select(x => new { x.Id, x.FirstName }).ToList();
+                    if (a.Length > 2 && a[2] == "remove")
+                    {
+                        BookingAttendeeDTO attendee = trx.BookingAttendeeList.Find(b => b.IsActive && b.CustomerId == customer.Id);
+                        if (attendee == null)
+                        {
+                            return "Customer " + a[1] + " is no attendee of transaction " + a[0];
+                        }
+                        trx.RemoveReservationAttendees(attendee);
+                    }
+                    else
+                    {
+                        trx.AddUpdateCustomerAsTransactionAttendees(customer);
+                    }
                     object bookingId = u.executeScalar("select BookingId from Bookings where TrxId = @trxId", new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id));
                     bool saved = trx.SaveTransactionAttendees(null, bookingId == null ? -1 : Convert.ToInt32(bookingId));
                     return new
                     {
-                        Saved = saved, Active = trx.HasActiveAttendeeList(),
+                        Saved = saved, Active = trx.HasActiveAttendeeList(), CustomersBefore = before,
+                        CustomersAfter = trx.GetAttendeeCustomers().Select(x => new { x.Id, x.FirstName }), CustomerIdsAfter = trx.GetAttendeeCustomerIds(),
                         Attendees = new BookingAttendeeList(c).GetAllBookingAttendeeList(new List<KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>>
                             { new KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>(BookingAttendeeDTO.SearchByParameters.TRX_ID, a[0]) })
-                            .Select(b => new { b.Id, b.BookingId, b.Name, b.Gender, b.PhoneNumber, b.Email, b.CustomerId })
+                            .Select(b => new { b.Id, b.BookingId, b.Name, b.Gender, b.PhoneNumber, b.Email, b.CustomerId, b.IsActive })
+                    };
+                } },
+            { "trx-reserve", (c, a) =>
+                {
+                    // a party room slot booked at the POS: a free slot of the facility map's reservation slots held by the line of the rental
+                    // product, which saves its reservation schedule at once; paid in cash and saved, or with "drop" the line dropped before the
+                    // save, its unsaved schedule cleared as the POS clears it
+                    Utilities u = new Utilities(c);
+                    DateTime day = DateTime.ParseExact(a[3], "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    FacilityMapReservationScheduleViewDTO slot = Slots(c, day).Find(s => s.FacilityMapId == Int(a, 1) && s.ScheduleId == Int(a, 2));
+                    if (slot == null)
+                    {
+                        return "Facility map " + a[1] + " offers no schedule " + a[2] + " on " + a[3];
+                    }
+                    TransactionReservationScheduleDTO schedule = new TransactionReservationScheduleDTO { GuestQuantity = Int(a, 4), SchedulesId = slot.ScheduleId, ScheduleName = slot.ScheduleName,
+                        ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo, FacilityMapId = slot.FacilityMapId, ScheduleStatus = "OPEN" };
+                    Transaction trx = new Transaction(u);
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 0), schedule, null, -1, 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    if (a.Length > 5 && a[5] == "drop")
+                    {
+                        IEnumerable<object> held = Slots(c, day).Select(s => new { s.FacilityMapId, s.ScheduleId, s.ScheduleDateFrom }).ToList();
+                        trx.ClearUnSavedSchedules(null);
+                        return new
+                        {
+                            OfferedWhileHeld = held, Dropped = new { schedule.TrxReservationScheduleId, schedule.TrxId, schedule.Cancelled, schedule.ExpiryDate },
+                            OfferedAfter = Slots(c, day).Select(s => new { s.FacilityMapId, s.ScheduleId, s.ScheduleDateFrom })
+                        };
+                    }
+                    if (TransactionJobs.Pay(trx, 1, ref message) != 0)
+                    {
+                        return message;
+                    }
+                    return new
+                    {
+                        Sale = TransactionJobs.Summary(trx, message),
+                        Reservation = Load(u, trx.Trx_id).TrxLines.Where(l => l.TransactionReservationScheduleDTOList != null).Select(l => new
+                        {
+                            l.ProductName, GuestQuantity = l.GetLineReservationGuestQuantity(), Schedules = l.TransactionReservationScheduleDTOList.Select(s => new { s.TrxReservationScheduleId, s.TrxId,
+                                s.LineId, s.FacilityMapId, s.SchedulesId, s.ScheduleName, s.ScheduleFromDate, s.ScheduleToDate, s.GuestQuantity, s.Cancelled })
+                        })
                     };
                 } },
             { "trx-customer", (c, a) =>
@@ -177,6 +236,12 @@ namespace Meldavel.Fennetix.Transaction.Example
         };
 
         private static Transaction Load(Utilities utilities, int trxId) { return TransactionJobs.Load(utilities, trxId); }
+
+        /// <summary>The reservation slots with room left that day, as the job reservation-schedules lists them.</summary>
+        private static List<FacilityMapReservationScheduleViewDTO> Slots(ExecutionContext c, DateTime day)
+        {
+            return new FacilityMapReservationScheduleViewBL(c, null).GetFacilityMapReservationScheduleViewDTOList(day, null, -1, -1, true);
+        }
 
         private static int Int(string[] args, int index) { return int.Parse(args[index]); }
     }

@@ -442,7 +442,7 @@ namespace Meldavel.Fennetix.Transaction.Example
         }
 
         /// <summary>Pays the net amount in the payment mode given and saves the transaction closed.</summary>
-        private static int Pay(Transaction trx, int paymentModeId, ref string message, Action<Transaction> beforeSave = null)
+        internal static int Pay(Transaction trx, int paymentModeId, ref string message, Action<Transaction> beforeSave = null)
         {
             trx.updateAmounts();
             PaymentModeDTO mode = new PaymentMode(trx.Utilities.ExecutionContext, paymentModeId, null, false, false).GetPaymentModeDTO;
@@ -482,7 +482,7 @@ namespace Meldavel.Fennetix.Transaction.Example
                 + string.Join(", ", numbers.Select((n, i) => "@n" + i)) + ") order by card_id", numbers.Select((n, i) => new System.Data.SqlClient.SqlParameter("@n" + i, n)).ToArray());
         }
 
-        private static object Summary(Transaction trx, string message)
+        internal static object Summary(Transaction trx, string message)
         {
             return new
             {

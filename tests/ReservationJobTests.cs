@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Customer;
+using Meldavel.Fennetix.Device.PaymentGateway;
 using Xunit;
 
 namespace Meldavel.Fennetix.Transaction.Tests
@@ -110,6 +111,75 @@ namespace Meldavel.Fennetix.Transaction.Tests
             BookingAttendeeDTO attendee = new BookingAttendeeList(Example.Site1).GetAllBookingAttendeeList(new List<KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>>
                 { new KeyValuePair<BookingAttendeeDTO.SearchByParameters, string>(BookingAttendeeDTO.SearchByParameters.TRX_ID, "3001") }).Single(a => a.CustomerId == 3002);
             Assert.Equal(new object[] { 3001, "Mia", "Female" }, new object[] { attendee.BookingId, attendee.Name, attendee.Gender });
+        }
+
+        [Fact]
+        public void ARemovedAttendeeIsKeptInactiveAndIsNoLongerAnAttendeeCustomer()
+        {
+            Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(3001, utilities);
+            trx.AddUpdateCustomerAsTransactionAttendees(new CustomerBL(Example.Site1, 3002).CustomerDTO);
+            using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+            {
+                // rolled back: Mia stays as the test above leaves her
+                dbTransaction.BeginTransaction();
+                trx.SaveTransactionAttendees(dbTransaction.SQLTrx, 3001);
+                Assert.Equal(new[] { 3001, 3002 }, trx.GetAttendeeCustomers().Select(c => c.Id));
+                trx.RemoveReservationAttendees(trx.BookingAttendeeList.Single(a => a.CustomerId == 3002));
+                Assert.True(trx.SaveTransactionAttendees(dbTransaction.SQLTrx, 3001));
+                Assert.Equal(new[] { 3001 }, trx.GetAttendeeCustomerIds());
+                Assert.False(Convert.ToBoolean(utilities.executeScalar("select IsActive from BookingAttendees where TrxId = 3001 and CustomerId = 3002", dbTransaction.SQLTrx)));
+                dbTransaction.RollBack();
+            }
+        }
+
+        [Fact]
+        public void AnAttendeeMappedToTheReservationsWaiversIsNotRemoved()
+        {
+            Transaction trx = new TransactionUtils(utilities).CreateTransactionFromDB(3001, utilities);
+            Assert.Equal("Message 2358", Assert.Throws<ValidationException>(() => trx.RemoveReservationAttendees(trx.BookingAttendeeList.Single(a => a.CustomerId == 3001))).Message);
+        }
+
+        private static List<FacilityMapReservationScheduleViewDTO> Slots(DateTime day)
+        {
+            return new FacilityMapReservationScheduleViewBL(Example.Site1, null).GetFacilityMapReservationScheduleViewDTOList(day, null, -1, -1, true);
+        }
+
+        /// <summary>A line of the party room rental (3011) holding the party room's free slot of the day for ten guests.</summary>
+        private Transaction Reserved(DateTime day)
+        {
+            FacilityMapReservationScheduleViewDTO slot = Slots(day).Single();
+            Transaction trx = new Transaction(utilities);
+            string message = string.Empty;
+            Assert.Equal(0, trx.createTransactionLine(null, 3011, new TransactionReservationScheduleDTO { GuestQuantity = 10, SchedulesId = slot.ScheduleId, FacilityMapId = slot.FacilityMapId,
+                ScheduleFromDate = slot.ScheduleDateFrom, ScheduleToDate = slot.ScheduleDateTo, ScheduleStatus = "OPEN" }, null, -1, 1, ref message));
+            return trx;
+        }
+
+        [Fact]
+        public void AReservedSlotIsSavedWithTheRentalLineAndNoLongerOffered()
+        {
+            // 2030-01-14, where no other test needs the party room
+            DateTime day = new DateTime(2030, 1, 14);
+            Transaction trx = Reserved(day);
+            string message = string.Empty;
+            trx.updateAmounts();
+            trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = 1, paymentModeDTO = new PaymentMode(Example.Site1, 1, null, false, false).GetPaymentModeDTO,
+                Amount = trx.Net_Transaction_Amount, TenderedAmount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now });
+            Assert.True(trx.SaveTransacation(ref message) == 0, message);
+            Transaction.TransactionLine line = new TransactionUtils(utilities).CreateTransactionFromDB(trx.Trx_id, utilities).TrxLines.Single();
+            TransactionReservationScheduleDTO saved = line.GetCurrentTransactionReservationScheduleDTO();
+            Assert.Equal(new object[] { trx.Trx_id, 2, day.AddHours(14), 10m }, new object[] { saved.TrxId, saved.SchedulesId, saved.ScheduleFromDate, line.GetLineReservationGuestQuantity() });
+            Assert.Empty(Slots(day));
+        }
+
+        [Fact]
+        public void ClearingTheUnsavedScheduleOfADroppedLineOffersTheSlotAgain()
+        {
+            DateTime day = Example.Day.AddDays(1);
+            Transaction trx = Reserved(day);
+            Assert.Empty(Slots(day));
+            trx.ClearUnSavedSchedules(null);
+            Assert.Single(Slots(day));
         }
 
         [Fact]
