@@ -377,6 +377,42 @@ namespace Meldavel.Fennetix.Transaction.Example
                         { new KeyValuePair<LockerAllocationDTO.SearchByLockerAllocationParameters, string>(LockerAllocationDTO.SearchByLockerAllocationParameters.CARD_ID, cardId.ToString()) }))
                         .Select(l => new { l.Id, l.LockerId, l.CardNumber, l.TrxId, l.TrxLineId, l.ValidToTime, l.Refunded }) };
                 } },
+            { "customer-registration-bonus", (c, a) =>
+                {
+                    // as the kiosk or web sign-up calls it for the new customer's card: the product of LOAD_PRODUCT_ON_REGISTRATION loaded
+                    // on the card in a sale paid in cash (REGISTRATION_BONUS_ON_VERIFICATION N), else a verification record written
+                    Utilities u = new Utilities(c);
+                    object before = Cards(u, new[] { a[1] });
+                    Transaction trx = new Transaction(u);
+                    trx.LoadRegistrationBonus(Int(a, 0), new Card(a[1], c.GetUserId(), u).card_id, null, System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                        .Select(n => n.GetPhysicalAddress().ToString()).FirstOrDefault(m => m.Trim('0').Length > 0));
+                    return new { Sale = Summary(trx, string.Empty), Before = before, After = Cards(u, new[] { a[1] }) };
+                } },
+            { "trx-surcharge", (c, a) =>
+                {
+                    // the sale saved as an order; the payment screen's surcharge of the card payment set on it and its line created in
+                    // the same database transaction; the saved order and the surcharge read back from the database
+                    Transaction trx = new Transaction(new Utilities(c));
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 0), Dec(a, 1), ref message) != 0)
+                    {
+                        return message;
+                    }
+                    trx.updateAmounts();
+                    using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+                    {
+                        dbTransaction.BeginTransaction();
+                        if (trx.SaveOrder(ref message, dbTransaction.SQLTrx) != 0)
+                        {
+                            dbTransaction.RollBack();
+                            return message;
+                        }
+                        trx.PaymentCreditCardSurchargeAmount = double.Parse(a[2], CultureInfo.InvariantCulture);
+                        trx.CreateTransactionLineForCreditCardSurcharge(dbTransaction.SQLTrx);
+                        dbTransaction.EndTransaction();
+                    }
+                    return new { Order = Saved(c, trx.Trx_id, message), Surcharge = trx.GetCCSurchargeAmount(null) };
+                } },
         };
 
         /// <summary>A new sale with one line made by addLine, priced; the refusal message when the line is refused.</summary>

@@ -1530,3 +1530,16 @@ GO
 CREATE FUNCTION dbo.FromTimeZoneOffset (@DateTime datetime, @SiteId int) RETURNS datetime AS
 BEGIN RETURN (SELECT DATEADD(MINUTE, ISNULL((SELECT TimeZoneOffset FROM site WHERE site_id = @SiteId), 0), @DateTime)) END
 GO
+
+-- Verification records of customers (the code sent to the customer at sign-up, to be verified later), kept by the customer stand-in
+-- CustomerVerificationBL; written when src/Transaction.20.cs defers a registration bonus to the verification
+CREATE TABLE CustomerVerification (
+    Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    CustomerId int NULL,
+    VerificationCode nvarchar(20) NULL,
+    MacAddress nvarchar(50) NULL,
+    CreatedBy nvarchar(50) NULL,
+    CreationDate datetime NULL,
+    IsVerified bit NULL DEFAULT 0
+);
+GO

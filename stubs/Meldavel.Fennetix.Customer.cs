@@ -3,7 +3,7 @@
 // their contacts in contact and their postal codes in Address, which the library's SQL reads too
 // (StandInTable; contacts, birth date and anniversary encrypted with the default CUSTOMER_ENCRYPTION_PASS_PHRASE);
 // their stored credit cards (CustomerCreditCardsDTO.json), loyalty rules (LoyaltyRuleDTO.json) and loyalty credit
-// plus lines on an account, kept in memory. A customer id that is not in the table loads as no customer (CustomerDTO null).
+// plus lines on an account, kept in memory; verification records in the table CustomerVerification. A customer id that is not in the table loads as no customer (CustomerDTO null).
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -190,11 +190,33 @@ namespace Meldavel.Fennetix.Customer
         }
     }
 
-    /// <summary>Customer verification sends a code to the customer (a messaging host): nothing is sent here.</summary>
+    /// <summary>A customer's verification record: the code sent to the customer, kept in the table CustomerVerification until verified.</summary>
+    public class CustomerVerificationDTO
+    {
+        public int Id { get; set; } = -1;
+        public int CustomerId { get; set; } = -1;
+        public string VerificationCode { get; set; }
+        public string MacAddress { get; set; }
+        public string CreatedBy { get; set; }
+        public DateTime CreationDate { get; set; }
+        public bool IsVerified { get; set; }
+    }
+
+    /// <summary>Customer verification: a record with a new code is written for the customer; sending the code is a messaging host's, and nothing is sent here.</summary>
     public class CustomerVerificationBL
     {
-        public CustomerVerificationBL(ExecutionContext executionContext, int customerId, bool loadChildRecords, bool activeChildRecords) { }
-        public void GenerateVerificationRecord(int customerId, string loginId, string macAddress, bool sendMessage, SqlTransaction sqlTransaction) { }
+        private readonly ExecutionContext executionContext;
+        public CustomerVerificationBL(ExecutionContext executionContext, int customerId, bool loadChildRecords, bool activeChildRecords) { this.executionContext = executionContext; }
+
+        public void GenerateVerificationRecord(int customerId, string loginId, string macAddress, bool sendMessage, SqlTransaction sqlTransaction)
+        {
+            if (new CustomerBL(executionContext, customerId, false, false, sqlTransaction).CustomerDTO == null)
+            {
+                throw new EntityNotFoundException("Customer " + customerId + " not found");
+            }
+            StandInTable.Save("CustomerVerification", "Id", null, new CustomerVerificationDTO { CustomerId = customerId, MacAddress = macAddress, CreatedBy = loginId, CreationDate = ServerDateTime.Now,
+                VerificationCode = new Meldavel.Core.Utilities.Utilities(executionContext).GenerateRandomNumber(6, Meldavel.Core.Utilities.Utilities.RandomNumberType.Numeric) }, sqlTransaction);
+        }
     }
 
     public class CustomerCreditCardsDTO

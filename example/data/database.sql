@@ -347,3 +347,14 @@ INSERT INTO LockerAllocation (Id, LockerId, TrxId, TrxLineId, cardId, cardNumber
 INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
                       AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
     (9801, N'Gift card 2 credits a unit', 7001, 0, 1, 0, 2, 0, 0, 0, 0, N'Y', N'Y', N'N', N'N', N'Y', N'Y', N'N', N'N');
+
+-- Registration bonus and card surcharge jobs (ids 9401-9499): Liv (customer 9401) signed up at the kiosk on 2030-01-14 with the card
+-- GC009401 issued to her with no balance, for customer-registration-bonus 9401 GC009401 (the default LOAD_PRODUCT_ON_REGISTRATION 312
+-- loads 10 credits), and GC009402 for its test; the credit card surcharge product (type CREDITCARDSURCHARGE), the default CreditCardSurchargeProductId
+INSERT INTO Profile (Id, FirstName, LastName) VALUES (9401, N'Liv', N'Berg');
+INSERT INTO customers (customer_id, customer_name, ProfileId, Guid) VALUES (9401, N'Liv', 9401, '3f6c1e2a-9b47-4d05-8e1a-5c2d7b9f9401');
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, valid_flag, PrimaryCard) VALUES
+    (9401, N'GC009401', 9401, 0, 0, 0, 0, 0, 0, '2030-01-14 09:00', 'Y', 'Y'), (9402, N'GC009402', 9401, 0, 0, 0, 0, 0, 0, '2030-01-14 09:00', 'Y', 'N');
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES (9401, N'CREDITCARDSURCHARGE', N'Credit card surcharge', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, TaxInclusivePrice, AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (9401, N'Credit card surcharge', 9401, 0, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N');

@@ -225,7 +225,8 @@ namespace Meldavel.StandIn.SqlServer
             try
             {
                 int nameAt = pos + 2 + (request == 5 ? 1 : 0);
-                string name = nameAt < message.Length ? Encoding.Unicode.GetString(message, nameAt + 1, message[nameAt] * 2) : "";
+                // SqlClient sends the name's length in bytes, not in characters
+                string name = nameAt < message.Length ? Encoding.Unicode.GetString(message, nameAt + 1, message[nameAt]) : "";
                 if (request == 5) { byte[] id = runner.Begin(); EnvChange(8, id, new byte[0]); }
                 else if (request == 7) { byte[] id = runner.Commit(); EnvChange(9, new byte[0], id); }
                 else if (request == 8 && name.Length > 0) { runner.Savepoint(name, true); }
