@@ -376,3 +376,14 @@ INSERT INTO trx_lines (TrxId, LineId, product_id, price, quantity, amount, tax_i
     (9201, 1, 9201, 14, 1, 15.4, 1, 10, 1), (9201, 2, 9201, 14, 1, 15.4, 1, 10, 1);
 INSERT INTO WaiversSigned (WaiverSignedId, TrxId, LineId, WaiverSetDetailId, CustomerSignedWaiverId, IsActive, site_id) VALUES
     (9201, 9201, 1, 9201, -1, 1, -1), (9202, 9201, 2, 9201, -1, 1, -1);
+
+-- Registration bonus and card surcharge jobs (ids 9401-9499): Liv (customer 9401) signed up at the kiosk on 2030-01-14 with the card
+-- GC009401 issued to her with no balance, for customer-registration-bonus 9401 GC009401 (the default LOAD_PRODUCT_ON_REGISTRATION 312
+-- loads 10 credits), and GC009402 for its test; the credit card surcharge product (type CREDITCARDSURCHARGE), the default CreditCardSurchargeProductId
+INSERT INTO Profile (Id, FirstName, LastName) VALUES (9401, N'Liv', N'Berg');
+INSERT INTO customers (customer_id, customer_name, ProfileId, Guid) VALUES (9401, N'Liv', 9401, '3f6c1e2a-9b47-4d05-8e1a-5c2d7b9f9401');
+INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, time, ticket_count, face_value, issue_date, valid_flag, PrimaryCard) VALUES
+    (9401, N'GC009401', 9401, 0, 0, 0, 0, 0, 0, '2030-01-14 09:00', 'Y', 'Y'), (9402, N'GC009402', 9401, 0, 0, 0, 0, 0, 0, '2030-01-14 09:00', 'Y', 'N');
+INSERT INTO product_type (product_type_id, product_type, description, CardSale) VALUES (9401, N'CREDITCARDSURCHARGE', N'Credit card surcharge', N'N');
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, TaxInclusivePrice, AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
+    (9401, N'Credit card surcharge', 9401, 0, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N');
