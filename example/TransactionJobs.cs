@@ -319,6 +319,61 @@ namespace Meldavel.Fennetix.Transaction.Example
             { "subscription-recurring", (c, a) => Subscription(c, a[0]).GetSubscriptionPaymentDTO(CreditCard(c, Int(a, 1)),
                   new Transaction { Trx_id = Int(a, 2), Net_Transaction_Amount = double.Parse(a[3], CultureInfo.InvariantCulture), TrxDate = DateTime.ParseExact(a[4], "yyyy-MM-dd", CultureInfo.InvariantCulture) }, null) },
             { "subscription-refund", (c, a) => Subscription(c, a[0]).GetRefundTransactionPaymentDTO(new TransactionPaymentsBL(c, Int(a, 1)).TransactionPaymentsDTO) },
+            { "trx-subscription", (c, a) =>
+                {
+                    // the product sold to the customer as a subscription of its setup, as the POS sells it: paid in the payment mode given, a credit
+                    // card payment charging the customer's stored card through the payment gateway first (the stand-in declines); the payments
+                    // checked for the subscription, the sale saved, and the subscription read back with its billing schedule
+                    Utilities u = new Utilities(c);
+                    Transaction trx = new Transaction(u) { customerDTO = new CustomerBL(c, Int(a, 1)).CustomerDTO };
+                    string message = string.Empty;
+                    if (trx.createTransactionLine(null, Int(a, 0), 1, ref message, new SubscriptionHeaderDTO { ProductsId = Int(a, 0) }) != 0)
+                    {
+                        return message;
+                    }
+                    trx.updateAmounts();
+                    PaymentModeDTO mode = new PaymentMode(c, Int(a, 2), null, false, false).GetPaymentModeDTO;
+                    TransactionPaymentsDTO payment = new TransactionPaymentsDTO { PaymentModeId = mode.PaymentModeId, paymentModeDTO = mode, Amount = trx.Net_Transaction_Amount,
+                        TenderedAmount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now, PosMachine = u.FennetixEnv.POSMachine };
+                    if (mode.IsCreditCard)
+                    {
+                        CustomerCreditCardsDTO card = CreditCard(c, Int(a, 1));
+                        if (card == null)
+                        {
+                            return "Customer " + a[1] + " has no stored credit card";
+                        }
+                        payment.CreditCardNumber = card.CreditCardNumber;
+                        payment.NameOnCreditCard = card.CustomerNameOnCard;
+                        payment.CreditCardExpiry = card.CardExpiry;
+                        payment.CustomerCardProfileId = card.CardProfileId;
+                        payment.SubscriptionAuthorizationMode = SubscriptionAuthorizationMode.AUTHORIZE;
+                        if (!CreditCardPaymentGateway.MakePayment(payment, u, ref message))
+                        {
+                            return message;
+                        }
+                    }
+                    trx.TransactionPaymentsDTOList.Add(payment);
+                    try
+                    {
+                        trx.HasSubScriptionPaymentDetails(null);
+                    }
+                    catch (ValidationException e)
+                    {
+                        return e.Message;
+                    }
+                    if (trx.SaveTransacation(ref message) != 0)
+                    {
+                        return message;
+                    }
+                    SubscriptionHeaderDTO saved = Load(u, trx.Trx_id).TrxLines.Single(l => l.SubscriptionHeaderDTO != null).SubscriptionHeaderDTO;
+                    return new
+                    {
+                        Sale = Summary(trx, message), payment.CCResponseId,
+                        Subscription = new { saved.SubscriptionHeaderId, saved.ProductsId, saved.TransactionId, saved.TransactionLineId, saved.CustomerId, saved.CustomerContactId,
+                            saved.CustomerCreditCardsId, saved.SelectedPaymentCollectionMode, saved.SubscriptionStartDate, saved.SubscriptionEndDate,
+                            BillingSchedule = saved.SubscriptionBillingScheduleDTOList.Select(s => new { s.SubscriptionBillingScheduleId, s.BillFromDate, s.BillToDate, s.TransactionId, s.TransactionLineId, s.IsActive }) }
+                    };
+                } },
             { "trx-rental", (c, a) =>
                 {
                     // the rental sold with its deposit line, paid in cash and saved: each rental unit's allocation kept, the stock taken

@@ -807,11 +807,14 @@ CREATE TABLE PaymentModes (
 );
 GO
 
--- Credit card gateway responses of payments; used by src/TransactionClass.2.cs
+-- Credit card gateway responses of payments (with the card profile and token charged), kept by the payments stand-in (read through it by src/Transaction.23.cs, Transaction.24.cs); used by src/TransactionClass.2.cs
 CREATE TABLE CCTransactionsPGW (
-    ResponseID int NOT NULL PRIMARY KEY,
+    ResponseID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AuthCode nvarchar(100) NULL,
-    AcqRefData nvarchar(500) NULL
+    AcqRefData nvarchar(500) NULL,
+    CustomerCardProfileId nvarchar(100) NULL,
+    TokenID nvarchar(100) NULL,
+    site_id int NULL
 );
 GO
 
@@ -1529,4 +1532,34 @@ GO
 -- A server date and time in the time zone of the site (unchanged for a site without an offset); called in src/Transaction.32.cs
 CREATE FUNCTION dbo.FromTimeZoneOffset (@DateTime datetime, @SiteId int) RETURNS datetime AS
 BEGIN RETURN (SELECT DATEADD(MINUTE, ISNULL((SELECT TimeZoneOffset FROM site WHERE site_id = @SiteId), 0), @DateTime)) END
+GO
+
+-- Subscriptions sold on transaction lines, with the customer, contact and stored credit card they bill; saved by the subscription
+-- stand-in (SubscriptionHeaderBL) from src/Transaction.24.cs, read back by src/TransactionUtils.4.cs
+CREATE TABLE SubscriptionHeader (
+    SubscriptionHeaderId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    SourceSubscriptionHeaderId int NULL,
+    TransactionId int NULL,
+    TransactionLineId int NULL,
+    ProductsId int NULL,
+    CustomerId int NULL,
+    CustomerContactId int NULL,
+    CustomerCreditCardsId int NULL,
+    SelectedPaymentCollectionMode nvarchar(10) NULL,
+    SubscriptionStartDate datetime NULL,
+    SubscriptionEndDate datetime NULL
+);
+GO
+
+-- Billing cycles of subscriptions (their ids written to cardGames, CardCreditPlus and cardDiscounts by src/Transaction.17.cs,
+-- Transaction.18.cs); saved with their subscription, read by src/Transaction.13.cs
+CREATE TABLE SubscriptionBillingSchedule (
+    SubscriptionBillingScheduleId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    SubscriptionHeaderId int NULL,
+    TransactionId int NULL,
+    TransactionLineId int NULL,
+    BillFromDate datetime NULL,
+    BillToDate datetime NULL,
+    IsActive bit NULL
+);
 GO

@@ -1,9 +1,9 @@
 // Stand-in for the platform's payments module (Meldavel.Fennetix.Device.PaymentGateway): payment records
 // (TransactionPaymentsDTO) in the table TrxPayments, which the library's SQL reads too (StandInTable); payment
 // modes (PaymentModeDTO) in memory, started from the data folder (StandInRecords); credit card gateway records
-// (CCTransactionsPGWDTO) likewise. The payment gateways are
+// (CCTransactionsPGWDTO) in the table CCTransactionsPGW. The payment gateways are
 // billing services that are not here: every gateway answers declined (unpaid, settlement pending) until
-// a test sets PaymentGateway.Approves.
+// a test sets PaymentGateway.Approves; an approved card payment gets the gateway's record of it, for the card profile charged.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -273,13 +273,24 @@ namespace Meldavel.Fennetix.Device.PaymentGateway
     /// <summary>The credit card gateway calls: declined (false, with a message) unless a test sets PaymentGateway.Approves.</summary>
     public static class CreditCardPaymentGateway
     {
+        /// <summary>
+        /// Charges the payment; approved, the gateway records its response (CCTransactionsPGW) for the card profile the payment names,
+        /// with the token the gateway holds for that profile (its earlier record of it), and the payment is processed with it.
+        /// </summary>
         public static bool MakePayment(TransactionPaymentsDTO transactionPaymentsDTO, Utilities utilities, ref string message)
         {
             if (!PaymentGateway.Approves)
             {
                 message = "Payment declined by the payment gateway";
+                return false;
             }
-            return PaymentGateway.Approves;
+            string profileId = transactionPaymentsDTO.CustomerCardProfileId;
+            CCTransactionsPGWDTO response = new CCTransactionsPGWDTO { CustomerCardProfileId = profileId, SiteId = utilities.ExecutionContext.GetSiteId(),
+                TokenID = string.IsNullOrWhiteSpace(profileId) ? null : CCTransactionsPGWListBL.Select("CustomerCardProfileId = @profileId", null, new SqlParameter("@profileId", profileId)).Select(r => r.TokenID).LastOrDefault() };
+            StandInTable.Save("CCTransactionsPGW", "ResponseID", CCTransactionsPGWListBL.Columns, response, null);
+            transactionPaymentsDTO.CCResponseId = response.ResponseID;
+            transactionPaymentsDTO.GatewayPaymentProcessed = true;
+            return true;
         }
 
         public static bool RefundAmount(TransactionPaymentsDTO transactionPaymentsDTO, Utilities utilities, ref string message)
@@ -306,19 +317,24 @@ namespace Meldavel.Fennetix.Device.PaymentGateway
 
     public class CCTransactionsPGWListBL
     {
+        internal static readonly Dictionary<string, string> Columns = new Dictionary<string, string> { { "SiteId", "site_id" } };
+
+        internal static List<CCTransactionsPGWDTO> Select(string where, SqlTransaction sqlTransaction, params SqlParameter[] parameters)
+        {
+            return StandInTable.Select<CCTransactionsPGWDTO>("CCTransactionsPGW", Columns, where + " order by ResponseID", sqlTransaction, parameters);
+        }
+
+        /// <summary>The gateway records of the response id (and site) searched.</summary>
         public List<CCTransactionsPGWDTO> GetCCTransactionsPGWDTOList(List<KeyValuePair<CCTransactionsPGWDTO.SearchByParameters, string>> searchParameters, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<CCTransactionsPGWDTO> result = StandInRecords.Get<CCTransactionsPGWDTO>();
+            string where = "1 = 1";
+            List<SqlParameter> parameters = new List<SqlParameter>();
             foreach (KeyValuePair<CCTransactionsPGWDTO.SearchByParameters, string> p in searchParameters)
             {
-                switch (p.Key)
-                {
-                    case CCTransactionsPGWDTO.SearchByParameters.CCRESPONSEID:
-                    case CCTransactionsPGWDTO.SearchByParameters.CCTRANSACTIONS_PGW_ID: result = result.Where(x => x.ResponseID.ToString() == p.Value); break;
-                    case CCTransactionsPGWDTO.SearchByParameters.SITE_ID: result = result.Where(x => StandInSearch.Id(p.Value, x.SiteId)); break;
-                }
+                where += p.Key == CCTransactionsPGWDTO.SearchByParameters.SITE_ID ? " and (site_id = @" + p.Key + " or @" + p.Key + " = -1)" : " and ResponseID = @" + p.Key;
+                parameters.Add(new SqlParameter("@" + p.Key, Convert.ToInt32(p.Value)));
             }
-            return result.Select(StandInSearch.Copy).ToList();
+            return Select(where, sqlTransaction, parameters.ToArray());
         }
     }
 }

@@ -5,7 +5,8 @@
 // for a slot (from the facility map schedules); the seats of facilities (in the table FacilitySeats); attraction bookings and
 // their seats (in the tables AttractionBookings and AttractionBookingSeats); check-ins and their details
 // (in the tables CheckIns and CheckInDetails; a check-out refuses a guest not checked in or paused); reservations;
-// subscription billing schedules; order type groups. Each record type is read from
+// subscriptions built from the products' subscription setups (ProductSubscriptionDTO.json) and their billing schedules (in the
+// table SubscriptionBillingSchedule); order type groups. Each record type is read from
 // <data folder>/<type name>.json and added to by the Save methods; orders live in the table orderHeader. Two methods read this library's
 // own tables through DataAccessHandler: the guests already booked on a facility map
 // (TrxReservationSchedule) and the quantities of a cancelled transaction (trx_lines). The booking
@@ -1124,22 +1125,59 @@ namespace Meldavel.Fennetix.Product
     public class SubscriptionBillingScheduleListBL
     {
         public SubscriptionBillingScheduleListBL(ExecutionContext executionContext) { }
+
+        /// <summary>The saved billing schedules of the ids given (the table SubscriptionBillingSchedule).</summary>
         public List<SubscriptionBillingScheduleDTO> GetSubscriptionBillingScheduleDTOListById(List<int> subscriptionBillingScheduleIdList, SqlTransaction sqlTransaction = null)
         {
-            return StandInRecords.Get<SubscriptionBillingScheduleDTO>().Where(s => subscriptionBillingScheduleIdList.Contains(s.SubscriptionBillingScheduleId)).ToList();
+            return StandInTable.Select<SubscriptionBillingScheduleDTO>("SubscriptionBillingSchedule", null, "SubscriptionBillingScheduleId in ("
+                + string.Join(", ", subscriptionBillingScheduleIdList.Select((id, i) => "@id" + i).DefaultIfEmpty("null")) + ") order by SubscriptionBillingScheduleId", sqlTransaction,
+                subscriptionBillingScheduleIdList.Select((id, i) => new SqlParameter("@id" + i, id)).ToArray());
         }
+    }
+
+    /// <summary>
+    /// A product's subscription setup: the price of a billing cycle before tax, the number of cycles and their length in months, and
+    /// how the cycles are paid (PaymentCollectionMode F: all with the sale; otherwise a cycle at a time).
+    /// </summary>
+    public class ProductSubscriptionDTO
+    {
+        public int ProductSubscriptionId { get; set; } = -1;
+        public int ProductsId { get; set; } = -1;
+        public decimal SubscriptionPrice { get; set; }
+        public int SubscriptionCycle { get; set; }
+        public int SubscriptionCycleValidity { get; set; } = 1;
+        public string PaymentCollectionMode { get; set; }
     }
 
     public class ProductSubscriptionBuilder
     {
         public ProductSubscriptionBuilder(ExecutionContext executionContext) { }
 
-        /// <summary>A new subscription for the line, from the one chosen.</summary>
+        private static ProductSubscriptionDTO Setup(int productId)
+        {
+            ProductSubscriptionDTO setup = StandInRecords.Get<ProductSubscriptionDTO>().Find(s => s.ProductsId == productId);
+            if (setup == null)
+            {
+                throw new ValidationException("Product " + productId + " is not sold as a subscription");
+            }
+            return setup;
+        }
+
+        /// <summary>
+        /// A new subscription of the product chosen, from its setup: starting on the start date chosen (else today), a billing schedule
+        /// a cycle, paid in the collection mode chosen (else the setup's).
+        /// </summary>
         public Meldavel.Fennetix.Transaction.SubscriptionHeaderDTO BuildSubscriptionDTO(Meldavel.Fennetix.Transaction.SubscriptionHeaderDTO subscriptionHeaderDTO)
         {
+            ProductSubscriptionDTO setup = Setup(subscriptionHeaderDTO.ProductsId);
             Meldavel.Fennetix.Transaction.SubscriptionHeaderDTO result = StandInCopy.Of(subscriptionHeaderDTO);
             result.SubscriptionHeaderId = -1;
-            result.SubscriptionBillingScheduleDTOList.ForEach(s => s.SubscriptionBillingScheduleId = -1);
+            result.SelectedPaymentCollectionMode = result.SelectedPaymentCollectionMode ?? setup.PaymentCollectionMode;
+            DateTime start = result.SubscriptionStartDate == DateTime.MinValue ? ServerDateTime.Now.Date : result.SubscriptionStartDate;
+            result.SubscriptionStartDate = start;
+            result.SubscriptionEndDate = start.AddMonths(setup.SubscriptionCycle * setup.SubscriptionCycleValidity);
+            result.SubscriptionBillingScheduleDTOList = Enumerable.Range(0, setup.SubscriptionCycle).Select(i => new SubscriptionBillingScheduleDTO
+                { BillFromDate = start.AddMonths(i * setup.SubscriptionCycleValidity), BillToDate = start.AddMonths((i + 1) * setup.SubscriptionCycleValidity) }).ToList();
             return result;
         }
 
@@ -1152,16 +1190,11 @@ namespace Meldavel.Fennetix.Product
             return result;
         }
 
-        /// <summary>The product's price before tax.</summary>
+        /// <summary>What the sale collects before tax: the setup's price of a cycle, of every cycle when all are paid with the sale (F).</summary>
         public double GetSubscriptionProductPurchasePrice(Meldavel.Fennetix.Transaction.SubscriptionHeaderDTO subscriptionHeaderDTO, double taxPercentage)
         {
-            ProductsDTO product = StandInRecords.Get<ProductsDTO>().Find(p => p.ProductId == subscriptionHeaderDTO.ProductsId);
-            if (product == null)
-            {
-                throw new EntityNotFoundException("Product " + subscriptionHeaderDTO.ProductsId);
-            }
-            double price = Convert.ToDouble(product.Price);
-            return product.TaxInclusivePrice == "Y" ? price / (1 + taxPercentage / 100) : price;
+            ProductSubscriptionDTO setup = Setup(subscriptionHeaderDTO.ProductsId);
+            return Convert.ToDouble(setup.SubscriptionPrice) * (subscriptionHeaderDTO.SelectedPaymentCollectionMode == "F" ? setup.SubscriptionCycle : 1);
         }
     }
 

@@ -5,7 +5,8 @@
 // reader is a device, so nothing is read from or written to a physical card. Notification tags issued
 // with a line (the table NotificationTagIssued, StandInTable); random tag numbers of the lengths in the default
 // TAG_NUMBER_LENGTH (comma-separated) that no account uses yet.
-// Of the product module: subscription headers (SubscriptionHeaderDTO.json), reservations by booking
+// Of the product module: subscription headers and their billing schedules (the tables SubscriptionHeader and
+// SubscriptionBillingSchedule, StandInTable), reservations by booking
 // reference (ReservationDTO.json), moving the attraction bookings of a day schedule, and promotion prices
 // (ProductPromotionPrice.json); a reservation's booking transaction is loaded through TransactionUtils.
 // Credit plus consumption (CreditPlus): a card's consumption rules of the table CardCreditPlusConsumption price a
@@ -382,23 +383,15 @@ namespace Meldavel.Fennetix.Transaction
         private readonly SubscriptionHeaderDTO subscriptionHeaderDTO;
         public SubscriptionHeaderBL(ExecutionContext executionContext, SubscriptionHeaderDTO subscriptionHeaderDTO) { this.subscriptionHeaderDTO = subscriptionHeaderDTO; }
 
-        /// <summary>Saves the header and its billing schedule, each schedule tied to the header.</summary>
+        /// <summary>Saves the header and its billing schedule (the tables SubscriptionHeader and SubscriptionBillingSchedule), each schedule tied to the header.</summary>
         public void Save(SqlTransaction sqlTransaction)
         {
-            if (subscriptionHeaderDTO.SubscriptionHeaderId < 0)
-            {
-                subscriptionHeaderDTO.SubscriptionHeaderId = StandInRecords.NextId<SubscriptionHeaderDTO>(s => s.SubscriptionHeaderId);
-            }
+            StandInTable.Save("SubscriptionHeader", "SubscriptionHeaderId", null, subscriptionHeaderDTO, sqlTransaction);
             foreach (SubscriptionBillingScheduleDTO schedule in subscriptionHeaderDTO.SubscriptionBillingScheduleDTOList ?? new List<SubscriptionBillingScheduleDTO>())
             {
                 schedule.SubscriptionHeaderId = subscriptionHeaderDTO.SubscriptionHeaderId;
-                if (schedule.SubscriptionBillingScheduleId < 0)
-                {
-                    schedule.SubscriptionBillingScheduleId = StandInRecords.NextId<SubscriptionBillingScheduleDTO>(s => s.SubscriptionBillingScheduleId);
-                }
-                StandInRecords.Save(schedule);
+                StandInTable.Save("SubscriptionBillingSchedule", "SubscriptionBillingScheduleId", null, schedule, sqlTransaction);
             }
-            StandInRecords.Save(subscriptionHeaderDTO);
         }
 
         /// <summary>Ends the subscription's entitlements: its billing schedules not yet billed (no transaction) turn inactive.</summary>
@@ -416,19 +409,26 @@ namespace Meldavel.Fennetix.Transaction
     public class SubscriptionHeaderListBL
     {
         public SubscriptionHeaderListBL(ExecutionContext executionContext) { }
+
+        /// <summary>The saved subscriptions of the transaction (and line) searched, with their billing schedules when loadChildRecords.</summary>
         public List<SubscriptionHeaderDTO> GetSubscriptionHeaderDTOList(List<KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string>> searchParameters,
                                                                         Meldavel.Core.Utilities.Utilities utilities, bool loadChildRecords = false, SqlTransaction sqlTransaction = null)
         {
-            IEnumerable<SubscriptionHeaderDTO> result = StandInRecords.Get<SubscriptionHeaderDTO>();
-            foreach (KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string> p in searchParameters ?? new List<KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string>>())
+            string where = "1 = 1";
+            List<SqlParameter> parameters = new List<SqlParameter>();
+            foreach (KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string> p in (searchParameters ?? new List<KeyValuePair<SubscriptionHeaderDTO.SearchByParameters, string>>())
+                                                                                            .Where(p => p.Key != SubscriptionHeaderDTO.SearchByParameters.SITE_ID))
             {
-                switch (p.Key)
-                {
-                    case SubscriptionHeaderDTO.SearchByParameters.TRANSACTION_ID: result = result.Where(x => x.TransactionId.ToString() == p.Value); break;
-                    case SubscriptionHeaderDTO.SearchByParameters.TRANSACTION_LINE_ID: result = result.Where(x => x.TransactionLineId.ToString() == p.Value); break;
-                }
+                where += " and " + (p.Key == SubscriptionHeaderDTO.SearchByParameters.TRANSACTION_ID ? "TransactionId" : "TransactionLineId") + " = @" + p.Key;
+                parameters.Add(new SqlParameter("@" + p.Key, Convert.ToInt32(p.Value)));
             }
-            return result.ToList();
+            List<SubscriptionHeaderDTO> result = StandInTable.Select<SubscriptionHeaderDTO>("SubscriptionHeader", null, where + " order by SubscriptionHeaderId", sqlTransaction, parameters.ToArray());
+            if (loadChildRecords)
+            {
+                result.ForEach(h => h.SubscriptionBillingScheduleDTOList = StandInTable.Select<SubscriptionBillingScheduleDTO>("SubscriptionBillingSchedule", null,
+                    "SubscriptionHeaderId = @id order by BillFromDate", sqlTransaction, new SqlParameter("@id", h.SubscriptionHeaderId)));
+            }
+            return result;
         }
     }
 

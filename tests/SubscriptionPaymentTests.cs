@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Meldavel.Core.GenericUtilities;
 using Meldavel.Core.Utilities;
 using Meldavel.Fennetix.Customer;
 using Meldavel.Fennetix.Device.PaymentGateway;
@@ -7,7 +9,10 @@ using Xunit;
 
 namespace Meldavel.Fennetix.Transaction.Tests
 {
-    /// <summary>Adyen and CardConnect subscription payment records for the example's customers 1 (postal code 94105) and 2 (no address).</summary>
+    /// <summary>
+    /// Adyen and CardConnect subscription payment records for the example's customers 1 (postal code 94105) and 2 (no address); the monthly
+    /// jump pass (product 9301) sold as a subscription to customer 9301, as the job trx-subscription sells it.
+    /// </summary>
     public class SubscriptionPaymentTests
     {
         private static readonly ExecutionContext site1 = new ExecutionContext("clerk", 1, 1, -1, -1, false, -1);
@@ -91,6 +96,61 @@ namespace Meldavel.Fennetix.Transaction.Tests
         {
             List<PaymentModeDTO> cashOnly = new List<PaymentModeDTO> { new PaymentModeDTO { PaymentModeId = 1, IsCash = true } };
             Assert.Equal("Not supported", Assert.Throws<Exception>(() => new AdyenSubscriptionPayment(site1, null, cashOnly).GetInitialSubscriptionPaymentDTO(card, 1, 10, 1)).Message);
+        }
+
+        /// <summary>
+        /// The monthly jump pass sold to customer 9301 as the job sells it, paid in the payment mode given: a credit card payment charges her
+        /// stored card (profile PRF-9301) at the gateway first; the payments are checked for the subscription, then the sale is saved.
+        /// </summary>
+        private static Transaction SellPass(int paymentModeId)
+        {
+            Utilities utilities = new Utilities(Example.Site1);
+            Transaction trx = new Transaction(utilities) { customerDTO = new CustomerBL(Example.Site1, 9301).CustomerDTO };
+            string message = string.Empty;
+            Assert.True(trx.createTransactionLine(null, 9301, 1, ref message, new SubscriptionHeaderDTO { ProductsId = 9301 }) == 0, message);
+            trx.updateAmounts();
+            PaymentModeDTO mode = new PaymentMode(Example.Site1, paymentModeId, null, false, false).GetPaymentModeDTO;
+            TransactionPaymentsDTO payment = new TransactionPaymentsDTO { PaymentModeId = paymentModeId, paymentModeDTO = mode, Amount = trx.Net_Transaction_Amount, PaymentDate = ServerDateTime.Now };
+            if (mode.IsCreditCard)
+            {
+                CustomerCreditCardsDTO stored = new CustomerCreditCardsListBL(Example.Site1).GetCustomerCreditCardsDTOList(new SearchParameterList<CustomerCreditCardsDTO.SearchByParameters>
+                    { { CustomerCreditCardsDTO.SearchByParameters.CUSTOMER_ID, "9301" } }).Single();
+                payment.CreditCardNumber = stored.CreditCardNumber;
+                payment.CustomerCardProfileId = stored.CardProfileId;
+                payment.SubscriptionAuthorizationMode = SubscriptionAuthorizationMode.AUTHORIZE;
+                Assert.True(CreditCardPaymentGateway.MakePayment(payment, utilities, ref message), message);
+            }
+            trx.TransactionPaymentsDTOList.Add(payment);
+            trx.HasSubScriptionPaymentDetails(null);
+            Assert.True(trx.SaveTransacation(ref message) == 0, message);
+            return trx;
+        }
+
+        [Fact]
+        public void ASubscriptionPaidByAnApprovedCardIsSavedWithTheCustomerHerContactAndStoredCardAndEachSaleGetsANewOne()
+        {
+            PaymentGateway.Approves = true;
+            try
+            {
+                Transaction first = SellPass(9301);
+                Transaction second = SellPass(9301);
+                Utilities utilities = new Utilities(Example.Site1);
+                SubscriptionHeaderDTO saved = new TransactionUtils(utilities).CreateTransactionFromDB(first.Trx_id, utilities).TrxLines.Single().SubscriptionHeaderDTO;
+                Assert.Equal(new object[] { 9301, 9301, 9301, 9301, 3, first.Trx_id },
+                             new object[] { saved.ProductsId, saved.CustomerId, saved.CustomerContactId, saved.CustomerCreditCardsId, saved.SubscriptionBillingScheduleDTOList.Count,
+                                            saved.SubscriptionBillingScheduleDTOList[0].TransactionId });
+                Assert.True(second.TrxLines.Single().SubscriptionHeaderDTO.SubscriptionHeaderId > saved.SubscriptionHeaderId);
+            }
+            finally
+            {
+                PaymentGateway.Approves = false;
+            }
+        }
+
+        [Fact]
+        public void ASubscriptionPaidInCashOnlyIsRefusedWithMessage2878()
+        {
+            Assert.Equal("Message 2878", Assert.Throws<ValidationException>(() => SellPass(1)).Message);
         }
     }
 }

@@ -347,3 +347,15 @@ INSERT INTO LockerAllocation (Id, LockerId, TrxId, TrxLineId, cardId, cardNumber
 INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, face_value, credits, bonus, courtesy, time, tickets, TaxInclusivePrice,
                       AllowPriceOverride, ManagerApprovalRequired, WaiverRequired, CardSale, ticket_allowed, vip_card, AutoGenerateCardNumber) VALUES
     (9801, N'Gift card 2 credits a unit', 7001, 0, 1, 0, 2, 0, 0, 0, 0, N'Y', N'Y', N'N', N'N', N'Y', N'Y', N'N', N'N');
+
+-- Subscription sale job (ids 9301-9399): the monthly jump pass (product 9301), sold as a subscription of three monthly cycles of 30 paid a
+-- cycle at a time (ProductSubscriptionDTO.json); customer 9301 with her phone and e-mail, whose credit card is stored (CustomerCreditCardsDTO.json:
+-- card profile PRF-9301, token TKN-9301) from an earlier card payment, the gateway's record of it (response 9301); the credit card payment
+-- mode 9301 through CardConnect (PaymentModeDTO.json)
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id) VALUES (9301, N'Monthly jump pass', 11, 30, 1);
+INSERT INTO Profile (Id, FirstName, LastName) VALUES (9301, N'Lena', N'Fischer');
+INSERT INTO customers (customer_id, customer_name, ProfileId, Guid) VALUES (9301, N'Lena', 9301, '9c3e5a71-2b4d-4e8f-a1c6-930193019301');
+INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
+    (9301, 9301, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'+1 415 555 9301'), 1), (9302, 9301, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'lena@example.com'), 1);
+INSERT INTO CCTransactionsPGW (ResponseID, CustomerCardProfileId, TokenID, site_id) VALUES (9301, N'PRF-9301', N'TKN-9301', 1);
+INSERT INTO PaymentModes (PaymentModeId, PaymentMode, isCash, isCreditCard, isDebitCard, isRoundOff) VALUES (9301, N'Credit card (CardConnect)', N'N', N'Y', N'N', N'N');
