@@ -807,11 +807,14 @@ CREATE TABLE PaymentModes (
 );
 GO
 
--- Credit card gateway responses of payments; used by src/TransactionClass.2.cs
+-- Credit card gateway responses of payments (with the card profile and token charged), kept by the payments stand-in (read through it by src/Transaction.23.cs, Transaction.24.cs); used by src/TransactionClass.2.cs
 CREATE TABLE CCTransactionsPGW (
-    ResponseID int NOT NULL PRIMARY KEY,
+    ResponseID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AuthCode nvarchar(100) NULL,
-    AcqRefData nvarchar(500) NULL
+    AcqRefData nvarchar(500) NULL,
+    CustomerCardProfileId nvarchar(100) NULL,
+    TokenID nvarchar(100) NULL,
+    site_id int NULL
 );
 GO
 
@@ -1541,5 +1544,35 @@ CREATE TABLE CustomerVerification (
     CreatedBy nvarchar(50) NULL,
     CreationDate datetime NULL,
     IsVerified bit NULL DEFAULT 0
+);
+GO
+
+-- Subscriptions sold on transaction lines, with the customer, contact and stored credit card they bill; saved by the subscription
+-- stand-in (SubscriptionHeaderBL) from src/Transaction.24.cs, read back by src/TransactionUtils.4.cs
+CREATE TABLE SubscriptionHeader (
+    SubscriptionHeaderId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    SourceSubscriptionHeaderId int NULL,
+    TransactionId int NULL,
+    TransactionLineId int NULL,
+    ProductsId int NULL,
+    CustomerId int NULL,
+    CustomerContactId int NULL,
+    CustomerCreditCardsId int NULL,
+    SelectedPaymentCollectionMode nvarchar(10) NULL,
+    SubscriptionStartDate datetime NULL,
+    SubscriptionEndDate datetime NULL
+);
+GO
+
+-- Billing cycles of subscriptions (their ids written to cardGames, CardCreditPlus and cardDiscounts by src/Transaction.17.cs,
+-- Transaction.18.cs); saved with their subscription, read by src/Transaction.13.cs
+CREATE TABLE SubscriptionBillingSchedule (
+    SubscriptionBillingScheduleId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    SubscriptionHeaderId int NULL,
+    TransactionId int NULL,
+    TransactionLineId int NULL,
+    BillFromDate datetime NULL,
+    BillToDate datetime NULL,
+    IsActive bit NULL
 );
 GO
