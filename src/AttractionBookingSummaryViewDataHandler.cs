@@ -375,7 +375,7 @@ namespace Meldavel.Fennetix.Transaction
             // from 1: page 3 with size 20 gives OFFSET 40 ROWS FETCH NEXT 20.
             if (currentPage > -1 && pageSize > 0)
             {
-                result = " OFFSET " + ((currentPage - 1) * pageSize) + " ROWS FETCH NEXT " + pageSize + " ROWS ONLY";
+                result = " OFFSET " + (Math.Max(currentPage - 1, 0) * pageSize) + " ROWS FETCH NEXT " + pageSize + " ROWS ONLY";
             }
             log.LogMethodExit(result);
             return result;
