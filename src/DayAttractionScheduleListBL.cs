@@ -285,8 +285,15 @@ namespace Meldavel.Fennetix.Transaction
                     log.Error(validationException);
                     throw validationException;
                 }
-                // Block reason, remarks and approver come from the schedules request. The time
-                // window itself is not passed on, so all matching rows are blocked.
+                // Block reason, remarks and approver come from the schedules request. When a time
+                // window is given, only matching rows that lie inside it are blocked.
+                if (blockAttractionSchedulesRequestDTO.ScheduleStartTime.HasValue)
+                {
+                    returnValue = returnValue.Where(sv => sv.ScheduleDateFrom >= blockAttractionSchedulesRequestDTO.ScheduleStartTime &&
+                                                          sv.ScheduleDateFrom < blockAttractionSchedulesRequestDTO.ScheduleEndTime &&
+                                                          sv.ScheduleDateTo > blockAttractionSchedulesRequestDTO.ScheduleStartTime &&
+                                                          sv.ScheduleDateTo <= blockAttractionSchedulesRequestDTO.ScheduleEndTime).ToList();
+                }
                 BlockOpenSchedulesForFacility(blockAttractionSchedulesRequestDTO, returnValue, sqlTrx);
             }
             else
