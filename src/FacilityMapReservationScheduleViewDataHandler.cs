@@ -234,6 +234,10 @@ namespace Meldavel.Fennetix.Transaction
                     }
                 }
             }
+            if (includeAvailableSchedulesOnly)
+            {
+                result.RemoveAll(x => x.Status != OPEN_STATUS || x.ScheduleCapacity <= 0 || x.BookedUnits >= x.ScheduleCapacity);
+            }
             log.LogMethodExit(result);
             return result;
         }
