@@ -175,10 +175,10 @@ namespace Meldavel.Fennetix.Transaction
                             while (found == false)
                             {
                                 // A row counts as taken when some entry of this facility on that
-                                // row covers the slot start, or, as the condition is written,
-                                // starts after the slot end and ends no earlier than it. The loop
+                                // row covers the slot start, or started before this entry and
+                                // still runs past the slot start. The loop
                                 // ends at the first row with no such entry.
-                                if (entries.Any(x => ((entry.DisplayStartTime >= x.FromDateTime && entry.DisplayStartTime < x.ToDateTime) || ((entry.DisplayStartTime.AddMinutes(displayTimeGapinMinutes) < x.FromDateTime && (entry.DisplayStartTime.AddMinutes(displayTimeGapinMinutes) <= x.ToDateTime))))
+                                if (entries.Any(x => ((entry.DisplayStartTime >= x.FromDateTime && entry.DisplayStartTime < x.ToDateTime) || ((x.FromDateTime < entry.FromDateTime && (entry.DisplayStartTime < x.ToDateTime))))
                             && (x.DisplayOrder == prevDisplayOrder)))
                                 {
                                     prevDisplayOrder += 1;
@@ -195,7 +195,7 @@ namespace Meldavel.Fennetix.Transaction
                             bool found = false;
                             while (found == false)
                             {
-                                if (entries.Any(x => ((entry.DisplayStartTime >= x.FromDateTime && entry.DisplayStartTime < x.ToDateTime) || ((entry.DisplayStartTime.AddMinutes(displayTimeGapinMinutes) < x.FromDateTime && (entry.DisplayStartTime.AddMinutes(displayTimeGapinMinutes) <= x.ToDateTime))))
+                                if (entries.Any(x => ((entry.DisplayStartTime >= x.FromDateTime && entry.DisplayStartTime < x.ToDateTime) || ((x.FromDateTime < entry.FromDateTime && (entry.DisplayStartTime < x.ToDateTime))))
                                 && (x.DisplayOrder == prevDisplayOrder)))
                                 {
                                     prevDisplayOrder += 1;
