@@ -130,6 +130,7 @@ namespace Meldavel.Fennetix.Transaction
             // This copy constructor takes the booking fields from the base fields and the display
             // values from the source entry.
             log.LogMethodEntry(copyDTO);
+            displayStartTime = copyDTO.displayStartTime;
             displayOrder = copyDTO.displayOrder;
             displayStartPosition = copyDTO.displayStartPosition;
             displayWidth = copyDTO.displayWidth;
