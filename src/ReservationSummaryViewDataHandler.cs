@@ -321,12 +321,11 @@ namespace Meldavel.Fennetix.Transaction
                     else if (searchParameter.Key.Equals(ReservationSummaryViewDTO.SearchByParameters.RESERVATION_FROM_DATE))
                     {
                         // The date arrives as an invariant-culture string and is shifted to site
-                        // time before the comparison. The MM-dd-yyyy HH:mm:ss text is written into
-                        // the SQL as a literal, so no SqlParameter is added for this key. The
-                        // count still advances, which leaves a gap in the @searchParameterN
-                        // numbering.
+                        // time before the comparison. The shifted value is sent as a DateTime
+                        // SqlParameter, so the session date format does not affect it.
                         DateTime searchFromDate = SiteContainerList.ToSiteDateTime(executionContext, Convert.ToDateTime(searchParameter.Value, CultureInfo.InvariantCulture));
-                        whereClause.Append(joiner + @"  ( rr.FromDate >= '" + searchFromDate.ToString("MM-dd-yyyy HH:mm:ss") + "' )   ");
+                        whereClause.Append(joiner + @"  ( rr.FromDate >= " + parameterName + " )   ");
+                        parameters.Add(new SqlParameter(parameterName, searchFromDate));
                     }
                     else if (searchParameter.Key.Equals(ReservationSummaryViewDTO.SearchByParameters.RESERVATION_TO_DATE))
                     {
@@ -334,7 +333,8 @@ namespace Meldavel.Fennetix.Transaction
                         // The upper bound is compared against rr.FromDate, not rr.ToDate. With
                         // both dates given, a booking matches when it starts inside the range
                         // [from, to), whatever its end time.
-                        whereClause.Append(joiner + @"  ( rr.FromDate < '" + searchToDate.ToString("MM-dd-yyyy HH:mm:ss") + "'  )  ");
+                        whereClause.Append(joiner + @"  ( rr.FromDate < " + parameterName + "  )  ");
+                        parameters.Add(new SqlParameter(parameterName, searchToDate));
                     }
                     else
                     {
