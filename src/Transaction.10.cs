@@ -302,6 +302,10 @@ namespace Meldavel.Fennetix.Transaction
                                             if (cumulativeCreditsAfterRecharge > Convert.ToInt32(gameCardTransactionCreditLimit))
                                             {
                                                 message = Utilities.MessageUtils.getMessage(1166);
+                                                if (SQLTrx == null)
+                                                    SQLTransaction.Rollback();
+                                                if (SQLConn != null)
+                                                    SQLConn.Close();
                                                 return 2;
                                             }
                                         }
@@ -324,6 +328,10 @@ namespace Meldavel.Fennetix.Transaction
                                             if (cumulativeCreditsOnCard > Convert.ToInt32(gameCardCreditLimit))
                                             {
                                                 message = Utilities.MessageUtils.getMessage(1168);
+                                                if (SQLTrx == null)
+                                                    SQLTransaction.Rollback();
+                                                if (SQLConn != null)
+                                                    SQLConn.Close();
                                                 return 1;
                                             }
                                         }
@@ -1023,8 +1031,8 @@ namespace Meldavel.Fennetix.Transaction
                                 log.LogVariableState("@lastUpdatedTime", ServerDateTime.Now);
                             }
 
-                            // Rental schedules of existing lines are saved here. This path rolls
-                            // back the given transaction even when the caller owns it.
+                            // Rental schedules of existing lines are saved here. A failure rolls
+                            // back only a transaction this method opened.
                             if (TrxLines[i].ProductTypeCode == "RENTAL")
                             {
                                 //save reservation details
@@ -1037,7 +1045,8 @@ namespace Meldavel.Fennetix.Transaction
                                     catch(Exception ex)
                                     {
                                         log.Error(ex);
-                                        SQLTransaction.Rollback();
+                                        if (SQLTrx == null)
+                                            SQLTransaction.Rollback();
                                         if (SQLConn != null)
                                         {
                                             SQLConn.Close();
@@ -1396,6 +1405,7 @@ namespace Meldavel.Fennetix.Transaction
                                 TrxLines[i].ProductTypeCode == "RENTAL_RETURN")
                             {
                                 decimal rentalQuantity = 0;
+                                decimal returnedQuantity = TrxLines[i].quantity;
                                 string inventory_product_code = "";
 
                                 // Returned rentals move stock by the negative quantity, which adds
@@ -1438,7 +1448,8 @@ namespace Meldavel.Fennetix.Transaction
                                             catch (Exception ex)
                                             {
                                                 log.Error(ex);
-                                                SQLTransaction.Rollback();
+                                                if (SQLTrx == null)
+                                                    SQLTransaction.Rollback();
                                                 if (SQLConn != null)
                                                 {
                                                     SQLConn.Close();
@@ -1481,6 +1492,8 @@ namespace Meldavel.Fennetix.Transaction
                                                               Trx_id, Lineid, TrxLines[i].Price, TrxLines[i].tax_percentage, TrxLines[i].TaxInclusivePrice, Utilities.ExecutionContext.GetSiteId());                                  
                                     }
                                 }
+                                if (TrxLines[i].ProductTypeCode == "RENTAL_RETURN")
+                                    TrxLines[i].quantity = returnedQuantity;
                                 // Only new MANUAL lines that the card loop did not process are
                                 // checked. A product marked unavailable until a future time can be
                                 // sold only up to its remaining AvailableQty, which is then
