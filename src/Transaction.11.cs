@@ -116,7 +116,7 @@ namespace Meldavel.Fennetix.Transaction
                         reInitCardHandler.SetAllocation(guestCardDetails);
                         // When no locker is resolved the locker identifier is passed as 0, with
                         // the zone code carrying the allocation.
-                        reInitCardHandler.CreateGuestCard(guestCardDetails.ValidFromTime, guestCardDetails.ValidToTime, lockOnCardSwap, lockerObj.getLockerDTO != null && lockerObj.getLockerDTO.LockerId > -1 ? Convert.ToUInt32(lockerObj.getLockerDTO.Identifier) : 0, guestCardDetails.ZoneCode, -1, lockMake, lockerObj.getLockerDTO.ExternalIdentifier);//Added LockerExternalID in Method Call                        
+                        reInitCardHandler.CreateGuestCard(guestCardDetails.ValidFromTime, guestCardDetails.ValidToTime, lockOnCardSwap, lockerObj.getLockerDTO != null && lockerObj.getLockerDTO.LockerId > -1 ? Convert.ToUInt32(lockerObj.getLockerDTO.Identifier) : 0, guestCardDetails.ZoneCode, -1, lockMake, lockerObj.getLockerDTO != null ? lockerObj.getLockerDTO.ExternalIdentifier : null);//Added LockerExternalID in Method Call                        
                         try
                         {
                             List<string> cards = new List<string>();
@@ -160,8 +160,12 @@ namespace Meldavel.Fennetix.Transaction
             // A transaction is opened here only when the caller passed none. In that case it is
             // committed here; a caller's transaction is left for the caller to commit.
             SqlTransaction SQLTrx;
+            SqlConnection ownConnection = null;
             if (inSQLTrx == null)
-                SQLTrx = Utilities.createConnection().BeginTransaction();
+            {
+                ownConnection = Utilities.createConnection();
+                SQLTrx = ownConnection.BeginTransaction();
+            }
             else
                 SQLTrx = inSQLTrx;
 
@@ -258,6 +262,8 @@ namespace Meldavel.Fennetix.Transaction
             catch (Exception ex)
             {
                 log.Error("Error occurred while transfering card", ex);
+                if (inSQLTrx == null)
+                    SQLTrx.Rollback();
 
                 string message = ex.Message;
                 log.LogVariableState("message ", message);
@@ -266,6 +272,11 @@ namespace Meldavel.Fennetix.Transaction
                 // The original exception is rethrown so callers that own the transaction can roll
                 // back.
                 throw;
+            }
+            finally
+            {
+                if (ownConnection != null)
+                    ownConnection.Close();
             }
         }
 
