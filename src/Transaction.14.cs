@@ -184,10 +184,10 @@ namespace Meldavel.Fennetix.Transaction
             Object obj = DBNull.Value;
             if (Utilities.FennetixEnv.IsCorporate)
                 obj = Utilities.FennetixEnv.SiteId;
-            // The existence check runs outside SQLTrx, so it does not see uncommitted rows from
+            // The existence check runs inside SQLTrx, so it sees uncommitted rows from
             // that transaction. A second call for the same transaction line throws instead of
             // inserting a duplicate row.
-            if (Utilities.executeScalar(@"select 1 from RentalAllocation where TrxId = @TrxId and TrxLineId = @TrxLineId",
+            if (Utilities.executeScalar(@"select 1 from RentalAllocation where TrxId = @TrxId and TrxLineId = @TrxLineId", SQLTrx,
                             new SqlParameter("@TrxId", TrxId),
                             new SqlParameter("@TrxLineId", TrxLineId)) == null)
             {
