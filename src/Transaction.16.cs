@@ -49,9 +49,9 @@ namespace Meldavel.Fennetix.Transaction
                             {
                                 categoryPrice.Add(dtCategoryDetails.Rows[0]["Name"].ToString(), currentLine.LineAmount);
                             }
-                            // The loop stops at the first priced combo line, so only lines before
-                            // it count, and none after it, even ones with a higher value.
-                            break;
+                            // The loop then moves on to the next line, so lines after a priced
+                            // combo line also count.
+                            continue;
                         }
                     }
                     else
@@ -299,10 +299,10 @@ namespace Meldavel.Fennetix.Transaction
                                 // tax rate is used.
                                 transactionLine.VATAmount = ((Convert.ToDecimal(paymentInfo.amount) * transactionLine.VATRate) / (100 + transactionLine.VATRate));
                                 log.Debug("transactionLine.VATAmount :" + transactionLine.VATAmount);
-                                // Rounding runs only when the fractional part is positive. Because
+                                // Rounding runs whenever there is a fractional part. Because
                                 // paymentInfo.amount is negative, a negative VAT amount such as
-                                // -10.4 has a negative remainder and is not rounded.
-                                if ((transactionLine.VATAmount % 1) > 0)
+                                // -10.4 has a negative remainder and is rounded as well.
+                                if ((transactionLine.VATAmount % 1) != 0)
                                 {
                                     transactionLine.VATAmount = Convert.ToDecimal(new CommonFuncs(Utilities).RoundOff(
                                                                                          Convert.ToDouble(transactionLine.VATAmount),
