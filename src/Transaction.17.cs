@@ -50,7 +50,7 @@ namespace Meldavel.Fennetix.Transaction
                 select @cardId, game_profile_id, game_Id, quantity, 
                     case when ExpiryDate is not null then 
 			            case when ExpiryTime is null 
-				            then  dateadd(ss, @OffsetDuration, dateadd(MI, @graceTime, dateadd(MI, 6, dateadd(dd, 1, expirydate))))
+				            then  dateadd(ss, @OffsetDuration, dateadd(MI, @graceTime, dateadd(MI, 360, dateadd(dd, 1, expirydate))))
 				            else  dateadd(ss, @OffsetDuration, dateadd(MI, @graceTime, dateadd(mi, (FLOOR(ExpiryTime)*60 + (ExpiryTime - FLOOR(ExpiryTime))*100), expirydate)))
 			            end
 		            else
@@ -204,7 +204,7 @@ namespace Meldavel.Fennetix.Transaction
 								where cg.card_game_id < (select MAX(card_game_id)
 														from cardGames
 													where card_id = @cardId
-													and Frequency in ('A', 'B'))
+													and Frequency = cg.Frequency)
 								and cg.card_game_id = CardGameExtended.CardGameId
 								and cg.card_id = @cardId
 								and cg.Frequency in ('A', 'B');
@@ -277,7 +277,7 @@ namespace Meldavel.Fennetix.Transaction
                 }
                 int periodBetween = 0;
                 // A booking's schedule always replaces the product's period.
-                if (Line.LineAtb != null)
+                if (Line.LineAtb != null && Line.LineAtb.AttractionBookingDTO != null)
                 {
                     dr["PeriodFrom"] = Line.LineAtb.AttractionBookingDTO.ScheduleFromDate;
                     dr["PeriodTo"] = Line.LineAtb.AttractionBookingDTO.ScheduleToDate;
@@ -331,7 +331,7 @@ namespace Meldavel.Fennetix.Transaction
                 {
                     log.Debug("Product credit plus is user defined credit plus type: " + dr["CreditPlusType"].ToString());
                     DateTime licenseCheckDate = EntitlementReferenceDate;
-                    if (Line.LineAtb != null)
+                    if (Line.LineAtb != null && Line.LineAtb.AttractionBookingDTO != null)
                         licenseCheckDate = Line.LineAtb.AttractionBookingDTO.ScheduleFromDate;
                     AccountBL accountBL = new AccountBL(Utilities.ExecutionContext, card.card_id, true, true, SQLTrx);
                     AccountDTO accountDTO = accountBL.AccountDTO;
