@@ -208,9 +208,9 @@ namespace Meldavel.Fennetix.Transaction
                     trxLine.IsWaiverRequired = productDataRow["WaiverRequired"].ToString();
                 }
                 trxLine.WaiverSetId = Convert.ToInt32(productDataRow["WaiverSetId"] == DBNull.Value ? -1 : productDataRow["WaiverSetId"]);
-                // The daily cap counts unsaved lines, not their quantities, on top of today's sold
-                // quantity. A cap of 5 with 3 sold and 2 pending lines is refused, because 5 <= 3
-                // + 2. The comparison uses <=, so reaching the cap already blocks the next add.
+                // The daily cap counts the quantities of unsaved lines and the requested quantity
+                // on top of today's sold quantity. A cap of 5 with 3 sold and 2 pending is refused
+                // for 1 more, because 5 < 3 + 2 + 1. Reaching the cap exactly is allowed.
                 if (!DBNull.Value.Equals(productDataRow["MaxQtyPerDay"]) && Convert.ToInt32(productDataRow["MaxQtyPerDay"]) > 0)
                 {
                     List<TransactionLine> transactionLines = new List<TransactionLine>();
@@ -218,7 +218,7 @@ namespace Meldavel.Fennetix.Transaction
                                                             x.ProductID == productId &&
                                                             !(x.DBLineId > 0));
                     int quantityProductSoldOnDay = GetProductQuantity(productId, TrxDate);
-                    if (Convert.ToInt32(productDataRow["MaxQtyPerDay"]) <= quantityProductSoldOnDay + transactionLines.Count)
+                    if (Convert.ToInt32(productDataRow["MaxQtyPerDay"]) < quantityProductSoldOnDay + transactionLines.Sum(x => x.quantity) + in_quantity)
                     {
                         message = Utilities.MessageUtils.getMessage(1158, Convert.ToInt32(productDataRow["MaxQtyPerDay"]), quantityProductSoldOnDay);
                         log.LogVariableState("message ", message);
@@ -226,8 +226,7 @@ namespace Meldavel.Fennetix.Transaction
                         return 1;
                     }
                 }
-                // The same rule as the daily cap, but against the all-time quantity sold. A line
-                // with quantity 3 still counts as one.
+                // The same rule as the daily cap, but against the all-time quantity sold.
                 if (!DBNull.Value.Equals(productDataRow["MaxSellableQty"]) && Convert.ToInt32(productDataRow["MaxSellableQty"]) > 0)
                 {
                     log.Debug("MaxSellableQty check " + Convert.ToInt32(productDataRow["MaxSellableQty"]));
@@ -236,10 +235,10 @@ namespace Meldavel.Fennetix.Transaction
                                                             x.ProductID == productId &&
                                                             !(x.DBLineId > 0));
                     int quantityProductSold = GetProductQuantity(productId);
-                    if (Convert.ToInt32(productDataRow["MaxSellableQty"]) <= quantityProductSold + transactionLines.Count)
+                    if (Convert.ToInt32(productDataRow["MaxSellableQty"]) < quantityProductSold + transactionLines.Sum(x => x.quantity) + in_quantity)
                     {
                         log.Error("MaxSellableQty check failed " + Convert.ToInt32(productDataRow["MaxSellableQty"]) + 
-                                    " available vs demanded " + (quantityProductSold+transactionLines.Count));
+                                    " available vs demanded " + (quantityProductSold + transactionLines.Sum(x => x.quantity) + in_quantity));
                         message = Utilities.MessageUtils.getMessage(1158, Convert.ToInt32(productDataRow["MaxSellableQty"]), quantityProductSold);
                         log.LogVariableState("message ", message);
                         log.LogMethodExit(1);
@@ -253,7 +252,7 @@ namespace Meldavel.Fennetix.Transaction
                                                             x.ProductID == productId &&
                                                             !(x.DBLineId > 0));
                     int quantityProductSold = GetProductQuantity(productId);
-                    if (Convert.ToInt32(productDataRow["MaximumQuantity"]) <= quantityProductSold + transactionLines.Count)
+                    if (Convert.ToInt32(productDataRow["MaximumQuantity"]) < quantityProductSold + transactionLines.Sum(x => x.quantity) + in_quantity)
                     {
                         message = Utilities.MessageUtils.getMessage(1158, Convert.ToInt32(productDataRow["MaximumQuantity"]), quantityProductSold);
                         log.LogVariableState("message ", message);
@@ -384,11 +383,11 @@ namespace Meldavel.Fennetix.Transaction
                     // For MANUAL products with a tax structure, the effective rate is the weighted
                     // share of root tax components over the product price. For example, components
                     // of 10% on 60 and 5% on 40 of a price of 100 give (6 + 2) / 100 = 8.00%. A
-                    // null result keeps the product's tax_percentage. A product price of 0 would
-                    // divide by zero in the query.
+                    // null result keeps the product's tax_percentage. A product price of 0 also
+                    // gives a null result.
                     if (trxLine.ProductTypeCode == "MANUAL")
                     {
-                        object parentTaxValue = Utilities.executeScalar(@"SELECT CAST((SUM(((T.Percentage/100) * PTP.PRICE))/@ProductPrice)*100 
+                        object parentTaxValue = Utilities.executeScalar(@"SELECT CAST((SUM(((T.Percentage/100) * PTP.PRICE))/NULLIF(@ProductPrice, 0))*100 
                                                                                   as Numeric (5,2))
                                                                         FROM ProductTaxStructurePricing PTP,
                                                                             TaxStructure T
@@ -1117,10 +1116,18 @@ namespace Meldavel.Fennetix.Transaction
                 if (trxLine.ProductTypeCode == "RENTAL")
                 {
                     double rentalDeposit = 0;
+                    if (in_price >= 0 && productDataRow["MinimumUserPrice"] != DBNull.Value
+                        && in_price < Convert.ToDouble(productDataRow["MinimumUserPrice"]))
+                    {
+                        message = Utilities.MessageUtils.getMessage(367, Convert.ToDouble(productDataRow["MinimumUserPrice"]).ToString(FennetixEnv.AMOUNT_WITH_CURRENCY_SYMBOL));
+                        log.LogVariableState("message ", message);
+                        log.LogMethodExit(6);
+                        return 6;
+                    }
                     if (gtransactionReservationScheduleDTO != null)
                     {
                         // The rental reservation schedule is saved inside the caller's SQL
-                        // transaction before any validation that may still refuse the line.
+                        // transaction before the deposit and stock checks that may still refuse the line.
                         TransactionReservationScheduleBL transactionReservationScheduleBL = new TransactionReservationScheduleBL(Utilities.ExecutionContext, gtransactionReservationScheduleDTO);
                         transactionReservationScheduleBL.Save(sqlTrx);
                         trxLine.SetTransactionReservationScheduleDTO(Utilities.ExecutionContext, gtransactionReservationScheduleDTO);
@@ -1528,6 +1535,7 @@ namespace Meldavel.Fennetix.Transaction
                                         decimal stock = Inventory.getStock(trxLine.InventoryProductCode, command, POSMachine, Utilities.ExecutionContext.GetSiteId());
                                         if (stock - in_quantity < 0)
                                         {
+                                            TrxLines.Remove(trxLine);
                                             message = trxLine.ProductName + " (" + trxLine.InventoryProductCode + ") Stock is " + stock.ToString();
                                             log.LogVariableState("message ", message);
                                             log.LogMethodExit(7);
@@ -1889,10 +1897,9 @@ namespace Meldavel.Fennetix.Transaction
                 {
                     log.Error(Utilities.MessageUtils.getMessage(1715) + ex.Message.ToString());
                 }
-                // This index assumes the line just added is the last entry in TrxLines. Anything
-                // appended in between, such as modifier lines or earlier deposit lines, shifts
-                // which line the rollback below cancels.
-                int _prodIndex = TrxLines.Count - 1;
+                // The index of the line just added, so the rollback below cancels this line even
+                // when modifier or other lines were appended after it.
+                int _prodIndex = TrxLines.IndexOf(trxLine);
 
                 if (modifierRetval == 1)
                 {
@@ -2057,9 +2064,9 @@ namespace Meldavel.Fennetix.Transaction
                             //rollback line
                             if (!productIsCreditPlusType)
                             {
-                                // The rollback cancels the last line in TrxLines. After combo
-                                // expansion that is the last child, not this line.
-                                cancelTransactionLine(TrxLines.Count - 1);
+                                // The rollback cancels this line, wherever combo expansion has
+                                // placed it in TrxLines.
+                                cancelTransactionLine(TrxLines.IndexOf(trxLine));
                                 if(string.IsNullOrEmpty(message))
                                     message = Utilities.MessageUtils.getMessage("Selected customer or card does not have a valid License.", new List<object>().ToArray());
                                 log.LogVariableState("message ", message);
@@ -2075,7 +2082,7 @@ namespace Meldavel.Fennetix.Transaction
                     }
                     catch (Exception ex)
                     {
-                        cancelTransactionLine(TrxLines.Count - 1);
+                        cancelTransactionLine(TrxLines.IndexOf(trxLine));
                         message = Utilities.MessageUtils.getMessage(ex.Message, new List<object>().ToArray());
                         log.LogVariableState("message ", message);
                         log.LogMethodExit(8);
