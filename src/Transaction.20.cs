@@ -230,7 +230,7 @@ namespace Meldavel.Fennetix.Transaction
                 // is updated in place; no match adds a new attendee.
                 BookingAttendeeDTO bookingAttendeeExistingDTO = bookingAttendeeList.Find(baDTO => (!string.IsNullOrEmpty(baDTO.Name) && (baDTO.Name.ToLower() == customerDTO.FirstName.ToLower())
                                                                                                     && ((!string.IsNullOrEmpty(baDTO.PhoneNumber) && baDTO.PhoneNumber == customerDTO.PhoneNumber)
-                                                                                                                            || (!string.IsNullOrEmpty(baDTO.Email) && baDTO.Email.ToLower() == customerDTO.Email.ToLower())
+                                                                                                                            || (!string.IsNullOrEmpty(baDTO.Email) && baDTO.Email.ToLower() == (customerDTO.Email ?? string.Empty).ToLower())
                                                                                                                             || customerDTO.Id == baDTO.CustomerId)));
                 int index = bookingAttendeeList.IndexOf(bookingAttendeeExistingDTO);
                 //if registered customer no exists in list, just add
