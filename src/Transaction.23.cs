@@ -491,7 +491,7 @@ namespace Meldavel.Fennetix.Transaction
                             log.LogVariableState("notificationTagIssuedDTO", notificationTagIssuedDTO);
                         }
                         log.Debug("TransactionLine has  notificationTagIssuedDTO");
-                        trxLine.NotificationTagIssuedDTO = notificationTagIssuedDTO;
+                        trxLine.NotificationTagIssuedDTO = notificationTagIssuedDTO ?? trxLine.NotificationTagIssuedDTO;
                         // A missing check-in time leaves the start date at MinValue, so the tag
                         // still counts as not started.
                         trxLine.NotificationTagIssuedDTO.StartDate = trxLine.LineCheckInDetailDTO.CheckInTime != null ? Convert.ToDateTime(trxLine.LineCheckInDetailDTO.CheckInTime) : DateTime.MinValue;
