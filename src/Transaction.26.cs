@@ -440,6 +440,7 @@ namespace Meldavel.Fennetix.Transaction
                                                                                 and tl.product_id = @productId
                                                                                 and tl.CancelledTime is null
                                                                                 and th.trxId = @trxId",
+                                                                            sqlTrx,
                                                                             new SqlParameter("@productId", Utilities.FennetixEnv.CreditCardSurchargeProductId),
                                                                             new SqlParameter("@trxId", Trx_id)));
                 }
