@@ -638,7 +638,7 @@ namespace Meldavel.Fennetix.Transaction
                 // attraction booking, in which case its schedule start is used.
                 DateTime checkDateTime = EntitlementReferenceDate;
 
-                if (trxLineEntry.LineAtb != null)
+                if (trxLineEntry.LineAtb != null && trxLineEntry.LineAtb.AttractionBookingDTO != null)
                 {
                     checkDateTime = trxLineEntry.LineAtb.AttractionBookingDTO.ScheduleFromDate;
                 }
