@@ -186,10 +186,9 @@ namespace Meldavel.Fennetix.Transaction
                         int mSetId = -1;
                         try
                         {
-                            // Unlike the first-line branch, DBNull is not excluded here;
-                            // DBNull.Value.ToString() is an empty string, so TryParse fails and
-                            // sets mSetId to 0.
-                            if (childItem.ModifierSetId != null)
+                            // As in the first-line branch, DBNull is excluded here, so such
+                            // lines keep mSetId at -1 and are skipped.
+                            if (childItem.ModifierSetId != null && childItem.ModifierSetId != DBNull.Value)
                             {
                                 int.TryParse(childItem.ModifierSetId.ToString(), out mSetId);
                             }
