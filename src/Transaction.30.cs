@@ -223,7 +223,8 @@ namespace Meldavel.Fennetix.Transaction
                     return false;
                 }
                 bool isDiscountableAmountAvailable = GetDiscountableAmount() > 0;
-                return true;
+                log.LogMethodExit(isDiscountableAmountAvailable);
+                return isDiscountableAmountAvailable;
             }
 
             /// <summary>
