@@ -131,7 +131,7 @@ namespace Meldavel.Fennetix.Transaction
 			                                                                      , p.product_name ProductName
 			                                                                      , ISNULL(atb.FacilityMapName, '') FacilityMapName
 			                                                                      , ISNULL(atb.FacilityName, '') FacilityName
-			                                                                      , ISNULL(atb.ScheduleDateTime, '') ScheduleTime
+			                                                                      , atb.ScheduleDateTime ScheduleTime
                                                                         FROM CustomerView(@PassphraseEnteredByUser) c
 	                                                                              left outer join (select name, ValueChar, CustomDataSetId
 		                                                                                             from CustomDataView cdv 
@@ -228,7 +228,7 @@ namespace Meldavel.Fennetix.Transaction
                     trxWaiverClass.ProductName = dtProductTypewaiver.Rows[i]["ProductName"].ToString();
                     trxWaiverClass.FacilityMapName = dtProductTypewaiver.Rows[i]["FacilityMapName"].ToString();
                     trxWaiverClass.FacilityName = dtProductTypewaiver.Rows[i]["FacilityName"].ToString();
-                    // ScheduleTime comes back as an empty string when the line has no live
+                    // ScheduleTime comes back as NULL when the line has no live
                     // attraction booking. DateTime.MinValue then marks "no schedule". A DBNull
                     // value also converts to an empty string here, so it lands on MinValue as
                     // well.
