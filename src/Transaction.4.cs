@@ -29,7 +29,8 @@ namespace Meldavel.Fennetix.Transaction
                 log.LogVariableState("Radian Tag Status", "Radian Tag cannot be issued. Radian Tag is not in Inventory or has an incorrect status.");
                 throw new Exception(msg);
             }
-            DateTime currentTime = ServerDateTime.Now.Date;
+            DateTime serverTime = ServerDateTime.Now;
+            DateTime currentTime = serverTime.Date;
             int bussinessDayStartHourSetting;
             if (!(int.TryParse(Meldavel.Core.Utilities.FennetixDefaultContainerList.GetFennetixDefault(Utilities.ExecutionContext, "BUSINESS_DAY_START_TIME"), out bussinessDayStartHourSetting)))
             {
@@ -37,13 +38,11 @@ namespace Meldavel.Fennetix.Transaction
             }
             // Moves the start of the lookup to the business-day start hour. Example: with the
             // default of 6, the status search covers readings newer than 06:00 of the current
-            // server date.
+            // business day.
             currentTime = currentTime.AddHours(bussinessDayStartHourSetting);
-            // currentTime was truncated to midnight before the hours were added, so with a start
-            // hour of 0 to 23 this test is never true; a setting of 24 or more would also carry
-            // the date forward and still leave Hour below the setting, stepping the date back by
-            // one day.
-            if (currentTime.Hour < bussinessDayStartHourSetting)
+            // Before the start hour the business day began on the previous date, so the lookup
+            // steps back by one day.
+            if (serverTime.Hour < bussinessDayStartHourSetting)
             {
                 currentTime = currentTime.AddDays(-1);
             }
