@@ -205,6 +205,7 @@ namespace Meldavel.Fennetix.Transaction
                             else
                             {
                                 message = MessageContainerList.GetMessage(Utilities.ExecutionContext, 2258);
+                                cancelTransactionLine(comboLineId, null, true);
                                 log.LogVariableState("message ", message);
                                 log.LogMethodExit(-1);
                                 return -1;
@@ -340,8 +341,7 @@ namespace Meldavel.Fennetix.Transaction
                                         // to 1, so each unit produces one line of quantity 1.
                                         if (isGroupMeal)
                                             splitQty = Math.Round((decimal)1 / groupMealQuantity, 5);
-                                        else
-                                            qty = groupMealQuantity;
+                                        qty = groupMealQuantity;
                                         while (qty-- > 0)
                                         {
                                             if (isGroupMeal)
