@@ -131,11 +131,13 @@ namespace Meldavel.Fennetix.Transaction
                                         // The else branch passes a null check-in header so the
                                         // header stays on one line only. It also uses the last
                                         // TrxLines entry as the new line.
-                                        createTransactionLine(card, comboProductDTO.ChildProductId, null, c, (double)comboPrice, 1, ref message);
-                                        TrxLines[TrxLines.Count - 1].ParentLine = parentTrxLineList.FirstOrDefault();
-                                        TrxLines[TrxLines.Count - 1].ProductName = productsDTO.ProductName;
-                                        TrxLines[TrxLines.Count - 1].ComboChildLine = true;
-                                        TrxLines[TrxLines.Count - 1].ComboproductId = comboProductDTO.ComboProductId;
+                                        if (createTransactionLine(card, comboProductDTO.ChildProductId, null, c, (double)comboPrice, 1, ref message) == 0)
+                                        {
+                                            TrxLines[TrxLines.Count - 1].ParentLine = parentTrxLineList.FirstOrDefault();
+                                            TrxLines[TrxLines.Count - 1].ProductName = productsDTO.ProductName;
+                                            TrxLines[TrxLines.Count - 1].ComboChildLine = true;
+                                            TrxLines[TrxLines.Count - 1].ComboproductId = comboProductDTO.ComboProductId;
+                                        }
 
                                     }
 
@@ -158,7 +160,7 @@ namespace Meldavel.Fennetix.Transaction
             {
                 //Get Entire Attraction Product's ComboProduct Setup from DB
                 List<ComboProductDTO> comboProductDTOList = GetComboProductDTOList(comboProductId);
-                List<ComboProductDTO> comboProductDTOSetupList = null;
+                List<ComboProductDTO> comboProductDTOSetupList = new List<ComboProductDTO>();
                 if (comboProductDTOList != null && comboProductDTOList.Count > 0)
                 {
                     //Get only fixed child products from parent product's Combo product setup.
@@ -254,10 +256,11 @@ namespace Meldavel.Fennetix.Transaction
 
                                 if (CreateAttractionProduct(atb.AttractionBookingDTO.AttractionProductId, comboLinePrice, unitsToSell, parentLineIndex, atb, atb.cardList, ref defMessage, -1) != 0)
                                 {
-                                    // On failure, every unsaved line (DBLineId <= 0) from the
-                                    // recorded index onward is marked invalid. Amounts are then
+                                    // On failure, every unsaved line (DBLineId <= 0) after the
+                                    // recorded index is marked invalid. Amounts are then
                                     // recomputed before throwing, so the transaction totals leave
                                     // out the partial lines.
+                                    i++;
                                     while (i < TrxLines.Count)
                                     {
                                         if (TrxLines[i].DBLineId <= 0)
