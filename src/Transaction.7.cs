@@ -174,11 +174,12 @@ namespace Meldavel.Fennetix.Transaction
         /// Simulates applying the card's promotions to find which order types the top-level lines
         /// would end up with, and checks whether those types form a known order type group.
         /// CreditPlusConsumptionId values are set temporarily during the simulation and restored in
-        /// the finally block, so the lines are never left changed.
+        /// the finally block, so the lines are never left changed. With allValidLines every valid
+        /// line is tried, as ApplyVoucher tries them, not only the lines ValidatePromotions prices.
         /// </summary>
-        private bool CanRedeemCardCreditPlusConsumptions(Card card)
+        private bool CanRedeemCardCreditPlusConsumptions(Card card, bool allValidLines = false)
         {
-            log.LogMethodEntry(card);
+            log.LogMethodEntry(card, allValidLines);
             bool result = false;
             Dictionary<int, int> creditPlusLineId = new Dictionary<int, int>();
             if (orderTypeGroupBLList == null)
@@ -209,9 +210,9 @@ namespace Meldavel.Fennetix.Transaction
                     // Setting CreditPlusConsumptionId in this loop matches what ValidatePromotions
                     // would do, so the promotion lookup for later lines sees earlier consumptions
                     // as used.
-                    if (TrxLines[i].quantity == 1 && TrxLines[i].LineValid
+                    if ((allValidLines || TrxLines[i].quantity == 1) && TrxLines[i].LineValid
                         && TrxLines[i].CreditPlusConsumptionId == -1
-                        && (prodTypeCode == "MANUAL" || prodTypeCode == "ATTRACTION" || prodTypeCode == "COMBO" || prodTypeCode == "CARDSALE" || prodTypeCode == "CHECK-IN" || prodTypeCode == "CHECK-OUT"))
+                        && (allValidLines || prodTypeCode == "MANUAL" || prodTypeCode == "ATTRACTION" || prodTypeCode == "COMBO" || prodTypeCode == "CARDSALE" || prodTypeCode == "CHECK-IN" || prodTypeCode == "CHECK-OUT"))
                     {
                         int consumptionId = -1;
                         bool fullConsumption = false;
@@ -335,7 +336,7 @@ namespace Meldavel.Fennetix.Transaction
                 // apply if card is not new
                 if (Voucher.CardStatus != "NEW")
                 {
-                    if (!CanRedeemCardCreditPlusConsumptions(Voucher))
+                    if (!CanRedeemCardCreditPlusConsumptions(Voucher, true))
                     {
                         message = Utilities.MessageUtils.getMessage(1535);
                         log.LogMethodExit(false, "Card CreditPlus Consumptions can't be redeemed in the current transaction. Can't evaluate a valid order group");
