@@ -239,6 +239,12 @@ namespace Meldavel.Fennetix.Transaction
                                 // deleted from the database.
                                 if (accountBL.IsAccountUpdatedByOtherTransactions(cardTime, SQLTrx))
                                 {
+                                    if (dbTransaction != null)
+                                    {
+                                        dbTransaction.RollBack();
+                                        dbTransaction.Dispose();
+                                        SQLTrx = null;
+                                    }
                                     log.LogMethodExit();
                                     return;
                                 }
