@@ -89,7 +89,7 @@ namespace Meldavel.Fennetix.Transaction
 
         /// <summary>
         /// True when the entry is already on newTrx. Coupons match by discount id plus coupon
-        /// number. Line-level discounts match by any history row on the same line guid. Other
+        /// number. Line-level discounts match by discount id on the same line guid. Other
         /// discounts match by discount id. If there is no history on newTrx, the result is always
         /// false.
         /// </summary>
@@ -111,9 +111,9 @@ namespace Meldavel.Fennetix.Transaction
             {
                 if (!string.IsNullOrEmpty(discountApplicationHistoryDTO.TransactionLineGuid))
                 {
-                    // The match is by line guid alone, so any discount already on that line counts
-                    // as applied.
-                    List<DiscountApplicationHistoryDTO> correspondingDiscountAppliedHistoryEntity = newTrx.DiscountApplicationHistoryDTOList.Where(x => x.TransactionLineBL != null && x.TransactionLineBL.Guid == discountApplicationHistoryDTO.TransactionLineGuid).ToList();
+                    // The match is by line guid and discount id, so only the same discount already
+                    // on that line counts as applied.
+                    List<DiscountApplicationHistoryDTO> correspondingDiscountAppliedHistoryEntity = newTrx.DiscountApplicationHistoryDTOList.Where(x => x.TransactionLineBL != null && x.TransactionLineBL.Guid == discountApplicationHistoryDTO.TransactionLineGuid && x.DiscountId == discountApplicationHistoryDTO.DiscountId).ToList();
                     if (correspondingDiscountAppliedHistoryEntity != null && correspondingDiscountAppliedHistoryEntity.Any())
                     {
                         isExists = true;
