@@ -395,10 +395,13 @@ namespace Meldavel.Fennetix.Transaction
                         {
                             log.Error("Error occurred when updating the inventory stock", ex);
                             message = ex.Message;
-                            // This rollback also runs on a caller-supplied transaction, leaving
-                            // the caller's transaction already rolled back.
-                            cmd.Transaction.Rollback();
-                            cmd.Connection.Close();
+                            // Only a transaction opened here is rolled back; a caller-supplied
+                            // transaction is left for the caller to handle.
+                            if (sqlTransaction == null)
+                            {
+                                cmd.Transaction.Rollback();
+                                cmd.Connection.Close();
+                            }
                             log.LogVariableState("message ", message);
                             log.LogMethodExit(false);
                             return false;
@@ -430,8 +433,11 @@ namespace Meldavel.Fennetix.Transaction
                         {
                             log.Error("Error occurred when incrementing the available quantity", ex);
                             message = ex.Message;
-                            cmd.Transaction.Rollback();
-                            cmd.Connection.Close();
+                            if (sqlTransaction == null)
+                            {
+                                cmd.Transaction.Rollback();
+                                cmd.Connection.Close();
+                            }
                             log.LogVariableState("message ", message);
                             log.LogMethodExit(false);
                             return false;
