@@ -59,7 +59,7 @@ namespace Meldavel.Fennetix.Transaction
                                                 (SELECT L.TRXID, 
 	                                                    SUM(PRICE*QUANTITY) [TaxableValue],
 			                                            sum(isnull(discAmt, 0)) [DiscountValue],
-				                                        sum(ISNULL((((tdamount.discAmt/(tdamount.DiscountPercentage/100))/(1 + isnull(ttl.percentage,0)/100)
+				                                        sum(ISNULL((((tdamount.discAmt/(NULLIF(tdamount.DiscountPercentage, 0)/100))/(1 + isnull(ttl.percentage,0)/100)
 					                                        ) 
 					                                        * (tdamount.DiscountPercentage/100)
 					                                        ), 0)) RevisedDiscAmount,
@@ -135,7 +135,7 @@ namespace Meldavel.Fennetix.Transaction
                                                     (SELECT L.TRXID, 
 	                                                        SUM(PRICE*QUANTITY) [TaxableValue],
 			                                                sum(isnull(discAmt, 0)) [DiscountValue],
-				                                            sum(ISNULL((((tdamount.discAmt/(tdamount.DiscountPercentage/100))/(1 + isnull(ttl.percentage,0)/100)
+				                                            sum(ISNULL((((tdamount.discAmt/(NULLIF(tdamount.DiscountPercentage, 0)/100))/(1 + isnull(ttl.percentage,0)/100)
 					                                            ) 
 					                                            * (tdamount.DiscountPercentage/100)
 					                                            ), 0)) RevisedDiscAmount,
@@ -192,12 +192,11 @@ namespace Meldavel.Fennetix.Transaction
                         string lookupValueText = string.Empty;
 
                         lookupValueText = "UPI ID Text";
-                        // Each "Text"/"Value" pair must exist in the lookup. Find returns null for
-                        // a missing entry, and reading Description from it throws. A blank label
-                        // in the Text entry leaves that field out.
-                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        // Each "Text"/"Value" pair is read from the lookup. A missing or blank
+                        // label in the Text entry leaves that field out.
+                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         lookupValueText = "UPI ID Value";
-                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         // Dictionary.Add throws on a duplicate key, so configured labels must
                         // differ from each other and from the fixed labels added below, such as
                         // "Invoice No:".
@@ -207,27 +206,27 @@ namespace Meldavel.Fennetix.Transaction
                         lookupValueText = string.Empty;
 
                         lookupValueText = "Bank A/C Text";
-                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         lookupValueText = "Bank A/C Value";
-                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         if (!string.IsNullOrWhiteSpace(strKey)) GSTComputeQRCode.Add(strKey, fieldLookVal);
 
                         strKey = string.Empty;
                         lookupValueText = string.Empty;
 
                         lookupValueText = "Bank IFSC Text";
-                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         lookupValueText = "Bank IFSC Value";
-                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         if (!string.IsNullOrWhiteSpace(strKey)) GSTComputeQRCode.Add(strKey, fieldLookVal);
 
                         strKey = string.Empty;
                         lookupValueText = string.Empty;
 
                         lookupValueText = "GSTN Text";
-                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        strKey = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         lookupValueText = "GSTN Value";
-                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText).Description;
+                        fieldLookVal = lookupValuesDTOList.Find(x => x.LookupValue == lookupValueText)?.Description;
                         if (!string.IsNullOrWhiteSpace(strKey)) GSTComputeQRCode.Add(strKey, fieldLookVal);
 
                         strKey = "Invoice No:";
