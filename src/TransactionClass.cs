@@ -68,11 +68,11 @@ namespace Meldavel.Fennetix.Transaction
                 }
 
                 List<Waiver.WaiversDTO> prodWaiverDTOList = null;
-                if (TrxLine.WaiverSetId > -1)
+                if (waiverSetId > -1 || TrxLine.WaiverSetId > -1)
                 {
                     List<KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>> searchParams = new List<KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>>();
                     searchParams.Add(new KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>(Waiver.WaiversDTO.SearchByWaivers.ACTIVE_FLAG, "1"));
-                    searchParams.Add(new KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>(Waiver.WaiversDTO.SearchByWaivers.WAIVER_SET_ID, waiverSetId.ToString()));
+                    searchParams.Add(new KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>(Waiver.WaiversDTO.SearchByWaivers.WAIVER_SET_ID, (waiverSetId > -1 ? waiverSetId : TrxLine.WaiverSetId).ToString()));
                     searchParams.Add(new KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>(Waiver.WaiversDTO.SearchByWaivers.SHOW_INACTIVE_RECORDS, Utilities.getServerTime().ToString("yyyy-MM-dd HH:mm:ss")));
                     searchParams.Add(new KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>(Waiver.WaiversDTO.SearchByWaivers.SITE_ID, machineUserContext.GetSiteId().ToString()));
                     searchParams.Add(new KeyValuePair<Waiver.WaiversDTO.SearchByWaivers, string>(Waiver.WaiversDTO.SearchByWaivers.GET_LATEST_RECORDS, "1"));
