@@ -380,7 +380,7 @@ namespace Meldavel.Fennetix.Transaction
                     parameters.Add(GetValidLineListSQLParameter(splitLineIdList));
                 }
                 // When splitId is set but neither branch matched, cmdText is left empty here.
-                object returnValue = Utilities.executeScalar(cmdText, parameters.ToArray());
+                object returnValue = string.IsNullOrEmpty(cmdText) ? null : Utilities.executeScalar(cmdText, parameters.ToArray());
                 if (returnValue != null && returnValue != DBNull.Value)
                     IsVirtualQueueEnabled = true;
                 log.LogMethodExit();
