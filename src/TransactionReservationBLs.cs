@@ -247,9 +247,9 @@ namespace Meldavel.Fennetix.Transaction
                         if (transactionLineList != null && transactionLineList.Any())
                         {
                             // Lines without a line DTO are dropped before indexing. If every
-                            // booking line lacks one, the list is empty at index zero.
+                            // booking line lacks one, no line is returned.
                             transactionLineList = transactionLineList.Where(tl => tl.TransactionLineDTO != null).OrderByDescending(tl => tl.TransactionLineDTO.CancelledTime).ToList();
-                            transactionLine = transactionLineList[0];
+                            transactionLine = transactionLineList.FirstOrDefault();
                         }
                     }
                 }
