@@ -327,8 +327,8 @@ namespace Meldavel.Fennetix.Transaction
 					                                              and fmd.IsActive = 1
 					                                              and fw.FacilityId = fmd.FacilityId
 					                                              and fw.IsActive = 1
-					                                              and ISNULL(fw.EffectiveFrom, getdate()) >= getdate()
-					                                              and ISNULL(fw.EffectiveTo, getdate()) <= getdate()),'N')
+					                                              and ISNULL(fw.EffectiveFrom, getdate()) <= getdate()
+					                                              and ISNULL(fw.EffectiveTo, getdate()) >= getdate()),'N')
                                                 END
                                                ELSE p.WaiverRequired END as WaiversRequired 
                                 from products p where product_id = @productId ";
