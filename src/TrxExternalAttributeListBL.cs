@@ -86,6 +86,7 @@ namespace Meldavel.Fennetix.Transaction
         public void Save(SqlTransaction sqlTransaction = null)
         {
             log.LogMethodEntry(sqlTransaction);
+            sqlTransaction = sqlTransaction ?? this.sqlTransaction;
             // A null or empty list returns without touching the database.
             if (TrxExternalAttributeDTOList == null ||
                 TrxExternalAttributeDTOList.Any() == false)
