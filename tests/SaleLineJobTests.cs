@@ -133,6 +133,7 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Transaction returned = Return(rentalTrxId, ref message, out status);
             Assert.True(status == 0, message);
             Assert.Equal(-20, returned.Net_Transaction_Amount);
+            Assert.Equal(1, returned.TrxLines.Single(l => l.ProductTypeCode == "RENTAL_RETURN").quantity);
             Assert.Equal(new object[] { true, returned.Trx_id }, Allocations(rentalTrxId).Rows.Cast<DataRow>().Select(r => new[] { r["Refunded"], r["ReturnTrxId"] }).Single());
             Assert.Equal(stock, Castles());
             message = string.Empty;

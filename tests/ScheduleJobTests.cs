@@ -44,6 +44,8 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal("Success", await attractions.UnblockDayForFacility(11, new UnblockAttractionDayRequestDTO(day)));
             Assert.DoesNotContain(DaySchedules(day), d => d.IsActive);
             day = day.AddDays(1);
+            ValidationException outsideTheWindow = await Assert.ThrowsAsync<ValidationException>(() => attractions.BlockSchedulesForFacility(11, 3, new BlockAttractionSchedulesRequestDTO(day, 1, "repair", null, day.AddHours(10), day.AddHours(11))));
+            Assert.Equal("Message 5562: BLOCKED", outsideTheWindow.Message);
             Assert.Equal("Success", await attractions.BlockSchedulesForFacility(11, 3, new BlockAttractionSchedulesRequestDTO(day, 1, "repair", null, day.AddHours(11), day.AddHours(12))));
             Assert.Equal(new[] { 3 }, DaySchedules(day).Where(d => d.IsActive).Select(d => d.AttractionScheduleId));
             Assert.Equal("Success", await attractions.UnblockSchedulesForFacility(11, 3, new UnblockAttractionSchedulesRequestDTO(day, day.AddHours(11), day.AddHours(12))));

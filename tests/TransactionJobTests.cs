@@ -135,6 +135,8 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.NotEqual(0, trx.createTransactionLine(new Card("80000009", "test", utilities), 312, 1, ref message));
             Assert.Equal("Message 365", message);
             Assert.Equal("Message 111", Assert.Throws<ValidationException>(() => trx.createTransactionLine(null, 304, 1, ref message)).Message);
+            Assert.Equal(1, trx.createTransactionLine(null, 9601, 4, ref message));
+            Assert.Equal("Message 1158: 3, 0", message);
             Assert.DoesNotContain(trx.TrxLines, l => l.LineValid);
         }
 

@@ -399,3 +399,6 @@ INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
     (9301, 9301, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'+1 415 555 9301'), 1), (9302, 9301, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'lena@example.com'), 1);
 INSERT INTO CCTransactionsPGW (ResponseID, CustomerCardProfileId, TokenID, site_id) VALUES (9301, N'PRF-9301', N'TKN-9301', 1);
 INSERT INTO PaymentModes (PaymentModeId, PaymentMode, isCash, isCreditCard, isDebitCard, isRoundOff) VALUES (9301, N'Credit card (CardConnect)', N'N', N'Y', N'N', N'N');
+
+-- A product sold at most three a day (MaxQtyPerDay): the souvenir cup 9601
+INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, MaxQtyPerDay) VALUES (9601, N'Souvenir cup', 11, 5, 1, 3);
