@@ -2,7 +2,7 @@
 -- The SQL Server stand-in (stubs/SqlServer) creates it in a new database.
 
 -- Transaction headers; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, TransactionReservationBLs.cs, stubs/Meldavel.Core.Utilities.cs, stubs/Meldavel.Fennetix.POS.cs
--- Transaction headers (TrxId from @@identity, guid read back after insert); used by src/Transaction.10.cs, Transaction.8.cs, Transaction.2.cs, Transaction.12.cs, Transaction.13.cs, Transaction.14.cs, Transaction.16.cs, Transaction.22.cs, Transaction.24.cs, Transaction.26.cs, Transaction.33.cs, TransactionBL.cs, TransactionInfo.cs, TransactionInfo.2.cs, TransactionUtils.3.cs, TransactionUtils.4.cs, TransactionClass.2.cs
+-- Transaction headers (TrxId from @@identity, guid read back after insert); used by src/Transaction.SaveTransaction.cs, Transaction.CancelLines.cs, Transaction.CreateTransactionLine.cs, Transaction.TagsAndMemberships.cs, Transaction.CompleteTransaction.cs, Transaction.PrintStatusRentalsAndRoundOff.cs, Transaction.ReversePaymentsAndTips.cs, Transaction.RescheduleValidation.cs, Transaction.PrinterOverrideRules.cs, Transaction.MasterSiteAndSurcharge.cs, TransactionInfo.CustomersAndWaivers.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionInfo.cs, TransactionInfo.CreateTransactionInfo.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.EventCodesAndReopen.cs, TransactionInfo.GSTQRCode.cs
 CREATE TABLE trx_header (
     TrxId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Trx_No nvarchar(50) NULL,
@@ -56,7 +56,7 @@ CREATE TABLE trx_header (
 GO
 
 -- Transaction lines (key TrxId + LineId, LineId given by the code); used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapAttractionScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionLineDataHandler.cs, TransactionReservationScheduleDatahandler.cs, stubs/Meldavel.Fennetix.Product.cs
--- Transaction lines (key TrxId + LineId, LineId given by the code and read back with a direct (int) cast; card_id read with (Int32)); used by src/Transaction.10.cs, Transaction.2.cs, Transaction.8.cs, Transaction.9.cs, Transaction.11.cs, Transaction.13.cs, Transaction.14.cs, Transaction.16.cs, Transaction.22.cs, Transaction.23.cs, Transaction.25.cs, Transaction.26.cs, Transaction.32.cs, Transaction.33.cs, TransactionBL.cs, TransactionInfo.cs, TransactionUtils.3.cs, TransactionUtils.6.cs, TransactionClass.2.cs
+-- Transaction lines (key TrxId + LineId, LineId given by the code and read back with a direct (int) cast; card_id read with (Int32)); used by src/Transaction.SaveTransaction.cs, Transaction.CreateTransactionLine.cs, Transaction.CancelLines.cs, Transaction.SaveOrder.cs, Transaction.TransferCard.cs, Transaction.CompleteTransaction.cs, Transaction.PrintStatusRentalsAndRoundOff.cs, Transaction.ReversePaymentsAndTips.cs, Transaction.RescheduleValidation.cs, Transaction.RescheduleAndSubscriptions.cs, Transaction.ServiceChargesAndGratuity.cs, Transaction.MasterSiteAndSurcharge.cs, TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionInfo.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs, TransactionInfo.GSTQRCode.cs
 CREATE TABLE trx_lines (
     TrxId int NULL,
     LineId int NULL,
@@ -108,7 +108,7 @@ CREATE TABLE trx_lines (
 GO
 
 -- Game cards; used by src/AttractionBookingSummaryViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, TransactionLineDataHandler.cs
--- Game cards, written by the accounts stand-in; also used by src/Transaction.10.cs, Transaction.8.cs, Transaction.11.cs, Transaction.17.cs, Transaction.22.cs, Transaction.23.cs, TransactionInfo.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
+-- Game cards, written by the accounts stand-in; also used by src/Transaction.SaveTransaction.cs, Transaction.CancelLines.cs, Transaction.TransferCard.cs, Transaction.CardGamesAndCreditPlus.cs, Transaction.RescheduleValidation.cs, Transaction.RescheduleAndSubscriptions.cs, TransactionInfo.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE cards (
     card_id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     card_number nvarchar(50) NULL,
@@ -132,7 +132,7 @@ CREATE TABLE cards (
 GO
 
 -- Game entitlements held on cards; used by src/TransactionDataHandler.cs
--- Game entitlements on cards (card_game_id from @@identity, Guid read back for override dates; day flags 'Y'/'N'); used by src/Transaction.cs, Transaction.17.cs, Transaction.22.cs, TransactionUtils.6.cs
+-- Game entitlements on cards (card_game_id from @@identity, Guid read back for override dates; day flags 'Y'/'N'); used by src/Transaction.cs, Transaction.CardGamesAndCreditPlus.cs, Transaction.RescheduleValidation.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE cardGames (
     card_id int NULL,
     game_id int NULL,
@@ -179,7 +179,7 @@ CREATE TABLE games (
 GO
 
 -- Game profile attribute names; read only by the body of dbo.GetGameProfileValue (called in src/TransactionDataHandler.cs)
--- Game profile attribute names; used by src/Transaction.24.cs
+-- Game profile attribute names; used by src/Transaction.PrinterOverrideRules.cs
 CREATE TABLE GameProfileAttributes (
     AttributeId int NOT NULL PRIMARY KEY,
     Attribute nvarchar(100) NULL,
@@ -188,7 +188,7 @@ CREATE TABLE GameProfileAttributes (
 GO
 
 -- Game profile attribute values, per game profile or per game; read only by the body of dbo.GetGameProfileValue (called in src/TransactionDataHandler.cs)
--- Game profile attribute values; used by src/Transaction.24.cs
+-- Game profile attribute values; used by src/Transaction.PrinterOverrideRules.cs
 CREATE TABLE GameProfileAttributeValues (
     AttributeId int NULL,
     AttributeValue nvarchar(200) NULL,
@@ -198,7 +198,7 @@ CREATE TABLE GameProfileAttributeValues (
 GO
 
 -- Products; used by src/AttractionBookingSummaryViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionLineDataHandler.cs, TransactionReservationScheduleDatahandler.cs
--- Products (catalogue row of getProductDetails, Y/N flags as text); used by src/Transaction.2.cs, Transaction.7.cs, Transaction.3.cs, Transaction.5.cs, Transaction.8.cs, Transaction.22.cs, Transaction.25.cs, Transaction.32.cs, Transaction.33.cs, TransactionInfo.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
+-- Products (catalogue row of getProductDetails, Y/N flags as text); used by src/Transaction.CreateTransactionLine.cs, Transaction.PromotionsAndVouchers.cs, Transaction.LicensesAndDiscounts.cs, Transaction.ComboProducts.cs, Transaction.CancelLines.cs, Transaction.RescheduleValidation.cs, Transaction.ServiceChargesAndGratuity.cs, TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionInfo.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE products (
     product_id int NOT NULL PRIMARY KEY,
     product_name nvarchar(100) NULL,
@@ -246,7 +246,7 @@ CREATE TABLE products (
 GO
 
 -- Product types (code such as BOOKINGS); used by src/ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionLineDataHandler.cs
--- Product types (code such as MANUAL, ATTRACTION, CHECK-IN); used by src/Transaction.2.cs, Transaction.5.cs, Transaction.25.cs, Transaction.32.cs, Transaction.33.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
+-- Product types (code such as MANUAL, ATTRACTION, CHECK-IN); used by src/Transaction.CreateTransactionLine.cs, Transaction.ComboProducts.cs, Transaction.ServiceChargesAndGratuity.cs, TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE product_type (
     product_type_id int NOT NULL PRIMARY KEY,
     product_type nvarchar(50) NULL,
@@ -256,7 +256,7 @@ CREATE TABLE product_type (
 GO
 
 -- Taxes; used by src/TransactionLineDataHandler.cs
--- Taxes and their rates; used by src/Transaction.7.cs, Transaction.32.cs, TransactionBL.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
+-- Taxes and their rates; used by src/Transaction.PromotionsAndVouchers.cs, TransactionInfo.ProductSummary.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE tax (
     tax_id int NOT NULL PRIMARY KEY,
     tax_name nvarchar(100) NULL,
@@ -265,7 +265,7 @@ CREATE TABLE tax (
 GO
 
 -- Customers; used by src/AttractionBookingSummaryViewDataHandler.cs, ReservationSummaryViewDataHandler.cs
--- Customers; used by src/Transaction.17.cs, Transaction.33.cs, TransactionInfo.cs; written by the customer stand-in (guid, membership, fiscal name)
+-- Customers; used by src/Transaction.CardGamesAndCreditPlus.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionInfo.cs; written by the customer stand-in (guid, membership, fiscal name)
 CREATE TABLE customers (
     customer_id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     customer_name nvarchar(200) NULL,
@@ -279,7 +279,7 @@ CREATE TABLE customers (
 GO
 
 -- Personal profiles of customers (names); used by src/ReservationSummaryViewDataHandler.cs
--- Personal profiles of customers (birth date, anniversary, unique id and tax code encrypted with ENCRYPTBYPASSPHRASE; read through Profile.*); used by src/Transaction.17.cs, Transaction.33.cs, TransactionInfo.cs; written by the customer stand-in (gender)
+-- Personal profiles of customers (birth date, anniversary, unique id and tax code encrypted with ENCRYPTBYPASSPHRASE; read through Profile.*); used by src/Transaction.CardGamesAndCreditPlus.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionInfo.cs; written by the customer stand-in (gender)
 CREATE TABLE Profile (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     FirstName nvarchar(100) NULL,
@@ -295,7 +295,7 @@ CREATE TABLE Profile (
 GO
 
 -- Addresses of profiles, first line encrypted with ENCRYPTBYPASSPHRASE; used by src/ReservationSummaryViewDataHandler.cs
--- Addresses of profiles, lines encrypted with ENCRYPTBYPASSPHRASE (read through Address.*); used by src/Transaction.33.cs; written by the customer stand-in (postal code)
+-- Addresses of profiles, lines encrypted with ENCRYPTBYPASSPHRASE (read through Address.*); used by src/TransactionInfo.CustomersAndWaivers.cs; written by the customer stand-in (postal code)
 CREATE TABLE Address (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     ProfileId int NULL,
@@ -312,7 +312,7 @@ CREATE TABLE Address (
 GO
 
 -- States of addresses; used by src/ReservationSummaryViewDataHandler.cs
--- States of addresses; used by src/Transaction.33.cs
+-- States of addresses; used by src/TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE state (
     stateId int NOT NULL PRIMARY KEY,
     Description nvarchar(100) NULL
@@ -320,7 +320,7 @@ CREATE TABLE state (
 GO
 
 -- Countries of addresses; used by src/ReservationSummaryViewDataHandler.cs
--- Countries of addresses; used by src/Transaction.33.cs
+-- Countries of addresses; used by src/TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE country (
     CountryId int NOT NULL PRIMARY KEY,
     CountryName nvarchar(100) NULL
@@ -328,7 +328,7 @@ CREATE TABLE country (
 GO
 
 -- Contacts (phone, email) of profiles, value encrypted with ENCRYPTBYPASSPHRASE; used by src/ReservationSummaryViewDataHandler.cs
--- Contacts (phones) of profiles, value encrypted with ENCRYPTBYPASSPHRASE (read through Contact.*); used by src/Transaction.33.cs; written by the customer stand-in
+-- Contacts (phones) of profiles, value encrypted with ENCRYPTBYPASSPHRASE (read through Contact.*); used by src/TransactionInfo.CustomersAndWaivers.cs; written by the customer stand-in
 CREATE TABLE contact (
     ProfileId int NULL,
     ContactTypeId int NULL,
@@ -340,7 +340,7 @@ CREATE TABLE contact (
 GO
 
 -- Contact types (PHONE, EMAIL); used by src/ReservationSummaryViewDataHandler.cs
--- Contact types (PHONE); used by src/Transaction.33.cs
+-- Contact types (PHONE); used by src/TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE ContactType (
     Id int NOT NULL PRIMARY KEY,
     Name nvarchar(50) NULL
@@ -348,7 +348,7 @@ CREATE TABLE ContactType (
 GO
 
 -- Waivers signed by customers; used by src/ReservationSummaryViewDataHandler.cs
--- Waivers signed by customers; used by src/Transaction.33.cs; kept by the customer waivers stand-in
+-- Waivers signed by customers; used by src/TransactionInfo.CustomersAndWaivers.cs; kept by the customer waivers stand-in
 CREATE TABLE CustomerSignedWaiver (
     SignedFor int NULL,
     WaiverSetDetailId int NULL,
@@ -360,7 +360,7 @@ CREATE TABLE CustomerSignedWaiver (
 GO
 
 -- Waivers signed for transactions; used by src/ReservationSummaryViewDataHandler.cs
--- Waivers signed for transaction lines; used by src/Transaction.9.cs, Transaction.33.cs; kept by the waiver stand-in (waiver signatures)
+-- Waivers signed for transaction lines; used by src/Transaction.SaveOrder.cs, TransactionInfo.CustomersAndWaivers.cs; kept by the waiver stand-in (waiver signatures)
 CREATE TABLE WaiversSigned (
     WaiverSignedId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     TrxId int NULL,
@@ -377,7 +377,7 @@ CREATE TABLE WaiversSigned (
 GO
 
 -- Payments of transactions; used by src/ReservationSummaryViewDataHandler.cs
--- Payments of transactions (payment_mode and amount split computed from them on closing), written by the payments stand-in; also used by src/Transaction.10.cs, Transaction.13.cs, Transaction.16.cs, TransactionBL.cs, TransactionInfo.cs, TransactionUtils.6.cs, TransactionClass.2.cs
+-- Payments of transactions (payment_mode and amount split computed from them on closing), written by the payments stand-in; also used by src/Transaction.SaveTransaction.cs, Transaction.CompleteTransaction.cs, Transaction.ReversePaymentsAndTips.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionInfo.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs, TransactionInfo.GSTQRCode.cs
 CREATE TABLE TrxPayments (
     TrxId int NULL,
     amount decimal(18,4) NULL,
@@ -422,7 +422,7 @@ CREATE TABLE TrxPayments (
 GO
 
 -- Reservations (party bookings) and their transactions; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, TransactionReservationBLs.cs
--- Reservations of transactions; used by src/Transaction.32.cs, Transaction.33.cs, TransactionUtils.4.cs
+-- Reservations of transactions; used by src/TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionUtils.EventCodesAndReopen.cs
 CREATE TABLE Bookings (
     BookingId int NOT NULL PRIMARY KEY,
     BookingName nvarchar(200) NULL,
@@ -468,7 +468,7 @@ CREATE TABLE BookingAttendees (
 GO
 
 -- Attraction bookings of transaction lines on day attraction schedules; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapAttractionScheduleViewDataHandler.cs; written by the product module stand-in
--- Attraction bookings of transaction lines; used by src/Transaction.9.cs, Transaction.32.cs, Transaction.33.cs, TransactionUtils.3.cs, TransactionUtils.6.cs
+-- Attraction bookings of transaction lines; used by src/Transaction.SaveOrder.cs, TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE AttractionBookings (
     BookingId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     DayAttractionScheduleId int NULL,
@@ -486,7 +486,7 @@ CREATE TABLE AttractionBookings (
 GO
 
 -- Seats of attraction bookings; used by src/AttractionBookingSummaryViewDataHandler.cs
--- Seats of attraction bookings (with the card each seat is for), written by the product module stand-in; used by src/Transaction.9.cs, Transaction.32.cs, Transaction.33.cs, TransactionUtils.6.cs
+-- Seats of attraction bookings (with the card each seat is for), written by the product module stand-in; used by src/Transaction.SaveOrder.cs, TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE AttractionBookingSeats (
     BookingSeatId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     BookingId int NULL,
@@ -496,7 +496,7 @@ CREATE TABLE AttractionBookingSeats (
 GO
 
 -- Seats of facilities; used by src/AttractionBookingSummaryViewDataHandler.cs
--- Seats of facilities (the facility each is in, read by the product module stand-in); used by src/Transaction.32.cs, Transaction.33.cs
+-- Seats of facilities (the facility each is in, read by the product module stand-in); used by src/TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE FacilitySeats (
     SeatId int NOT NULL PRIMARY KEY,
     SeatName nvarchar(100) NULL,
@@ -505,7 +505,7 @@ CREATE TABLE FacilitySeats (
 GO
 
 -- Attraction schedule slots of a day on a facility map (with block state); used by src/AttractionBookingSummaryViewDataHandler.cs, DayAttractionScheduleDataHandler.cs, FacilityMapAttractionScheduleViewDataHandler.cs
--- Attraction schedule slots of a day; used by src/Transaction.32.cs, Transaction.33.cs, TransactionUtils.3.cs
+-- Attraction schedule slots of a day; used by src/TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE DayAttractionSchedule (
     DayAttractionScheduleId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AttractionScheduleId int NULL,
@@ -530,7 +530,7 @@ CREATE TABLE DayAttractionSchedule (
 GO
 
 -- Attraction (master) schedules; used by src/AttractionBookingSummaryViewDataHandler.cs, DayAttractionScheduleDataHandler.cs, TransactionReservationScheduleDatahandler.cs
--- Attraction (master) schedules, times as hours.minutes; used by src/Transaction.2.cs, TransactionUtils.3.cs
+-- Attraction (master) schedules, times as hours.minutes; used by src/Transaction.CreateTransactionLine.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE AttractionSchedules (
     AttractionScheduleId int NOT NULL PRIMARY KEY,
     ScheduleName nvarchar(100) NULL,
@@ -542,7 +542,7 @@ CREATE TABLE AttractionSchedules (
 GO
 
 -- Attraction plays; used by src/DayAttractionScheduleDataHandler.cs
--- Attraction plays and their price; used by src/Transaction.2.cs, Transaction.32.cs, Transaction.33.cs
+-- Attraction plays and their price; used by src/Transaction.CreateTransactionLine.cs, TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE AttractionPlays (
     AttractionPlayId int NOT NULL PRIMARY KEY,
     PlayName nvarchar(100) NULL,
@@ -551,7 +551,7 @@ CREATE TABLE AttractionPlays (
 GO
 
 -- Facility maps; used by src/AttractionBookingSummaryViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, TransactionReservationScheduleDatahandler.cs
--- Facility maps; used by src/Transaction.2.cs, Transaction.33.cs
+-- Facility maps; used by src/Transaction.CreateTransactionLine.cs, TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE FacilityMap (
     FacilityMapId int NOT NULL PRIMARY KEY,
     FacilityMapName nvarchar(100) NULL,
@@ -560,7 +560,7 @@ CREATE TABLE FacilityMap (
 GO
 
 -- Facilities of facility maps; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapAttractionScheduleViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs
--- Facilities of facility maps; used by src/Transaction.33.cs, TransactionUtils.3.cs
+-- Facilities of facility maps; used by src/TransactionInfo.CustomersAndWaivers.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE FacilityMapDetails (
     FacilityMapId int NULL,
     FacilityId int NULL,
@@ -569,7 +569,7 @@ CREATE TABLE FacilityMapDetails (
 GO
 
 -- Check-in facilities; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationSummaryViewDataHandler.cs
--- Check-in facilities; used by src/Transaction.33.cs
+-- Check-in facilities; used by src/TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE CheckInFacility (
     FacilityId int NOT NULL PRIMARY KEY,
     FacilityName nvarchar(100) NULL,
@@ -710,7 +710,7 @@ CREATE TABLE TrxUserLogs (
 );
 GO
 
--- Tax split of transaction lines, one row per tax (structure) component, written only by CreateTrxTaxLines, deleted per line or per transaction, read (sum of Percentage and Amount per line) by the QR-code receipt; used by src/Transaction.9.cs, Transaction.10.cs, TransactionBL.cs, TransactionClass.2.cs
+-- Tax split of transaction lines, one row per tax (structure) component, written only by CreateTrxTaxLines, deleted per line or per transaction, read (sum of Percentage and Amount per line) by the QR-code receipt; used by src/Transaction.SaveOrder.cs, Transaction.SaveTransaction.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionInfo.GSTQRCode.cs
 CREATE TABLE TrxTaxLines (
     TrxId int NULL,
     LineId int NULL,
@@ -721,7 +721,7 @@ CREATE TABLE TrxTaxLines (
 );
 GO
 
--- Discounts applied to transaction lines, written by the discounts stand-in; also used by src/Transaction.3.cs, Transaction.9.cs, Transaction.32.cs, TransactionBL.cs, TransactionInfo.cs, TransactionClass.2.cs
+-- Discounts applied to transaction lines, written by the discounts stand-in; also used by src/Transaction.LicensesAndDiscounts.cs, Transaction.SaveOrder.cs, TransactionInfo.ProductSummary.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionInfo.cs, TransactionInfo.GSTQRCode.cs
 CREATE TABLE TrxDiscounts (
     TrxDiscountId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     TrxId int NULL,
@@ -736,13 +736,13 @@ CREATE TABLE TrxDiscounts (
 );
 GO
 
--- Discount definitions (only the key, to rank a sale's discounts for the receipt markers); used by src/Transaction.32.cs
+-- Discount definitions (only the key, to rank a sale's discounts for the receipt markers); used by src/TransactionInfo.ProductSummary.cs
 CREATE TABLE discounts (
     discount_id int NOT NULL PRIMARY KEY
 );
 GO
 
--- Coupon sets and their used count, written by the discounts stand-in; also used by src/Transaction.3.cs
+-- Coupon sets and their used count, written by the discounts stand-in; also used by src/Transaction.LicensesAndDiscounts.cs
 CREATE TABLE DiscountCoupons (
     CouponSetId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     UsedCount int NULL,
@@ -759,7 +759,7 @@ CREATE TABLE DiscountCoupons (
 );
 GO
 
--- Coupons used by transactions, written by the discounts stand-in; also used by src/Transaction.3.cs
+-- Coupons used by transactions, written by the discounts stand-in; also used by src/Transaction.LicensesAndDiscounts.cs
 CREATE TABLE DiscountCouponsUsed (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CouponSetId int NULL,
@@ -796,7 +796,7 @@ CREATE TABLE SecurityTokens (
 );
 GO
 
--- Payment modes with Y/N flags (concatenated as text: isCash+isCreditCard+isDebitCard = 'NNN'); used by src/Transaction.13.cs, TransactionClass.2.cs
+-- Payment modes with Y/N flags (concatenated as text: isCash+isCreditCard+isDebitCard = 'NNN'); used by src/Transaction.CompleteTransaction.cs, TransactionInfo.GSTQRCode.cs
 CREATE TABLE PaymentModes (
     PaymentModeId int NOT NULL PRIMARY KEY,
     PaymentMode nvarchar(100) NULL,
@@ -807,7 +807,7 @@ CREATE TABLE PaymentModes (
 );
 GO
 
--- Credit card gateway responses of payments (with the card profile and token charged), kept by the payments stand-in (read through it by src/Transaction.23.cs, Transaction.24.cs); used by src/TransactionClass.2.cs
+-- Credit card gateway responses of payments (with the card profile and token charged), kept by the payments stand-in (read through it by src/Transaction.RescheduleAndSubscriptions.cs, Transaction.PrinterOverrideRules.cs); used by src/TransactionInfo.GSTQRCode.cs
 CREATE TABLE CCTransactionsPGW (
     ResponseID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     AuthCode nvarchar(100) NULL,
@@ -818,7 +818,7 @@ CREATE TABLE CCTransactionsPGW (
 );
 GO
 
--- Tip shares of a payment per user; used by src/Transaction.16.cs
+-- Tip shares of a payment per user; used by src/Transaction.ReversePaymentsAndTips.cs
 CREATE TABLE TipPayment (
     PaymentId int NULL,
     user_id int NULL,
@@ -827,21 +827,21 @@ CREATE TABLE TipPayment (
 );
 GO
 
--- Splits of a transaction's bill; used by src/Transaction.9.cs, TransactionInfo.2.cs
+-- Splits of a transaction's bill; used by src/Transaction.SaveOrder.cs, TransactionInfo.CreateTransactionInfo.cs
 CREATE TABLE TrxSplitPayments (
     SplitId int NOT NULL PRIMARY KEY,
     TrxId int NULL
 );
 GO
 
--- Transaction lines of each bill split; used by src/Transaction.9.cs, TransactionInfo.2.cs
+-- Transaction lines of each bill split; used by src/Transaction.SaveOrder.cs, TransactionInfo.CreateTransactionInfo.cs
 CREATE TABLE TrxSplitLines (
     SplitId int NULL,
     LineId int NULL
 );
 GO
 
--- Compliance (user verification) details of transaction lines, IsActive 'Y'/'N'; used by src/Transaction.9.cs, Transaction.10.cs, TransactionBL.cs, TransactionUtils.3.cs
+-- Compliance (user verification) details of transaction lines, IsActive 'Y'/'N'; used by src/Transaction.SaveOrder.cs, Transaction.SaveTransaction.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE TrxUserVerificationDetails (
     TrxId int NULL,
     LineId int NULL,
@@ -858,7 +858,7 @@ CREATE TABLE TrxUserVerificationDetails (
 );
 GO
 
--- Parent product of manual modifier lines; used by src/Transaction.10.cs, TransactionUtils.3.cs, TransactionUtils.4.cs
+-- Parent product of manual modifier lines; used by src/Transaction.SaveTransaction.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.EventCodesAndReopen.cs
 CREATE TABLE TrxParentModifierDetails (
     TrxId int NULL,
     LineId int NULL,
@@ -871,7 +871,7 @@ CREATE TABLE TrxParentModifierDetails (
 );
 GO
 
--- Transaction profiles (tax exemption profiles); used by src/Transaction.7.cs, TransactionInfo.2.cs, TransactionUtils.3.cs
+-- Transaction profiles (tax exemption profiles); used by src/Transaction.PromotionsAndVouchers.cs, TransactionInfo.CreateTransactionInfo.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE TrxProfiles (
     TrxProfileId int NOT NULL PRIMARY KEY,
     ProfileName nvarchar(100) NULL,
@@ -879,7 +879,7 @@ CREATE TABLE TrxProfiles (
 );
 GO
 
--- Tax and tax-structure exemptions of transaction profiles (Exempt 'Y'); used by src/Transaction.7.cs (and the CreateTrxTaxLines body below)
+-- Tax and tax-structure exemptions of transaction profiles (Exempt 'Y'); used by src/Transaction.PromotionsAndVouchers.cs (and the CreateTrxTaxLines body below)
 CREATE TABLE TrxProfileTaxRules (
     TrxProfileId int NULL,
     TaxId int NULL,
@@ -888,7 +888,7 @@ CREATE TABLE TrxProfileTaxRules (
 );
 GO
 
--- Components of a tax, a child's Percentage being a percentage of its parent's (ParentStructureId); used by src/Transaction.2.cs, Transaction.7.cs (and the CreateTrxTaxLines body below)
+-- Components of a tax, a child's Percentage being a percentage of its parent's (ParentStructureId); used by src/Transaction.CreateTransactionLine.cs, Transaction.PromotionsAndVouchers.cs (and the CreateTrxTaxLines body below)
 CREATE TABLE TaxStructure (
     TaxStructureId int NOT NULL PRIMARY KEY,
     TaxId int NULL,
@@ -898,7 +898,7 @@ CREATE TABLE TaxStructure (
 );
 GO
 
--- Price share of a product taxed by each tax structure; used by src/Transaction.2.cs
+-- Price share of a product taxed by each tax structure; used by src/Transaction.CreateTransactionLine.cs
 CREATE TABLE ProductTaxStructurePricing (
     ProductId int NULL,
     TaxId int NULL,
@@ -908,7 +908,7 @@ CREATE TABLE ProductTaxStructurePricing (
 );
 GO
 
--- Child products and categories of combo products (Quantity read with a direct (int) cast of its SUM); used by src/Transaction.2.cs, Transaction.3.cs, Transaction.5.cs
+-- Child products and categories of combo products (Quantity read with a direct (int) cast of its SUM); used by src/Transaction.CreateTransactionLine.cs, Transaction.LicensesAndDiscounts.cs, Transaction.ComboProducts.cs
 CREATE TABLE ComboProduct (
     Product_id int NULL,
     ChildProductId int NULL,
@@ -920,21 +920,21 @@ CREATE TABLE ComboProduct (
 );
 GO
 
--- Modifier sets of products; used by src/TransactionUtils.3.cs
+-- Modifier sets of products; used by src/TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE ProductModifiers (
     ProductId int NULL,
     ModifierSetId int NULL
 );
 GO
 
--- Special pricing schemes; used by src/Transaction.7.cs
+-- Special pricing schemes; used by src/Transaction.PromotionsAndVouchers.cs
 CREATE TABLE specialPricing (
     pricingId int NOT NULL PRIMARY KEY,
     percentage decimal(18,4) NULL
 );
 GO
 
--- Special prices of products per pricing scheme; used by src/Transaction.7.cs
+-- Special prices of products per pricing scheme; used by src/Transaction.PromotionsAndVouchers.cs
 CREATE TABLE productSpecialPricing (
     productId int NULL,
     pricingId int NULL,
@@ -942,7 +942,7 @@ CREATE TABLE productSpecialPricing (
 );
 GO
 
--- Game entitlements of products (copied to cardGames; ExpiryTime as hours.minutes, day flags bit); used by src/Transaction.cs, Transaction.17.cs
+-- Game entitlements of products (copied to cardGames; ExpiryTime as hours.minutes, day flags bit); used by src/Transaction.cs, Transaction.CardGamesAndCreditPlus.cs
 CREATE TABLE productGames (
     product_game_id int NOT NULL PRIMARY KEY,
     product_id int NULL,
@@ -971,7 +971,7 @@ CREATE TABLE productGames (
 );
 GO
 
--- Per-game settings of card game entitlements; used by src/Transaction.17.cs
+-- Per-game settings of card game entitlements; used by src/Transaction.CardGamesAndCreditPlus.cs
 CREATE TABLE cardGameExtended (
     cardGameId int NULL,
     GameId int NULL,
@@ -982,7 +982,7 @@ CREATE TABLE cardGameExtended (
 );
 GO
 
--- Per-game settings of product game entitlements; used by src/Transaction.17.cs
+-- Per-game settings of product game entitlements; used by src/Transaction.CardGamesAndCreditPlus.cs
 CREATE TABLE productGameExtended (
     productGameId int NULL,
     GameId int NULL,
@@ -993,7 +993,7 @@ CREATE TABLE productGameExtended (
 );
 GO
 
--- Include/exclude dates of entitlements, keyed by the entity's Guid; used by src/Transaction.17.cs, Transaction.18.cs
+-- Include/exclude dates of entitlements, keyed by the entity's Guid; used by src/Transaction.CardGamesAndCreditPlus.cs, Transaction.CreditPlusLinesAndCardDiscounts.cs
 CREATE TABLE EntityOverrideDates (
     EntityName nvarchar(50) NULL,
     EntityGuid uniqueidentifier NULL,
@@ -1007,7 +1007,7 @@ CREATE TABLE EntityOverrideDates (
 );
 GO
 
--- Credit plus entitlements of products (read with pcp.* into a DataRow; day flags bit); used by src/Transaction.10.cs, Transaction.17.cs, Transaction.18.cs, Transaction.26.cs
+-- Credit plus entitlements of products (read with pcp.* into a DataRow; day flags bit); used by src/Transaction.SaveTransaction.cs, Transaction.CardGamesAndCreditPlus.cs, Transaction.CreditPlusLinesAndCardDiscounts.cs, Transaction.MasterSiteAndSurcharge.cs
 CREATE TABLE ProductCreditPlus (
     ProductCreditPlusId int NOT NULL PRIMARY KEY,
     product_id int NULL,
@@ -1037,7 +1037,7 @@ CREATE TABLE ProductCreditPlus (
 );
 GO
 
--- Credit plus entitlements on cards (CardCreditPlusId from @@identity, Guid read back for override dates; day flags 'Y'/'N'); used by src/Transaction.9.cs, Transaction.17.cs, Transaction.18.cs, Transaction.22.cs, TransactionInfo.cs, TransactionUtils.6.cs
+-- Credit plus entitlements on cards (CardCreditPlusId from @@identity, Guid read back for override dates; day flags 'Y'/'N'); used by src/Transaction.SaveOrder.cs, Transaction.CardGamesAndCreditPlus.cs, Transaction.CreditPlusLinesAndCardDiscounts.cs, Transaction.RescheduleValidation.cs, TransactionInfo.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE CardCreditPlus (
     CardCreditPlusId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     Card_Id int NULL,
@@ -1079,7 +1079,7 @@ CREATE TABLE CardCreditPlus (
 );
 GO
 
--- Consumption rules and balances of card credit plus (PkId never supplied on insert; trx_lines.CreditPlusConsumptionId points to it); used by src/Transaction.9.cs, Transaction.18.cs, TransactionInfo.cs
+-- Consumption rules and balances of card credit plus (PkId never supplied on insert; trx_lines.CreditPlusConsumptionId points to it); used by src/Transaction.SaveOrder.cs, Transaction.CreditPlusLinesAndCardDiscounts.cs, TransactionInfo.cs
 CREATE TABLE CardCreditPlusConsumption (
     PkId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CardCreditPlusId int NULL,
@@ -1101,7 +1101,7 @@ CREATE TABLE CardCreditPlusConsumption (
 );
 GO
 
--- Consumption rules of product credit plus (copied to CardCreditPlusConsumption); used by src/Transaction.18.cs
+-- Consumption rules of product credit plus (copied to CardCreditPlusConsumption); used by src/Transaction.CreditPlusLinesAndCardDiscounts.cs
 CREATE TABLE ProductCreditPlusConsumption (
     ProductCreditPlusId int NULL,
     product_id int NULL,
@@ -1119,7 +1119,7 @@ CREATE TABLE ProductCreditPlusConsumption (
 );
 GO
 
--- Discounts held on cards by transaction line, written by the card core stand-in; also used by src/Transaction.22.cs
+-- Discounts held on cards by transaction line, written by the card core stand-in; also used by src/Transaction.RescheduleValidation.cs
 CREATE TABLE cardDiscounts (
     CardDiscountId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     card_id int NULL,
@@ -1138,7 +1138,7 @@ CREATE TABLE cardDiscounts (
 );
 GO
 
--- Parent and child card links, written by the POS stand-in when a card sale links child cards to their parent; read by the card core stand-in (src/Transaction.15.cs)
+-- Parent and child card links, written by the POS stand-in when a card sale links child cards to their parent; read by the card core stand-in (src/Transaction.PaymentInfoAndCardLinks.cs)
 CREATE TABLE ParentChildCards (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     ParentCardId int NULL,
@@ -1148,7 +1148,7 @@ CREATE TABLE ParentChildCards (
 );
 GO
 
--- Custom data values by custom data set (a view in the real platform, written here as a plain table); used by src/Transaction.33.cs
+-- Custom data values by custom data set (a view in the real platform, written here as a plain table); used by src/TransactionInfo.CustomersAndWaivers.cs
 CREATE TABLE CustomDataView (
     CustomDataSetId int NULL,
     Applicability nvarchar(50) NULL,
@@ -1157,14 +1157,14 @@ CREATE TABLE CustomDataView (
 );
 GO
 
--- POS users; used by src/TransactionUtils.3.cs
+-- POS users; used by src/TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE users (
     user_id int NOT NULL PRIMARY KEY,
     username nvarchar(100) NULL
 );
 GO
 
--- Orders of transactions, written by the product module stand-in; also used by src/TransactionBL.cs
+-- Orders of transactions, written by the product module stand-in; also used by src/Transaction.AmountsCancellationAndReprint.cs
 CREATE TABLE orderHeader (
     OrderId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     OrderStatus nvarchar(50) NULL,
@@ -1179,7 +1179,7 @@ CREATE TABLE orderHeader (
 );
 GO
 
--- Products allowed in facility maps; used by src/Transaction.2.cs, TransactionUtils.3.cs
+-- Products allowed in facility maps; used by src/Transaction.CreateTransactionLine.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE ProductsAllowedInFacility (
     ProductsId int NULL,
     FacilityMapId int NULL,
@@ -1187,7 +1187,7 @@ CREATE TABLE ProductsAllowedInFacility (
 );
 GO
 
--- Waivers required by facilities; used by src/TransactionUtils.3.cs
+-- Waivers required by facilities; used by src/TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE FacilityWaiver (
     FacilityId int NULL,
     IsActive bit NULL DEFAULT 1,
@@ -1196,7 +1196,7 @@ CREATE TABLE FacilityWaiver (
 );
 GO
 
--- Check-ins of transactions; used by src/TransactionUtils.3.cs; kept by the product stand-in
+-- Check-ins of transactions; used by src/TransactionUtils.CreateTransactionFromDB.cs; kept by the product stand-in
 CREATE TABLE CheckIns (
     CheckInId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CheckInTrxId int NULL,
@@ -1206,7 +1206,7 @@ CREATE TABLE CheckIns (
 );
 GO
 
--- Check-in and check-out details of transaction lines; used by src/TransactionUtils.3.cs; kept by the product stand-in
+-- Check-in and check-out details of transaction lines; used by src/TransactionUtils.CreateTransactionFromDB.cs; kept by the product stand-in
 CREATE TABLE CheckInDetails (
     CheckInDetailId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CheckInId int NULL,
@@ -1223,7 +1223,7 @@ CREATE TABLE CheckInDetails (
 );
 GO
 
--- Locker zones with their locker mode and make; used by src/TransactionUtils.3.cs, TransactionUtils.6.cs
+-- Locker zones with their locker mode and make; used by src/TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.ReverseCardsAndPostTransaction.cs
 CREATE TABLE LockerZones (
     ZoneId int NOT NULL PRIMARY KEY,
     ZoneCode nvarchar(50) NULL,
@@ -1233,14 +1233,14 @@ CREATE TABLE LockerZones (
 );
 GO
 
--- Locker panels of zones; used by src/TransactionUtils.3.cs
+-- Locker panels of zones; used by src/TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE LockerPanels (
     PanelId int NOT NULL PRIMARY KEY,
     ZoneId int NULL
 );
 GO
 
--- Lockers (read through locks.*, so no zone columns here); used by src/Transaction.32.cs, TransactionUtils.3.cs
+-- Lockers (read through locks.*, so no zone columns here); used by src/TransactionInfo.ProductSummary.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE Lockers (
     LockerId int NOT NULL PRIMARY KEY,
     LockerName nvarchar(100) NULL,
@@ -1249,7 +1249,7 @@ CREATE TABLE Lockers (
 );
 GO
 
--- Lockers allocated to cards by transaction line; used by src/Transaction.9.cs, Transaction.11.cs, Transaction.32.cs, TransactionUtils.3.cs; kept by the locker stand-in
+-- Lockers allocated to cards by transaction line; used by src/Transaction.SaveOrder.cs, Transaction.TransferCard.cs, TransactionInfo.ProductSummary.cs, TransactionUtils.CreateTransactionFromDB.cs; kept by the locker stand-in
 CREATE TABLE LockerAllocation (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     LockerId int NULL,
@@ -1264,7 +1264,7 @@ CREATE TABLE LockerAllocation (
 );
 GO
 
--- Rental products issued by transaction line (id never supplied on insert); used by src/Transaction.11.cs, Transaction.14.cs
+-- Rental products issued by transaction line (id never supplied on insert); used by src/Transaction.TransferCard.cs, Transaction.PrintStatusRentalsAndRoundOff.cs
 CREATE TABLE RentalAllocation (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CardId int NULL,
@@ -1285,7 +1285,7 @@ CREATE TABLE RentalAllocation (
 );
 GO
 
--- Stock per inventory product code and site, kept by the inventory stand-in (stubs/Meldavel.Fennetix.Inventory.cs); moved by src/Transaction.10.cs, Transaction.9.cs, TransactionBL.cs
+-- Stock per inventory product code and site, kept by the inventory stand-in (stubs/Meldavel.Fennetix.Inventory.cs); moved by src/Transaction.SaveTransaction.cs, Transaction.SaveOrder.cs, Transaction.AmountsCancellationAndReprint.cs
 CREATE TABLE InventoryStock (
     InventoryStockId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     ProductCode nvarchar(50) NULL,
@@ -1294,7 +1294,7 @@ CREATE TABLE InventoryStock (
 );
 GO
 
--- Notification tags (devices) issued to cards by transaction line; used by src/Transaction.9.cs, Transaction.11.cs, TransactionUtils.3.cs; kept by the stand-in NotificationTagIssuedBL
+-- Notification tags (devices) issued to cards by transaction line; used by src/Transaction.SaveOrder.cs, Transaction.TransferCard.cs, TransactionUtils.CreateTransactionFromDB.cs; kept by the stand-in NotificationTagIssuedBL
 CREATE TABLE NotificationTagIssued (
     NotificationTagIssuedId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     cardId int NULL,
@@ -1314,7 +1314,7 @@ CREATE TABLE NotificationTagIssued (
 );
 GO
 
--- Card tasks (special pricing, sales return, transfers, consolidations, child card links, credits to time), written by the POS stand-in; used by src/Transaction.8.cs, Transaction.10.cs, TransactionUtils.3.cs
+-- Card tasks (special pricing, sales return, transfers, consolidations, child card links, credits to time), written by the POS stand-in; used by src/Transaction.CancelLines.cs, Transaction.SaveTransaction.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE tasks (
     task_id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     task_type_id int NULL,
@@ -1334,14 +1334,14 @@ CREATE TABLE tasks (
 );
 GO
 
--- Task types; used by src/Transaction.8.cs, Transaction.10.cs, TransactionUtils.3.cs
+-- Task types; used by src/Transaction.CancelLines.cs, Transaction.SaveTransaction.cs, TransactionUtils.CreateTransactionFromDB.cs
 CREATE TABLE task_type (
     task_type_id int NOT NULL PRIMARY KEY,
     task_type nvarchar(50) NULL
 );
 GO
 
--- Game plays of cards; used by src/Transaction.8.cs
+-- Game plays of cards; used by src/Transaction.CancelLines.cs
 CREATE TABLE gameplay (
     gameplay_id int NOT NULL PRIMARY KEY,
     card_id int NULL,
@@ -1349,7 +1349,7 @@ CREATE TABLE gameplay (
 );
 GO
 
--- Game plays mapped to transaction lines; used by src/Transaction.8.cs
+-- Game plays mapped to transaction lines; used by src/Transaction.CancelLines.cs
 CREATE TABLE TransactionLineGamePlayMapping (
     TrxId int NULL,
     LineId int NULL,
@@ -1358,14 +1358,14 @@ CREATE TABLE TransactionLineGamePlayMapping (
 );
 GO
 
--- Ticket redemptions; used by src/Transaction.8.cs
+-- Ticket redemptions; used by src/Transaction.CancelLines.cs
 CREATE TABLE redemption (
     redemption_id int NOT NULL PRIMARY KEY,
     redeemed_date datetime NULL
 );
 GO
 
--- Cards of ticket redemptions; used by src/Transaction.8.cs
+-- Cards of ticket redemptions; used by src/Transaction.CancelLines.cs
 CREATE TABLE Redemption_cards (
     redemption_id int NULL,
     card_id int NULL,
@@ -1377,7 +1377,7 @@ GO
 CREATE FUNCTION dbo.GetGameProfileValue (@GameId int, @AttributeName nvarchar(100)) RETURNS nvarchar(max) AS BEGIN RETURN (select top 1 gpav.AttributeValue from GameProfileAttributes gpa, GameProfileAttributeValues gpav where gpa.Attribute = @AttributeName and gpav.AttributeId = gpa.AttributeId and (gpav.game_id = @GameId or (gpav.game_id is null and gpav.game_profile_id = (select g.game_profile_id from games g where g.game_id = @GameId))) order by case when gpav.game_id = @GameId then 0 else 1 end) END
 GO
 
--- Builds the tax split (TrxTaxLines) of the valid lines of a transaction from trx_lines, TaxStructure (parent structures, child Percentage a percentage of the parent's) and TrxProfileTaxRules; run by src/Transaction.10.cs after every save: lines that still have rows keep them (callers delete a line's rows first to get them rebuilt), the rows of a line sum to its tax_percentage and to price * quantity * tax_percentage / 100
+-- Builds the tax split (TrxTaxLines) of the valid lines of a transaction from trx_lines, TaxStructure (parent structures, child Percentage a percentage of the parent's) and TrxProfileTaxRules; run by src/Transaction.SaveTransaction.cs after every save: lines that still have rows keep them (callers delete a line's rows first to get them rebuilt), the rows of a line sum to its tax_percentage and to price * quantity * tax_percentage / 100
 CREATE PROCEDURE CreateTrxTaxLines @TrxId int AS
 BEGIN
     SET NOCOUNT ON;
@@ -1479,7 +1479,7 @@ BEGIN
 END
 GO
 
--- Post-transaction processing hook of the site, run with the transaction id by src/Transaction.10.cs (after the commit, on a background thread, when isolated) and TransactionUtils.6.cs (inside the sale's SQL transaction, when not isolated); its callers expect nothing back and read nothing it writes, so the body only sets NOCOUNT
+-- Post-transaction processing hook of the site, run with the transaction id by src/Transaction.SaveTransaction.cs (after the commit, on a background thread, when isolated) and TransactionUtils.ReverseCardsAndPostTransaction.cs (inside the sale's SQL transaction, when not isolated); its callers expect nothing back and read nothing it writes, so the body only sets NOCOUNT
 CREATE PROCEDURE SPPosttransactionprocessing @TrxId int AS
 BEGIN
     SET NOCOUNT ON;
@@ -1494,7 +1494,7 @@ CREATE TABLE Category (
 );
 GO
 
--- A category and the categories above it, the top one with the highest Level; a table-valued function read by src/Transaction.16.cs
+-- A category and the categories above it, the top one with the highest Level; a table-valued function read by src/Transaction.ReversePaymentsAndTips.cs
 CREATE FUNCTION dbo.getCategoryParentList (@CategoryId int) RETURNS TABLE AS RETURN
 WITH parents AS (
     SELECT CategoryId, Name, ParentCategoryId, 1 AS Level FROM Category WHERE CategoryId = @CategoryId
@@ -1505,7 +1505,7 @@ SELECT CategoryId, Name, ParentCategoryId, Level FROM parents
 GO
 
 -- Customers with their names, phone, e-mail (decrypted with the passphrase given) and custom data; a table-valued function of the
--- customer module, read by src/Transaction.33.cs
+-- customer module, read by src/TransactionInfo.CustomersAndWaivers.cs
 CREATE FUNCTION dbo.CustomerView (@PassPhrase nvarchar(100)) RETURNS TABLE AS RETURN (
     SELECT c.customer_id, c.customer_name, p.LastName AS last_name,
            (SELECT TOP 1 CONVERT(NVARCHAR(MAX), DECRYPTBYPASSPHRASE(@PassPhrase, ct.Attribute1)) FROM contact ct, ContactType t
@@ -1529,13 +1529,13 @@ CREATE TABLE site (
 );
 GO
 
--- A server date and time in the time zone of the site (unchanged for a site without an offset); called in src/Transaction.32.cs
+-- A server date and time in the time zone of the site (unchanged for a site without an offset); called in src/TransactionInfo.ProductSummary.cs
 CREATE FUNCTION dbo.FromTimeZoneOffset (@DateTime datetime, @SiteId int) RETURNS datetime AS
 BEGIN RETURN (SELECT DATEADD(MINUTE, ISNULL((SELECT TimeZoneOffset FROM site WHERE site_id = @SiteId), 0), @DateTime)) END
 GO
 
 -- Verification records of customers (the code sent to the customer at sign-up, to be verified later), kept by the customer stand-in
--- CustomerVerificationBL; written when src/Transaction.20.cs defers a registration bonus to the verification
+-- CustomerVerificationBL; written when src/Transaction.CustomersAndAttendees.cs defers a registration bonus to the verification
 CREATE TABLE CustomerVerification (
     Id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     CustomerId int NULL,
@@ -1548,7 +1548,7 @@ CREATE TABLE CustomerVerification (
 GO
 
 -- Subscriptions sold on transaction lines, with the customer, contact and stored credit card they bill; saved by the subscription
--- stand-in (SubscriptionHeaderBL) from src/Transaction.24.cs, read back by src/TransactionUtils.4.cs
+-- stand-in (SubscriptionHeaderBL) from src/Transaction.PrinterOverrideRules.cs, read back by src/TransactionUtils.EventCodesAndReopen.cs
 CREATE TABLE SubscriptionHeader (
     SubscriptionHeaderId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     SourceSubscriptionHeaderId int NULL,
@@ -1564,8 +1564,8 @@ CREATE TABLE SubscriptionHeader (
 );
 GO
 
--- Billing cycles of subscriptions (their ids written to cardGames, CardCreditPlus and cardDiscounts by src/Transaction.17.cs,
--- Transaction.18.cs); saved with their subscription, read by src/Transaction.13.cs
+-- Billing cycles of subscriptions (their ids written to cardGames, CardCreditPlus and cardDiscounts by src/Transaction.CardGamesAndCreditPlus.cs,
+-- Transaction.CreditPlusLinesAndCardDiscounts.cs); saved with their subscription, read by src/Transaction.CompleteTransaction.cs
 CREATE TABLE SubscriptionBillingSchedule (
     SubscriptionBillingScheduleId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     SubscriptionHeaderId int NULL,

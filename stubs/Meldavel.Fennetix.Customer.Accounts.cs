@@ -12,7 +12,7 @@ using Meldavel.Core.Utilities;
 namespace Meldavel.Fennetix.Customer.Accounts
 {
     /// <summary>
-    /// The credit plus types whose codes the library's SQL names: A and G are the card's balance (Transaction.26.cs), A, G and P
+    /// The credit plus types whose codes the library's SQL names: A and G are the card's balance (Transaction.MasterSiteAndSurcharge.cs), A, G and P
     /// count as credits, B as bonus and M as time (TransactionInfo.cs); CARDLOAD (A) is what a card load pays with.
     /// </summary>
     public enum CreditPlusType { CARDLOAD, GAMEPLAYCREDIT, LOYALTYPOINT, BONUS, TIME }
