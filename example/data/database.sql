@@ -210,7 +210,7 @@ INSERT INTO products (product_id, product_name, product_type_id, price, tax_id, 
     (9003, N'Rental return', 9002, 0, NULL, NULL, NULL, N'N', N'Y', N'N', N'N', N'N', N'N', N'N', N'N');
 INSERT INTO InventoryStock (InventoryStockId, ProductCode, SiteId, Quantity) VALUES (9001, N'CASTLE', 1, 2);
 
--- Records the library reads back in a later run (issue 22): the phones and e-mails of customers 3001 and 3002, the coupon sets
+-- Records the library reads back in a later run: the phones and e-mails of customers 3001 and 3002, the coupon sets
 -- WELCOME5 (1) and SUMMER2025 (2, expired) of the discount 5, and the invoice series 1 (INV-, last number 1000)
 INSERT INTO contact (Id, ProfileId, ContactTypeId, Attribute1, IsActive) VALUES
     (5001, 3001, 1, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'+1 415 555 3001'), 1), (5002, 3001, 2, ENCRYPTBYPASSPHRASE(N'example-passphrase', N'noah@example.com'), 1),
@@ -219,7 +219,7 @@ INSERT INTO DiscountCoupons (CouponSetId, DiscountId, FromNumber, StartDate, Exp
     (1, 5, N'WELCOME5', '2026-01-01', '2030-12-31 23:59:59', 100, 0, 1), (2, 5, N'SUMMER2025', '2025-06-01', '2025-08-31 23:59:59', 100, 0, 1);
 INSERT INTO InvoiceSequenceSetup (InvoiceSequenceSetupId, Prefix, CurrentValue, EndNumber, ExpiryDate) VALUES (1, N'INV-', 1000, 999999, NULL);
 
--- POS calls on a transaction (issue 25)
+-- POS calls on a transaction
 -- Transaction 8001: two sodas paid in cash at POS-1, to be reopened; 8002: a pending sale the POS cancelled, to be abandoned;
 -- 8003: a paid pizza slice of Noah, whose receipt is reprinted and whose purchase message is built
 INSERT INTO trx_header (TrxId, TrxDate, TrxAmount, TaxAmount, TrxNetAmount, Trx_No, Status, CustomerId, user_id, POSMachineId, pos_machine, site_id,
@@ -320,7 +320,7 @@ INSERT INTO cards (card_id, card_number, customer_id, credits, bonus, courtesy, 
 -- Two seats of the jump zone (facility 11), for attraction bookings with seats
 INSERT INTO FacilitySeats (SeatId, SeatName, FacilityId) VALUES (7001, N'Trampoline A', 11), (7002, N'Trampoline B', 11);
 
--- Check-out, pause and resume jobs (issue 24, ids 9501-9599): the product type CHECK-OUT; a play zone check-out (9501), a pause
+-- Check-out, pause and resume jobs (ids 9501-9599): the product type CHECK-OUT; a play zone check-out (9501), a pause
 -- (9502, a CHECK-OUT product whose PauseType in ProductsContainerDTO.json is Pause) and a resume (9503, a CHECK-IN product of
 -- PauseType UnPause), at no charge. Transaction 9501 sold four play zone check-ins on 2030-01-15 (check-in 9501, a detail per
 -- guest and line): Tag 9501 and Tag 9502 checked in, Tag 9503 paused, Tag 9504 not yet checked in at the gate (PENDING).
