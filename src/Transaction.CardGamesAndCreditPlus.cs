@@ -146,8 +146,8 @@ namespace Meldavel.Fennetix.Transaction
                 cmdIns.Parameters.AddWithValue("@lastUpdatedBy", FennetixEnv.LoginID);
                 // TrxId is stored as NULL when it is -1, or when a billing schedule exists but has
                 // no transaction yet. TrxLineId follows the same rule.
-                cmdIns.Parameters.AddWithValue("@TrxId", TrxId == -1 ? DBNull.Value : subscriptionBillingScheduleDTO == null ? (object)TrxId : subscriptionBillingScheduleDTO.TransactionId == -1 ? DBNull.Value : (object)TrxId);
-                cmdIns.Parameters.AddWithValue("@TrxLineId", LineId == -1 ? DBNull.Value : subscriptionBillingScheduleDTO == null ? (object)LineId : subscriptionBillingScheduleDTO.TransactionLineId == -1 ? DBNull.Value : (object)LineId);
+                cmdIns.Parameters.AddWithValue("@TrxId", TrxId == -1 ? DBNull.Value : subscriptionBillingScheduleDTO == null ? TrxId : subscriptionBillingScheduleDTO.TransactionId == -1 ? DBNull.Value : (object)TrxId);
+                cmdIns.Parameters.AddWithValue("@TrxLineId", LineId == -1 ? DBNull.Value : subscriptionBillingScheduleDTO == null ? LineId : subscriptionBillingScheduleDTO.TransactionLineId == -1 ? DBNull.Value : (object)LineId);
                 cmdIns.Parameters.AddWithValue("@graceTime", graceTime);
                 cmdIns.Parameters.AddWithValue("@CreatedBy", FennetixEnv.LoginID);
                 cmdIns.Parameters.AddWithValue("@MembershipId", Line.MembershipId == -1 ? DBNull.Value : (object)Line.MembershipId);

@@ -329,7 +329,7 @@ namespace Meldavel.Fennetix.Transaction
                                     }
                                     if (comboProduct != null)
                                     {
-                                        attractionBookingDTO.Identifier = (int)comboProduct.ComboProductId;
+                                        attractionBookingDTO.Identifier = comboProduct.ComboProductId;
                                     }
                                 }
                             }

@@ -328,7 +328,7 @@ namespace Meldavel.Fennetix.Transaction
                                 if (row["product_type"].ToString().Equals("MANUAL"))
                                 {
                                     decimal quantity = Convert.ToInt32(row["Quantity"]);
-                                    decimal qty = (decimal)groupMealQuantity;
+                                    decimal qty = groupMealQuantity;
                                     decimal splitQty = 0;
                                     while (quantity-- > 0)
                                     {
@@ -340,15 +340,15 @@ namespace Meldavel.Fennetix.Transaction
                                         // lines get 0.33333 each. For a normal combo qty is reset
                                         // to 1, so each unit produces one line of quantity 1.
                                         if (isGroupMeal)
-                                            splitQty = Math.Round((decimal)1 / groupMealQuantity, 5);
+                                            splitQty = Math.Round(1 / groupMealQuantity, 5);
                                         qty = groupMealQuantity;
                                         while (qty-- > 0)
                                         {
                                             if (isGroupMeal)
                                             {
-                                                splitQty = Math.Round((decimal)1 / groupMealQuantity, 5);
+                                                splitQty = Math.Round(1 / groupMealQuantity, 5);
                                                 if(qty == (groupMealQuantity - 1))
-                                                    splitQty = Math.Max(0M, ((decimal)1 - (splitQty * (groupMealQuantity - 1M))));
+                                                    splitQty = Math.Max(0M, (1 - (splitQty * (groupMealQuantity - 1M))));
                                             }
                                             TransactionLine cl = new TransactionLine();
                                             cl.ComboChildLine = true;

@@ -426,7 +426,7 @@ namespace Meldavel.Fennetix.Transaction
                                                 where TrxId = @TrxId and LineId = @LineId", new SqlParameter("@TrxId", Trx_id), new SqlParameter("@ReceiptPrinted", currentTrxLineDTO.ReceiptPrinted), new SqlParameter("@KOTPrintCount", currentTrxLineDTO.KOTPrintCount), new SqlParameter("@LineId", currentTrxLineDTO.DBLineId));
                 log.LogVariableState("@TrxId", Trx_id);
                 log.LogVariableState("@ReceiptPrinted", currentTrxLineDTO.ReceiptPrinted);
-                log.LogVariableState("@KOTPrintCount", (object)currentTrxLineDTO.KOTPrintCount);
+                log.LogVariableState("@KOTPrintCount", currentTrxLineDTO.KOTPrintCount);
                 log.LogVariableState("@LineId", currentTrxLineDTO.DBLineId);
             }
              

@@ -489,7 +489,7 @@ namespace Meldavel.Fennetix.Transaction
                                 // An explicit price of 0 also makes the deposit free, so a
                                 // complimentary sale carries no deposit.
                                 cardFaceValue = in_price == 0 ? 0 : cardFaceValue;
-                                int depositCreateStatus = createTransactionLine(inCard, Utilities.FennetixEnv.CardDepositProductId, cardFaceValue, 1, ref message, (SubscriptionHeaderDTO)null);
+                                int depositCreateStatus = createTransactionLine(inCard, Utilities.FennetixEnv.CardDepositProductId, cardFaceValue, 1, ref message, null);
                                 if (depositCreateStatus != 0)
                                 {
                                     log.LogVariableState("message ", message);

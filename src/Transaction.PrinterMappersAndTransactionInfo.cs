@@ -42,8 +42,8 @@ namespace Meldavel.Fennetix.Transaction
                     // The hour and minute are packed into one decimal with the minutes as
                     // hundredths, not as a fraction of an hour, so 14:30 becomes 14.30 and 09:05
                     // becomes 9.05; this is the format GetEligibleSchedules is given here.
-                    decimal scheduleFromTime = (decimal)((decimal)newSlotFromTime.Hour + Math.Round(((decimal)newSlotFromTime.Minute/100), 2));
-                    decimal scheduleToTime = (decimal)((decimal)newSlotToTime.Hour + Math.Round(((decimal)newSlotToTime.Minute / 100), 2));
+                    decimal scheduleFromTime = newSlotFromTime.Hour + Math.Round(((decimal)newSlotFromTime.Minute / 100), 2);
+                    decimal scheduleToTime = newSlotToTime.Hour + Math.Round(((decimal)newSlotToTime.Minute / 100), 2);
 
                     // The -1 argument and "BOOKINGS" are passed as fixed values. The facility map
                     // of the existing booking restricts the search to that facility.

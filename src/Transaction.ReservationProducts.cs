@@ -175,7 +175,7 @@ namespace Meldavel.Fennetix.Transaction
                         // Falls back to cancelled lines only when no active line matched. Without
                         // a parent cancellation time there is no window to match against, so the
                         // result stays null.
-                        DateTime? cancelledTime = (bookingProductTrxLine.ParentLine == null || bookingProductTrxLine.ParentLine.TransactionLineDTO == null) ? (DateTime?)null : bookingProductTrxLine.ParentLine.TransactionLineDTO.CancelledTime;
+                        DateTime? cancelledTime = (bookingProductTrxLine.ParentLine == null || bookingProductTrxLine.ParentLine.TransactionLineDTO == null) ? null : bookingProductTrxLine.ParentLine.TransactionLineDTO.CancelledTime;
 
                         if (cancelledTime != null)
                         {

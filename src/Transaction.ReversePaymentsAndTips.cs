@@ -43,7 +43,7 @@ namespace Meldavel.Fennetix.Transaction
                             dtCategoryDetails = Utilities.executeDataTable(@"select top(1) * from getCategoryParentList(@categoryId) order by 4 desc", new SqlParameter("@categoryId", currentLine.CategoryId));
                             if (categoryPrice.Keys.Contains(dtCategoryDetails.Rows[0]["Name"].ToString()))
                             {
-                                categoryPrice[dtCategoryDetails.Rows[0]["Name"].ToString()] += (double)currentLine.LineAmount;
+                                categoryPrice[dtCategoryDetails.Rows[0]["Name"].ToString()] += currentLine.LineAmount;
                             }
                             else
                             {
@@ -63,7 +63,7 @@ namespace Meldavel.Fennetix.Transaction
                             {
                                 if (categoryPrice.Keys.Contains(dtCategoryDetails.Rows[0]["Name"].ToString()))
                                 {
-                                    categoryPrice[dtCategoryDetails.Rows[0]["Name"].ToString()] += (double)currentLine.LineAmount;
+                                    categoryPrice[dtCategoryDetails.Rows[0]["Name"].ToString()] += currentLine.LineAmount;
                                 }
                                 else
                                 {
@@ -74,7 +74,7 @@ namespace Meldavel.Fennetix.Transaction
                             {
                                 if (categoryPrice.Keys.Contains(dtCategoryDetails.Rows[0]["Name"].ToString()))
                                 {
-                                    categoryPrice[dtCategoryDetails.Rows[0]["Name"].ToString()] += (double)currentLine.AllocatedProductPrice;
+                                    categoryPrice[dtCategoryDetails.Rows[0]["Name"].ToString()] += currentLine.AllocatedProductPrice;
                                 }
                                 else
                                 {

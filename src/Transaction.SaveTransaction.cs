@@ -2056,10 +2056,10 @@ namespace Meldavel.Fennetix.Transaction
                             // fraction.
                             if (!Tproc.BalanceTransferWithCreditPlus(skillLineValue.card.card_id,
                                                                     childCardList,
-                                                                    (decimal)(int)skillLineValue.Credits,
-                                                                    (decimal)(int)skillLineValue.Bonus,
-                                                                    (decimal)(int)skillLineValue.Courtesy,
-                                                                    (decimal)skillLineValue.Tickets,
+                                                                    (int)skillLineValue.Credits,
+                                                                    (int)skillLineValue.Bonus,
+                                                                    (int)skillLineValue.Courtesy,
+                                                                    skillLineValue.Tickets,
                                                                     "Transfer Entitlement from Parent card (" + skillLineValue.CardNumber + ")",
                                                                     ref message, Trx_id, skillLineValue.DBLineId, SQLTransaction))
                             {

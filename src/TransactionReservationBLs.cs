@@ -25,8 +25,8 @@ namespace Meldavel.Fennetix.Transaction
                 // printer, and its print count is either database null or zero.
                 returnValue = TrxLines.Exists(tl => tl.LineValid
                                                     && POSPrinterListBL.EligibleForKOTPrint(tl.ProductID, posPrintersDTOList)
-                                                    && (tl.KOTPrintCount == (object)DBNull.Value
-                                                        || (tl.KOTPrintCount != (object)DBNull.Value && Convert.ToInt32(tl.KOTPrintCount) == 0)));
+                                                    && (tl.KOTPrintCount == DBNull.Value
+                                                        || (tl.KOTPrintCount != DBNull.Value && Convert.ToInt32(tl.KOTPrintCount) == 0)));
             }
             log.LogMethodExit(returnValue);
             return returnValue;
