@@ -1,7 +1,7 @@
 -- The library's database schema, in T-SQL as SQL Server holds it: every table and column that the library's SQL reads or writes.
 -- The SQL Server stand-in (stubs/SqlServer) creates it in a new database.
 
--- Transaction headers; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, TransactionReservationBLs.cs, stubs/Meldavel.Core.Utilities.cs, stubs/Meldavel.Fennetix.POS.cs
+-- Transaction headers; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, Transaction.Reservations.cs, stubs/Meldavel.Core.Utilities.cs, stubs/Meldavel.Fennetix.POS.cs
 -- Transaction headers (TrxId from @@identity, guid read back after insert); used by src/Transaction.SaveTransaction.cs, Transaction.CancelLines.cs, Transaction.CreateTransactionLine.cs, Transaction.TagsAndMemberships.cs, Transaction.CompleteTransaction.cs, Transaction.PrintStatusRentalsAndRoundOff.cs, Transaction.ReversePaymentsAndTips.cs, Transaction.RescheduleValidation.cs, Transaction.PrinterOverrideRules.cs, Transaction.MasterSiteAndSurcharge.cs, TransactionInfo.CustomersAndWaivers.cs, Transaction.AmountsCancellationAndReprint.cs, TransactionInfo.cs, TransactionInfo.CreateTransactionInfo.cs, TransactionUtils.CreateTransactionFromDB.cs, TransactionUtils.EventCodesAndReopen.cs, TransactionInfo.GSTQRCode.cs
 CREATE TABLE trx_header (
     TrxId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -421,7 +421,7 @@ CREATE TABLE TrxPayments (
 );
 GO
 
--- Reservations (party bookings) and their transactions; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, TransactionReservationBLs.cs
+-- Reservations (party bookings) and their transactions; used by src/AttractionBookingSummaryViewDataHandler.cs, FacilityMapReservationScheduleViewDataHandler.cs, ReservationCalendarMonthViewDataHandler.cs, ReservationSummaryViewDataHandler.cs, TransactionDataHandler.cs, Transaction.Reservations.cs
 -- Reservations of transactions; used by src/TransactionInfo.ProductSummary.cs, TransactionInfo.CustomersAndWaivers.cs, TransactionUtils.EventCodesAndReopen.cs
 CREATE TABLE Bookings (
     BookingId int NOT NULL PRIMARY KEY,
