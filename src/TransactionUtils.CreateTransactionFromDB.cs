@@ -678,7 +678,7 @@ namespace Meldavel.Fennetix.Transaction
                     if (dtHeader.Rows[i]["VerificationName"] != DBNull.Value)
                         newLine.userVerificationName = dtHeader.Rows[i]["VerificationName"].ToString();
                     if (dtHeader.Rows[i]["VerificationRemarks"] != DBNull.Value)
-                        newLine.userVerificationName = dtHeader.Rows[i]["VerificationRemarks"].ToString();
+                        newLine.userVerificationRemarks = dtHeader.Rows[i]["VerificationRemarks"].ToString();
                 }
 
                 if (newTrx.Status == Transaction.TrxStatus.PENDING)
