@@ -266,7 +266,11 @@ namespace Meldavel.Fennetix.Transaction
                 // comes from the combo definition.
                 if (comboManualProductsList != null && comboManualProductsList.Any())
                 {
-                    CreateComboManualProductLines(lstParentLines, comboManualProductsList, comboLineId);
+                    if (CreateComboManualProductLines(lstParentLines, comboManualProductsList, comboLineId, ref message) != 0)
+                    {
+                        log.LogMethodExit(-1);
+                        return -1;
+                    }
                 }
                 else
                 {
@@ -547,10 +551,11 @@ namespace Meldavel.Fennetix.Transaction
         /// <param name="parentTrxLines"></param>
         /// <param name="comboManualProductsList"></param>
         /// <param name="comboLineId"></param>
-        private void CreateComboManualProductLines(List<TransactionLine> parentTrxLines, List<ComboManualProduct> comboManualProductsList, int comboLineId)
+        /// <param name="message"></param>
+        /// <returns>Success - 0, Failure - -1</returns>
+        private int CreateComboManualProductLines(List<TransactionLine> parentTrxLines, List<ComboManualProduct> comboManualProductsList, int comboLineId, ref string message)
         {
             log.LogMethodEntry(parentTrxLines, comboManualProductsList, comboLineId);
-            string message = string.Empty;
             // All entries in the list are assumed to belong to one combo definition, which is
             // taken from the first entry. The list must not be empty.
             int comboProductId = comboManualProductsList.First().ComboProductId;
@@ -631,9 +636,8 @@ namespace Meldavel.Fennetix.Transaction
                                                                     1,
                                                                     ref message, cl, true, null, -1) == 0;
                                 }
-                                // On failure the combo is cancelled, but the loops keep running
-                                // and no status is returned to CreateComboProduct, which goes on
-                                // to add the remaining children.
+                                // On failure the combo is cancelled and -1 is returned to
+                                // CreateComboProduct.
                                 if (success)
                                 {
                                     cl.ParentLine = parentTrxLines[i];
@@ -653,6 +657,7 @@ namespace Meldavel.Fennetix.Transaction
                                     cancelTransactionLine(comboLineId, null, true);
                                     log.LogVariableState("message ", message);
                                     log.LogMethodExit(-1);
+                                    return -1;
                                 }
                             }
                         }
@@ -660,7 +665,8 @@ namespace Meldavel.Fennetix.Transaction
 
                 }
             }
-            log.LogMethodExit();
+            log.LogMethodExit(0);
+            return 0;
         }
     }
 }
