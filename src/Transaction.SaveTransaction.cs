@@ -2426,9 +2426,9 @@ namespace Meldavel.Fennetix.Transaction
 
                 }
 
-                // If a gateway card payment was already charged, the work is committed instead of
-                // rolled back, so the charge keeps its record. This commit is not limited to the
-                // method's own transaction.
+                // If a gateway card payment was already charged, the method's own transaction is
+                // committed instead of rolled back, so the charge keeps its record. A caller's
+                // transaction is left to the caller.
                 if (!CreatePaymentInfo(SQLTransaction, ref message))
                 {
                     bool flag = false;
@@ -2443,7 +2443,7 @@ namespace Meldavel.Fennetix.Transaction
                             SQLTransaction.Rollback();
                         }
                     }
-                    else
+                    else if (SQLTrx == null)
                         SQLTransaction.Commit();
                     if (SQLConn != null)
                         SQLConn.Close();                  
