@@ -68,6 +68,11 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Assert.Equal(0, trx.CreateComboProduct(341, -1, 1, ref message, null, null, null));
             Assert.Equal(new[] { 341, 301, 301, 302 }, trx.TrxLines.Select(l => l.ProductID));
             Assert.Equal(12, trx.TrxLines.Sum(l => l.Price));
+            trx = new Transaction(utilities);
+            List<Transaction.ComboManualProduct> manual = new List<Transaction.ComboManualProduct> { new Transaction.ComboManualProduct { ComboProductId = 8004, ChildProductId = 303, Quantity = 2 } };
+            Assert.Equal(-1, trx.CreateComboProduct(341, -1, 1, ref message, null, null, null, true, comboManualProductsList: manual));
+            Assert.Equal("Message 2049: 0, Ice cream", message);
+            Assert.DoesNotContain(trx.TrxLines, l => l.LineValid);
             trx = Sale(302, 1);
             PurchasedProducts choice = new PurchasedProducts { ProductId = 302 };
             choice.PurchasedModifierSetDTOList.Add(new PurchasedModifierSet { ModifierSetId = 1, PurchasedProductsList = new List<PurchasedProducts> { new PurchasedProducts { ProductId = 301 } } });
@@ -144,12 +149,16 @@ namespace Meldavel.Fennetix.Transaction.Tests
         public void APaidTransactionIsClosedWithItsNumberAndLoadsBackWithLinesTaxesAndPayments()
         {
             Transaction trx = Sale(301, 1);
+            trx.TrxLines[0].userVerificationId = "7";
+            trx.TrxLines[0].userVerificationName = "Ann";
+            trx.TrxLines[0].userVerificationRemarks = "ID seen";
             Paid(trx);
             Assert.Equal(Transaction.TrxStatus.CLOSED, trx.Status);
             Assert.StartsWith("INV-", trx.Trx_No);
             Transaction loaded = Load(trx.Trx_id);
             Assert.Equal(new[] { 2.75, 0.25, 2.75 }, new[] { loaded.Net_Transaction_Amount, loaded.Tax_Amount, loaded.TotalPaidAmount });
             Assert.Equal(2.75, loaded.TransactionPaymentsDTOList.Single().Amount);
+            Assert.Equal(new[] { "Ann", "ID seen" }, new[] { loaded.TrxLines[0].userVerificationName, loaded.TrxLines[0].userVerificationRemarks });
         }
 
         [Fact]
@@ -210,6 +219,25 @@ namespace Meldavel.Fennetix.Transaction.Tests
             Transaction loaded = Load(reversal.Trx_id);
             Assert.Equal(new[] { -16.5, -16.5 }, new[] { loaded.Net_Transaction_Amount, loaded.TransactionPaymentsDTOList.Single().Amount });
             Assert.Equal(slot.BookedUnits ?? 0, view.GetFacilityMapAttractionScheduleViewDTOList(day, null, -1, -1, true)[1].BookedUnits ?? 0);
+        }
+
+        [Fact]
+        public void ASaveThatFailsAfterACardWasChargedLeavesTheCallersTransactionToTheCaller()
+        {
+            Transaction trx = Sale(301, 1);
+            trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = 2001, paymentModeDTO = new PaymentMode(Example.Site1, 2001, null, false, false).GetPaymentModeDTO,
+                Amount = 1, PaymentDate = ServerDateTime.Now });
+            trx.TransactionPaymentsDTOList.Add(new TransactionPaymentsDTO { PaymentModeId = 2, paymentModeDTO = new PaymentMode(Example.Site1, 2, null, false, false).GetPaymentModeDTO,
+                Amount = trx.Net_Transaction_Amount - 1, GatewayPaymentProcessed = true, PaymentDate = ServerDateTime.Now });
+            string message = string.Empty;
+            using (FennetixDBTransaction dbTransaction = new FennetixDBTransaction())
+            {
+                dbTransaction.BeginTransaction();
+                Assert.Equal(1, trx.SaveTransacation(dbTransaction.SQLTrx, ref message));
+                Assert.Equal("Message 373", message);
+                dbTransaction.RollBack();
+            }
+            Assert.Equal(0, Convert.ToInt32(utilities.executeScalar("select count(*) from trx_header where trxId = @trxId", new System.Data.SqlClient.SqlParameter("@trxId", trx.Trx_id))));
         }
 
         internal static TransactionBL Prepared(int trxId)
